@@ -1,0 +1,6 @@
+namespace ElmeMex.Masaustu.Data;
+
+internal static class GomuluMerkez
+{
+    public static string? Json() => null;
+}
