@@ -4,6 +4,6 @@ internal static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        // .NET Framework'te SetHighDpiMode yok; DPI farkındalığı uygulama bildirimiyle (manifest) verilir.
     }
 }

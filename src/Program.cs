@@ -7,6 +7,8 @@ namespace ElmeMex.Masaustu;
 static class Program
 {
     const string SyncfusionAnahtar = "YOUR_SYNCFUSION_LICENSE_KEY";
+    /// <summary>Pencere ve mesaj başlıklarındaki program adı.</summary>
+    internal const string Baslik = "CyvoDor";
 
     [STAThread]
     static void Main()

@@ -58,7 +58,7 @@ public static class YerelGirisDepo
             // After every append, the whole file is read and only the newest 300 lines are kept.
             // This bounds the size but rewrites the file on each call once it is over the limit.
             var satirlar = File.ReadAllLines(TanilaYol);
-            if (satirlar.Length > 300) File.WriteAllLines(TanilaYol, satirlar[^300..]);
+            if (satirlar.Length > 300) File.WriteAllLines(TanilaYol, satirlar.Skip(satirlar.Length - 300));
         }
         catch { /* tanılama asla girişi düşürmemeli */ }
     }
@@ -85,7 +85,7 @@ public static class YerelGirisDepo
         byte[] salt = RandomNumberGenerator.GetBytes(16);
         // Iteration count, hash algorithm and output length must match Dogrula exactly, or every
         // stored record stops verifying.
-        byte[] hash = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(sifre), salt, 100_000, HashAlgorithmName.SHA256, 32);
+        byte[] hash = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(sifre), salt, 100_000, HashAlgorithmName.SHA256).GetBytes(32);
         // Replaces any earlier record for the same company and user.
         Map[Anahtar(firmaKodu, kullaniciKodu)] = new YerelGiris
         {
@@ -140,7 +140,7 @@ public static class YerelGirisDepo
         catch { TanilaYaz($"BAŞARISIZ [{anahtar}] — kayıt bozuk (salt/hash çözülemedi)."); return null; }
 
         // A null password is hashed as an empty string rather than throwing.
-        byte[] girilen = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(sifre ?? ""), salt, 100_000, HashAlgorithmName.SHA256, 32);
+        byte[] girilen = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(sifre ?? ""), salt, 100_000, HashAlgorithmName.SHA256).GetBytes(32);
         // A constant-time comparison, so response time does not depend on how many bytes match.
         if (!CryptographicOperations.FixedTimeEquals(girilen, target))
         {

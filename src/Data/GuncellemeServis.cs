@@ -69,8 +69,8 @@ public static class GuncellemeServis
         {
             yanit.EnsureSuccessStatusCode();
             long toplam = yanit.Content.Headers.ContentLength ?? 0;
-            await using var kaynak = await yanit.Content.ReadAsStreamAsync();
-            await using var hedef = File.Create(zipYol);
+            using var kaynak = await yanit.Content.ReadAsStreamAsync();
+            using var hedef = File.Create(zipYol);
             var tampon = new byte[81920];
             long inen = 0;
             int okunan;
@@ -84,7 +84,7 @@ public static class GuncellemeServis
 
         if (s.Sha256.Length > 0)
         {
-            await using var akisi = File.OpenRead(zipYol);
+            using var akisi = File.OpenRead(zipYol);
             string hash = Convert.ToHexString(await SHA256.HashDataAsync(akisi));
             if (!hash.Equals(s.Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException($"İndirilen dosyanın SHA256 özeti beklenenle uyuşmuyor — güncelleme iptal edildi.\nBeklenen: {s.Sha256}\nHesaplanan: {hash}");

@@ -48,8 +48,9 @@ internal static class HataYakalayici
         try
         {
             using var p = Process.GetCurrentProcess();
-            int thread = ThreadPool.ThreadCount;
-            long bekleyen = ThreadPool.PendingWorkItemCount;
+            // .NET Framework havuzdaki thread sayısını kullanılabilir sayıdan, bekleyen işi hiç vermez.
+            ThreadPool.GetMaxThreads(out int enCok, out _); ThreadPool.GetAvailableThreads(out int bos, out _);
+            int thread = enCok - bos; long bekleyen = 0;
             int toplamThread = p.Threads.Count;
             long ozelMB = p.PrivateMemorySize64 / 1048576, yonetilenMB = GC.GetTotalMemory(false) / 1048576;
             // Anormal ise (havuz thread >60 ya da toplam >120 ya da iş/MB biriktirme) belirt;

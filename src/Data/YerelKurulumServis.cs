@@ -58,8 +58,8 @@ public static class YerelKurulumServis
         {
             yanit.EnsureSuccessStatusCode();
             long toplam = yanit.Content.Headers.ContentLength ?? 0;
-            await using var kaynak = await yanit.Content.ReadAsStreamAsync();
-            await using var dosya = File.Create(hedef);
+            using var kaynak = await yanit.Content.ReadAsStreamAsync();
+            using var dosya = File.Create(hedef);
             byte[] tampon = new byte[81920];
             long inen = 0;
             int okunan;

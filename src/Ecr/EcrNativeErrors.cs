@@ -9,7 +9,7 @@ namespace ElmeMex.Masaustu.Ecr;
 /// </summary>
 public enum EcrHata : int
 {
-    NoError               = 0,   // ECR_ERROR_NO_ERROR
+    Ok                    = 0,   // ECR_ERROR_NO_ERROR
     NotInitialized        = 1,   // ECR_ERROR_NOT_INITIALIZED
     Connection            = 2,   // ECR_ERROR_CONNECTION
     NullArgument          = 3,   // ECR_ERROR_NULL_VALUE_ARGUMENT
@@ -75,6 +75,11 @@ public enum EcrDurum : int
     PaymentApplicationActive   = 12,  // ECR_STATE_PAYMENT_APPLICATION_ACTIVE
     SaleWithCardPaymentCanceled = 13, // ECR_STATE_SALE_WITH_CARD_PAYMENT_CANCELED
     MealcardApplicationSelection = 14, // ECR_STATE_MEALCARD_APPLICATION_SELECTION
+    // The three printing/dump states below are numbered on from 14; the register stand-in
+    // (stubs/Inpos) reports them with these same numbers.
+    Printing                   = 15,
+    PrintingPaymentReceipt     = 16,
+    AwaitMemsDump              = 17,
 }
 
 /// <summary>

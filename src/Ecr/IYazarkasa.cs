@@ -19,5 +19,5 @@ public interface IYazarkasa
     /// Split payment takes one (type, amount) pair per tender, with amounts also in kurus.
     /// </summary>
     EcrSatisSonuc ParcaliSat(IReadOnlyList<EcrSatisKalem> kalemler, long toplamIndirimKurus, long beklenenKurus,
-                             IReadOnlyList<(EcrOdemeTipi tip, long tutarKurus)> odemeler, string kasiyer);
+                             IReadOnlyList<(EcrOdemeTipi tip, long kurus)> odemeler, string kasiyer);
 }

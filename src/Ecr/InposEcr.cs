@@ -211,10 +211,10 @@ public static class InposEcr
         // section is queried.
         var kalem = new EcrKalem { name = new byte[97], section = section };
         var rc = (EcrHata)N.inposext_section_data(timeout, ref kalem);
-        ad = rc == EcrHata.OK ? Ad97Coz(kalem.name) : "";
+        ad = rc == EcrHata.Ok ? Ad97Coz(kalem.name) : "";
         // The VAT rate comes back in the multiplier field; on any non-OK result both outputs are
         // reset to empty and 0.
-        kdvOran = rc == EcrHata.OK ? (int)kalem.multiplier : 0;
+        kdvOran = rc == EcrHata.Ok ? (int)kalem.multiplier : 0;
         return rc;
     }
 

@@ -281,8 +281,8 @@ public sealed class InposYazarkasa : IYazarkasa
     /// </summary>
     private static void Bekle(int ms)
     {
-        var son = Environment.TickCount64 + ms;
-        while (Environment.TickCount64 < son) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(40); }
+        var son = DateTime.UtcNow.AddMilliseconds(ms);
+        while (DateTime.UtcNow < son) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(40); }
     }
 
     /// <summary>Fiş kesiminin cihazda tamamlanmasını bekler; fiş no, toplam ve KDV tutarını

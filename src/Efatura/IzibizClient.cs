@@ -47,11 +47,6 @@ public static class IzibizClient
         }
     }
 
-    /// <summary>
-    /// GİB PK listesinde aranan VKN'nin bulunup bulunmadığı ve varsa etiketi (alias).
-    /// </summary>
-    public sealed record GibKullanici(bool Bulundu, string? Alias);
-
     public static GibKullanici GetGibUserList(string autWsdl, string sessionId, string vkn)
     {
         var req = new XElement(WsdlNs + "GetGibUserListRequest",
@@ -120,18 +115,6 @@ public static class IzibizClient
             return null;
         return parca[(a + "<ALIAS>".Length)..aEnd].Trim();
     }
-
-    /// <summary>
-    /// PK listesindeki tek bir kaydın ayrıntıları; silinmiş (DELETED=Y) kayıtlarda
-    /// <c>Bulundu=false</c>.
-    /// </summary>
-    public sealed record GibMukellefDetay(
-        bool Bulundu,
-        string? Vkn = null,
-        string? Alias = null,
-        string? Title = null,
-        string? Type = null,
-        DateTime? KayitTarihi = null);
 
     /// <summary>
     /// Kullanıcı listesini akış olarak okur: yanıttaki CONTENT geçici dosyaya
@@ -417,8 +400,6 @@ public static class IzibizClient
         return Convert.ToBase64String(ms.ToArray());
     }
 
-    public sealed record EfaturaGonderSonuc(string? IntlTxnId, string? InvoiceId);
-
     /// <summary>
     /// Fatura XML'ini ZIP'leyip base64 olarak e-Fatura servisine gönderir.
     /// </summary>
@@ -464,8 +445,6 @@ public static class IzibizClient
             Metin(resp, "INVOICE_ID") ?? Metin(resp, "WEB_KEY"));
     }
 
-    public sealed record EfaturaDurum(int GibStatusCode, string Status);
-
     public static EfaturaDurum? GetInvoiceStatus(string efWsdl, string sessionId, string uuid)
     {
         var req = new XElement(WsdlNs + "GetInvoiceStatusAllRequest",
@@ -478,9 +457,11 @@ public static class IzibizClient
         if (durum == null)
             return null;
 
-        return new EfaturaDurum(
-            GibStatusCode: int.TryParse(Metin(durum, "GIB_STATUS_CODE"), out var c) ? c : 0,
-            Status: Metin(durum, "STATUS") ?? "");
+        return new EfaturaDurum
+        {
+            GibStatusCode = int.TryParse(Metin(durum, "GIB_STATUS_CODE"), out var c) ? c : 0,
+            Status = Metin(durum, "STATUS") ?? ""
+        };
     }
 
     public static EfaturaDurum? GetArchiveStatus(string earWsdl, string sessionId, string uuid)
@@ -495,14 +476,12 @@ public static class IzibizClient
         if (durum == null)
             return null;
 
-        return new EfaturaDurum(
-            GibStatusCode: int.TryParse(Metin(durum, "GIB_STATUS_CODE"), out var c) ? c : 0,
-            Status: Metin(durum, "STATUS") ?? "");
+        return new EfaturaDurum
+        {
+            GibStatusCode = int.TryParse(Metin(durum, "GIB_STATUS_CODE"), out var c) ? c : 0,
+            Status = Metin(durum, "STATUS") ?? ""
+        };
     }
-
-    public sealed record GelenFaturaOzet(
-        string Uuid, string EFatNo, DateTime? Tarih,
-        string SaticiAdi, string SaticiVkn, decimal Toplam, string Doviz);
 
     /// <summary>
     /// Verilen tarih aralığında gelen (DIRECTION=IN) faturaların özet listesi.
@@ -524,14 +503,16 @@ public static class IzibizClient
         {
             var header = inv.Elements().FirstOrDefault(e => e.Name.LocalName == "HEADER");
             var toplam = Ondalik(Metin(header, "TAX_INCLUSIVE_TOTAL_AMOUNT") ?? Metin(header, "PAYABLE_AMOUNT"));
-            sonuc.Add(new GelenFaturaOzet(
-                Uuid: Ozellik(inv, "UUID") ?? "",
-                EFatNo: Ozellik(inv, "ID") ?? "",
-                Tarih: TarihAyristir(Metin(header, "ISSUE_DATE") ?? Metin(header, "CDATE")),
-                SaticiAdi: Metin(header, "SUPPLIER") ?? "",
-                SaticiVkn: Metin(header, "SENDER") ?? "",
-                Toplam: toplam,
-                Doviz: ParaBirimi(header) ?? "TRY"));
+            sonuc.Add(new GelenFaturaOzet
+            {
+                Uuid = Ozellik(inv, "UUID") ?? "",
+                EFatNo = Ozellik(inv, "ID") ?? "",
+                Tarih = TarihAyristir(Metin(header, "ISSUE_DATE") ?? Metin(header, "CDATE")),
+                SaticiAdi = Metin(header, "SUPPLIER") ?? "",
+                SaticiVkn = Metin(header, "SENDER") ?? "",
+                Toplam = toplam,
+                Doviz = ParaBirimi(header) ?? "TRY"
+            });
         }
         return sonuc;
     }

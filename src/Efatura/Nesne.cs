@@ -6,8 +6,8 @@ public sealed class IzibizHata : Exception { public IzibizHata(string mesaj) : b
 
 public readonly record struct GibKullanici(bool Kayitli, string PkAdresi);
 
-public sealed record GibMukellefDetay(bool Bulundu, string Vdno, string Kodu,
-    string Unvani, string Tipi, DateTime? KayitTarihi);
+public sealed record GibMukellefDetay(bool Bulundu, string? Vdno = null, string? Kodu = null,
+    string? Unvani = null, string? Tipi = null, DateTime? KayitTarihi = null);
 
 public readonly record struct EfaturaGonderSonuc(string IntTxnId, string ReturnCode);
 

@@ -1,5 +1,4 @@
 using Microsoft.Data.SqlClient;
-using ElmeMex.Masaustu.Services;
 
 namespace ElmeMex.Masaustu.Forms
 {

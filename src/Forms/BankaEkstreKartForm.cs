@@ -82,7 +82,7 @@ namespace ElmeMex.Masaustu.Forms
 
             grup.Controls.Add(Etiket("Alt Cari Hesap", 620, y(0)));
             Yerlestir(grup, _altCariAra, 750, y(0));
-            _altCariAra.PlaceholderText = "Kod ya da ad yazıp Enter…";
+            UiTema.Ipucu(_altCariAra, "Kod ya da ad yazıp Enter…");
             _altCariAra.KeyDown += (_, e) =>
             {
                 if (e.KeyCode == Keys.Enter) { e.Handled = e.SuppressKeyPress = true; AltCariCoz(); }

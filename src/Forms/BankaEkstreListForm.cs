@@ -19,18 +19,18 @@ namespace ElmeMex.Masaustu.Forms
 
         protected override string LogKaynak => "MUH_BANKAEKSTRE";
         protected override int LogKayitId(BankaEkstre e) => e.Id;
-        protected override (string Tablo, string IdKolon)? GeriAlHedef => ("MUH_BANKAEKSTRE", "ID");
+        protected override (string, string)? GeriAlHedef => ("MUH_BANKAEKSTRE", "ID");
 
         protected override void KolonlariKur()
         {
             Kol("hesap", "Banka Hesabı", 24);
-            Kol("tbas", "İlk Tarih", 11, alig: DataGridViewContentAlignment.MiddleCenter);
-            Kol("tson", "Son Tarih", 11, alig: DataGridViewContentAlignment.MiddleCenter);
+            Kol("tbas", "İlk Tarih", 11, hiz: DataGridViewContentAlignment.MiddleCenter);
+            Kol("tson", "Son Tarih", 11, hiz: DataGridViewContentAlignment.MiddleCenter);
             Kol("aciklama", "Açıklama", 22);
-            Kol("masraf", "Masraf", 10, alig: DataGridViewContentAlignment.MiddleRight, bicim: "N2");
+            Kol("masraf", "Masraf", 10, hiz: DataGridViewContentAlignment.MiddleRight, fmt: "N2");
             Kol("ok1", "Özel Kod1", 11);
             Kol("ok2", "Özel Kod2", 11);
-            Kol("doviz", "Döviz", 7, alig: DataGridViewContentAlignment.MiddleCenter);
+            Kol("doviz", "Döviz", 7, hiz: DataGridViewContentAlignment.MiddleCenter);
         }
 
         protected override IEnumerable<BankaEkstre> Getir(GridSorgu sorgu)

@@ -23,16 +23,16 @@ namespace ElmeMex.Masaustu.Forms
         /// The undo target names the template table and its own id column, which differ from the
         /// statement list's.
         /// </summary>
-        protected override (string Tablo, string IdKolon)? GeriAlHedef => ("BANKAEXTRETANIM", "BANKAEXTRETANIMID");
+        protected override (string, string)? GeriAlHedef => ("BANKAEXTRETANIM", "BANKAEXTRETANIMID");
 
         protected override void KolonlariKur()
         {
             Kol("banka", "Banka Hesabı", 26);
-            Kol("satirbas", "Satır Başlangıç", 11, alig: DataGridViewContentAlignment.MiddleCenter);
-            Kol("tarih", "Tarih Sütunu", 10, alig: DataGridViewContentAlignment.MiddleCenter);
-            Kol("aciklama", "Açıklama Sütunu", 11, alig: DataGridViewContentAlignment.MiddleCenter);
-            Kol("belgeno", "Belge No Sütunu", 11, alig: DataGridViewContentAlignment.MiddleCenter);
-            Kol("tutar", "Tutar Sütunu", 10, alig: DataGridViewContentAlignment.MiddleCenter);
+            Kol("satirbas", "Satır Başlangıç", 11, hiz: DataGridViewContentAlignment.MiddleCenter);
+            Kol("tarih", "Tarih Sütunu", 10, hiz: DataGridViewContentAlignment.MiddleCenter);
+            Kol("aciklama", "Açıklama Sütunu", 11, hiz: DataGridViewContentAlignment.MiddleCenter);
+            Kol("belgeno", "Belge No Sütunu", 11, hiz: DataGridViewContentAlignment.MiddleCenter);
+            Kol("tutar", "Tutar Sütunu", 10, hiz: DataGridViewContentAlignment.MiddleCenter);
         }
 
         protected override IEnumerable<BankaEkstreSablon> Getir(GridSorgu sorgu)

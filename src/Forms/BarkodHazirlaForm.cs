@@ -39,8 +39,8 @@ public sealed class BarkodHazirlaForm : Form
         {
             Font = new Font("Segoe UI", 13F),
             BorderStyle = BorderStyle.FixedSingle,
-            PlaceholderText = "Barkod okutun ya da ürün adı yazın…"
         };
+        UiTema.Ipucu(_ara, "Barkod okutun ya da ürün adı yazın…");
         _adet = new NumericUpDown
         {
             Minimum = 1, Maximum = 1000, Value = 1,

@@ -1,5 +1,4 @@
 using System.Globalization;
-using static ElmeMex.Masaustu.Forms.UiFabrika;
 
 namespace ElmeMex.Masaustu.Forms;
 

@@ -219,7 +219,7 @@ public abstract class BaseListForm<T> : Form where T : class
         AcilisCiziminiBitir();
         Text = $"CyvoDor — {EkranBaslik}";
         _baslikLbl.Text = EkranBaslik;
-        Arama.PlaceholderText = AramaIpucu;
+        UiTema.Ipucu(Arama, AramaIpucu);
         // Columns must be defined before GridKur builds the table, and the grid must exist before
         // the first Yenile fills it.
         KolonlariKur();

@@ -26,7 +26,7 @@ public sealed class BayiFirmaListForm : BaseListForm<BayiFirma>
     protected override Func<string, int, DataTable>? LogOzelOkuyucu =>
         (_, firmaId) => BayiServis.LogOku(firmaId);
 
-    protected override IEnumerable<(string Ad, Action<BayiFirma> Calistir)> EkIslemler
+    protected override IEnumerable<(string, Action<BayiFirma>)> EkIslemler
     {
         get
         {

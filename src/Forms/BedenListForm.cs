@@ -19,7 +19,7 @@ public sealed class BedenListForm : BaseListForm<BedenTanim>
     /// </summary>
     protected override string LogKaynak => "BEDENLER";
     protected override int LogKayitId(BedenTanim b) => b.Id;
-    protected override (string Tablo, string Pk)? GeriAlHedef => ("BEDENLER", "BEDENLERID");
+    protected override (string, string)? GeriAlHedef => ("BEDENLER", "BEDENLERID");
 
     protected override void KolonlariKur()
     {

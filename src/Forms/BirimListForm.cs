@@ -22,7 +22,7 @@ public sealed class BirimListForm : BaseListForm<BirimTanim>
     /// </summary>
     protected override string LogKaynak => "SBIRIM";
     protected override int LogKayitId(BirimTanim b) => b.Id;
-    protected override (string Tablo, string Pk)? GeriAlHedef => ("SBIRIM", "SBIRIMID");
+    protected override (string, string)? GeriAlHedef => ("SBIRIM", "SBIRIMID");
 
     protected override void KolonlariKur()
     {

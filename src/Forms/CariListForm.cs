@@ -39,13 +39,13 @@ public sealed class CariListForm : BaseListForm<CariSatir>
     protected override string LogKaynak => "MUH_HESAP";
     protected override int LogKayitId(CariSatir c) => c.HesapId;
 
-    protected override IEnumerable<(string Baslik, Action<CariSatir> Islem)> EkIslemler
+    protected override IEnumerable<(string, Action<CariSatir>)> EkIslemler
         => [("İşlem", Islem)];
 
-    protected override IEnumerable<(string Baslik, Action<PosButton> Islem)> EkButonlar
+    protected override IEnumerable<(string, Action<PosButton>)> EkButonlar
         => [("Bakiye Göster", BakiyeToggle)];
 
-    protected override IEnumerable<(string Baslik, Action Islem)> SagTikEkleri
+    protected override IEnumerable<(string, Action)> SagTikEkleri
         => [("Toplu Güncelle…", TopluGuncelle),
             ("Uç Hesapları Düzenle", UcHesaplariDuzenle),
             ("E-Fatura Mükellef Kontrolü (GİB)…", EfaturaMukellefKontrol)];
@@ -319,7 +319,7 @@ public sealed class CariListForm : BaseListForm<CariSatir>
                 (sahip, satir) => EkstreSatirSil(sahip, c, satir),
                 sahip => EkstreIslemGiris(sahip, c), "Şube:", subeler.Count > 0 ? subeler : null, subeId, id => subeId = id,
                 devirli, d => devirli = d,
-                dynScripts: ["BORC", "ALACAK", "ISLEMMIKTAR"]);
+                toplaAlanlari: ["BORC", "ALACAK", "ISLEMMIKTAR"]);
             return;
         }
 
@@ -346,7 +346,7 @@ public sealed class CariListForm : BaseListForm<CariSatir>
             sahip => EkstreIslemGiris(sahip, c), "Şube:", subeler.Count > 0 ? subeler : null, subeId, id => subeId = id,
             devirli, d => devirli = d,
             $"Grup Ekstresi ({grup.Count} hesap)", g => grupAcik = g,
-            dynScripts: ["BORC", "ALACAK", "ISLEMMIKTAR"]);
+            toplaAlanlari: ["BORC", "ALACAK", "ISLEMMIKTAR"]);
     }
 
     private static CariSatir SatirCarisi(CariSatir c, DataRow satir)

@@ -34,14 +34,14 @@ namespace ElmeMex.Masaustu.Forms
         /// The toggle is an extra toolbar button because this report has no add, edit or delete
         /// actions.
         /// </summary>
-        protected override IEnumerable<(string Ad, Action<PosButton> SagTik)> EkButonlar =>
+        protected override IEnumerable<(string, Action<PosButton>)> EkButonlar =>
             new[] { ("Bakiye Göster", (Action<PosButton>)BakiyeToggle) };
 
         protected override void KolonlariKur()
         {
             // Hidden, but kept first so that it lines up with HesapId in SatirDegerleri; the value
             // order there must match the column order here.
-            Kol("hesapid", "Hesap ID", 8, DataGridViewContentAlignment.MiddleRight, fmt: "0", gizli: true);
+            Kol("hesapid", "Hesap ID", 8, DataGridViewContentAlignment.MiddleRight, fmt: "0", varsayilanGizli: true);
             Kol("kodu", "Kod", 9);
             Kol("unvan", "Ünvan", 26);
             Kol("tip", "Hesap Tipi", 10);

@@ -80,7 +80,7 @@ internal sealed class CariTopluGuncelleDialog : Form
         _aktif.SelectedIndex = 0;
         _maliyet.Items.AddRange(new object[] { "Hayır", "Evet" });
         _maliyet.SelectedIndex = 0;
-        _vade.PlaceholderText = "boş = vadeyi kaldır";
+        UiTema.Ipucu(_vade, "boş = vadeyi kaldır");
 
         Satir(_cTip, _tip);
         Satir(_cVade, _vade);

@@ -36,12 +36,12 @@ public sealed class CariUrunEslesmeListForm : BaseListForm<CariUrunEslestirmeSer
 
     protected override void KolonlariKur()
     {
-        Kol("cari", "Cari", 22, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
-        Kol("aciklama", "Tedarikçi Ürünü", 28, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
-        Kol("eslesen", "Eşleşen Stok/Hesap", 26, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
-        Kol("birim", "Birim", 9, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
-        Kol("carpan", "Çarpan", 7, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, bicim: "0.######");
-        Kol("tarih", "Kayıt/Değişim", 12, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("cari", "Cari", 22, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
+        Kol("aciklama", "Tedarikçi Ürünü", 28, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
+        Kol("eslesen", "Eşleşen Stok/Hesap", 26, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
+        Kol("birim", "Birim", 9, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("carpan", "Çarpan", 7, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, fmt: "0.######");
+        Kol("tarih", "Kayıt/Değişim", 12, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
     }
 
     protected override System.Collections.Generic.IEnumerable<CariUrunEslestirmeServis.Kayit> Getir(GridSorgu sorgu)

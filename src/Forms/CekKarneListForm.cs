@@ -18,14 +18,14 @@ public sealed class CekKarneListForm : BaseListForm<CekKarneSatir>
         Kol("hesap", "Banka Hesabı", 20);
         Kol("banka", "Bankası", 14);
         Kol("sube", "Şube", 12);
-        Kol("teslim", "Teslim Tarihi", 10, align: DataGridViewContentAlignment.MiddleRight);
-        Kol("miktar", "Miktar", 7, align: DataGridViewContentAlignment.MiddleRight, bicim: "0");
-        Kol("seri", "Seri", 7, align: DataGridViewContentAlignment.MiddleRight);
-        Kol("ilkno", "İlk No", 10, align: DataGridViewContentAlignment.MiddleRight);
-        Kol("sonno", "Son No", 10, align: DataGridViewContentAlignment.MiddleRight);
-        Kol("kullanilan", "Kullanılan", 10, align: DataGridViewContentAlignment.MiddleRight, bicim: "0");
-        Kol("iptaliade", "Diğer (İptal-İade)", 12, align: DataGridViewContentAlignment.MiddleRight, bicim: "0");
-        Kol("kalan", "Kalan", 8, align: DataGridViewContentAlignment.MiddleRight, bicim: "0");
+        Kol("teslim", "Teslim Tarihi", 10, hiz: DataGridViewContentAlignment.MiddleRight);
+        Kol("miktar", "Miktar", 7, hiz: DataGridViewContentAlignment.MiddleRight, fmt: "0");
+        Kol("seri", "Seri", 7, hiz: DataGridViewContentAlignment.MiddleRight);
+        Kol("ilkno", "İlk No", 10, hiz: DataGridViewContentAlignment.MiddleRight);
+        Kol("sonno", "Son No", 10, hiz: DataGridViewContentAlignment.MiddleRight);
+        Kol("kullanilan", "Kullanılan", 10, hiz: DataGridViewContentAlignment.MiddleRight, fmt: "0");
+        Kol("iptaliade", "Diğer (İptal-İade)", 12, hiz: DataGridViewContentAlignment.MiddleRight, fmt: "0");
+        Kol("kalan", "Kalan", 8, hiz: DataGridViewContentAlignment.MiddleRight, fmt: "0");
     }
 
     protected override IEnumerable<CekKarneSatir> Getir(GridSorgu sorgu)
@@ -90,7 +90,7 @@ public sealed class CekKarneListForm : BaseListForm<CekKarneSatir>
         if (!Auth.Oturum.Yetki.TamYetki)
         { Mesaj.Goster(this, "Çek karnesi silme yetkiniz yok.", icon: MessageBoxIcon.Warning); return; }
         if (Mesaj.Goster(this, $"\"{k.Seri} {k.IlkNo}-{k.SonNo}\" karnesi silinsin mi?",
-                icon: MessageBoxIcon.Question, buttons: MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+                icon: MessageBoxIcon.Question, botonlar: MessageBoxButtons.YesNo) != DialogResult.Yes) return;
         // The list is refreshed only after a successful delete. On failure the grid stays as it
         // was and the error is shown.
         try { CekKarneServis.Sil(k); Yenile(); }

@@ -1,5 +1,4 @@
 using ElmeMex.Masaustu.Common;
-using ElmeMex.Masaustu.Muhasebe;
 
 namespace ElmeMex.Masaustu.Forms;
 

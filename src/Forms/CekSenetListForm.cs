@@ -22,7 +22,7 @@ public sealed class CekSenetListForm : BaseListForm<CekKayit>
 
     /// <summary>Satır menüsü "Çek İşlem" — sadece Giriş/Çıkış durum grubundaki çek/senet için
     /// işlem penceresi açılır; aksi durumda kullanıcıya anlaşılır bir mesaj gösterilir.</summary>
-    protected override System.Collections.Generic.IEnumerable<(string Ad, System.Action<CekKayit> Calistir)> EkIslemler
+    protected override System.Collections.Generic.IEnumerable<(string, System.Action<CekKayit>)> EkIslemler
     {
         get
         {
@@ -67,21 +67,21 @@ public sealed class CekSenetListForm : BaseListForm<CekKayit>
 
     protected override void KolonlariKur()
     {
-        Kol("vade", "Vade", 9, hz: DataGridViewContentAlignment.MiddleCenter);
-        Kol("tur", "Çek Tür", 10, hz: DataGridViewContentAlignment.MiddleLeft);
-        Kol("durum", "Çek Durum", 16, hz: DataGridViewContentAlignment.MiddleLeft);
-        Kol("sondurum", "Çek Son Durum", 16, hz: DataGridViewContentAlignment.MiddleLeft);
-        Kol("cekno", "Çek No", 9, hz: DataGridViewContentAlignment.MiddleLeft);
-        Kol("hesap", "Hesap", 16, hz: DataGridViewContentAlignment.MiddleLeft);
-        Kol("banka", "Banka", 12, hz: DataGridViewContentAlignment.MiddleLeft);
-        Kol("tutar", "Tutar", 9, hz: DataGridViewContentAlignment.MiddleRight, fmt: "N2");
-        Kol("doviz", "Döviz", 6, hz: DataGridViewContentAlignment.MiddleCenter);
-        Kol("cekhesap", "Çek Hesabı", 13, hz: DataGridViewContentAlignment.MiddleLeft);
-        Kol("ilksahibi", "İlk Sahibi", 13, hz: DataGridViewContentAlignment.MiddleLeft);
-        Kol("sehir", "Şehir", 9, hz: DataGridViewContentAlignment.MiddleLeft);
-        Kol("teslimeden", "Teslim Eden", 11, hz: DataGridViewContentAlignment.MiddleLeft);
-        Kol("teslimalan", "Teslim Alan", 11, hz: DataGridViewContentAlignment.MiddleLeft);
-        Kol("notlar", "Notlar", 14, hz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("vade", "Vade", 9, hiz: DataGridViewContentAlignment.MiddleCenter);
+        Kol("tur", "Çek Tür", 10, hiz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("durum", "Çek Durum", 16, hiz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("sondurum", "Çek Son Durum", 16, hiz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("cekno", "Çek No", 9, hiz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("hesap", "Hesap", 16, hiz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("banka", "Banka", 12, hiz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("tutar", "Tutar", 9, hiz: DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+        Kol("doviz", "Döviz", 6, hiz: DataGridViewContentAlignment.MiddleCenter);
+        Kol("cekhesap", "Çek Hesabı", 13, hiz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("ilksahibi", "İlk Sahibi", 13, hiz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("sehir", "Şehir", 9, hiz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("teslimeden", "Teslim Eden", 11, hiz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("teslimalan", "Teslim Alan", 11, hiz: DataGridViewContentAlignment.MiddleLeft);
+        Kol("notlar", "Notlar", 14, hiz: DataGridViewContentAlignment.MiddleLeft);
     }
 
     protected override IEnumerable<CekKayit> Getir(GridSorgu sorgu)
@@ -139,13 +139,13 @@ public sealed class CekSenetListForm : BaseListForm<CekKayit>
         if (SeciliDurum == KayitDurum.Silinen) { Bilgi("Bu kayıt zaten silinmiş."); return; }
         // Only full-permission users may delete.
         if (!Oturum.Yetki.TamYetki)
-        { Mesaj.Goster(this, "Çek/senet silme yetkiniz yok.", ikon: MessageBoxIcon.Warning); return; }
+        { Mesaj.Goster(this, "Çek/senet silme yetkiniz yok.", icon: MessageBoxIcon.Warning); return; }
         if (Mesaj.Goster(this, $"\"{c.CekNo}\" çeki/seneti silinsin mi?\n(Kayıt gizlenir, fiziksel silinmez.\nOluşan muhasebe fişi ETKİLENMEZ — gerekiyorsa Muhasebe Fişleri'nden ayrıca silinmeli.)", "CyvoDor", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             return;
         // Deletion hides the record but leaves its accounting voucher in place; the grid reloads
         // only when Sil does not throw, and on failure the exception text is shown and the list
         // stays as it was.
         try { CekSenetServis.Sil(c); Yenile(); }
-        catch (Exception ex) { Mesaj.Goster(this, "Silinemedi:\n" + ex.Message, ikon: MessageBoxIcon.Error); }
+        catch (Exception ex) { Mesaj.Goster(this, "Silinemedi:\n" + ex.Message, icon: MessageBoxIcon.Error); }
     }
 }

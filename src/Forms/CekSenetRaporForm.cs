@@ -41,7 +41,7 @@ public sealed class CekSenetRaporForm : BaseListForm<CekKayit>
     /// </summary>
     protected override string RaporDonem => $"{_t1:dd.MM.yyyy} - {_t2:dd.MM.yyyy}";
 
-    protected override IEnumerable<(string Yazi, Action<PosButton> Tikla)> EkButonlar
+    protected override IEnumerable<(string, Action<PosButton>)> EkButonlar
     {
         get { yield return ("Gruplu Çıktı", _ => GrupluCiktiAc()); }
     }

@@ -13,7 +13,7 @@ public sealed class DepartmanListForm : BaseListForm<DepartmanTanim>
     protected override bool SilVar => true;
     protected override string LogKaynak => "DEPART";
     protected override int LogKayitId(DepartmanTanim d) => d.Id;
-    protected override (string tablo, string pk)? GeriAlHedef => ("DEPART", "DEPARTMANID");
+    protected override (string, string)? GeriAlHedef => ("DEPART", "DEPARTMANID");
 
     protected override void KolonlariKur()
     {
@@ -166,7 +166,7 @@ public sealed class MasaListForm : BaseListForm<MasaTanim>
     protected override bool CogaltVar => true;
     protected override string LogKaynak => "MASALAR";
     protected override int LogKayitId(MasaTanim m) => m.Id;
-    protected override (string tablo, string pk)? GeriAlHedef => ("MASALAR", "MASAID");
+    protected override (string, string)? GeriAlHedef => ("MASALAR", "MASAID");
 
     protected override void KolonlariKur()
     {

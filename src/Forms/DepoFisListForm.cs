@@ -65,7 +65,7 @@ public sealed class DepoFisListForm : BaseListForm<DepoTransferBaslik>
 
     protected override string LogKaynak => "DEPOFIS";
     protected override int LogKayitId(DepoTransferBaslik b) => b.DepoFisId;
-    protected override (string Tablo, string IdKolon)? GeriAlHedef => ("DEPOFIS", "DEPOFISID");
+    protected override (string, string)? GeriAlHedef => ("DEPOFIS", "DEPOFISID");
 
     // ┌── üst filtre barı ────────────────────────────
     protected override Control UstFiltreBar()

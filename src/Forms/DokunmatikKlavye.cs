@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Drawing.Drawing2D;
-using ElmeMex.Masaustu.Services;
 
 namespace ElmeMex.Masaustu.Forms;
 

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using ElmeMex.Masaustu.Ecr;
-using ElmeMex.Masaustu.Services;
 
 namespace ElmeMex.Masaustu.Forms;
 

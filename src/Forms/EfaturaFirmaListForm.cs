@@ -25,7 +25,8 @@ public sealed class EfaturaFirmaListForm : Form
         Font = new Font("Segoe UI", 10F);
         KeyPreview = true;
 
-        _ara = new TextBox { BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 10.5F), PlaceholderText = "VKN/TCKN ya da unvan yazın, Enter'a basın…" };
+        _ara = new TextBox { BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 10.5F) };
+        UiTema.Ipucu(_ara, "VKN/TCKN ya da unvan yazın, Enter'a basın…");
         _grid = new DataGridView { Dock = DockStyle.Fill };
         _durum = new Label { AutoSize = true, ForeColor = UiTema.MetinSoluk, Font = new Font("Segoe UI", 9F) };
         _topluTarih = new DateTimePicker

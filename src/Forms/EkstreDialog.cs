@@ -155,7 +155,8 @@ public sealed class EkstreDialog : Form
         _t2 = new DateTimePicker { Format = DateTimePickerFormat.Short, Width = 110 };
         _grid = new DataGridView { Dock = DockStyle.Fill };
         _ozet = new Label { AutoSize = true, ForeColor = UiTema.MetinSoluk, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold) };
-        _ara = new TextBox { Width = 190, BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 9.5f), PlaceholderText = "Açıklama / belge ara…" };
+        _ara = new TextBox { Width = 190, BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 9.5f) };
+        UiTema.Ipucu(_ara, "Açıklama / belge ara…");
         _devirBaslangic = devirBaslangic;
         _devirDegisti = devirDegisti;
         _grupEtiket = grupEtiket;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using ElmeMex.Masaustu.Emlak;
-using ElmeMex.Masaustu.Ui;
 
 namespace ElmeMex.Masaustu.Forms;
 
@@ -67,8 +66,8 @@ public sealed class EmlakDaireKartForm : BaseKartForm
             var pb = EmlakServis.ProjeBilgi(pid);
             // The project's account is copied only when it has one, so a seller already chosen is
             // kept when the project has none.
-            if (pb != null && pb.Value.Hesap > 0)
-                _hesap.Ata(pb.Value.Hesap, EmlakServis.HesapBilgi(pb.Value.Hesap)?.ToString() ?? "");
+            if (pb != null && pb.Value.SaticiHesapId > 0)
+                _hesap.Ata(pb.Value.SaticiHesapId, EmlakServis.HesapBilgi(pb.Value.SaticiHesapId)?.ToString() ?? "");
         };
         _komOran.Leave += (_, _) =>
         {

@@ -105,7 +105,7 @@ public sealed class EmlakKiraListForm : BaseListForm<EmlakKira>
     /// <summary>
     /// These are the table and id-column names used to undo changes to a rental record.
     /// </summary>
-    protected override (string Kaynak, string HangiId)? GeriAlHedef => ("EMLAKKIRALAMA", "EMLAKKIRALAMAID");
+    protected override (string, string)? GeriAlHedef => ("EMLAKKIRALAMA", "EMLAKKIRALAMAID");
 
     /// <summary>
     /// By default the list covers the twelve months up to today.
@@ -121,25 +121,25 @@ public sealed class EmlakKiraListForm : BaseListForm<EmlakKira>
         Kol("kiralanan", "Kiralanan Mülk", 8, DataGridViewContentAlignment.MiddleLeft);
         Kol("proje", "Proje", 11, DataGridViewContentAlignment.MiddleLeft);
         Kol("daire", "Daire", 8, DataGridViewContentAlignment.MiddleLeft);
-        Kol("tapu", "Tapu Dairesi", 9, DataGridViewContentAlignment.MiddleLeft, gizli: true);
+        Kol("tapu", "Tapu Dairesi", 9, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
         Kol("mah", "Mahalle", 10, DataGridViewContentAlignment.MiddleLeft);
-        Kol("cadde", "Cadde Sokak", 10, DataGridViewContentAlignment.MiddleLeft, gizli: true);
+        Kol("cadde", "Cadde Sokak", 10, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
         Kol("no", "Daire Bina No", 7, DataGridViewContentAlignment.MiddleLeft);
         Kol("kv", "Kiraya Veren Ad Soyad", 13, DataGridViewContentAlignment.MiddleLeft);
-        Kol("kvtel", "Kiraya Veren Telefon", 9, DataGridViewContentAlignment.MiddleLeft, gizli: true);
+        Kol("kvtel", "Kiraya Veren Telefon", 9, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
         Kol("kiraci", "Kiracı Ad Soyad", 13, DataGridViewContentAlignment.MiddleLeft);
         Kol("kiracitel", "Kiracı Telefon", 9, DataGridViewContentAlignment.MiddleLeft);
         Kol("bas", "Kira Başlangıç", 8, DataGridViewContentAlignment.MiddleCenter);
         Kol("sure", "Süre", 4, DataGridViewContentAlignment.MiddleRight, "0");
         Kol("bit", "Kira Bitiş", 8, DataGridViewContentAlignment.MiddleCenter);
         Kol("aylik", "Aylık Kira", 8, DataGridViewContentAlignment.MiddleRight, "N2");
-        Kol("yillik", "Yıllık Kira", 8, DataGridViewContentAlignment.MiddleRight, "N2", gizli: true);
+        Kol("yillik", "Yıllık Kira", 8, DataGridViewContentAlignment.MiddleRight, "N2", varsayilanGizli: true);
         Kol("dvz", "Döviz", 5, DataGridViewContentAlignment.MiddleCenter);
-        Kol("kapora", "Kapora", 7, DataGridViewContentAlignment.MiddleRight, "N2", gizli: true);
-        Kol("kom", "Komisyon", 7, DataGridViewContentAlignment.MiddleRight, "N2", gizli: true);
-        Kol("odeme", "Ödeme Şekli", 7, DataGridViewContentAlignment.MiddleLeft, gizli: true);
-        Kol("amac", "Kullanım Amacı", 7, DataGridViewContentAlignment.MiddleLeft, gizli: true);
-        Kol("durumu", "Durumu", 7, DataGridViewContentAlignment.MiddleLeft, gizli: true);
+        Kol("kapora", "Kapora", 7, DataGridViewContentAlignment.MiddleRight, "N2", varsayilanGizli: true);
+        Kol("kom", "Komisyon", 7, DataGridViewContentAlignment.MiddleRight, "N2", varsayilanGizli: true);
+        Kol("odeme", "Ödeme Şekli", 7, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
+        Kol("amac", "Kullanım Amacı", 7, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
+        Kol("durumu", "Durumu", 7, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
         Kol("sozlesme", "Sözleşme Durumu", 8, DataGridViewContentAlignment.MiddleLeft);
     }
 
@@ -184,13 +184,13 @@ public sealed class EmlakKiraListForm : BaseListForm<EmlakKira>
 
     protected override string DosyaAdi() => "EmlakKiralama";
 
-    protected override void YeniEkle() => Ac(new EmlakKiraKartForm());
-    protected override void Duzenle(EmlakKira x) => Ac(new EmlakKiraKartForm(kiraId: x.Id));
+    protected override void YeniEkle() => Ac(new EmlakKiraKartForm(0));
+    protected override void Duzenle(EmlakKira x) => Ac(new EmlakKiraKartForm(x.Id));
     /// <summary>
     /// A copy opens the card with the source id as a draft. Editing passes the id as the record
     /// itself.
     /// </summary>
-    protected override void Cogalt(EmlakKira x) => Ac(new EmlakKiraKartForm(taslakId: x.Id));
+    protected override void Cogalt(EmlakKira x) => Ac(new EmlakKiraKartForm(0, kopyaId: x.Id));
     /// <summary>
     /// The using block disposes the dialog after it closes. The grid reloads only if the card
     /// reports a change, so a cancelled dialog costs no query.

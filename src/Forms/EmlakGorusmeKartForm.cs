@@ -1,3 +1,5 @@
+using ElmeMex.Masaustu.Emlak;
+
 namespace ElmeMex.Masaustu.Forms;
 
 /// <summary>
@@ -148,7 +150,7 @@ public sealed class EmlakGorusmeKartForm : BaseKartForm
             // While Yukle runs, this is skipped so that filling the project combo does not reload
             // the flat list before the stored flat is selected.
             if (_yukleniyor) return;
-            EmlakUi.GrupDoldur(_daire, EmlakServis.Daireler(EmlakUi.GrupId(_proje)));
+            EmlakUi.GrupDoldur(_daire, EmlakServis.Daireler(EmlakUi.GrupId(_proje)), 0);
         };
         _daire.SelectedIndexChanged += (_, _) =>
         {

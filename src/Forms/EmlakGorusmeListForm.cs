@@ -1,3 +1,5 @@
+using ElmeMex.Masaustu.Emlak;
+
 namespace ElmeMex.Masaustu.Forms;
 
 /// <summary>Emlak satış görüşmeleri — tarih aralığı üstte, alanlar sağa doğru uzar.</summary>
@@ -15,7 +17,7 @@ public sealed class EmlakGorusmeListForm : BaseListForm<EmlakGorusme>
     /// Undo reverts rows in this table, keyed on the given column, using the id that LogKayitId
     /// returns.
     /// </summary>
-    protected override (string Tablo, string AnahtarKolon)? GeriAlHedef => ("EMLAKGORUSMELER", "EMLAKGORUSMELERID");
+    protected override (string, string)? GeriAlHedef => ("EMLAKGORUSMELER", "EMLAKGORUSMELERID");
 
     /// <summary>
     /// The list opens on the last three months up to today. The filter bar writes both dates back
@@ -33,18 +35,18 @@ public sealed class EmlakGorusmeListForm : BaseListForm<EmlakGorusme>
         Kol("saat", "Saat", 5, DataGridViewContentAlignment.MiddleCenter);
         Kol("musteri", "Arayan Müşteri", 15, DataGridViewContentAlignment.MiddleLeft);
         Kol("tel", "Telefon", 10, DataGridViewContentAlignment.MiddleLeft);
-        Kol("mail", "e-Mail", 12, DataGridViewContentAlignment.MiddleLeft, mobil: true);
+        Kol("mail", "e-Mail", 12, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
         Kol("ulke", "Ülke", 8, DataGridViewContentAlignment.MiddleLeft);
-        Kol("sehir", "Şehir", 8, DataGridViewContentAlignment.MiddleLeft, mobil: true);
+        Kol("sehir", "Şehir", 8, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
         Kol("proje", "Proje", 12, DataGridViewContentAlignment.MiddleLeft);
         Kol("daire", "Daire", 8, DataGridViewContentAlignment.MiddleLeft);
         Kol("personel", "İlgili Personel", 10, DataGridViewContentAlignment.MiddleLeft);
-        Kol("emlakci", "İlgili Emlakçı", 10, DataGridViewContentAlignment.MiddleLeft, mobil: true);
+        Kol("emlakci", "İlgili Emlakçı", 10, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
         Kol("liste", "Liste Fiyatı", 9, DataGridViewContentAlignment.MiddleRight, "N2");
         Kol("dvz", "Döviz", 5, DataGridViewContentAlignment.MiddleCenter);
         Kol("ind", "İndirim %", 6, DataGridViewContentAlignment.MiddleRight, "N2");
         Kol("net", "Net Toplam", 9, DataGridViewContentAlignment.MiddleRight, "N2");
-        Kol("kom", "Komisyon", 8, DataGridViewContentAlignment.MiddleRight, "N2", mobil: true);
+        Kol("kom", "Komisyon", 8, DataGridViewContentAlignment.MiddleRight, "N2", varsayilanGizli: true);
         Kol("vip", "VIP", 4, DataGridViewContentAlignment.MiddleCenter);
         Kol("not", "Genel Not", 16, DataGridViewContentAlignment.MiddleLeft);
     }

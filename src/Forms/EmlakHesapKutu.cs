@@ -25,7 +25,7 @@ internal sealed class EmlakHesapKutu : Panel
         _kutu.TabStop = true;
         _kutu.BackColor = UiTema.KutuZemin;
         _kutu.Cursor = Cursors.Hand;
-        _kutu.PlaceholderText = "F1 / … ile hesap seçin";
+        UiTema.Ipucu(_kutu, "F1 / … ile hesap seçin");
         _kutu.Location = new Point(0, 0);
         _sec.Size = new Size(32, 26);
         _sec.Location = new Point(genislik - 68, 0);

@@ -180,7 +180,7 @@ public sealed class EmlakSatisKartForm : BaseKartForm
         _iptalTarih.Location = new Point(130, Yg(9)); _iptalTarih.Font = new Font("Segoe UI", 10f);
         gm.Controls.Add(_iptalTarih);
         _iptalNot.Location = new Point(265, Yg(9));
-        _iptalNot.PlaceholderText = "iptal açıklaması";
+        UiTema.Ipucu(_iptalNot, "iptal açıklaması");
         gm.Controls.Add(_iptalNot);
 
         // Fiyatlandırma — sağ taraf
@@ -276,8 +276,8 @@ public sealed class EmlakSatisKartForm : BaseKartForm
             _mah.Text = p.Value.Mahalle;
             // The income account is only a suggestion. It is overwritten only when the project
             // defines one, so a manually chosen account survives a project with none.
-            if (p.Value.GelirHesap > 0)
-                _gelirHesap.Ata(p.Value.GelirHesap, EmlakServis.HesapBilgi(p.Value.GelirHesap)?.ToString() ?? "");
+            if (p.Value.KomGelirHesapId > 0)
+                _gelirHesap.Ata(p.Value.KomGelirHesapId, EmlakServis.HesapBilgi(p.Value.KomGelirHesapId)?.ToString() ?? "");
         }
     }
 
@@ -358,7 +358,7 @@ public sealed class EmlakSatisKartForm : BaseKartForm
         ust.Controls.Add(_taksitToplam);
         ust.Controls.Add(new Label { Text = "İlk taksit tutarı girilirse kalan tutar diğer taksitlere bölünür. Hücreye yazarak düzeltin; satır başını seçip Del ile silin; Ödeme Hesabı'na çift tık = hesap seç.", AutoSize = true, Location = new Point(420, 70), ForeColor = UiTema.MetinSoluk, Font = new Font("Segoe UI", 8.5f) });
 
-        EmlakUi.GridHazirla(_taksitGrid);
+        EmlakUi.GridHazirla(_taksitGrid, true);
         UretimUi.Kol(_taksitGrid, "tarih", "Tarih", 10, false, DataGridViewContentAlignment.MiddleCenter);
         var turKol = new DataGridViewComboBoxColumn { Name = "tur", HeaderText = "Tür", FillWeight = 9, FlatStyle = FlatStyle.Flat, SortMode = DataGridViewColumnSortMode.NotSortable };
         turKol.Items.AddRange(EmlakServis.TaksitTurleri.Cast<object>().ToArray());
@@ -507,7 +507,7 @@ public sealed class EmlakSatisKartForm : BaseKartForm
         ust.Controls.Add(_komKalan);
         ust.Controls.Add(new Label { Text = "Komisyon oranı girilince tutar = Net Fiyat × oran / 100. Komisyoncu hesabına çift tık = hesap seç. Satır başını seçip Del = sil.", AutoSize = true, Location = new Point(460, 18), ForeColor = UiTema.MetinSoluk, Font = new Font("Segoe UI", 8.5f) });
 
-        EmlakUi.GridHazirla(_komGrid);
+        EmlakUi.GridHazirla(_komGrid, true);
         _komGrid.AllowUserToAddRows = false;
         UretimUi.Kol(_komGrid, "hesap", "Komisyoncu Hesabı", 30, true, DataGridViewContentAlignment.MiddleLeft);
         UretimUi.Kol(_komGrid, "acik", "Açıklama", 30, false, DataGridViewContentAlignment.MiddleLeft);

@@ -1,8 +1,6 @@
 using System.Windows.Forms;
 using ElmeMex.Masaustu.Common;
-using ElmeMex.Masaustu.Dialogs;
 using ElmeMex.Masaustu.Emlak;
-using ElmeMex.Masaustu.Reports;
 
 namespace ElmeMex.Masaustu.Forms;
 
@@ -23,9 +21,9 @@ public sealed class EmlakSatisListForm : BaseListForm<EmlakSatis>
     protected override bool SilVar => true;
     protected override string LogKaynak => "EMLAKSATIS";
     protected override int LogKayitId(EmlakSatis x) => x.Id;
-    protected override (string Tablo, string KimlikKolon)? GeriAlHedef => ("EMLAKSATIS", "EMLAKSATISID");
+    protected override (string, string)? GeriAlHedef => ("EMLAKSATIS", "EMLAKSATISID");
 
-    protected override IEnumerable<(string Ad, Action<PosButton> Tikla)> EkButonlar
+    protected override IEnumerable<(string, Action<PosButton>)> EkButonlar
     {
         get
         {

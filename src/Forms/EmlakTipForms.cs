@@ -14,7 +14,7 @@ public sealed class EmlakTipListForm : BaseListForm<Emlak.EmlakTip>
     /// <summary>
     /// Used for undo: the table name and its key column.
     /// </summary>
-    protected override (string Tablo, string Anahtar)? GeriAlHedef => ("EMLAKTIP", "EMLAKTIPID");
+    protected override (string, string)? GeriAlHedef => ("EMLAKTIP", "EMLAKTIPID");
 
     protected override void KolonlariKur()
     {

@@ -60,7 +60,8 @@ internal sealed class ExcelCariAktarForm : Form
         _guncelle = new CheckBox { Text = "Kayıtlı kodları GÜNCELLE", AutoSize = true, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = UiTema.Metin };
         _hesapTipi = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 180, Font = new Font("Segoe UI", 9.5f) };
         _tarih = new DateTimePicker { Format = DateTimePickerFormat.Short, Width = 180, Font = new Font("Segoe UI", 9.5f) };
-          _karsiKutu = new TextBox { ReadOnly = true, BackColor = UiTema.KutuZemin, Width = 130, BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 9.5f), PlaceholderText = "Seçilmedi"};
+          _karsiKutu = new TextBox { ReadOnly = true, BackColor = UiTema.KutuZemin, Width = 130, BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 9.5f) };
+          UiTema.Ipucu(_karsiKutu, "Seçilmedi");
           _grid = new DataGridView();
         _ozet = new Label();
         _spinner = new NovaSpinner("Dosya okunuyor…", 96);

@@ -1,8 +1,4 @@
 using System.Windows.Forms;
-using CyvoDor.Uygulama;
-using CyvoDor.Veri;
-using ElmeMex.Masaustu.Formuller;
-using ElmeMex.Masaustu.Servisler;
 
 namespace ElmeMex.Masaustu.Forms;
 
@@ -26,7 +22,7 @@ public sealed partial class FaturaKartForm : BaseKartForm
         header.Controls.Add(Etiket("Fatura No", 356, Y(0))); Yerlestir(header, _fatno, 432, Y(0));
         header.Controls.Add(Etiket("Cari Hesap", 12, Y(1))); Yerlestir(header, _cariAra, 104, Y(1));
         header.Controls.Add(Etiket("Firma", 356, Y(1))); Yerlestir(header, _firma, 432, Y(1));
-        _cariAra.PlaceholderText = "kod / ad yazın, listeden seçin";
+        UiTema.Ipucu(_cariAra, "kod / ad yazın, listeden seçin");
         header.Controls.Add(Etiket("Fatura Ünvanı", 12, Y(2))); Yerlestir(header, _unvan, 104, Y(2));
         header.Controls.Add(Etiket("Adres", 12, Y(3))); Yerlestir(header, _adres1, 104, Y(3)); Yerlestir(header, _adres2, 412, Y(3));
         header.Controls.Add(Etiket("Vd.", 12, Y(4))); Yerlestir(header, _vd, 104, Y(4));

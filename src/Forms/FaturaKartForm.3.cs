@@ -1,7 +1,6 @@
 using System.Linq;
 using ElmeMex.Masaustu.Common;
 using ElmeMex.Masaustu.Efatura;
-using ElmeMex.Masaustu.Finans;
 using ElmeMex.Masaustu.Satis;
 
 namespace ElmeMex.Masaustu.Forms;
@@ -210,7 +209,7 @@ public sealed partial class FaturaKartForm : BaseKartForm
                 "CyvoDor", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             return;
 
-        using CariKartForm frm = new(0, new CariOnDoldur(q), 120);
+        using CariKartForm frm = new(0, new CariOnDoldur(q, "", "", ""), 120);
         if (frm.ShowDialog(this) != DialogResult.OK || frm.SonHesapId <= 0) return;
 
         FaturaCari? y = FaturaServis.CariGetir(frm.SonHesapId);

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using ElmeMex.Masaustu.Satis;
-using ElmeMex.Masaustu.Ui;
 
 namespace ElmeMex.Masaustu.Forms
 {

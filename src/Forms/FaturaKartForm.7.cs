@@ -7,13 +7,12 @@ namespace ElmeMex.Masaustu.Forms;
 
 public sealed partial class FaturaKartForm : BaseKartForm
 {
-    private sealed partial class FaturaDetayPanel
-    {
+    // Alt panelin (toplamlar, e-fatura/e-irsaliye, indirim, kısayol, vergi, işlem sekmeleri) yerleşim yardımcıları.
         /// <summary>
         /// Each row sits 26 pixels below the previous one, starting at y=24; row 2 puts the box at
         /// y=76. The label is shifted 3 pixels lower so its text lines up with the box.
         /// </summary>
-        internal void ToplamSatiri(string ad, TextBox kutu, int sira, bool buyuk = false)
+        internal void Satirlar(string ad, TextBox kutu, int sira, bool buyuk = false)
         {
             toplamGrup.Controls.Add(new Label
             {
@@ -31,15 +30,15 @@ public sealed partial class FaturaKartForm : BaseKartForm
         /// The label goes at ex and the control at kx on the same row. When a tip is given, it is
         /// set on both so that hovering either one shows it.
         /// </summary>
-        internal void EkstraAlan(string ad, Control k, int ex, int kx, int sira, string ipucu = null)
+        internal void EfSatir(string ad, Control k, int ex, int kx, int sira, string ipucu = null)
         {
             Label a = Etiket(ad, ex, EfSatirY(sira));
             efScroll.Controls.Add(a);
             Yerlestir(efScroll, k, kx, EfSatirY(sira));
             if (ipucu != null)
             {
-                jte._efIpucu.SetToolTip(a, ipucu);
-                jte._efIpucu.SetToolTip(k, ipucu);
+                _efIpucu.SetToolTip(a, ipucu);
+                _efIpucu.SetToolTip(k, ipucu);
             }
         }
 
@@ -47,7 +46,7 @@ public sealed partial class FaturaKartForm : BaseKartForm
         /// The second label/box pair is optional. When k2 is null the row holds only the left pair
         /// at x=10/150, and ad2 is ignored.
         /// </summary>
-        internal void VergiAyrintiAlani(string ad1, TextBox k1, string ad2, TextBox k2, int sira)
+        internal void EiSatir(string ad1, TextBox k1, string ad2, TextBox k2, int sira)
         {
             eiScroll.Controls.Add(Etiket(ad1, 10, EiSatirY(sira)));
             Yerlestir(eiScroll, k1, 150, EiSatirY(sira));
@@ -62,7 +61,7 @@ public sealed partial class FaturaKartForm : BaseKartForm
         /// Setting fmt also sets the Tr format provider, so numeric cells format by that culture
         /// and not the thread culture.
         /// </summary>
-        internal void KdvKolonu(string ad, string bas, int w, DataGridViewContentAlignment hiz, string fmt = null)
+        internal void KdvKolon(string ad, string bas, int w, DataGridViewContentAlignment hiz, string fmt = null)
         {
             DataGridViewTextBoxColumn kol = new DataGridViewTextBoxColumn
             {
@@ -76,10 +75,10 @@ public sealed partial class FaturaKartForm : BaseKartForm
                 kol.DefaultCellStyle.Format = fmt;
                 kol.DefaultCellStyle.FormatProvider = Tr;
             }
-            jte._kdvGrid.Columns.Add(kol);
+            _kdvGrid.Columns.Add(kol);
         }
 
-        internal void IndirimSatiri(string ad, TextBox tutar, TextBox oran, int sira)
+        internal void IndirimSatir(string ad, TextBox tutar, TextBox oran, int sira)
         {
             indGrup.Controls.Add(Etiket(ad, 10, IndSatirY(sira)));
             Yerlestir(indGrup, tutar, 110, IndSatirY(sira));
@@ -99,24 +98,24 @@ public sealed partial class FaturaKartForm : BaseKartForm
         /// the summed line nets. With net 1,250.00 and rate 8, it shows 100.00. If the rate does
         /// not parse, the out value is used as returned by Sayi.
         /// </summary>
-        internal void IndirimOraniBagla(TextBox oranKutu, TextBox tutarKutu)
+        internal void OranTutarBagla(TextBox oranKutu, TextBox tutarKutu)
         {
             oranKutu.TextChanged += (_, _) =>
             {
                 Sayi(oranKutu.Text, out decimal o);
                 // The net is summed again on every keystroke, so lines changed after the rate was
                 // typed only show up the next time the rate changes.
-                decimal net = jte.Kalemler().Sum(k => k.Net);
+                decimal net = Kalemler().Sum(k => k.Net);
                 tutarKutu.Text = (net * o / 100m).ToString("N2", Tr);
             };
         }
 
-        internal void ToplamDegisti(object sender, EventArgs e)
+        internal void IndirimMasrafDegisti(object sender, EventArgs e)
         {
-            jte.ToplamGuncelle();
+            ToplamGuncelle();
         }
 
-        internal PosButton KisaButon(string metin, Action tik)
+        internal PosButton KisayolBtn(string metin, Action tik)
         {
             PosButton b = new PosButton
             {
@@ -135,7 +134,7 @@ public sealed partial class FaturaKartForm : BaseKartForm
         /// <summary>
         /// Unlike the KDV grid columns, these columns are always read-only.
         /// </summary>
-        internal void VergiKolonu(string ad, string bas, int w, DataGridViewContentAlignment hiz, string fmt = null)
+        internal void VergiKolon(string ad, string bas, int w, DataGridViewContentAlignment hiz, string fmt = null)
         {
             DataGridViewTextBoxColumn kol = new DataGridViewTextBoxColumn
             {
@@ -150,24 +149,24 @@ public sealed partial class FaturaKartForm : BaseKartForm
                 kol.DefaultCellStyle.Format = fmt;
                 kol.DefaultCellStyle.FormatProvider = Tr;
             }
-            jte._vergiGrid.Columns.Add(kol);
+            _vergiGrid.Columns.Add(kol);
         }
 
-        internal void VergiEkleTiklandi(object sender, EventArgs e)
+        internal void VergiEkleTikla(object sender, EventArgs e)
         {
-            jte.VergiEkle();
+            VergiEkle();
         }
 
-        internal void VergiSilTiklandi(object sender, EventArgs e)
+        internal void VergiSilTikla(object sender, EventArgs e)
         {
-            jte.VergiSil();
+            VergiSil();
         }
 
         /// <summary>
         /// An inactive button is created disabled and drawn in fixed muted colours. A null action
         /// attaches no click handler, which leaves a button present but doing nothing.
         /// </summary>
-        internal PosButton IslemButonu(string metin, Action tik, bool aktif = true, string ipucu = null)
+        internal PosButton IsIsbBtn(string metin, Action tik, bool aktif = true, string ipucu = null)
         {
             PosButton b = new PosButton
             {
@@ -182,34 +181,37 @@ public sealed partial class FaturaKartForm : BaseKartForm
             if (tik != null)
                 b.Click += (_, _) => tik();
             if (ipucu != null)
-                jte._isbIpucu.SetToolTip(b, ipucu);
+                _isbIpucu.SetToolTip(b, ipucu);
             isbAkis.Controls.Add(b);
             return b;
         }
 
-        internal void ToplamOzet()
+        internal void AltOzetGuncelle() => OzetGuncelle();
+
+        internal void OzetGuncelle()
         {
             // The collapsed-panel summary copies the displayed texts of the three total boxes, so
             // it shows exactly what those boxes show.
-            altOzet.Text = $"Net: {jte._tNet.Text}    Kdv: {jte._tKdv.Text}    GENEL TOPLAM: {jte._tGenel.Text}   ";
+            altOzet.Text = $"Net: {_tNet.Text}    Kdv: {_tKdv.Text}    GENEL TOPLAM: {_tGenel.Text}   ";
         }
 
         /// <summary>
         /// The summary line is shown only while the lower panel is hidden, so the totals always
         /// stay visible in one place. _altAcik keeps the state in step with the panel.
         /// </summary>
-        internal void AltPanelAc(bool ac)
+        internal void AltPaneliGoster(bool? ac)
         {
             _altAcik = ac;
-            alt.Visible = ac;
-            altToggle.Text = ac ? "Alt paneli gizle (sekmeler/toplamlar)" : "Alt paneli göster (sekmeler/toplamlar)";
-            altOzet.Visible = !ac;
+            bool acik = ac == true;
+            alt.Visible = acik;
+            altToggle.Text = acik ? "Alt paneli gizle (sekmeler/toplamlar)" : "Alt paneli göster (sekmeler/toplamlar)";
+            altOzet.Visible = !acik;
             altToggle.Invalidate();
         }
 
         internal void AltToggleTiklandi(object sender, EventArgs e)
         {
-            AltPanelAc(!alt.Visible);
+            AltPaneliGoster(!alt.Visible);
         }
 
         /// <summary>
@@ -217,17 +219,16 @@ public sealed partial class FaturaKartForm : BaseKartForm
         /// </summary>
         internal void NetDegisti(object sender, EventArgs e)
         {
-            ToplamOzet();
+            OzetGuncelle();
         }
 
         internal void KdvDegisti(object sender, EventArgs e)
         {
-            ToplamOzet();
+            OzetGuncelle();
         }
 
         internal void GenelDegisti(object sender, EventArgs e)
         {
-            ToplamOzet();
+            OzetGuncelle();
         }
-    }
 }

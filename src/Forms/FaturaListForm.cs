@@ -69,7 +69,7 @@ public sealed class FaturaListForm : BaseListForm<FaturaBaslik>
     protected override string LogKaynak => "FATURA";
     protected override int LogKayitId(FaturaBaslik f) => f.FatId;
 
-    protected override (string Tablo, string IdKolon)? GeriAlHedef => ("FATURA", "FATID");
+    protected override (string, string)? GeriAlHedef => ("FATURA", "FATID");
 
     private void EfaturaOnizle()
     {
@@ -374,7 +374,7 @@ public sealed class FaturaListForm : BaseListForm<FaturaBaslik>
     {
         // The date range, type and status filters are applied by the service; the e-document
         // filter and text search run on the returned rows.
-        var rows = FaturaServis.Listele(_satis, _t1, _t2, sorgu.Durum);
+        IEnumerable<FaturaBaslik> rows = FaturaServis.Listele(_satis, _t1, _t2, sorgu.Durum);
         rows = _ebelge switch
         {
             1 => rows.Where(f => f.EBelgeGonderildi),

@@ -65,7 +65,7 @@ public sealed class FaturaListeRaporForm : BaseListForm<FaturaBaslik>
         cmbTur.Items.Add(new FisTur(0, "— Tümü —"));
         try
         {
-            foreach (FisTur ft in FaturaServis.FisTurler())
+            foreach (FisTur ft in FaturaServis.FisTurler(null))
                 cmbTur.Items.Add(ft);
         }
         catch

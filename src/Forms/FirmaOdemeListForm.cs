@@ -19,7 +19,7 @@ public sealed class FirmaOdemeListForm : BaseListForm<FirmaOdeme>
     /// Each action receives the selected row's payment; new payments are not offered here and come
     /// from the company form.
     /// </summary>
-    protected override IEnumerable<(string Ad, Action<FirmaOdeme> Fonk)> EkIslemler =>
+    protected override IEnumerable<(string, Action<FirmaOdeme>)> EkIslemler =>
     [
         ("Düzelt", OdemeDuzelt),
         ("Sil", OdemeSil)
@@ -29,11 +29,11 @@ public sealed class FirmaOdemeListForm : BaseListForm<FirmaOdeme>
     {
         Kol("kodu",    "Firma Kodu",  8);
         Kol("unvan",   "Firma",      18);
-        Kol("tarih",   "Ödeme Tarihi", 9, align: DataGridViewContentAlignment.MiddleCenter);
-        Kol("donem1",  "Dönem Başı",  9, align: DataGridViewContentAlignment.MiddleCenter);
-        Kol("donem2",  "Dönem Sonu",  9, align: DataGridViewContentAlignment.MiddleCenter);
-        Kol("tutar",   "Tutar",       9, align: DataGridViewContentAlignment.MiddleRight, sayi: "N2");
-        Kol("sekli",   "Şekli",       7, align: DataGridViewContentAlignment.MiddleCenter);
+        Kol("tarih",   "Ödeme Tarihi", 9, hiz: DataGridViewContentAlignment.MiddleCenter);
+        Kol("donem1",  "Dönem Başı",  9, hiz: DataGridViewContentAlignment.MiddleCenter);
+        Kol("donem2",  "Dönem Sonu",  9, hiz: DataGridViewContentAlignment.MiddleCenter);
+        Kol("tutar",   "Tutar",       9, hiz: DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+        Kol("sekli",   "Şekli",       7, hiz: DataGridViewContentAlignment.MiddleCenter);
         Kol("alan",    "Alan Kişi",  11);
         Kol("tahsil",  "Tahsil Eden",12);
         Kol("aciklama","Açıklama",   16);

@@ -115,7 +115,7 @@ public sealed class FirmaYonetForm : BaseKartForm
         c.Controls.Add(Etiket("Kullanıcı", 500, 366)); Yerlestir(c, _yerelUser, 615, 366);
         c.Controls.Add(Etiket("Şifre", 760, 366)); Yerlestir(c, _yerelPass, 805, 366);
         c.Controls.Add(Etiket("Uzak SQL (dışarıdan)", 500, 392)); Yerlestir(c, _uzakSql, 615, 392);
-        _uzakSql.PlaceholderText = "boş = kullanılmaz";
+        UiTema.Ipucu(_uzakSql, "boş = kullanılmaz");
 
         // --- Modüller ---
         c.Controls.Add(Bolum("Modüller", 1120, 24));

@@ -13,7 +13,7 @@ public sealed class GarsonListForm : BaseListForm<GarsonTanim>
     protected override bool SilVar => true;
     protected override string LogKaynak => "GARSON";
     protected override int LogKayitId(GarsonTanim g) => g.Id;
-    protected override (string tablo, string pk)? GeriAlHedef => ("GARSON", "GARSONID");
+    protected override (string, string)? GeriAlHedef => ("GARSON", "GARSONID");
 
     protected override void KolonlariKur()
     {

@@ -1,4 +1,3 @@
-using Mesaj = ElmeMex.Masaustu.Ui.MesajForm; // TÜRKÇE-UI: yerleşik MessageBox yerine uyumlu Türkçe pencere
 
 using System.Data;
 using System.Diagnostics;
@@ -312,7 +311,7 @@ internal sealed class GenelHesapEkstresiForm : Form
             if (!pdf)
             {
                 using PrintDocument belge = EkstreRapor.CokluBelge("Genel Hesap Ekstresi",
-                    altBilgi, bolumler, "BORC", "ALACAK");
+                    altBilgi, bolumler, new[] { "BORC", "ALACAK" });
                 RaporMotor.Onizle(this, belge);
                 return;
             }
@@ -324,7 +323,7 @@ internal sealed class GenelHesapEkstresiForm : Form
             };
             if (sdg1.ShowDialog(this) != DialogResult.OK) return;
             using PrintDocument belge1 = EkstreRapor.CokluBelge("Genel Hesap Ekstresi",
-                altBilgi, bolumler, "BORC", "ALACAK");
+                altBilgi, bolumler, new[] { "BORC", "ALACAK" });
             // A false result is read as the PDF printer being unavailable. A new document is built
             // for the preview, so the one already used for the PDF is not reused.
             if (!EkstreRapor.PdfKaydet(belge1, sdg1.FileName))
@@ -332,7 +331,7 @@ internal sealed class GenelHesapEkstresiForm : Form
                 Mesaj.Goster(this, "\"Microsoft Print to PDF\" yazıcısı bulunamadı.\nRapor önizlemede açılıyor.",
                     "CyvoDor", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 using PrintDocument yedek = EkstreRapor.CokluBelge("Genel Hesap Ekstresi",
-                    altBilgi, bolumler, "BORC", "ALACAK");
+                    altBilgi, bolumler, new[] { "BORC", "ALACAK" });
                 RaporMotor.Onizle(this, yedek);
                 return;
             }

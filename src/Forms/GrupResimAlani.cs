@@ -44,7 +44,7 @@ internal sealed class GrupResimAlani
             {
                 // The shrunk bytes, not the original file, are kept, so what is shown is exactly
                 // what is saved.
-                var (veri, _) = ResimServis.DosyadanKucult(dosya);
+                var (veri, _, _) = ResimServis.DosyadanKucult(dosya);
                 _bekleyen = veri;
                 _kaldir = false;
                 // The preview comes from a copy of the bytes held in memory, so the selected file

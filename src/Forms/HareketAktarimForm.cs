@@ -434,9 +434,9 @@ public sealed class HareketAktarimForm : BaseListForm<AktarimBelge>
             {
                 Dock = DockStyle.Fill,
                 BorderStyle = BorderStyle.FixedSingle,
-                Font = new Font("Segoe UI", 11f),
-                PlaceholderText = "Stok adı, kodu ya da barkod yazıp Enter…"
+                Font = new Font("Segoe UI", 11f)
             };
+            UiTema.Ipucu(_ara, "Stok adı, kodu ya da barkod yazıp Enter…");
             _grid = new DataGridView { Dock = DockStyle.Fill };
 
             Text = "CyvoDor — Stok Seç";

@@ -51,7 +51,7 @@ internal sealed class HazirResimDialog : Form
         _ara.Size = new Size(330, 32);
         _ara.Font = new Font("Segoe UI", 12F);
         _ara.BorderStyle = BorderStyle.FixedSingle;
-        _ara.PlaceholderText = "Ürün adı yazın…";
+        UiTema.Ipucu(_ara, "Ürün adı yazın…");
         _ara.TextChanged += (_, _) => Listele();
         _bilgi.AutoSize = false;
         _bilgi.Location = new Point(350, 16);

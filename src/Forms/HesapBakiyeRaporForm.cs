@@ -37,7 +37,7 @@ public sealed class HesapBakiyeRaporForm : BaseGruplamaliRaporForm<HesapBakiyeSa
     protected override bool DetayVar => true;
     protected override string DetayBaslik => "Ekstre";
     /// <summary>Seçili uç hesaba cari işlem girişi.</summary>
-    protected override IEnumerable<(string Ad, Action<HesapBakiyeSatir> Tik)> EkIslemler => new (string, Action<HesapBakiyeSatir>)[]
+    protected override IEnumerable<(string, Action<HesapBakiyeSatir>)> EkIslemler => new (string, Action<HesapBakiyeSatir>)[]
     {
         ("İşlem", Islem),
     };
@@ -49,8 +49,9 @@ public sealed class HesapBakiyeRaporForm : BaseGruplamaliRaporForm<HesapBakiyeSa
         // unchanged.
         var devirli = _devirGoster.Checked;
         EkstreDialog.GosterDevirli(this, "Hesap Ekstresi", k.Kodu + " — " + k.Unvan, CariListForm.EkstreKaynak(),
-            (t1, t2) => CariServis.Ekstre(k.HesapId, t1, t2, devirli: devirli), devirli: devirli, onDevirTik: d => devirli = d,
-            para: new[] { "BORC", "ALACAK", "ISLEMMIKTAR" });
+            (t1, t2) => CariServis.Ekstre(k.HesapId, t1, t2, devirli: devirli), null, "", null, "", null, null, null, null, 0, null,
+            devirBaslangic: devirli, devirDegisti: d => devirli = d,
+            toplaAlanlari: new[] { "BORC", "ALACAK", "ISLEMMIKTAR" });
     }
 
     // İşlem yalnız uç hesaba girilir; girişten sonra rapor yenilenir.
@@ -95,7 +96,7 @@ public sealed class HesapBakiyeRaporForm : BaseGruplamaliRaporForm<HesapBakiyeSa
         // Id 0 is the "— Tümü —" entry, which turns into null, meaning no type filter.
         int? tipId = _tip.SelectedItem is HesapTip t && t.Id > 0 ? t.Id : null;
         // Date drops the time of day, so the range is compared by whole days.
-        var kalemler = CariServis.MizanListele(_t1.Value.Date, _t2.Value.Date, tipId, _devirGoster.Checked);
+        IEnumerable<HesapBakiyeSatir> kalemler = CariServis.MizanListele(_t1.Value.Date, _t2.Value.Date, tipId, _devirGoster.Checked);
         // Zero-balance accounts appear only under Tümü. Borçlu needs a positive balance and
         // Alacaklı a negative one.
         kalemler = _yon switch

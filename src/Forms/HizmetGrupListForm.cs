@@ -19,15 +19,15 @@ public sealed class HizmetGrupListForm : BaseListForm<HizmetGrup>
     /// Undo targets the SGRUP table keyed by SGRUPID, the same source name the log uses, so logged
     /// records and undo refer to one table.
     /// </summary>
-    protected override (string Tablo, string KaydetKolon)? GeriAlHedef => ("SGRUP", "SGRUPID");
+    protected override (string, string)? GeriAlHedef => ("SGRUP", "SGRUPID");
 
     protected override void KolonlariKur()
     {
         Kol("kodu", "Grup Kodu", 12);
         Kol("adi", "Grup Adı", 30);
         Kol("ana", "Ana Grup Adı", 20);
-        Kol("pos", "Pos Aktif", 7, align: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
-        Kol("sayi", "Hizmet Sayısı", 8, align: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, bicim: "0");
+        Kol("pos", "Pos Aktif", 7, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("sayi", "Hizmet Sayısı", 8, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, fmt: "0");
     }
 
     protected override IEnumerable<HizmetGrup> Getir(GridSorgu sorgu)

@@ -21,7 +21,7 @@ public sealed class HizmetKartForm : BaseKartForm
     private readonly TextBox _f1 = UretimUi.Kutu(90), _f2 = UretimUi.Kutu(90), _f3 = UretimUi.Kutu(90), _f4 = UretimUi.Kutu(90), _f5 = UretimUi.Kutu(90);
     private readonly ComboBox _d1 = SpaUi.DovizCombo(70), _d2 = SpaUi.DovizCombo(70), _d3 = SpaUi.DovizCombo(70),
                               _d4 = SpaUi.DovizCombo(70), _d5 = SpaUi.DovizCombo(70), _komDvz = SpaUi.DovizCombo(70);
-    private readonly ComboBox _birim = EmlakUi.SecenekCombo(140, "Adet", "Seans", "Saat", "Kişi", "Paket");
+    private readonly ComboBox _birim = EmlakUi.SecenekCombo(140, new[] { "Adet", "Seans", "Saat", "Kişi", "Paket" });
     private readonly CheckBox _kdv = new() { Text = "Kdv Dahil", AutoSize = true, Checked = true, ForeColor = UiTema.Metin };
     private readonly CheckBox _indV = new() { Text = "İndirim Verilebilir", AutoSize = true, Checked = true, ForeColor = UiTema.Metin };
     private readonly CheckBox _satis = new() { Text = "Satış Aktif", AutoSize = true, Checked = true, ForeColor = UiTema.Metin };
@@ -78,9 +78,9 @@ public sealed class HizmetKartForm : BaseKartForm
         // ── Paket içeriği (yalnız Paket Hizmet) ──
         var pk = EmlakUi.Grup("Paket İçeriği (yalnız Paket Hizmet)", 8, 236, 980, 330);
         pk.Padding = new Padding(8, 20, 8, 8);
-        EmlakUi.GridHazirla(_pGrid);
+        EmlakUi.GridHazirla(_pGrid, true);
         _pGrid.AllowUserToAddRows = false;
-        UretimUi.Kol(_pGrid, "adi", "Hizmet / Stok", 26, true);
+        UretimUi.Kol(_pGrid, "adi", "Hizmet / Stok", 26, true, DataGridViewContentAlignment.MiddleLeft);
         UretimUi.Kol(_pGrid, "mik", "Miktar", 7, false, DataGridViewContentAlignment.MiddleRight, "N2");
         UretimUi.Kol(_pGrid, "birim", "Birim", 7, false, DataGridViewContentAlignment.MiddleCenter);
         UretimUi.Kol(_pGrid, "sure", "Süre", 6, false, DataGridViewContentAlignment.MiddleRight);

@@ -19,20 +19,20 @@ public sealed class HizmetListForm : BaseListForm<Hizmet>
     /// <summary>
     /// Undo targets the STOK table keyed by STOKID, matching the STOK log source.
     /// </summary>
-    protected override (string Tablo, string KaydetKolon)? GeriAlHedef => ("STOK", "STOKID");
+    protected override (string, string)? GeriAlHedef => ("STOK", "STOKID");
 
     protected override void KolonlariKur()
     {
         Kol("kodu", "Hizmet Kodu", 10);
         Kol("adi", "Hizmet Adı", 28);
         Kol("grup", "Hizmet Grubu", 16);
-        Kol("fiyat", "Satış Fiyatı", 9, align: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, bicim: "N2");
-        Kol("dvz", "Dvz", 5, align: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
-        Kol("sure", "Süre (dk)", 6, align: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, bicim: "0");
-        Kol("kom", "Kom %", 6, align: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, bicim: "N2");
-        Kol("komt", "Kom Tutar", 7, align: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, bicim: "N2");
-        Kol("paket", "Paket", 5, align: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
-        Kol("satis", "Satış Aktif", 6, align: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("fiyat", "Satış Fiyatı", 9, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+        Kol("dvz", "Dvz", 5, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("sure", "Süre (dk)", 6, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, fmt: "0");
+        Kol("kom", "Kom %", 6, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+        Kol("komt", "Kom Tutar", 7, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+        Kol("paket", "Paket", 5, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("satis", "Satış Aktif", 6, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
     }
 
     protected override IEnumerable<Hizmet> Getir(GridSorgu sorgu)

@@ -34,7 +34,7 @@ public sealed class IkAdayListForm : BaseListForm<IkAday>
     protected override string AramaIpucu => "Ad, telefon, TC, önceki iş yeri…";
     protected override string LogKaynak => "IK_ADAY";
     protected override int LogKayitId(IkAday x) => x.Id;
-    protected override (string Tablo, string Logca)? GeriAlHedef => ("IK_ADAY", "IK_ADAYID");
+    protected override (string, string)? GeriAlHedef => ("IK_ADAY", "IK_ADAYID");
 
     protected override Control? UstFiltreBar()
     {
@@ -49,17 +49,17 @@ public sealed class IkAdayListForm : BaseListForm<IkAday>
         Kol("tarih", "Başvuru", 8, DataGridViewContentAlignment.MiddleCenter);
         Kol("ad", "Ad Soyad", 15);
         Kol("tel", "Telefon", 9);
-        Kol("tc", "TC Kimlik No", 9, gizli: true);
+        Kol("tc", "TC Kimlik No", 9, varsayilanGizli: true);
         Kol("dep", "Departman", 10);
         Kol("poz", "Pozisyon", 10);
-        Kol("sube", "Şube", 8, gizli: true);
+        Kol("sube", "Şube", 8, varsayilanGizli: true);
         Kol("onc", "Önceki İş Yeri", 12);
-        Kol("oncg", "Önceki Görevi", 10, gizli: true);
+        Kol("oncg", "Önceki Görevi", 10, varsayilanGizli: true);
         Kol("sekil", "Başvuru Şekli", 8);
-        Kol("dil", "Yabancı Dil", 8, gizli: true);
+        Kol("dil", "Yabancı Dil", 8, varsayilanGizli: true);
         Kol("durum", "Durum", 8);
         Kol("dosya", "Belge", 4, DataGridViewContentAlignment.MiddleCenter);
-        Kol("not", "Notlar", 14, gizli: true);
+        Kol("not", "Notlar", 14, varsayilanGizli: true);
     }
 
     protected override IEnumerable<IkAday> Getir(GridSorgu sorgu)
@@ -94,7 +94,7 @@ public sealed class IkAdayListForm : BaseListForm<IkAday>
         _ => null,
     } : null;
 
-    protected override IEnumerable<(string Etiket, Action<IkAday> Calistir)> EkIslemler =>
+    protected override IEnumerable<(string, Action<IkAday>)> EkIslemler =>
     [
         ("Sicil Kartı Oluştur", SicileAktar),
         ("Belgeler", x => { BelgeDialog.Goster(this, "IK_ADAY", x.Id, "Aday — " + x.AdSoyad); Yenile(); }),
@@ -212,7 +212,7 @@ public sealed class IkAdayKartForm : BaseKartForm
             // Each reference row is 32 pixels below the previous one inside the group: 26, 58 and
             // 90 for i = 0, 1 and 2.
             _refAd[i].Location = new Point(14, 26 + i * 32); _refGorev[i].Location = new Point(254, 26 + i * 32); _refTel[i].Location = new Point(484, 26 + i * 32);
-            _refAd[i].PlaceholderText = $"{i + 1}. referans adı"; _refGorev[i].PlaceholderText = "görevi"; _refTel[i].PlaceholderText = "telefon";
+            UiTema.Ipucu(_refAd[i], $"{i + 1}. referans adı"); UiTema.Ipucu(_refGorev[i], "görevi"); UiTema.Ipucu(_refTel[i], "telefon");
             grp.Controls.Add(_refAd[i]); grp.Controls.Add(_refGorev[i]); grp.Controls.Add(_refTel[i]);
         }
         p.Controls.Add(grp);

@@ -65,7 +65,7 @@ public sealed class IkAvansListForm : BaseListForm<IkAvans>
         // The "Tümü" entry is a string, not an int, so it becomes 0, which is passed as the
         // all-years filter.
         int yil = _yil.SelectedItem is int y ? y : 0;
-        var liste = IkBordroServis.Avanslar(yil);
+        var liste = IkBordroServis.Avanslar(yil, false);
         string q = sorgu.Arama.Trim();
         return q.Length == 0 ? liste : liste.Where(x =>
             x.PersonelAdi.Contains(q, StringComparison.CurrentCultureIgnoreCase)

@@ -193,7 +193,7 @@ public sealed class IkBelgeYazdirForm : Form
             // Önizleme de biçimli: tablolar/kenarlıklar/biçimler düzenlerken olduğu gibi.
             _onizle.Rtf = b.Icerik.Length > 0 ? b.Icerik : "";
             // Önizlemede alanlar ilk personelin değerleriyle doldurulur.
-            IkPersonelBelgeYazdir.AlanlariDoldur(_onizle, IkPersonelBelgeYazdir.Degerler(_liste[0], _y, _isyerleri, _unvan));
+            IkPersonelBelgeYazdir.AlanlariDoldur(_onizle, IkPersonelBelgeYazdir.Degerler(_liste[0], _y, _isyerleri, _unvan), null);
         }
         catch
         {

@@ -107,7 +107,7 @@ public sealed class IkBordroDetayForm : Form {
 		IkUi.Doldur(_ucretTip, IK.IkSabit.UcretTipleri, 0);
 		IkUi.Doldur(_brutNet, IK.IkSabit.BrutNet, 0);
 		_eksikKod.Items.Add(new IkUi.Secim(0,"—"));
-		for(int i=0;i<IK.IkSabit.EksikGunKodlari.Length;i++) _eksikKod.Items.Add(new IkUi.Secim(i+1,IK.IkSabit.EksikGunKodlari[i].kod+" - "+IK.IkSabit.EksikGunKodlari[i].aciklama));
+		for(int i=0;i<IK.IkSabit.EksikGunKodlari.Length;i++) _eksikKod.Items.Add(new IkUi.Secim(i+1,IK.IkSabit.EksikGunKodlari[i].Kod+" - "+IK.IkSabit.EksikGunKodlari[i].Ad));
 		_kanun.Items.Add(new IkUi.Secim(0,"— teşvik yok —"));
 		// Combo ids are list index + 1, so id 0 stays reserved for "no incentive".
 		for(int i=0;i<_kanunlar.Count;i++) _kanun.Items.Add(new IkUi.Secim(i+1,_kanunlar[i].ToString()));
@@ -224,7 +224,7 @@ public sealed class IkBordroDetayForm : Form {
 			// Mirrors the rule in HucreSayi. When the text has no comma, dots are turned into
 			// commas before parsing with IkUi.Tr. Empty text is allowed and means zero; anything
 			// else that fails to parse keeps the user in the cell.
-			if(s.Length>0&&!decimal.TryParse(s.Contains(',')?s:s.Replace('.',','),System.Globalization.NumberStyles.Number,IkUi.Tr,out _)) e.Cancel=true;
+			if(s.Length>0&&!decimal.TryParse(s.Contains(',')?s:s.Replace('.',','),System.Globalization.NumberStyles.Number,IkUi.Tr,out decimal _)) e.Cancel=true;
 		};
 	}
 	void HucreBoya(DataGridView g) {
@@ -261,7 +261,7 @@ public sealed class IkBordroDetayForm : Form {
 			IkUi.Sec(_ucretTip,x.UcretTipi); IkUi.Sec(_brutNet,x.UcretBrutNet);
 			_sgkGun.Text=x["SGKGUN"].ToString("0.##",IkUi.Tr);
 			_eksikGun.Text=x["EKSIKGUN"].ToString("0.##",IkUi.Tr);
-			int ei=Array.FindIndex(IK.IkSabit.EksikGunKodlari,k=>k.kod==x.EksikGunKodu);
+			int ei=Array.FindIndex(IK.IkSabit.EksikGunKodlari,k=>k.Kod==x.EksikGunKodu);
 			// Index 0 of the combo is the "—" entry, so a code found at position i is selected at
 			// i+1, and an unknown code falls back to 0.
 			_eksikKod.SelectedIndex=ei>=0?ei+1:0;
@@ -340,7 +340,7 @@ public sealed class IkBordroDetayForm : Form {
 			_tesvik.Text = kanun==null
 				? "Bu bordroda teşvik uygulanmadı.\n\nTeşvik için üstteki \"Teşvik Kanunu\" alanından kanun seçip Yeniden Hesapla; kalıcı olması için sicil kartı → Bildirge / SGK sekmesinde \"Teşvik uygula\" + kanun kodu."
 				: $"Kanun               : {kanun}\n"+
-				  $"İndirim türü        : {IK.IkTanimServis.IndirimTurleri.FirstOrDefault(t=>t.deger==kanun.IndirimTuru).ad}\n"+
+				  $"İndirim türü        : {IK.IkTanimServis.IndirimTurleri.FirstOrDefault(t=>t.Id==kanun.IndirimTuru).Adi}\n"+
 				  $"Oran / puan         : {kanun.Oran:0.##}\n"+
 				  $"SGK işveren payı    : {x["SGKISVEREN"],14:N2}\n"+
 				  $"İşsizlik işveren    : {x["ISSIZLIKISVEREN"],14:N2}\n"+
@@ -446,7 +446,7 @@ public sealed class IkBordroDetayForm : Form {
 		int ei=IkUi.Id(_eksikKod);
 		// Combo ids are shifted by one because index 0 is the "—" entry. For example, id 3 maps to
 		// EksikGunKodlari[2], and 0 or an out-of-range id gives an empty code.
-		var kod=ei>0&&ei<=kodlar.Length?kodlar[ei-1].kod:"";
+		var kod=ei>0&&ei<=kodlar.Length?kodlar[ei-1].Kod:"";
 		if(eksik!=_x["EKSIKGUN"]||kod!=_x.EksikGunKodu) Koy(4,0,eksik,false,kod);
 		var ki=IkUi.Id(_kanun);
 		// Same offset as the missing-day codes. Id 0 ("no incentive") yields an empty law code,

@@ -76,14 +76,14 @@ public sealed class IkBordroForm : BaseListForm<IkBordroSatir>
     {
         Kol("sicil", "Sicil", 6);
         Kol("ad", "Ad Soyad", 14);
-        Kol("dep", "Departman", 10, varsayilan: false);
-        Kol("tc", "TC Kimlik", 9, varsayilan: false);
-        Kol("kanun", "Kanun", 6, varsayilan: false);
-        Kol("ekkod", "Eksik Gün Kodu", 6, varsayilan: false, hiza: DataGridViewContentAlignment.MiddleCenter);
+        Kol("dep", "Departman", 10, varsayilanGizli: false);
+        Kol("tc", "TC Kimlik", 9, varsayilanGizli: false);
+        Kol("kanun", "Kanun", 6, varsayilanGizli: false);
+        Kol("ekkod", "Eksik Gün Kodu", 6, varsayilanGizli: false, hiz: DataGridViewContentAlignment.MiddleCenter);
         foreach (var (ad, baslik, ucret) in IkBordroServis.Alanlar)
-            Kol(ad, baslik, 8, varsayilan: !ucret, hiza: DataGridViewContentAlignment.MiddleRight,
-                bicim: ad is "SGKGUN" or "EKSIKGUN" ? "0.##" : "N2");
-        Kol("uyari", "Uyarı", 16, varsayilan: false);
+            Kol(ad, baslik, 8, varsayilanGizli: !ucret, hiz: DataGridViewContentAlignment.MiddleRight,
+                fmt: ad is "SGKGUN" or "EKSIKGUN" ? "0.##" : "N2");
+        Kol("uyari", "Uyarı", 16, varsayilanGizli: false);
     }
 
     protected override IEnumerable<IkBordroSatir> Getir(GridSorgu sorgu)

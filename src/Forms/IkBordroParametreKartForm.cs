@@ -328,7 +328,7 @@ public sealed class IkBordroParametreKartForm : BaseKartForm
             _ack.Text = _x.Aciklama;
             foreach (var (kol, k) in _kutular)
             {
-                var f = IkTanimServis.ParametreAlanlari.First(a => a.Kolon == kol);
+                var f = IkTanimServis.ParametreAlanlari.First(a => a.Alan == kol);
                 // TL amounts show 2 decimals, other fields such as rates show 4.
                 k.Text = IkBtUi.Sayi(_x[kol], f.Birim == "TL" ? 2 : 4);
             }
@@ -362,7 +362,7 @@ public sealed class IkBordroParametreKartForm : BaseKartForm
         if (gecerlilik == null) { Uyar("Geçerlilik tarihini girin.", _gec); return false; }
         string[] zorunlu = { "ASGARIUCRETBRUT", "SGKISCI", "SGKISVEREN", "GVORAN1" };
         foreach (var k in zorunlu)
-            if (IkBtUi.Oku(_kutular[k]) <= 0) { Uyar(IkTanimServis.ParametreAlanlari.First(a => a.Kolon == k).Etiket + " boş olamaz.", _kutular[k]); return false; }
+            if (IkBtUi.Oku(_kutular[k]) <= 0) { Uyar(IkTanimServis.ParametreAlanlari.First(a => a.Alan == k).Baslik + " boş olamaz.", _kutular[k]); return false; }
         // Limits 1 to 4 must rise strictly: 0 < limit1 < limit2 < limit3 < limit4. There is no
         // limit 5, because the fifth bracket covers everything above limit 4.
         decimal onceki = 0;

@@ -16,13 +16,13 @@ public sealed class IkBordroParametreListForm : IkMerkezliListForm<IkBordroParam
     {
         Kol("gec", "Geçerlilik", 9, DataGridViewContentAlignment.MiddleCenter);
         Kol("ack", "Açıklama", 18, DataGridViewContentAlignment.MiddleLeft);
-        Kol("asg", "Asgari Ücret", 10, DataGridViewContentAlignment.MiddleRight, bicim: "N2");
-        Kol("tavan", "SGK Tavanı", 10, DataGridViewContentAlignment.MiddleRight, bicim: "N2");
-        Kol("isci", "SGK+İşs. İşçi %", 8, DataGridViewContentAlignment.MiddleRight, bicim: "0.####");
-        Kol("isv", "SGK+İşs. İşv. %", 8, DataGridViewContentAlignment.MiddleRight, bicim: "0.####");
-        Kol("dv", "Damga ‰", 6, DataGridViewContentAlignment.MiddleRight, bicim: "0.####");
-        Kol("dilim1", "1. GV Dilimi", 9, DataGridViewContentAlignment.MiddleRight, bicim: "N2");
-        Kol("kidem", "Kıdem Tavanı", 9, DataGridViewContentAlignment.MiddleRight, bicim: "N2", grow: true);
+        Kol("asg", "Asgari Ücret", 10, DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+        Kol("tavan", "SGK Tavanı", 10, DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+        Kol("isci", "SGK+İşs. İşçi %", 8, DataGridViewContentAlignment.MiddleRight, fmt: "0.####");
+        Kol("isv", "SGK+İşs. İşv. %", 8, DataGridViewContentAlignment.MiddleRight, fmt: "0.####");
+        Kol("dv", "Damga ‰", 6, DataGridViewContentAlignment.MiddleRight, fmt: "0.####");
+        Kol("dilim1", "1. GV Dilimi", 9, DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+        Kol("kidem", "Kıdem Tavanı", 9, DataGridViewContentAlignment.MiddleRight, fmt: "N2");
         Kol("kaynak", "Kaynak", 9, DataGridViewContentAlignment.MiddleLeft);
     }
 

@@ -1,6 +1,4 @@
 using ElmeMex.Masaustu.Rapor;
-using ElmeMex.Masaustu.UI;
-using ElmeMex.Masaustu.Invoices;
 using System;
 using System.Drawing;
 using ElmeMex.Masaustu.IK;

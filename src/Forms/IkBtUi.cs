@@ -1,5 +1,3 @@
-using ElmeMex.Masaustu.UI;
-using ElmeMex.Masaustu.Invoices;
 using System;
 using System.Globalization;
 using ElmeMex.Masaustu.IK;

@@ -40,7 +40,7 @@ public sealed class IkDagilimRaporForm : BaseListForm<IkDagilimSatir>
 
     protected override void KolonlariKur()
     {
-        Kol("grup", "Grup", dolgu: 30);
+        Kol("grup", "Grup", agirlik: 30);
         Kol("sayi", "Personel", 9, DataGridViewContentAlignment.MiddleRight, "N0");
         Kol("oran", "Oran %", 8, DataGridViewContentAlignment.MiddleRight, "N1");
         Kol("k", "Kadın", 8, DataGridViewContentAlignment.MiddleRight, "N0");

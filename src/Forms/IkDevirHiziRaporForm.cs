@@ -60,7 +60,7 @@ public sealed class IkDevirHiziRaporForm : BaseListForm<IkDevirSatir>
 
     protected override void KolonlariKur()
     {
-        Kol("ay", "Ay", dolgu: 14);
+        Kol("ay", "Ay", agirlik: 14);
         Kol("bas", "Ay Başı", 9, DataGridViewContentAlignment.MiddleRight, "N0");
         Kol("giren", "Giren", 9, DataGridViewContentAlignment.MiddleRight, "N0");
         Kol("cikan", "Çıkan", 9, DataGridViewContentAlignment.MiddleRight, "N0");

@@ -1,5 +1,4 @@
 using ElmeMex.Masaustu.IK;
-using ElmeMex.Masaustu.Nesneler;
 namespace ElmeMex.Masaustu.Forms;
 
 /// <summary>Yakın / acil kişi kartı.</summary>

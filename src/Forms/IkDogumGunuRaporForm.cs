@@ -48,7 +48,7 @@ public sealed class IkDogumGunuRaporForm : BaseListForm<IkDogumGunuSatir>
     {
         Kol("gun", "Doğum Günü", 10, DataGridViewContentAlignment.MiddleCenter);
         Kol("kalan", "Kalan Gün", 7, DataGridViewContentAlignment.MiddleRight, "N0");
-        Kol("ad", "Adı Soyadı", dolgu: 18);
+        Kol("ad", "Adı Soyadı", agirlik: 18);
         Kol("yas", "Yaşı (olacak)", 7, DataGridViewContentAlignment.MiddleRight, "0");
         Kol("dep", "Departman", 12);
         Kol("poz", "Pozisyon", 12);

@@ -52,7 +52,7 @@ internal static class IkUi
     }
 
     /// <summary>Açılır kutuyu (id,ad) çiftleriyle doldurur; bos ise başa "seçilmedi" satırı eklenir.</summary>
-    public static void Doldur(ComboBox cb, IEnumerable<(int Id, string Ad)> liste, int secili, bool bos = true)
+    public static void Doldur(ComboBox cb, IEnumerable<(int Id, string Ad)> liste, int secili = 0, bool bos = true)
     {
         // The list is cleared first, so calling this again replaces the items instead of adding to
         // them.
@@ -84,7 +84,7 @@ internal static class IkUi
     public static string Ad(ComboBox cb) => cb.SelectedItem is Secim { Id: > 0 } s ? s.Ad : "";
 
     /// <summary>Sabit (int Id, string Ad) diziler için kolaylık aşırı yükleme.</summary>
-    public static void Doldur(ComboBox cb, (int Id, string Ad)[] sabit, int secili) => Doldur(cb, sabit.Select(x => (x.Id, x.Ad)), secili, bos: false);
+    public static void Doldur(ComboBox cb, (int Id, string Ad)[] sabit, int secili = 0) => Doldur(cb, sabit.Select(x => (x.Id, x.Ad)), secili, bos: false);
 
     /// <summary>
     /// Dates in year 1900 or earlier are treated as empty, so a placeholder minimum date shows as
@@ -149,7 +149,7 @@ public sealed class IkIsyeriListForm : BaseListForm<IkIsyeri>
     protected override bool BelgeVar => false;
     protected override string LogKaynak => "IK_ISYERI";
     protected override int LogKayitId(IkIsyeri x) => x.Id;
-    protected override (string Tablo, string IdKolon)? GeriAlHedef => ("IK_ISYERI", "IK_ISYERIID");
+    protected override (string, string)? GeriAlHedef => ("IK_ISYERI", "IK_ISYERIID");
 
     protected override void KolonlariKur()
     {
@@ -276,7 +276,7 @@ public sealed class IkDepartmanListForm : BaseListForm<IkDepartman>
     protected override bool BelgeVar => false;
     protected override string LogKaynak => "IK_DEPARTMAN";
     protected override int LogKayitId(IkDepartman x) => x.Id;
-    protected override (string Tablo, string IdKolon)? GeriAlHedef => ("IK_DEPARTMAN", "IK_DEPARTMANID");
+    protected override (string, string)? GeriAlHedef => ("IK_DEPARTMAN", "IK_DEPARTMANID");
 
     protected override void KolonlariKur()
     {

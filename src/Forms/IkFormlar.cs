@@ -263,7 +263,7 @@ public sealed class IkProjeListForm : BaseListForm<IkProje>
     protected override bool BelgeVar => false;
     protected override string LogKaynak => "IK_PROJE";
     protected override int LogKayitId(IkProje x) => x.Id;
-    protected override (string tablo, string pk)? GeriAlHedef => ("IK_PROJE", "IK_PROJEID");
+    protected override (string, string)? GeriAlHedef => ("IK_PROJE", "IK_PROJEID");
 
     protected override void KolonlariKur()
     {
@@ -273,7 +273,7 @@ public sealed class IkProjeListForm : BaseListForm<IkProje>
         Kol("sor", "Sorumlu", 12);
         Kol("bas", "Başlangıç", 8, DataGridViewContentAlignment.MiddleCenter);
         Kol("bit", "Bitiş", 8, DataGridViewContentAlignment.MiddleCenter);
-        Kol("ps", "Personel", 6, DataGridViewContentAlignment.MiddleRight, numerik: "0");
+        Kol("ps", "Personel", 6, DataGridViewContentAlignment.MiddleRight, fmt: "0");
     }
 
     protected override IEnumerable<IkProje> Getir(GridSorgu sorgu)
@@ -366,14 +366,14 @@ public sealed class IkHakedisKodListForm : BaseListForm<IkHakedisKod>
     protected override bool BelgeVar => false;
     protected override string LogKaynak => "IK_HAKEDIS_KOD";
     protected override int LogKayitId(IkHakedisKod x) => x.Id;
-    protected override (string tablo, string pk)? GeriAlHedef => ("IK_HAKEDIS_KOD", "IK_HAKEDIS_KODID");
+    protected override (string, string)? GeriAlHedef => ("IK_HAKEDIS_KOD", "IK_HAKEDIS_KODID");
 
     protected override void KolonlariKur()
     {
         Kol("kod", "Kod", 6, DataGridViewContentAlignment.MiddleLeft);
         Kol("ad", "Açıklama", 24);
-        Kol("gun", "Çalışılan Gün", 8, DataGridViewContentAlignment.MiddleRight, numerik: "0.##");
-        Kol("ucr", "Yevmiye Çarpanı", 8, DataGridViewContentAlignment.MiddleRight, numerik: "0.##");
+        Kol("gun", "Çalışılan Gün", 8, DataGridViewContentAlignment.MiddleRight, fmt: "0.##");
+        Kol("ucr", "Yevmiye Çarpanı", 8, DataGridViewContentAlignment.MiddleRight, fmt: "0.##");
         Kol("renk", "Renk", 8, DataGridViewContentAlignment.MiddleLeft);
     }
 

@@ -66,7 +66,7 @@ public sealed class IkHakedisOdemeForm : Form
         {
             c.Margin = new Padding(4, 4, 2, 0);
         }
-        _ack.PlaceholderText = "açıklama";
+        UiTema.Ipucu(_ack, "açıklama");
         // Read-only users see the list but get no input bar; Ekle and Sil also check the flag
         // themselves.
         giris.Enabled = yazma;

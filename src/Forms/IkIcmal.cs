@@ -66,8 +66,8 @@ public sealed class IkIcmal
         List<IkBordroKalem> kalemler = r.Satirlar
             .GroupBy(s => s.BordroId)
             .SelectMany(g => IkBordroServis.TumKalemler(g.Key)
-                .Where(k => g.Any(s => s.PersonelId == k.personelId))
-                .Select(k => k.kalem))
+                .Where(k => g.Any(s => s.PersonelId == k.Per))
+                .Select(k => k.Kalem))
             .ToList();
 
         // Type 1 quantities are summed as days and type 2 as hours, while the amount covers both

@@ -1,5 +1,3 @@
-using ElmeMex.Masaustu.UI;
-using ElmeMex.Masaustu.Invoices;
 using System;
 using ElmeMex.Masaustu.IK;
 using System.Linq;
@@ -40,13 +38,13 @@ namespace ElmeMex.Masaustu.Forms
             d.Bolum("Mesai Kazançları");
             d.Tablo(new[] { new BaskiKolon("Kazanç Türü", 46), new BaskiKolon("Gün", 14, true),
                 new BaskiKolon("Saat", 14, true), new BaskiKolon("Kazanç", 26, true) },
-                x.Mesailer.Select(m => new[] { m.Tur, m.Gun == 0 ? "" : ddl(m.Gun), m.Saat == 0 ? "" : ddl(m.Saat), ddk(m.Tutar) }),
+                x.Mesailer.Select(m => new[] { m.Ad, m.Gun == 0 ? "" : ddl(m.Gun), m.Saat == 0 ? "" : ddl(m.Saat), ddk(m.Tutar) }),
                 new[] { "Toplam", ddl(x.Mesailer.Sum(m => m.Gun)), ddl(x.Mesailer.Sum(m => m.Saat)), ddk(x.Mesailer.Sum(m => m.Tutar)) }, 8f);
             d.Bosluk(4);
 
             d.Bolum("Ek Kazançlar");
             d.Tablo(new[] { new BaskiKolon("Ek Kazanç", 60), new BaskiKolon("Kişi", 14, true), new BaskiKolon("Tutar", 26, true) },
-                x.Ekler.Select(e => new[] { e.Tur, e.Kisi.ToString(), ddk(e.Tutar) }),
+                x.Ekler.Select(e => new[] { e.Ad, e.Kisi.ToString(), ddk(e.Tutar) }),
                 new[] { "Toplam", x.Ekler.Count == 0 ? "" : x.Ekler.Sum(e => e.Kisi).ToString(), ddk(x.Ekler.Sum(e => e.Tutar)) }, 8f);
             d.Bosluk(4);
 
@@ -62,15 +60,15 @@ namespace ElmeMex.Masaustu.Forms
             d.Bolum("Bordro Tipine Göre SGK Prim Analizi");
             d.Tablo(new[] { new BaskiKolon("Bordro Tipi", 22), new BaskiKolon("Kişi", 9, true), new BaskiKolon("SGK Gün", 11, true),
                 new BaskiKolon("SGK Matrah", 16, true), new BaskiKolon("İşçi Payı", 14, true), new BaskiKolon("İşveren Payı", 14, true), new BaskiKolon("Teşvik", 14, true) },
-                x.Tipler.Select(t => new[] { t.Tur, t.Kisi.ToString(), ddl(t.Gun), ddk(t.Matrah), ddk(t.Isci), ddk(t.Isveren), ddk(t.Tesvik) }),
-                new[] { "Toplam", x.Tipler.Sum(t => t.Kisi).ToString(), ddl(x.Tipler.Sum(t => t.Gun)), ddk(x.Tipler.Sum(t => t.Matrah)),
-                    ddk(x.Tipler.Sum(t => t.Isci)), ddk(x.Tipler.Sum(t => t.Isveren)), ddk(x.Tipler.Sum(t => t.Tesvik)) }, 8f);
+                x.Tipler.Select(t => new[] { t.Tip, t.Sayi.ToString(), ddl(t.Gun), ddk(t.Matrah), ddk(t.Is), ddk(t.Veren), ddk(t.Tesvik) }),
+                new[] { "Toplam", x.Tipler.Sum(t => t.Sayi).ToString(), ddl(x.Tipler.Sum(t => t.Gun)), ddk(x.Tipler.Sum(t => t.Matrah)),
+                    ddk(x.Tipler.Sum(t => t.Is)), ddk(x.Tipler.Sum(t => t.Veren)), ddk(x.Tipler.Sum(t => t.Tesvik)) }, 8f);
             d.Bosluk(4);
 
             d.Bolum("Kanuna Göre Toplamlar");
             d.Tablo(new[] { new BaskiKolon("Kanun", 40), new BaskiKolon("Kişi", 20, true), new BaskiKolon("Teşvik İndirimi", 40, true) },
-                x.Kanunlar.Select(k => new[] { k.Tur == "00000" ? "00000 — teşviksiz" : k.Tur, k.Kisi.ToString(), ddk(k.Tesvik) }),
-                new[] { "Toplam", x.Kanunlar.Sum(k => k.Kisi).ToString(), ddk(x.Kanunlar.Sum(k => k.Tesvik)) }, 8f);
+                x.Kanunlar.Select(k => new[] { k.Kanun == "00000" ? "00000 — teşviksiz" : k.Kanun, k.Sayi.ToString(), ddk(k.Tesvik) }),
+                new[] { "Toplam", x.Kanunlar.Sum(k => k.Sayi).ToString(), ddk(x.Kanunlar.Sum(k => k.Tesvik)) }, 8f);
             d.Bosluk(4);
 
             // The whole section is left out when there are no other deductions.
@@ -78,7 +76,7 @@ namespace ElmeMex.Masaustu.Forms
             {
                 d.Bolum("Diğer Kesintiler (avans, icra / nafaka, BES, net kesintiler)");
                 d.Tablo(new[] { new BaskiKolon("Kesinti Türü", 60), new BaskiKolon("Tutar", 40, true) },
-                    x.Kesintiler.Select(k => new[] { k.Tur, ddk(Math.Abs(k.Tutar)) }),
+                    x.Kesintiler.Select(k => new[] { k.Ad, ddk(Math.Abs(k.Tutar)) }),
                     new[] { "Toplam", ddk(Math.Abs(x.Kesintiler.Sum(k => k.Tutar))) }, 8f);
                 d.Bosluk(4);
             }

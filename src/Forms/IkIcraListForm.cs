@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using ElmeMex.Masaustu.Common;
 using ElmeMex.Masaustu.IK;
-using ElmeMex.Masaustu.UI;
 
 namespace ElmeMex.Masaustu.Forms
 {
@@ -63,8 +62,8 @@ namespace ElmeMex.Masaustu.Forms
             Kol("aylik", "Aylık Tutar", 8, DataGridViewContentAlignment.MiddleRight, "N2");
             Kol("kesilen", "Kesilen", 9, DataGridViewContentAlignment.MiddleRight, "N2");
             Kol("kalan", "Kalan", 9, DataGridViewContentAlignment.MiddleRight, "N2");
-            Kol("teblig", "Tebliğ", 8, DataGridViewContentAlignment.MiddleCenter, gizli: true);
-            Kol("iban", "IBAN", 14, DataGridViewContentAlignment.MiddleLeft, gizli: true);
+            Kol("teblig", "Tebliğ", 8, DataGridViewContentAlignment.MiddleCenter, varsayilanGizli: true);
+            Kol("iban", "IBAN", 14, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
         }
 
         /// <summary>

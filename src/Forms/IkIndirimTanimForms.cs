@@ -22,11 +22,10 @@ public sealed class IkSgkKanunListForm : IkMerkezliListForm<IkSgkKanun>
     {
         Kol("kod", "Kanun No", 7); Kol("ad", "Açıklama", 30); Kol("tur", "İndirim Türü", 20);
         // Up to four decimals, matching the four used when the card fills the rate box.
-        Kol("oran", "Oran / Tutar", 7, DataGridViewContentAlignment.MiddleRight, numFormat: "0.####");
+        Kol("oran", "Oran / Tutar", 7, DataGridViewContentAlignment.MiddleRight, fmt: "0.####");
         Kol("gv", "GV", 3, DataGridViewContentAlignment.MiddleCenter);
         Kol("dv", "DV", 3, DataGridViewContentAlignment.MiddleCenter);
-        // The start-date column is flagged for a sum row.
-        Kol("bas", "Başlangıç", 7, DataGridViewContentAlignment.MiddleCenter, sum: true);
+        Kol("bas", "Başlangıç", 7, DataGridViewContentAlignment.MiddleCenter);
         Kol("bit", "Bitiş", 7, DataGridViewContentAlignment.MiddleCenter);
         Kol("kaynak", "Kaynak", 9);
     }
@@ -145,7 +144,7 @@ public sealed class IkMesaiTanimListForm : IkMerkezliListForm<IkMesaiTanim>
     {
         Kol("kod", "Kodu", 6); Kol("ad", "Mesai", 22); Kol("tur", "Türü", 14);
         Kol("birim", "Birim", 5, DataGridViewContentAlignment.MiddleCenter);
-        Kol("kat", "Katsayı", 6, DataGridViewContentAlignment.MiddleRight, numFormat: "0.####");
+        Kol("kat", "Katsayı", 6, DataGridViewContentAlignment.MiddleRight, fmt: "0.####");
         Kol("ucr", "Ücretli", 5, DataGridViewContentAlignment.MiddleCenter);
         Kol("sgk", "SGK", 3, DataGridViewContentAlignment.MiddleCenter);
         Kol("gv", "GV", 3, DataGridViewContentAlignment.MiddleCenter);
@@ -277,8 +276,8 @@ public sealed class IkEkOdemeListForm : IkMerkezliListForm<IkEkOdemeTanim>
         Kol("gv", "GV", 3, DataGridViewContentAlignment.MiddleCenter);
         Kol("dv", "DV", 3, DataGridViewContentAlignment.MiddleCenter);
         Kol("ist", "İstisna", 8);
-        // Default amounts are totalled in the grid's summary row and shown with two decimals.
-        Kol("tutar", "Varsayılan", 7, DataGridViewContentAlignment.MiddleRight, numFormat: "N2", sum: true);
+        // Default amounts are shown with two decimals.
+        Kol("tutar", "Varsayılan", 7, DataGridViewContentAlignment.MiddleRight, fmt: "N2");
         Kol("muh", "Muhasebe Hesabı", 8);
         Kol("kaynak", "Kaynak", 8);
     }

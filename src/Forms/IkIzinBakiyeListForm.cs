@@ -1,7 +1,4 @@
 using ElmeMex.Masaustu.Common;
-using ElmeMex.Masaustu.Forms.IkBt;
-using ElmeMex.Masaustu.Forms.IkDanisman;
-using ElmeMex.Masaustu.Forms.IkTakvim;
 using ElmeMex.Masaustu.IK;
 
 namespace ElmeMex.Masaustu.Forms;
@@ -28,7 +25,7 @@ public sealed class IkIzinBakiyeListForm : BaseListForm<IkIzinBakiye>
         Kol("sicil", "Sicil", 6);
         Kol("ad", "Personel", 16);
         Kol("dep", "Departman", 11);
-        Kol("isy", "SGK İşyeri", 10, icerik: true);
+        Kol("isy", "SGK İşyeri", 10);
         Kol("bas", "Kıdem Başlangıcı", 9, DataGridViewContentAlignment.MiddleCenter);
         Kol("kidem", "Kıdem (yıl)", 6, DataGridViewContentAlignment.MiddleRight, "0");
         Kol("hak", "Toplam Hak", 7, DataGridViewContentAlignment.MiddleRight, "0.##");
@@ -102,7 +99,7 @@ public sealed class IkIzinBakiyeListForm : BaseListForm<IkIzinBakiye>
         {
             // Carry-overs and corrections need the "new record" permission. Viewing the detail and
             // entering leave are not gated here.
-            if (!YetkiKontrol(EkranYetkisi.Yeni)) return;
+            if (!YetkiKontrol(EkranYetkisi.Yeni, "Kayıt Ekleme")) return;
             using var f = new IkIzinHakedisForm(x.PersonelId, x.PersonelAdi);
             if (f.ShowDialog(this) == DialogResult.OK) Yenile();
         }),

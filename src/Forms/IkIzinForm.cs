@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Drawing.Printing;
 using System.Windows.Forms;
 using ElmeMex.Masaustu.IK;
-using ElmeMex.Masaustu.Services;
 
 namespace ElmeMex.Masaustu.Forms;
 

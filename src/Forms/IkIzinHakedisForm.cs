@@ -1,7 +1,4 @@
 using ElmeMex.Masaustu.Common;
-using ElmeMex.Masaustu.Forms.IkBt;
-using ElmeMex.Masaustu.Forms.IkDanisman;
-using ElmeMex.Masaustu.Forms.IkTakvim;
 using ElmeMex.Masaustu.IK;
 
 namespace ElmeMex.Masaustu.Forms;

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using ElmeMex.Masaustu.IK;
 using ElmeMex.Masaustu.Common;
-using static ElmeMex.Masaustu.Common.SpaUi;
+using static ElmeMex.Masaustu.Forms.SpaUi;
 
 namespace ElmeMex.Masaustu.Forms;
 
@@ -81,14 +81,14 @@ public sealed class IkIzinListForm : BaseListForm<IkIzin>
         Kol("bas", "Başlangıç", 8, DataGridViewContentAlignment.MiddleCenter);
         Kol("bit", "Bitiş", 8, DataGridViewContentAlignment.MiddleCenter);
         Kol("gun", "Gün", 5, DataGridViewContentAlignment.MiddleRight, "0.##");
-        Kol("saat", "Saat", 5, DataGridViewContentAlignment.MiddleRight, "0.##", gizli: true);
+        Kol("saat", "Saat", 5, DataGridViewContentAlignment.MiddleRight, "0.##", varsayilanGizli: true);
         Kol("isbasi", "İşbaşı", 8, DataGridViewContentAlignment.MiddleCenter);
-        Kol("vekil", "Vekil", 10, gizli: true);
-        Kol("yon", "Yönetici Onayı", 11, gizli: true);
-        Kol("ik", "İK Onayı", 11, gizli: true);
-        Kol("ret", "Ret / İptal Nedeni", 14, gizli: true);
-        Kol("isy", "SGK İşyeri", 10, gizli: true);
-        Kol("giren", "Giren", 10, gizli: true);
+        Kol("vekil", "Vekil", 10, varsayilanGizli: true);
+        Kol("yon", "Yönetici Onayı", 11, varsayilanGizli: true);
+        Kol("ik", "İK Onayı", 11, varsayilanGizli: true);
+        Kol("ret", "Ret / İptal Nedeni", 14, varsayilanGizli: true);
+        Kol("isy", "SGK İşyeri", 10, varsayilanGizli: true);
+        Kol("giren", "Giren", 10, varsayilanGizli: true);
     }
 
     protected override IEnumerable<IkIzin> Getir(GridSorgu sorgu)
@@ -146,7 +146,7 @@ public sealed class IkIzinListForm : BaseListForm<IkIzin>
     /// <summary>
     /// "Onayla" ignores the row it is given and works on the whole selection instead.
     /// </summary>
-    protected override IEnumerable<(string Metin, Action<IkIzin> Is)> EkIslemler => new (string, Action<IkIzin>)[]
+    protected override IEnumerable<(string, Action<IkIzin>)> EkIslemler => new (string, Action<IkIzin>)[]
     {
         ("Onayla", _ => TopluOnay()),
         ("Reddet", x => DurumIslem(x, true)),

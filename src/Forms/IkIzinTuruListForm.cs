@@ -1,7 +1,6 @@
 using Microsoft.Data.SqlClient;
 using ElmeMex.Masaustu.Common;
 using ElmeMex.Masaustu.Data;
-using ElmeMex.Masaustu.Forms.IkTakvim;
 using ElmeMex.Masaustu.IK;
 
 namespace ElmeMex.Masaustu.Forms;

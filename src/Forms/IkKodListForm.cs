@@ -18,7 +18,7 @@ public sealed class IkKodListForm : BaseListForm<IkKod>
     protected override bool BelgeVar => false;
     protected override string? LogKaynak => "IK_KOD";
     protected override int LogKayitId(IkKod x) => x.Id;
-    protected override (string Tablo, string PkKolon)? GeriAlHedef => ("IK_KOD", "IK_KODID");
+    protected override (string, string)? GeriAlHedef => ("IK_KOD", "IK_KODID");
 
     private readonly ComboBox _tip = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 300,
         Font = new Font("Segoe UI", 10f), Margin = new Padding(6, 6, 0, 0) };
@@ -59,7 +59,7 @@ public sealed class IkKodListForm : BaseListForm<IkKod>
         try { BeginInvoke(Yenile); } catch { }
     }
 
-    protected override IEnumerable<(string Etiket, Action<PosButton> Tik)> EkButonlar
+    protected override IEnumerable<(string, Action<PosButton>)> EkButonlar
     {
         get
         {
@@ -98,7 +98,7 @@ public sealed class IkKodListForm : BaseListForm<IkKod>
         }
     }
 
-    protected override IEnumerable<(string Etiket, Action<IkKod> Islem)> EkIslemler =>
+    protected override IEnumerable<(string, Action<IkKod>)> EkIslemler =>
     [
         ("Merkez Değerine Dön", x =>
         {

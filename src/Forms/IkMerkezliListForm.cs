@@ -1,5 +1,3 @@
-using ElmeMex.Masaustu.UI;
-using ElmeMex.Masaustu.Invoices;
 using ElmeMex.Masaustu.Common;
 using System;
 using System.Collections.Generic;
@@ -30,7 +28,7 @@ namespace ElmeMex.Masaustu.Forms
         /// <summary>Kayıt geçmişi bu tablo adıyla tutulur.</summary>
         protected override string LogKaynak => Tablo;
         protected override int LogKayitId(T x) => x.Id;
-        protected override (string Tablo, string Kolon)? GeriAlHedef => (Tablo, IdKolon);
+        protected override (string, string)? GeriAlHedef => (Tablo, IdKolon);
 
         protected IkMerkezliListForm()
         {
@@ -54,7 +52,7 @@ namespace ElmeMex.Masaustu.Forms
             try { BeginInvoke(new Action(Yenile)); } catch { }
         }
 
-        protected override IEnumerable<(string Ad, Action<PosButton> Tikla)> EkButonlar
+        protected override IEnumerable<(string, Action<PosButton>)> EkButonlar
         {
             get
             {
@@ -70,7 +68,7 @@ namespace ElmeMex.Masaustu.Forms
             }
         }
 
-        protected override IEnumerable<(string Ad, Action<T> Tikla)> EkIslemler => new[]
+        protected override IEnumerable<(string, Action<T>)> EkIslemler => new[]
         {
             ("Merkez Değerine Dön", new Action<T>(x =>
             {

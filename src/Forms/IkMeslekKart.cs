@@ -25,7 +25,7 @@ public sealed class IkMeslekKoduListForm : BaseListForm<IkMeslekKodu>
         IkMerkezSenkron.ArkaPlandaBirKez();
     }
 
-    protected override IEnumerable<(string Ad, Action<PosButton> Tikla)> EkButonlar
+    protected override IEnumerable<(string, Action<PosButton>)> EkButonlar
     {
         get
         {

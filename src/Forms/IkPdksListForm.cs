@@ -33,7 +33,7 @@ public sealed class IkPdksListForm : BaseListForm<IkPdks>
         Kol("dep", "Departman", 11, DataGridViewContentAlignment.MiddleLeft);
         Kol("yon", "Yön", 6, DataGridViewContentAlignment.MiddleCenter);
         Kol("kay", "Kaynak", 6, DataGridViewContentAlignment.MiddleLeft);
-        Kol("cihaz", "Cihaz / Dosya", 10, DataGridViewContentAlignment.MiddleLeft, dolgu: true);
+        Kol("cihaz", "Cihaz / Dosya", 10, DataGridViewContentAlignment.MiddleLeft);
         Kol("ack", "Açıklama", 14, DataGridViewContentAlignment.MiddleLeft);
     }
 

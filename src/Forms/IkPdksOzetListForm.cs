@@ -1,7 +1,7 @@
 using System.Data;
 using ElmeMex.Masaustu.Common;
 using ElmeMex.Masaustu.IK;
-using SpaUi = ElmeMex.Masaustu.Common.SayfaUi;
+using SpaUi = ElmeMex.Masaustu.Forms.SpaUi;
 
 namespace ElmeMex.Masaustu.Forms;
 
@@ -59,7 +59,7 @@ public sealed class IkPdksOzetListForm : BaseListForm<IkPdksGun>
         Kol("gec", "Geç (dk)", 5, DataGridViewContentAlignment.MiddleRight, "0");
         Kol("erken", "Erken (dk)", 5, DataGridViewContentAlignment.MiddleRight, "0");
         Kol("fazla", "Fazla (sa)", 5, DataGridViewContentAlignment.MiddleRight, "0.##");
-        Kol("hs", "Hareket", 4, DataGridViewContentAlignment.MiddleRight, "0", gizli: true);
+        Kol("hs", "Hareket", 4, DataGridViewContentAlignment.MiddleRight, "0", varsayilanGizli: true);
         Kol("durum", "Durum", 11, DataGridViewContentAlignment.MiddleLeft);
     }
 
@@ -73,7 +73,7 @@ public sealed class IkPdksOzetListForm : BaseListForm<IkPdksGun>
             return Array.Empty<IkPdksGun>();
         }
         var liste = IkPuantajServis.GunlukOzet(_tarih.Bas.Value.Date, _tarih.Bit.Value.Date,
-            IkUi.Id(_isyeri));
+            IkUi.Id(_isyeri), 0);
         // The problem-only filter keeps every status except Tamam, Hafta tatili, İzinli and the
         // empty string, so any new status text counts as a problem until it is added here.
         if (_sorunlu.Checked)

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using ElmeMex.Masaustu.Common;
 using ElmeMex.Masaustu.IK;
-using ElmeMex.Masaustu.UI;
 
 namespace ElmeMex.Masaustu.Forms
 {

@@ -180,8 +180,8 @@ public sealed class IkPersonelKartForm : BaseKartForm
         Alt("", _sicil); Alt("", _tc); Alt("", _ad); Alt("", _soyad); Alt("", _ilkSoyad); Alt("", _cins); Alt("", _giris); Alt("", _kidem); Alt("", _cikisT);
         _kidemMetin.Location = new(SX, y + 2); p.Controls.Add(_kidemMetin);
         _tc.MaxLength = 11;
-        _ilkSoyad.PlaceholderText = "evlilik öncesi";
-        _sicil.PlaceholderText = "boş = otomatik";
+        UiTema.Ipucu(_ilkSoyad, "evlilik öncesi");
+        UiTema.Ipucu(_sicil, "boş = otomatik");
         _ad.TextChanged += (_, _) => { _avatar.Invalidate(); _adEtiket.Text = (_ad.Text + " " + _soyad.Text).Trim(); };
         _soyad.TextChanged += (_, _) => { _avatar.Invalidate(); _adEtiket.Text = (_ad.Text + " " + _soyad.Text).Trim(); };
         _cins.SelectedIndexChanged += (_, _) => _avatar.Invalidate();
@@ -230,7 +230,7 @@ public sealed class IkPersonelKartForm : BaseKartForm
         A(s, 0, 3, "Baba Adı", _baba); A(s, 1, 3, "Anne Adı", _ana); A(s, 2, 3, "Medeni Hali", _medeni);
         A(s, 0, 4, "Nüfus İli", _nufusIl); A(s, 1, 4, "Nüfus İlçesi", _nufusIlce); A(s, 2, 4, "Mahalle / Köy", _nufusMah);
         A(s, 0, 5, "Nüfus Kayıt No", _nufusKayit); A(s, 1, 5, "Evlilik Tarihi", _evlilikT); A(s, 2, 5, "Emeklilik Tarihi", _emeklilikT);
-        _uyruk.PlaceholderText = "T.C.";
+        UiTema.Ipucu(_uyruk, "T.C.");
         _dogumT.ValueChanged += (_, _) => KidemYaz();
         B(s, 6, "Adres ve İletişim");
         A(s, 0, 7, "İkametgâh Adresi", _adres, 3);
@@ -252,7 +252,7 @@ public sealed class IkPersonelKartForm : BaseKartForm
             A(s, 0, 2, "Aylık Karşılığı", _aylikKarsilik); A(s, 1, 2, "Ödeme Şekli", _odemeSekli); A(s, 2, 2, "Ödeme Birimi", _odemeDoviz);
             A(s, 0, 3, "Maaş Günü", _maasGunu); A(s, 1, 3, "Ücret Geçerlilik", _ucretGecerlilik);
             _ucret.TextChanged += (_, _) => AylikHesapla(); _utip.SelectedIndexChanged += (_, _) => AylikHesapla();
-            _maasGunu.PlaceholderText = "1-31";
+            UiTema.Ipucu(_maasGunu, "1-31");
         }
         else
         {
@@ -356,7 +356,7 @@ public sealed class IkPersonelKartForm : BaseKartForm
         }
         else
             s.Controls.Add(IkUi.Not("Bu bilgileri görme yetkiniz yok (Kullanıcı Tanımları → İK Yetkileri → Özel Nitelikli Bilgiler).", SX, RY(12) + 4, 900, 34));
-        _sgkMeslek.PlaceholderText = "boş = pozisyonun kodu";
+        UiTema.Ipucu(_sgkMeslek, "boş = pozisyonun kodu");
         _sgkMeslek.Leave += (_, _) => MeslekAdiYaz();
         return s;
     }
@@ -410,7 +410,7 @@ public sealed class IkPersonelKartForm : BaseKartForm
         {
             foreach (var c in IkSabit.Cinsiyetler) _cins.Items.Add(c == "E" ? "Erkek" : "Kadın");
             _kan.Items.Add("");
-            foreach (var k in IkSabit.KanGruplari) _kan.Items.Add(k);
+            foreach (var kg in IkSabit.KanGruplari) _kan.Items.Add(kg);
             _kan.DropDownStyle = ComboBoxStyle.DropDownList;
             _sabitlerDolu = true;
         }

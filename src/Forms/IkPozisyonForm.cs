@@ -13,7 +13,7 @@ public sealed class IkPozisyonListForm : BaseListForm<IkPozisyon>
     protected override bool BelgeVar => false;
     protected override string? LogKaynak => "IK_POZISYON";
     protected override int LogKayitId(IkPozisyon x) => x.Id;
-    protected override (string Tablo, string PkKolon)? GeriAlHedef => ("IK_POZISYON", "IK_POZISYONID");
+    protected override (string, string)? GeriAlHedef => ("IK_POZISYON", "IK_POZISYONID");
 
     protected override void KolonlariKur()
     {

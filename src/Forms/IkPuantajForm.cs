@@ -374,8 +374,8 @@ public sealed class IkPuantajForm : Form
             var hucre = _grid.Rows[satir].Cells["m" + m.Id];
             // When the key is missing, d keeps its default value (0 hours, not manual). The cell
             // then shows blank in normal colour.
-            hucre.Value = _veri.Deger.TryGetValue((p.Id, m.Id), out var d) && d.Saat != 0 ? d.Saat.ToString("0.##", IkUi.Tr) : "";
-            hucre.Style.ForeColor = d.Elle ? Color.FromArgb(0xD9, 0x77, 0x06) : UiTema.Metin;
+            hucre.Value = _veri.Deger.TryGetValue((p.Id, m.Id), out var d) && d.Deger != 0 ? d.Deger.ToString("0.##", IkUi.Tr) : "";
+            hucre.Style.ForeColor = d.Manuel ? Color.FromArgb(0xD9, 0x77, 0x06) : UiTema.Metin;
         }
     }
 
@@ -490,12 +490,12 @@ public sealed class IkPuantajForm : Form
         var elle = false;
         // The question is asked only if manual cells or hours exist. Answering "no" keeps them
         // during the recalculation.
-        if (!sessiz && (_veri.Gun.Values.Any(h => h.Elle) || _veri.Deger.Values.Any(d => d.Elle)))
+        if (!sessiz && (_veri.Gun.Values.Any(h => h.Elle) || _veri.Deger.Values.Any(d => d.Manuel)))
             elle = Mesaj.Onay(this, "Elle değiştirilmiş (*) günler / saatler var.\n\nOnlar da yeniden hesaplansın mı?\n(Hayır = elle girilenler korunur)");
         try
         {
             UseWaitCursor = true;
-            var eksik = IkPuantajServis.Hesapla(_veri, elleyiYeniden: elle, _pdksDevamsiz.Checked, _pdksFm.Checked);
+            var eksik = IkPuantajServis.Hesapla(_veri, elleriEz: elle, _pdksDevamsiz.Checked, _pdksFm.Checked);
             // Recalculation can touch every person, so all rows are redrawn.
             for (var i = 0; i < _grid.Rows.Count; i++) SatirYaz(i);
             _degisti = true;

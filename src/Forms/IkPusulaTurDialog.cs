@@ -28,7 +28,7 @@ public sealed class IkPusulaTurDialog : BaseKartForm
         return g;
     }
 
-    protected override void Yukle() => IkUi.Doldur(_tur, IkPusulaYazdir.Turler, (int)IkPusulaTur.Tam);
+    protected override void Yukle() => IkUi.Doldur(_tur, IkPusulaYazdir.Turler, (int)IkPusulaTur.Tek);
     /// <summary>
     /// Returning true only closes the dialog with OK; nothing is stored, and the caller reads Tur
     /// afterwards.

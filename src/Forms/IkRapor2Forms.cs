@@ -141,8 +141,8 @@ public sealed class IkEngelliKontenjanRaporForm : BaseListForm<IkKontenjanSatir>
     protected override IEnumerable<IkKontenjanSatir> Getir(GridSorgu sorgu)
         => IkServis.EngelliSayilari().Select(x => new IkKontenjanSatir
         {
-            Isyeri = x.isyeri, Calisan = x.calisan, Engelli = x.engelli,
-            Zorunlu = x.calisan >= 50 ? (int)Math.Round(x.calisan * 0.03m, MidpointRounding.AwayFromZero) : 0,
+            Isyeri = x.IsYeri, Calisan = x.Calisan, Engelli = x.Engelli,
+            Zorunlu = x.Calisan >= 50 ? (int)Math.Round(x.Calisan * 0.03m, MidpointRounding.AwayFromZero) : 0,
         }).ToList();
 
     /// <summary>

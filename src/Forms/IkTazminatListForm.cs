@@ -63,7 +63,7 @@ public sealed class IkTazminatListForm : BaseListForm<IkTazminat>
         Kol("cikis", "Çıkış", 8, DataGridViewContentAlignment.MiddleCenter);
         Kol("sicil", "Sicil", 6);
         Kol("ad", "Personel", 14);
-        Kol("dep", "Departman", 10, gizli: true);
+        Kol("dep", "Departman", 10, varsayilanGizli: true);
         Kol("kod", "Çıkış Kodu", 5, DataGridViewContentAlignment.MiddleCenter);
         Kol("sure", "Kıdem Süresi", 10);
         Kol("giy", "Giydirilmiş Brüt", 9, DataGridViewContentAlignment.MiddleRight, "N2");
@@ -73,7 +73,7 @@ public sealed class IkTazminatListForm : BaseListForm<IkTazminat>
         Kol("toplam", "Toplam (brüt)", 10, DataGridViewContentAlignment.MiddleRight, "N2");
         // Shown as month.year with a two-digit month, e.g. month 3 of 2025 becomes "03.2025".
         Kol("donem", "Bordro Dönemi", 7, DataGridViewContentAlignment.MiddleCenter);
-        Kol("ack", "Açıklama", 14, gizli: true);
+        Kol("ack", "Açıklama", 14, varsayilanGizli: true);
     }
 
     protected override IEnumerable<IkTazminat> Getir(GridSorgu sorgu)

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using ElmeMex.Masaustu.Common;
-using ElmeMex.Masaustu.DataAccess;
 using ElmeMex.Masaustu.IK;
 
 namespace ElmeMex.Masaustu.Forms;
@@ -42,27 +41,27 @@ public sealed class IkTopluBordroRaporForm : BaseListForm<IkBordroSatir>
 
     protected override void KolonlariKur()
     {
-        Kol("isyeri", "İşyeri", 10, DataGridViewContentAlignment.MiddleLeft, iki: true);
+        Kol("isyeri", "İşyeri", 10, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
         Kol("dep", "Departman", 10);
-        Kol("tc", "TC Kimlik", 9, DataGridViewContentAlignment.MiddleLeft, iki: true);
+        Kol("tc", "TC Kimlik", 9, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
         Kol("sicil", "Sicil", 6);
         Kol("ad", "Ad Soyad", 14);
-        Kol("poz", "Pozisyon", 9, DataGridViewContentAlignment.MiddleLeft, iki: true);
+        Kol("poz", "Pozisyon", 9, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
         Kol("tip", "Ücret Tip", 6, DataGridViewContentAlignment.MiddleCenter);
         Kol("kanun", "Kanun", 6, DataGridViewContentAlignment.MiddleCenter);
-        Kol("ekkod", "Eksik Gün Kodu", 6, DataGridViewContentAlignment.MiddleCenter, iki: true);
+        Kol("ekkod", "Eksik Gün Kodu", 6, DataGridViewContentAlignment.MiddleCenter, varsayilanGizli: true);
         // Code-driven columns follow IkBordroServis.Alanlar; SatirDegerleri walks the same list in
         // the same order, so the two must stay in step. Day counts use "0.##", money uses "N2".
         foreach (var (kod, baslik, goster) in IkBordroServis.Alanlar)
             Kol(kod, baslik, 8, DataGridViewContentAlignment.MiddleRight,
-                format: kod is "SGKGUN" or "EKSIKGUN" ? "0.##" : "N2", iki: !goster);
+                fmt: kod is "SGKGUN" or "EKSIKGUN" ? "0.##" : "N2", varsayilanGizli: !goster);
     }
 
     protected override IEnumerable<IkBordroSatir> Getir(GridSorgu sorgu)
     {
         // Without wage permission no rows are fetched at all, not just hidden.
         if (!_y.UcretGor) return Array.Empty<IkBordroSatir>();
-        var liste = IkBordroServis.DonemSatirlari(_f.YilDeger, _f.AyDeger, _f.IsyeriId, _f.DepartmanId, hepsi: false);
+        var liste = IkBordroServis.DonemSatirlari(_f.YilDeger, _f.AyDeger, _f.IsyeriId, _f.DepartmanId, yalnizOnayli: false);
         var q = sorgu.Arama.Trim();
         // Name and department match without regard to case; the registry number is matched as
         // written.

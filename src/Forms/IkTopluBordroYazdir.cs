@@ -41,7 +41,7 @@ public static class IkTopluBordroYazdir
             .ToList();
 
         var b = new BaskiBelge("Aylık Toplu Bordro Raporu",
-            isyeri + (gruplu ? "  ·  departman gruplu" : ""), donem, baslangic: true);
+            isyeri + (gruplu ? "  ·  departman gruplu" : ""), donem, yatay: true);
 
         var basliklar = new List<BaskiKolon>
         {
@@ -79,7 +79,7 @@ public static class IkTopluBordroYazdir
             b.Bosluk(2);
             // The grand total is a table with no body rows and only a totals line, summed over all
             // rows rather than over the group totals.
-            b.Tablo(basliklar.ToArray(), Array.Empty<string[]>(), Toplam("GENEL TOPLAM", satirlar), 7, gorunum: true);
+            b.Tablo(basliklar.ToArray(), Array.Empty<string[]>(), Toplam("GENEL TOPLAM", satirlar), 7);
         }
         else
         {

@@ -16,14 +16,14 @@ public sealed class IkUnvanListForm : BaseListForm<IkUnvan>
     protected override bool BelgeVar => false;
     protected override string LogKaynak => "IK_UNVAN";
     protected override int LogKayitId(IkUnvan x) => x.Id;
-    protected override (string Tablo, string IdKolon)? GeriAlHedef => ("IK_UNVAN", "IK_UNVANID");
+    protected override (string, string)? GeriAlHedef => ("IK_UNVAN", "IK_UNVANID");
 
     protected override void KolonlariKur()
     {
         Kol("kod", "Kodu", 8, DataGridViewContentAlignment.MiddleLeft);
         Kol("ad", "Ünvan", 30, DataGridViewContentAlignment.MiddleLeft);
-        Kol("sira", "Sıra", 6, DataGridViewContentAlignment.MiddleRight, bicim: "0");
-        Kol("ps", "Personel", 7, DataGridViewContentAlignment.MiddleRight, bicim: "0");
+        Kol("sira", "Sıra", 6, DataGridViewContentAlignment.MiddleRight, fmt: "0");
+        Kol("ps", "Personel", 7, DataGridViewContentAlignment.MiddleRight, fmt: "0");
         Kol("ack", "Açıklama", 30, DataGridViewContentAlignment.MiddleLeft);
     }
 

@@ -32,7 +32,7 @@ public abstract class MaliyetRaporBase<T> : BaseListForm<T> where T : class
     // Durum sekmeleri yok; filtreler şablonun üst filtre çubuğunda toplanır.
     protected override bool DurumSekmeleriVar => false;
 
-    protected override IEnumerable<(string Ad, Action<PosButton> Tiklandi)> EkButonlar =>
+    protected override IEnumerable<(string, Action<PosButton>)> EkButonlar =>
     [
         ("Maliyetleri Yeniden Hesapla", _ => TumunuHesapla())
     ];

@@ -13,7 +13,7 @@ public sealed class MenuGrupListForm : BaseListForm<MenuGrupTanim>
     protected override bool SilVar => true;
     protected override string LogKaynak => "SGRUP";
     protected override int LogKayitId(MenuGrupTanim g) => g.Id;
-    protected override (string kaynak, string kolon)? GeriAlHedef => ("SGRUP", "SGRUPID");
+    protected override (string, string)? GeriAlHedef => ("SGRUP", "SGRUPID");
 
     protected override void KolonlariKur()
     {

@@ -13,7 +13,7 @@ public sealed class MenuUrunListForm : BaseListForm<MenuUrunKart>
     protected override bool SilVar => true;
     protected override string LogKaynak => "STOK";
     protected override int LogKayitId(MenuUrunKart u) => u.Id;
-    protected override (string kaynak, string kolon)? GeriAlHedef => ("STOK", "STOKID");
+    protected override (string, string)? GeriAlHedef => ("STOK", "STOKID");
 
     static string PosTuruMetin(string kod) => kod switch
     {
@@ -27,7 +27,7 @@ public sealed class MenuUrunListForm : BaseListForm<MenuUrunKart>
     /// <summary>
     /// Adds bulk update to the grid's right-click menu.
     /// </summary>
-    protected override IEnumerable<(string baslik, Action islem)> SagTikEkleri =>
+    protected override IEnumerable<(string, Action)> SagTikEkleri =>
     [
         ("Toplu Güncelle…", TopluGuncelle),
     ];

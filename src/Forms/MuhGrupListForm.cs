@@ -20,22 +20,22 @@ public sealed class MuhGrupListForm : BaseListForm<MuhGrupTanim>
     /// Names the table and key column so a delete on this screen can be undone against MUH_GRUP by
     /// GRUPID.
     /// </summary>
-    protected override (string Tablo, string Anahtar)? GeriAlHedef => ("MUH_GRUP", "GRUPID");
+    protected override (string, string)? GeriAlHedef => ("MUH_GRUP", "GRUPID");
 
     protected override void KolonlariKur()
     {
-        Kol("kodu", "Grup Kodu", 10, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
-        Kol("adi", "Grup Adı", 16, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
-        Kol("acik", "Açıklama", 16, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
-        Kol("tur", "Türü", 12, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
-        Kol("tipid", "Tip ID", 6, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
-        Kol("ana", "AnaGrubu", 10, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
-        Kol("aktif", "Aktif", 6, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
-        Kol("seri", "Seri", 6, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
-        Kol("sira", "Sıra No", 7, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight);
-        Kol("prim", "Prim Oran", 8, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, bicim: "N2");
-        Kol("dvz", "Prim Döviz", 7, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
-        Kol("okc", "OKC Şifre", 8, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
+        Kol("kodu", "Grup Kodu", 10, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
+        Kol("adi", "Grup Adı", 16, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
+        Kol("acik", "Açıklama", 16, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
+        Kol("tur", "Türü", 12, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
+        Kol("tipid", "Tip ID", 6, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("ana", "AnaGrubu", 10, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
+        Kol("aktif", "Aktif", 6, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("seri", "Seri", 6, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("sira", "Sıra No", 7, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight);
+        Kol("prim", "Prim Oran", 8, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+        Kol("dvz", "Prim Döviz", 7, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("okc", "OKC Şifre", 8, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
     }
 
     protected override System.Collections.Generic.IEnumerable<MuhGrupTanim> Getir(GridSorgu sorgu)

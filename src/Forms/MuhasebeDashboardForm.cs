@@ -259,7 +259,7 @@ public sealed class MuhasebeDashboardForm : Form
 
             // Cheques are fetched over a fixed wide window up to five years ahead, independent of
             // the chosen aging date, so these totals do not change when the date picker changes.
-            var cekler = CekSenetServis.Listele(Common.KayitDurum.Normal, new DateTime(2000, 1, 1), DateTime.Today.AddYears(5));
+            var cekler = CekSenetServis.Listele(Common.KayitDurum.Aktif, new DateTime(2000, 1, 1), DateTime.Today.AddYears(5));
             // Types 1 and 2 count as received and -2 and -1 as given; any other type id is left
             // out of both totals and the ring chart.
             decimal alinan = cekler.Where(c => c.CekTurId is 1 or 2)

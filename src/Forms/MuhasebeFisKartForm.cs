@@ -202,7 +202,7 @@ public sealed class MuhasebeFisKartForm : Form
         Yerlestir(g, _turCombo, 96, Y(1));
         g.Controls.Add(Etiket("Fiş Hesabı", 14, Y(2)));
         Yerlestir(g, _fisHesapAra, 96, Y(2));
-        _fisHesapAra.PlaceholderText = "Kod ya da ad yazıp Enter…";
+        UiTema.Ipucu(_fisHesapAra, "Kod ya da ad yazıp Enter…");
         _fisHesapAra.KeyDown += (_, e) =>
         {
             if (e.KeyCode == Keys.Enter)

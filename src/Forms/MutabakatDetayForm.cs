@@ -80,7 +80,7 @@ public sealed class MutabakatDetayForm : BaseListForm<MutabakatDetay>
         }
     }
 
-    protected override IEnumerable<(string ad, Action<PosButton>? tik)> EkButonlar => new (string, Action<PosButton>?)[]
+    protected override IEnumerable<(string, Action<PosButton>?)> EkButonlar => new (string, Action<PosButton>?)[]
     {
         ("Mail Gönder", _ => MailGonder(false)),
         ("Cevapsızlara Hatırlat", _ => MailGonder(true)),

@@ -17,7 +17,7 @@ public sealed class MutabakatListForm : BaseListForm<MutabakatBaslik>
     protected override string DetayBaslik => "Aç / Gönder";
     protected override string LogKaynak => "MUTABAKAT";
     protected override int LogKayitId(MutabakatBaslik b) => b.Id;
-    protected override (string Tablo, string AnahtarKolon)? GeriAlHedef => ("MUTABAKAT", "MUTABAKATID");
+    protected override (string, string)? GeriAlHedef => ("MUTABAKAT", "MUTABAKATID");
 
     public MutabakatListForm()
     {
@@ -25,7 +25,7 @@ public sealed class MutabakatListForm : BaseListForm<MutabakatBaslik>
         Izgara.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) { var b = SeciliKayit; if (b != null) Detay(b); } };
     }
 
-    protected override IEnumerable<(string Metin, Action<PosButton> Olay)> EkButonlar =>
+    protected override IEnumerable<(string, Action<PosButton>)> EkButonlar =>
     [
         ("Cevapları Güncelle", _ => TumCevaplar()),
         ("E-Posta Ayarları", _ => { using var f = new EpostaAyarForm(); f.ShowDialog(this); }),

@@ -11,7 +11,7 @@ public sealed class NovaSpinner : Panel
 {
     private const int MetinYuksekligi = 34; // spinnerın altındaki mesaj için ayrılan alan (px)
     private readonly int _boyut;
-    private readonly Timer _timer = new() { Interval = 30 };
+    private readonly System.Windows.Forms.Timer _timer = new() { Interval = 30 };
     private float _aci;
     private string _mesaj;
 

@@ -25,14 +25,14 @@ public sealed class OkcKisimListForm : BaseListForm<OkcKisimTanim>
     protected override bool SilVar => true;
     protected override string LogKaynak => "GELIRGRUP";
     protected override int LogKayitId(OkcKisimTanim k) => k.Id;
-    protected override (string Tablo, string Pk)? GeriAlHedef => ("GELIRGRUP", "GGID");
+    protected override (string, string)? GeriAlHedef => ("GELIRGRUP", "GGID");
 
     protected override void KolonlariKur()
     {
         Kol("kodu", "Kodu", 8);
         Kol("adi", "Adı", 26);
-        Kol("kdv", "KDV %", 7, hiza: DataGridViewContentAlignment.MiddleRight);
-        Kol("okc", "ÖKC Kısım No", 10, hiza: DataGridViewContentAlignment.MiddleCenter);
+        Kol("kdv", "KDV %", 7, hiz: DataGridViewContentAlignment.MiddleRight);
+        Kol("okc", "ÖKC Kısım No", 10, hiz: DataGridViewContentAlignment.MiddleCenter);
     }
 
     protected override System.Collections.Generic.IEnumerable<OkcKisimTanim> Getir(GridSorgu sorgu)

@@ -19,7 +19,7 @@ public sealed class PosYaziciListForm : BaseListForm<PosYaziciTanim>
     /// Table and key column names used to restore deleted records. They must match the table behind
     /// LogKaynak.
     /// </summary>
-    protected override (string Tablo, string Kimlik)? GeriAlHedef => ("POSYAZICITIP", "POSYAZICITIPID");
+    protected override (string, string)? GeriAlHedef => ("POSYAZICITIP", "POSYAZICITIPID");
 
     protected override void KolonlariKur()
     {
@@ -149,14 +149,14 @@ public sealed class DepYaziciListForm : BaseListForm<DepYaziciTanim>
     protected override bool SilVar => true;
     protected override string LogKaynak => "DEPYAZICI";
     protected override int LogKayitId(DepYaziciTanim d) => d.Id;
-    protected override (string Tablo, string Kimlik)? GeriAlHedef => ("DEPYAZICI", "DEPYAZICIID");
+    protected override (string, string)? GeriAlHedef => ("DEPYAZICI", "DEPYAZICIID");
 
     protected override void KolonlariKur()
     {
         Kol("departman", "Departman", 18);
         Kol("nokta", "Yazıcı Noktası", 16);
         Kol("yazici", "Yazıcı Adı", 24);
-        Kol("turu", "Türü", 14, alignment: DataGridViewContentAlignment.MiddleCenter);
+        Kol("turu", "Türü", 14, hiz: DataGridViewContentAlignment.MiddleCenter);
     }
 
     protected override IEnumerable<DepYaziciTanim> Getir(Common.GridSorgu sorgu)
@@ -301,16 +301,16 @@ public sealed class EkOzellikListForm : BaseListForm<EkOzellikTanim>
     protected override bool SilVar => true;
     protected override string LogKaynak => "EKOZELLIK";
     protected override int LogKayitId(EkOzellikTanim e) => e.Id;
-    protected override (string Tablo, string Kimlik)? GeriAlHedef => ("EKOZELLIK", "EKOZELLIKID");
+    protected override (string, string)? GeriAlHedef => ("EKOZELLIK", "EKOZELLIKID");
 
     protected override void KolonlariKur()
     {
         Kol("grup", "Grup Adı", 16);
         Kol("ozellik", "Ek İstek / İlave Açıklama", 30);
-        Kol("fiyat", "Ek Fiyat", 10, alignment: DataGridViewContentAlignment.MiddleRight, format: "N2");
-        Kol("ikram", "İkram mı?", 9, alignment: DataGridViewContentAlignment.MiddleCenter);
-        Kol("manuel", "Manuel mi?", 9, alignment: DataGridViewContentAlignment.MiddleCenter);
-        Kol("tum", "Tüm Ürünlerde", 9, alignment: DataGridViewContentAlignment.MiddleCenter);
+        Kol("fiyat", "Ek Fiyat", 10, hiz: DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+        Kol("ikram", "İkram mı?", 9, hiz: DataGridViewContentAlignment.MiddleCenter);
+        Kol("manuel", "Manuel mi?", 9, hiz: DataGridViewContentAlignment.MiddleCenter);
+        Kol("tum", "Tüm Ürünlerde", 9, hiz: DataGridViewContentAlignment.MiddleCenter);
     }
 
     protected override IEnumerable<EkOzellikTanim> Getir(Common.GridSorgu sorgu)

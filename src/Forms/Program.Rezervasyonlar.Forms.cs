@@ -16,7 +16,6 @@ public sealed class RezervasyonHesapForm : Form
     private readonly Label _notLbl = new();
     private readonly TextBox _barkodKutusu = new()
     {
-        PlaceholderText = "Barkod okutun (Enter)…",
         BorderStyle = BorderStyle.FixedSingle,
         Font = new Font("Segoe UI", 12F, FontStyle.Bold),
     };
@@ -27,7 +26,6 @@ public sealed class RezervasyonHesapForm : Form
     private readonly Label _toplamLbl = new();
     private readonly TextBox _aramaKutusu = new()
     {
-        PlaceholderText = "Ürün ara (ad/barkod)…",
         BorderStyle = BorderStyle.FixedSingle,
         Font = new Font("Segoe UI", 10.5F),
     };
@@ -44,6 +42,7 @@ public sealed class RezervasyonHesapForm : Form
     public RezervasyonHesapForm(HaliSaha.Rezervasyon rez)
     {
         _rez = rez;
+        UiTema.Ipucu(_barkodKutusu, "Barkod okutun (Enter)…");
         // A failed subscription read is treated like no subscription, so closing falls back to the
         // full total.
         try { _abone = _rez.AboneId is int aid ? HaliSaha.HaliSahaAboneServis.Getir(aid) : null; }
@@ -449,7 +448,7 @@ public sealed class RezervasyonHesapForm : Form
         var panel = new Panel { Dock = DockStyle.Fill, BackColor = UiTema.Panel, Padding = new Padding(10, 8, 10, 8) };
 
         _aramaKutusu.Dock = DockStyle.Fill;
-        _aramaKutusu.PlaceholderText = "Ürün ara (ad)…";
+        UiTema.Ipucu(_aramaKutusu, "Ürün ara (ad)…");
         // Debounce: the search runs 400 ms after the last keystroke, not on every change.
         _aramaBekle.Tick += (_, _) => { _aramaBekle.Stop(); _urunArama = _aramaKutusu.Text.Trim(); UrunGridDoldur(); };
         _aramaKutusu.TextChanged += (_, _) => { _aramaBekle.Stop(); _aramaBekle.Start(); };

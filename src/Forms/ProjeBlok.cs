@@ -20,7 +20,7 @@ public sealed class ProjeBlokListForm : BaseListForm<ProjeBlok>
     /// <summary>
     /// Undo targets the PROJEBLOK source keyed by PROJEBLOKID.
     /// </summary>
-    protected override (string Kaynak, string Pk)? GeriAlHedef => ("PROJEBLOK", "PROJEBLOKID");
+    protected override (string, string)? GeriAlHedef => ("PROJEBLOK", "PROJEBLOKID");
 
     protected override void KolonlariKur()
     {

@@ -20,12 +20,12 @@ public sealed class ProjeEmlakTipListForm : BaseListForm<ProjeEmlakTip>
     /// <summary>
     /// Undo targets the PROJEEMLAKTIP source keyed by PROJEEMLAKTIPID.
     /// </summary>
-    protected override (string Kaynak, string Pk)? GeriAlHedef => ("PROJEEMLAKTIP", "PROJEEMLAKTIPID");
+    protected override (string, string)? GeriAlHedef => ("PROJEEMLAKTIP", "PROJEEMLAKTIPID");
 
     /// <summary>
     /// This adds a button that builds unit types for every project at once.
     /// </summary>
-    protected override System.Collections.Generic.IEnumerable<(string Etiket, Action<PosButton> Islem)> EkButonlar =>
+    protected override System.Collections.Generic.IEnumerable<(string, Action<PosButton>)> EkButonlar =>
     [
         ("Tüm Projeler için Otomatik Oluştur", _ => OtomatikOlustur()),
     ];

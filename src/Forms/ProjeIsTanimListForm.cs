@@ -18,7 +18,7 @@ namespace ElmeMex.Masaustu.Forms
         /// The undo target is the PROJEISTANIM table keyed by TANIMID, the same table LogKaynak
         /// names, so logged changes can be traced back to rows.
         /// </summary>
-        protected override (string Tablo, string KimlikKolon)? GeriAlHedef => ("PROJEISTANIM", "TANIMID");
+        protected override (string, string)? GeriAlHedef => ("PROJEISTANIM", "TANIMID");
 
         protected override void KolonlariKur()
         {

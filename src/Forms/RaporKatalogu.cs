@@ -26,7 +26,7 @@ public static class RaporKatalogu
     /// <summary>
     /// List order is the tile order within each group. Envanter, Dönem Sonu Maliyet and Satış
     /// Kârlılığı appear in both GrupGenel and GrupStok with identical name and key, so a pin on one
-    /// shows on both. Entries with yetkiAnahtari are hidden when RaporOge.Yetkili is false.
+    /// shows on both. Entries with YetkiModul are hidden when RaporOge.Yetkili is false.
     /// </summary>
     public static IReadOnlyList<RaporOge> Tumu { get; } = new List<RaporOge>
     {
@@ -37,7 +37,7 @@ public static class RaporKatalogu
         new RaporOge(GrupGenel, "🧾", "Fatura Liste Raporu", "Tarih/Tür/Depo/Şube filtreli fatura dökümü", Color.FromArgb(147, 51, 234), "rapor-faturaliste", () => new FaturaListeRaporForm()),
         new RaporOge(GrupGenel, "📋", "Fatura Kalem Raporu", "Aynı filtrelerle satır (kalem) düzeyinde döküm", Color.FromArgb(219, 39, 119), "rapor-faturakalem", () => new FaturaKalemRaporForm()),
         new RaporOge(GrupGenel, "📑", "Genel Hesap Ekstresi", "Hesap Tipi/Şube/Kod aralığı — toplu cari ekstresi", Color.FromArgb(5, 150, 105), "rapor-genelekstre", () => new GenelHesapEkstresiForm()),
-        new RaporOge(GrupGenel, "💵", "Tahsilat / Ödeme Raporu", "Kasa ve bankalara giren / çıkan paralar, karşı hesap", Color.FromArgb(21, 128, 61), "rapor-tahsilatodeme", () => new TahsilatOdemeRaporForm(), yetkiAnahtari: "Muhasebe"),
+        new RaporOge(GrupGenel, "💵", "Tahsilat / Ödeme Raporu", "Kasa ve bankalara giren / çıkan paralar, karşı hesap", Color.FromArgb(21, 128, 61), "rapor-tahsilatodeme", () => new TahsilatOdemeRaporForm(), YetkiModul: "Muhasebe"),
         new RaporOge(GrupGenel, "🏦", "Çek Senet Raporu", "Vade/Tür/Durum filtreli — gruplu Yazdır/PDF seçenekli", Color.FromArgb(180, 83, 9), "rapor-ceksenet", () => new CekSenetRaporForm()),
         new RaporOge(GrupGenel, "👥", "Cari Liste Raporu", "Tüm cari listesi — Excel/PDF çıktısı", Color.FromArgb(220, 38, 38), "rapor-cariliste", () => new CariListeRaporForm()),
         new RaporOge(GrupGenel, "📦", "Stok Liste Raporu", "Tüm stok listesi — Excel/PDF çıktısı", Color.FromArgb(59, 130, 246), "rapor-stokliste", () => new StokListeRaporForm()),
@@ -46,8 +46,8 @@ public static class RaporKatalogu
         new RaporOge(GrupGenel, "💹", "Satış Kârlılığı", "POS, fatura ve restoran satışları — maliyet, brüt kâr, kâr %", Color.FromArgb(22, 163, 74), "satiskarlilik", () => new SatisKarlilikRaporForm()),
 
         // Muhasebe
-        new RaporOge(GrupMuhasebe, "🤝", "Mutabakat", "Cari mutabakat mektubu, e-posta gönderimi ve cevap takibi", Color.FromArgb(79, 70, 229), "mutabakat", () => new MutabakatListForm(), yetkiAnahtari: "Muhasebe"),
-        new RaporOge(GrupMuhasebe, "🚚", "Araç Yükleme Listesi", "Gönderilmemiş satış faturası / açık sipariş malzeme toplamı", Color.FromArgb(234, 88, 12), "rapor-aracyukleme", () => new AracYuklemeRaporForm(), yetkiAnahtari: "Muhasebe"),
+        new RaporOge(GrupMuhasebe, "🤝", "Mutabakat", "Cari mutabakat mektubu, e-posta gönderimi ve cevap takibi", Color.FromArgb(79, 70, 229), "mutabakat", () => new MutabakatListForm(), YetkiModul: "Muhasebe"),
+        new RaporOge(GrupMuhasebe, "🚚", "Araç Yükleme Listesi", "Gönderilmemiş satış faturası / açık sipariş malzeme toplamı", Color.FromArgb(234, 88, 12), "rapor-aracyukleme", () => new AracYuklemeRaporForm(), YetkiModul: "Muhasebe"),
 
         // Stok
         new RaporOge(GrupStok, "📦", "Envanter Raporu", "Tarih itibarıyla kalan stok × maliyet (FIFO / ortalama)", Color.FromArgb(14, 116, 144), "envanter", () => new EnvanterRaporForm()),
@@ -82,28 +82,28 @@ public static class RaporKatalogu
         new RaporOge(GrupIK, "♿", "Engelli Çalıştırma Kontenjanı", "İşyeri bazında %3 zorunluluk kontrolü", Color.FromArgb(5, 150, 105), "ikrapor-engelli", () => new IkEngelliKontenjanRaporForm()),
 
         // İnsan Kaynakları — Bordro Tanımları
-        new RaporOge(GrupIKBordro, "⚖", "Bordro Parametreleri", "Asgari ücret, SGK tavan / oranlar, damga, GV dilimleri, istisnalar", Color.FromArgb(79, 70, 229), "ikbordroparam", () => new IkBordroParametreListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKBordro, "📜", "SGK Kanun Maddeleri", "Teşvik / prim indirim kanunları (5510, 6111, 17103…)", Color.FromArgb(180, 83, 9), "iksgkkanun", () => new IkSgkKanunListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKBordro, "🏷", "SGK Meslek Kodları", "Merkezden gelen meslek kodu katalogu", Color.FromArgb(14, 116, 144), "ikmeslekkodu", () => new IkMeslekKoduListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKBordro, "⏱", "Mesai Tanımları", "Fazla mesai, hafta tatili, resmî tatil, gece — katsayı ve vergi", Color.FromArgb(37, 99, 235), "ikmesaitanim", () => new IkMesaiTanimListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKBordro, "➕", "Ek Ödeme / Kesinti", "Prim, yemek, yol, BES, sendika, icra, avans kalemleri", Color.FromArgb(22, 163, 74), "ikekodeme", () => new IkEkOdemeListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKBordro, "🏗", "Hakediş Gün Kodları", "Hakediş takibinde gün kodları (X, Y, O, R, ÜS, Üİ) — gün ve yevmiye çarpanı", Color.FromArgb(180, 83, 9), "ikhakediskod", () => new IkHakedisKodListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKBordro, "⏰", "Vardiya Tanımları", "Vardiya kodu, saatleri, mola, gece vardiyası, planlama rengi", Color.FromArgb(124, 58, 237), "ikvardiya", () => new IkVardiyaListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKBordro, "🏖", "İzin Türleri", "Yıllık, mazeret, doğum, rapor, ücretsiz… — ücretli / eksik gün kodu", Color.FromArgb(13, 148, 136), "ikizinturu", () => new IkIzinTuruListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKBordro, "📅", "Resmî Tatiller", "Resmî tatil ve arife günleri (puantaj UBGT)", Color.FromArgb(220, 38, 38), "ikresmitatil", () => new IkResmiTatilListForm(), yetkiAnahtari: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordro, "⚖", "Bordro Parametreleri", "Asgari ücret, SGK tavan / oranlar, damga, GV dilimleri, istisnalar", Color.FromArgb(79, 70, 229), "ikbordroparam", () => new IkBordroParametreListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordro, "📜", "SGK Kanun Maddeleri", "Teşvik / prim indirim kanunları (5510, 6111, 17103…)", Color.FromArgb(180, 83, 9), "iksgkkanun", () => new IkSgkKanunListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordro, "🏷", "SGK Meslek Kodları", "Merkezden gelen meslek kodu katalogu", Color.FromArgb(14, 116, 144), "ikmeslekkodu", () => new IkMeslekKoduListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordro, "⏱", "Mesai Tanımları", "Fazla mesai, hafta tatili, resmî tatil, gece — katsayı ve vergi", Color.FromArgb(37, 99, 235), "ikmesaitanim", () => new IkMesaiTanimListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordro, "➕", "Ek Ödeme / Kesinti", "Prim, yemek, yol, BES, sendika, icra, avans kalemleri", Color.FromArgb(22, 163, 74), "ikekodeme", () => new IkEkOdemeListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordro, "🏗", "Hakediş Gün Kodları", "Hakediş takibinde gün kodları (X, Y, O, R, ÜS, Üİ) — gün ve yevmiye çarpanı", Color.FromArgb(180, 83, 9), "ikhakediskod", () => new IkHakedisKodListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordro, "⏰", "Vardiya Tanımları", "Vardiya kodu, saatleri, mola, gece vardiyası, planlama rengi", Color.FromArgb(124, 58, 237), "ikvardiya", () => new IkVardiyaListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordro, "🏖", "İzin Türleri", "Yıllık, mazeret, doğum, rapor, ücretsiz… — ücretli / eksik gün kodu", Color.FromArgb(13, 148, 136), "ikizinturu", () => new IkIzinTuruListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordro, "📅", "Resmî Tatiller", "Resmî tatil ve arife günleri (puantaj UBGT)", Color.FromArgb(220, 38, 38), "ikresmitatil", () => new IkResmiTatilListForm(), YetkiModul: "İnsan Kaynakları"),
 
         // İnsan Kaynakları — Bordro Raporları
-        new RaporOge(GrupIKBordroRapor, "🧾", "Hesap Pusulası Raporu", "Toplu ücret pusulası — tek, işveren + çalışan nüshası, puantajlı", Color.FromArgb(5, 150, 105), "ikrapor-pusula", () => new IkPusulaRaporForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKBordroRapor, "📋", "Toplu Bordro Raporu", "Personel × tüm bordro kolonları; departman gruplu yatay döküm, Excel / PDF", Color.FromArgb(37, 99, 235), "ikrapor-toplubordro", () => new IkTopluBordroRaporForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKBordroRapor, "📊", "Aylık İcmal Raporu", "Personel analizi, mesai / ek kazanç, kesinti matrisi, bordro tipi ve kanun analizi", Color.FromArgb(124, 58, 237), "ikrapor-icmal", () => new IkAylikIcmalRaporForm(), yetkiAnahtari: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordroRapor, "🧾", "Hesap Pusulası Raporu", "Toplu ücret pusulası — tek, işveren + çalışan nüshası, puantajlı", Color.FromArgb(5, 150, 105), "ikrapor-pusula", () => new IkPusulaRaporForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordroRapor, "📋", "Toplu Bordro Raporu", "Personel × tüm bordro kolonları; departman gruplu yatay döküm, Excel / PDF", Color.FromArgb(37, 99, 235), "ikrapor-toplubordro", () => new IkTopluBordroRaporForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKBordroRapor, "📊", "Aylık İcmal Raporu", "Personel analizi, mesai / ek kazanç, kesinti matrisi, bordro tipi ve kanun analizi", Color.FromArgb(124, 58, 237), "ikrapor-icmal", () => new IkAylikIcmalRaporForm(), YetkiModul: "İnsan Kaynakları"),
 
         // İnsan Kaynakları — Tanımlar
-        new RaporOge(GrupIKTanim, "🏢", "SGK İşyerleri", "SGK sicil no, tehlike sınıfı, şube", Color.FromArgb(180, 83, 9), "ikisyeri", () => new IkIsyeriListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKTanim, "🗂\uFE0F", "Departmanlar", "Departman ağacı, yönetici, gider hesabı", Color.FromArgb(5, 122, 85), "ikdepartman", () => new IkDepartmanListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKTanim, "🎖\uFE0F", "Pozisyonlar", "Kadro / görev, SGK meslek kodu, norm kadro", Color.FromArgb(202, 138, 4), "ikpozisyon", () => new IkPozisyonListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKTanim, "🏅", "Ünvanlar", "Uzman, kıdemli, müdür yardımcısı…", Color.FromArgb(161, 98, 7), "ikunvan", () => new IkUnvanListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKTanim, "🚧", "Şantiye / Projeler", "Hakediş takibinde kullanılan şantiye / proje tanımları", Color.FromArgb(234, 88, 12), "ikproje", () => new IkProjeListForm(), yetkiAnahtari: "İnsan Kaynakları"),
-        new RaporOge(GrupIKTanim, "📚", "İK Kod Listeleri", "SGK kod listeleri, eğitim, belge türü, yakınlık, zimmet türü, banka", Color.FromArgb(100, 116, 139), "iktanim", () => new IkKodListForm(), yetkiAnahtari: "İnsan Kaynakları"),
+        new RaporOge(GrupIKTanim, "🏢", "SGK İşyerleri", "SGK sicil no, tehlike sınıfı, şube", Color.FromArgb(180, 83, 9), "ikisyeri", () => new IkIsyeriListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKTanim, "🗂\uFE0F", "Departmanlar", "Departman ağacı, yönetici, gider hesabı", Color.FromArgb(5, 122, 85), "ikdepartman", () => new IkDepartmanListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKTanim, "🎖\uFE0F", "Pozisyonlar", "Kadro / görev, SGK meslek kodu, norm kadro", Color.FromArgb(202, 138, 4), "ikpozisyon", () => new IkPozisyonListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKTanim, "🏅", "Ünvanlar", "Uzman, kıdemli, müdür yardımcısı…", Color.FromArgb(161, 98, 7), "ikunvan", () => new IkUnvanListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKTanim, "🚧", "Şantiye / Projeler", "Hakediş takibinde kullanılan şantiye / proje tanımları", Color.FromArgb(234, 88, 12), "ikproje", () => new IkProjeListForm(), YetkiModul: "İnsan Kaynakları"),
+        new RaporOge(GrupIKTanim, "📚", "İK Kod Listeleri", "SGK kod listeleri, eğitim, belge türü, yakınlık, zimmet türü, banka", Color.FromArgb(100, 116, 139), "iktanim", () => new IkKodListForm(), YetkiModul: "İnsan Kaynakları"),
     };
 
     /// <summary>

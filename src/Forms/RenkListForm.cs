@@ -22,7 +22,7 @@ public sealed class RenkListForm : BaseListForm<RenkTanim>
     /// </summary>
     protected override string LogKaynak => "RENKLER";
     protected override int LogKayitId(RenkTanim r) => r.Id;
-    protected override (string Tablo, string Pk)? GeriAlHedef => ("RENKLER", "RENKLERID");
+    protected override (string, string)? GeriAlHedef => ("RENKLER", "RENKLERID");
 
     protected override void KolonlariKur()
     {

@@ -23,7 +23,7 @@ public sealed class RentCarAracIslemListForm : BaseListForm<RentCarAracIslem>
     protected override bool SilVar => true;
     protected override string LogKaynak => "RENTCAR_ARACISLEM";
     protected override int LogKayitId(RentCarAracIslem i) => i.Id;
-    protected override (string Tablo, string KayitKolon)? GeriAlHedef => ("RENTCAR_ARACISLEM", "ISLEMID");
+    protected override (string, string)? GeriAlHedef => ("RENTCAR_ARACISLEM", "ISLEMID");
 
     protected override Control UstFiltreBar()
     {
@@ -44,11 +44,11 @@ public sealed class RentCarAracIslemListForm : BaseListForm<RentCarAracIslem>
 
     protected override void KolonlariKur()
     {
-        Kol("tarih", "Tarih", 10, align: DataGridViewContentAlignment.MiddleCenter);
+        Kol("tarih", "Tarih", 10, hiz: DataGridViewContentAlignment.MiddleCenter);
         Kol("aracPlaka", "Araç", 12);
-        Kol("gelirMi", "Tip", 9, align: DataGridViewContentAlignment.MiddleCenter);
+        Kol("gelirMi", "Tip", 9, hiz: DataGridViewContentAlignment.MiddleCenter);
         Kol("kategori", "Kategori", 14);
-        Kol("tutar", "Tutar", 11, bicim: "N2", align: DataGridViewContentAlignment.MiddleRight);
+        Kol("tutar", "Tutar", 11, fmt: "N2", hiz: DataGridViewContentAlignment.MiddleRight);
         Kol("aciklama", "Açıklama", 24);
         Kol("hesapAdi", "Hesap", 16);
     }

@@ -14,7 +14,7 @@ public sealed class RentCarAracListForm : BaseListForm<RentCarArac>
     /// <summary>
     /// Table and key column used when undoing a deletion from this list.
     /// </summary>
-    protected override (string tablo, string kolon)? GeriAlHedef => ("RENTCAR_ARAC", "ARACID");
+    protected override (string, string)? GeriAlHedef => ("RENTCAR_ARAC", "ARACID");
 
     protected override void KolonlariKur()
     {

@@ -14,7 +14,7 @@ public sealed class RentCarMusteriListForm : BaseListForm<RentCarMusteri>
 
     protected override string LogKaynak => "RENTCAR_MUSTERI";
     protected override int LogKayitId(RentCarMusteri m) => m.Id;
-    protected override (string Tablo, string KayitIdKolon)? GeriAlHedef => ("RENTCAR_MUSTERI", "MUSTERIID");
+    protected override (string, string)? GeriAlHedef => ("RENTCAR_MUSTERI", "MUSTERIID");
 
     protected override void KolonlariKur()
     {
@@ -25,7 +25,7 @@ public sealed class RentCarMusteriListForm : BaseListForm<RentCarMusteri>
         Kol("telefon", "Telefon", 14);
         Kol("email", "E-Posta", 18);
         Kol("ehliyetNo", "Ehliyet No", 12);
-        Kol("dogumTarihi", "Doğum Tarihi", 12, align: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("dogumTarihi", "Doğum Tarihi", 12, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
     }
 
     protected override IEnumerable<RentCarMusteri> Getir(GridSorgu sorgu)
@@ -75,7 +75,7 @@ public sealed class RentCarMusteriListForm : BaseListForm<RentCarMusteri>
         // Only a session with full authority may delete; others get a warning and nothing changes.
         if (!Auth.Oturum.Yetki.TamYetki) { Mesaj.Goster(this, "Müşteri silme yetkiniz yok.", icon: System.Windows.Forms.MessageBoxIcon.Warning); return; }
         if (Mesaj.Goster(this, $"\"{m.AdSoyad}\" müşterisi silinsin mi?",
-            buttons: System.Windows.Forms.MessageBoxButtons.YesNo, icon: System.Windows.Forms.MessageBoxIcon.Question)
+            botonlar: System.Windows.Forms.MessageBoxButtons.YesNo, icon: System.Windows.Forms.MessageBoxIcon.Question)
             != System.Windows.Forms.DialogResult.Yes) return;
         // The name is passed alongside the ID along with the delete call.
         RentCarMusteriServis.MusteriSil(m.Id, m.AdSoyad);

@@ -281,13 +281,13 @@ public sealed class RentCarRaporForm : Form
             _kFilo.Ayarla($"{o.KiradakiArac}/{o.ToplamArac}", $"Müsait: {o.MusaitArac}");
 
             _gunlukGelir.Ayarla(RentCarRaporServis.GunlukGelir(bas, bit)
-                .Select(x => (x.Gun, x.Tutar)).ToList());
+                .Select(x => (x.gun, x.tutar)).ToList());
 
             // Only the top 15 vehicles are charted, matching the box title. Losses are drawn red
             // and zero or positive profit is drawn green.
             var karlilik = RentCarRaporServis.AracBazliKarlilik(bas, bit, 15);
             _aracKarlilik.Ayarla(karlilik.Select(x =>
-                (x.Etiket, x.NetKar, x.NetKar >= 0 ? Color.FromArgb(5, 150, 105) : Color.FromArgb(239, 68, 68))).ToList(),
+                (x.plaka, x.net, x.net >= 0 ? Color.FromArgb(5, 150, 105) : Color.FromArgb(239, 68, 68))).ToList(),
                 "₺", "N2");
 
             // Geciken kiralamalar

@@ -116,7 +116,7 @@ public sealed class RestoranCariIslemForm : BaseKartForm
         };
         sec.Click += (_, _) => KhesapSec();
         _khesapKutu.Size = new(280, 26);
-        _khesapKutu.PlaceholderText = "Kasa/Banka hesabını seçin…";
+        UiTema.Ipucu(_khesapKutu, "Kasa/Banka hesabını seçin…");
         _khesapAramaPanel.Size = new(280, 26);
         _khesapAramaPanel.Controls.Add(_khesapKutu);
         _khesapAramaPanel.Controls.Add(sec);

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using ElmeMex.Masaustu.DB;
 using ElmeMex.Masaustu.Satis;
 
 namespace ElmeMex.Masaustu.Forms;

@@ -37,13 +37,13 @@ public sealed class RestoranCariListForm : BaseListForm<RestoranCari>
     /// </summary>
     private bool _bakiyeAcik;
 
-    protected override IEnumerable<(string Metin, Action<RestoranCari> Islem)> EkIslemler =>
+    protected override IEnumerable<(string, Action<RestoranCari>)> EkIslemler =>
         new (string, Action<RestoranCari>)[]
         {
             ("İşlem", c => Islem(this, c)),
         };
 
-    protected override IEnumerable<(string Metin, Action<PosButton> Islem)> EkButonlar =>
+    protected override IEnumerable<(string, Action<PosButton>)> EkButonlar =>
         new (string, Action<PosButton>)[]
         {
             ("Bakiye Göster", BakiyeToggle),

@@ -98,7 +98,7 @@ public sealed class RestoranGrupSatisRaporForm : BaseGruplamaliRaporForm<Restora
             Font = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Bold),
             Margin = new Padding(0, 8, 6, 0)
         });
-        _tur.Items.AddRange(RestoranRaporTurSecenekleri.Liste.Select(x => (object)x.Ad).ToArray());
+        _tur.Items.AddRange(RestoranRaporTurSecenekleri.Liste.Select(x => (object)x.Etiket).ToArray());
         // Selects the first option, so the report starts with the first entry of the option list.
         _tur.SelectedIndex = 0;
         _tur.Margin = new Padding(0, 4, 12, 0);
@@ -272,7 +272,7 @@ public sealed class RestoranAcikHesapUrunRaporForm : BaseGruplamaliRaporForm<Aci
             Font = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Bold),
             Margin = new Padding(0, 8, 6, 0)
         });
-        _tur.Items.AddRange(RestoranRaporTurSecenekleri.Liste.Select(x => (object)x.Ad).ToArray());
+        _tur.Items.AddRange(RestoranRaporTurSecenekleri.Liste.Select(x => (object)x.Etiket).ToArray());
         _tur.SelectedIndex = 0;
         _tur.Margin = new Padding(0, 4, 12, 0);
         akis.Controls.Add(_tur);

@@ -61,7 +61,7 @@ public sealed partial class RestoranPosForm : Form
         }
         else
         {
-            _masalar = RestoranTanimServis.Masalar(KayitDurum.Aktif, hepsini: true);
+            _masalar = RestoranTanimServis.Masalar(KayitDurum.Aktif, sanalDahil: true);
             // Passing -1 asks for all departments; otherwise only the active department is read.
             try { (_acikTutarlar, _hesabiYazilanlar) = AdisyonServis.AcikMasaDurumlari(_tumDepmanlar ? -1 : _aktifDepId); }
             catch { _acikTutarlar = new(); _hesabiYazilanlar = new(); }
@@ -76,6 +76,10 @@ public sealed partial class RestoranPosForm : Form
         // Kroki modu — departman seçiliyken plan paneli masalar ve plan nesneleriyle doldurulur.
         if (_masaPlan != null && !_tumDepmanlar)
         {
+            // The plan fills the container itself, so container scrolling is turned off.
+            _masaGrid.Visible = false;
+            _masaPlan.Visible = true;
+            _masaKapPanel.AutoScroll = false;
             List<RestoranPlanNesne> plan;
             // If the plan objects cannot be read, the plan still draws the tables with an empty
             // object list.
@@ -83,6 +87,9 @@ public sealed partial class RestoranPosForm : Form
             _masaPlan.Ayarla(kapsam, plan, _acikTutarlar, _hesabiYazilanlar);
             return;
         }
+        if (_masaPlan != null) _masaPlan.Visible = false;
+        _masaGrid.Visible = true;
+        _masaKapPanel.AutoScroll = true;
         // Buton düzeni SABİT: önce mevcut butonlar masa ID'siyle eşleştirilip (yeni ad/renk/sıra
         // uygulanır), hiç eşleşmeyenler silinir, eksik kalanlar eklenir — flickering (tüm
         // butonları silip yeniden yaratmak) olmaz.

@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using ElmeMex.Masaustu.Data;
 using ElmeMex.Masaustu.Satis;
-using ElmeMex.Masaustu.Ui;
 
 namespace ElmeMex.Masaustu.Forms;
 

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using ElmeMex.Masaustu.Common;
 using ElmeMex.Masaustu.Data;
-using ElmeMex.Masaustu.Lisans;
 using ElmeMex.Masaustu.Satis;
 using Syncfusion.WinForms.DataGrid;
 
@@ -141,7 +140,7 @@ public sealed partial class RestoranPosForm : Form
                 {
                     split.Panel1MinSize = 480;
                     split.Panel2MinSize = 360;
-                    double oran = Math.Clamp(Ayarlar.Cift("restoran_split_oran", 0.55), 0.30, 0.80);
+                    double oran = Models.UrunSeti.Oran;
                     // The saved ratio is clamped to 0.30–0.80, and the pixel distance is clamped
                     // again so both panels keep their minimum width; e.g. width 1200 at 0.55 gives
                     // 660.
@@ -175,7 +174,7 @@ public sealed partial class RestoranPosForm : Form
                 kullaniciTasiyor = false;
                 // Stored as a ratio of the width rather than pixels, so it carries over to other
                 // window sizes, within the same 0.30–0.80 range used when reading it.
-                Ayarlar.Yaz("restoran_split_oran", Math.Clamp((double)split.SplitterDistance / split.Width, 0.30, 0.80));
+                Models.UrunSeti.OranYatayTanimi(split.SplitterDistance, split.Width);
             }
         }
 

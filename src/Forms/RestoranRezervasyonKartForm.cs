@@ -40,7 +40,7 @@ public sealed class RestoranRezervasyonKartForm : Form
     public RestoranRezervasyonKartForm(RestoranRezervasyon? rez, DateTime? baslangic = null, int? masaId = null)
     {
         _departmanlar = RestoranTanimServis.DepartmanlarSecim();
-        _masalar = RestoranTanimServis.Masalar();
+        _masalar = RestoranTanimServis.Masalar(KayitDurum.Aktif);
 
         if (rez != null)
         {

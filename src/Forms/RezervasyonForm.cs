@@ -1,6 +1,5 @@
 using ElmeMex.Masaustu.Common;
 using ElmeMex.Masaustu.HaliSaha;
-using ElmeMex.Masaustu.Masalar;
 using ElmeMex.Masaustu.Satis;
 
 namespace ElmeMex.Masaustu.Forms;
@@ -185,7 +184,7 @@ public sealed class RezervasyonKartForm : BaseKartForm
             BlokajGorunumGuncelle();
             if (_r.Durum == RezervasyonDurum.Arizali)
                 DurumYaz("Bu bir arıza/bakım blokajı kaydı.");
-            else if (_r.Durum != RezervasyonDurum.Beklemede)
+            else if (_r.Durum != RezervasyonDurum.Rezerve)
                 DurumYaz("Bu rezervasyon " + (_r.Durum == RezervasyonDurum.Oynaniyor ? "oynanıyor" : "kapandı") +
                     " durumunda — yalnız bilgi alanları değiştirilebilir.");
         }
@@ -310,7 +309,7 @@ public sealed class RezervasyonKartForm : BaseKartForm
             MusteriAdi = _musteriAdi.Text.Trim(), MusteriTel = _musteriTel.Text.Trim(),
             Aciklama = _aciklama.Text.Trim(),
             Durum = _blokajMi.Checked ? RezervasyonDurum.Arizali :
-                (_r?.Durum == RezervasyonDurum.Oynaniyor ? RezervasyonDurum.Oynaniyor : RezervasyonDurum.Beklemede),
+                (_r?.Durum == RezervasyonDurum.Oynaniyor ? RezervasyonDurum.Oynaniyor : RezervasyonDurum.Rezerve),
         };
         // The account is resolved only after every field check has passed, so the prompt and any
         // new account appear only for a booking that is otherwise valid. A refused or failed

@@ -72,7 +72,7 @@ public sealed class SahaAboneKartForm : BaseKartForm
 
         Panel cariSatiri = new() { Size = new Size(400, 30) };
         _cariGoster.ReadOnly = true;
-        _cariGoster.PlaceholderText = "Cari seçilmedi…";
+        UiTema.Ipucu(_cariGoster, "Cari seçilmedi…");
         _cariGoster.Location = new Point(0, 2);
         PosButton cariSecBtn = new()
         {

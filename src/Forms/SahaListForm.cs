@@ -16,7 +16,7 @@ public sealed class SahaListForm : BaseListForm<SahaTanim>
     protected override int LogKayitId(SahaTanim s) => s.Id;
 
     // NKB-BULUT-01.1: pasif → aktif geri al.
-    protected override (string tablo, string idKolon)? GeriAlHedef
+    protected override (string, string)? GeriAlHedef
         => ("SAHA", "SAHAID");
 
     /// <summary>

@@ -86,6 +86,7 @@ namespace ElmeMex.Masaustu.Forms
             _stokGrupAra.Font = new Font("Segoe UI", K(11f, 9.5f));
             _stokGrupAra.BorderStyle = BorderStyle.FixedSingle;
             _stokGrupAra.Visible = _stokGrupModu;
+            UiTema.Ipucu(_stokGrupAra, "Ürün ara (ad / barkod)…");
             _stokGrupAra.TextChanged += (_, _) =>
             {
                 // Restarting the timer on every keystroke debounces the search. The query runs
@@ -131,7 +132,7 @@ namespace ElmeMex.Masaustu.Forms
                 Size = new Size(96, 22), Margin = new Padding(1, 3, 8, 0), Yaricap = 11,
                 Font = new Font("Segoe UI", 8.5f, FontStyle.Bold)
             };
-            _tusFiyatBtn.Click += (_, _) => { _tusFiyatModu = !_tusFiyatModu; FiyatModuUygula(); _barkod.Focus(); };
+            _tusFiyatBtn.Click += (_, _) => TusFiyatToggle();
             ctrl.Controls.Add(_tusFiyatBtn);
             PosButton yonetim = new PosButton
             {
@@ -498,6 +499,28 @@ namespace ElmeMex.Masaustu.Forms
             // shows the real product count.
             int pages = Math.Max(1, (int)Math.Ceiling((double)_tusSlotlar.Count / perPage));
             _tusSayfaLbl.Text = $"{_tusSayfa + 1}/{pages}   ·   {_tusStoklar.Count} ürün";
+        }
+
+        /// <summary>Izgara boyut şeridinin küçük −/+ tuşu.</summary>
+        private PosButton Kucuk(string metin, Action tik)
+        {
+            PosButton b = new PosButton
+            {
+                Text = metin, Renk = UiTema.GriButon, UstMetin = UiTema.Metin,
+                Size = new Size(26, 22), Margin = new Padding(1, 3, 1, 0), Yaricap = 11,
+                Font = new Font("Segoe UI", 9f, FontStyle.Bold)
+            };
+            b.Click += (_, _) => { tik(); _barkod.Focus(); };
+            return b;
+        }
+
+        /// <summary>Sonraki TUS sayfası; son sayfadaysa yerinde kalır.</summary>
+        private void TusGridDoldurSonraki()
+        {
+            int perPage = _tusCols * _tusRows;
+            if ((_tusSayfa + 1) * perPage >= _tusSlotlar.Count) return;
+            _tusSayfa++;
+            TusGridDoldur();
         }
 
         private void TusYonetimAc()

@@ -305,7 +305,7 @@ public sealed partial class SatisForm
             if (Interlocked.Exchange(ref _teraziUiBekliyor, 1) == 1) return;   // zaten bekleyen UI işi var — sonuncusu kazansın
             // The flag is cleared before the handler runs, so a reading arriving during the UI
             // update schedules a fresh invoke rather than being dropped.
-            try { BeginInvoke(new Action(() => { Interlocked.Exchange(ref _teraziUiBekliyor, 0); OnTeraziAnaform(_teraziSonOkuma); })); }
+            try { BeginInvoke(new Action(() => { Interlocked.Exchange(ref _teraziUiBekliyor, 0); OnTeraziAnaform(_teraziSonOkuma.GetValueOrDefault()); })); }
             catch { Interlocked.Exchange(ref _teraziUiBekliyor, 0); }
             return;
         }

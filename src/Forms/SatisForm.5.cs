@@ -20,7 +20,7 @@ namespace ElmeMex.Masaustu.Forms
             var (netT, indT, indO) = FisIndHesapla();
             _toplam.Guncelle(_sepet.Count, _sepet.Sum(x => x.Miktar), brut,
                              netT, indO > 0, _kurlar);
-            FisStripGuncelle(indO, indT);
+            FisStripGuncelle(indT, indO);
             // The customer display is optional and is updated only when present.
             _musteri?.SepetGoster(_sepet, brut, netT, _kurlar);
         }

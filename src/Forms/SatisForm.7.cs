@@ -128,6 +128,28 @@ public sealed partial class SatisForm : Form
             EskiFiyatlariGeriYukle();
     }
 
+    /// <summary>Ödemede seçilen cari maliyetli veresiye hesabıysa (GSFIYAT) sepet satırları stok
+    /// maliyetiyle fiyatlanır; değilse sepete dokunulmaz ve false döner.</summary>
+    private bool CariKademesiniUygula(int cariId)
+    {
+        if (cariId <= 0 || _sepet.Count == 0 || !CariServis.MaliyetliHesap(cariId))
+            return false;
+        var maliyetler = StokFiyatServis.Maliyetler(_sepet.Select(s => s.StokId));
+        foreach (var s in _sepet)
+            if (maliyetler.TryGetValue(s.StokId, out var m) && m > 0m)
+                s.BirimFiyat = m;
+        SepetYenile();
+        return true;
+    }
+
+    /// <summary>Cari fiyatından önceki birim fiyatları satır sırasıyla geri yazar.</summary>
+    private void FiyatlariGeriYukle(List<decimal> fiyatlar)
+    {
+        for (int i = 0; i < _sepet.Count && i < fiyatlar.Count; i++)
+            _sepet[i].BirimFiyat = fiyatlar[i];
+        SepetYenile();
+    }
+
     // ── ÖKC gönderimi AÇIK/KAPALI. Kapalıyken nakit satışlar yazarkasaya
     //    gönderilmez; DB kaydı yine yapılır. Oturum boyunca geçerlidir.
     private void EcrGonderToggle()
@@ -207,7 +229,7 @@ public sealed partial class SatisForm : Form
         IReadOnlyList<SatisOdemeRow> kalemler, bool yazdir, int cariid = 0,
         decimal? alinanNakit = null, decimal? paraUstu = null, int ogrenciCariId = 0)
     {
-        var (_, fisInd, fisIndTutar) = FisIndHesapla();
+        var (_, fisIndTutar, fisInd) = FisIndHesapla();
         decimal brut = _sepet.Sum(x => x.Brut);
         bool iade = net <= 0m;
         uint okcFisNo = 0;

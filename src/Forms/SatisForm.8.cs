@@ -407,7 +407,7 @@ public sealed partial class SatisForm : Form
         if (Visible) _barkod.Focus();
     }
 
-    private void AramaKolonEkle(string ad, string bas, int w, DataGridViewContentAlignment hiz, string? fmt = null)
+    private void Eb(string ad, string bas, int w, DataGridViewContentAlignment hiz, string? fmt = null)
     {
         var c = new DataGridViewTextBoxColumn
         {

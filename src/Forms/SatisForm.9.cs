@@ -1,5 +1,4 @@
 using ElmeMex.Masaustu.Satis;
-using ElmeMex.Masaustu.Veri;
 
 namespace ElmeMex.Masaustu.Forms;
 

@@ -102,7 +102,7 @@ public sealed partial class SatisForm : Form
 
     // ---- Stok grup modu ----
     private readonly bool _stokGrupModu;
-    private readonly TextBox _stokGrupAra = new() { PlaceholderText = "Ürün ara (ad / barkod)…" };
+    private readonly TextBox _stokGrupAra = new();
     private readonly System.Windows.Forms.Timer _stokGrupAraBekle = new() { Interval = 400 };
     private int _duzeltId;
     private MusteriEkranForm? _musteri;

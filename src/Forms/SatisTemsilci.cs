@@ -24,7 +24,7 @@ public sealed class SatisTemsilciListForm : BaseListForm<SatisTemsilci>
     /// Undo targets the SATISTEMSILCI source keyed by SATISTEMSILCIID; both names must match the
     /// stored record.
     /// </summary>
-    protected override (string Kaynak, string Pk)? GeriAlHedef => ("SATISTEMSILCI", "SATISTEMSILCIID");
+    protected override (string, string)? GeriAlHedef => ("SATISTEMSILCI", "SATISTEMSILCIID");
 
     protected override void KolonlariKur()
     {

@@ -20,13 +20,13 @@ public sealed class SayacListForm : BaseListForm<SayacKayit>
     /// Names the table and key column so a delete on this screen can be undone against SAYACLAR by
     /// SAYACLARID.
     /// </summary>
-    protected override (string Tablo, string Anahtar)? GeriAlHedef => ("SAYACLAR", "SAYACLARID");
+    protected override (string, string)? GeriAlHedef => ("SAYACLAR", "SAYACLARID");
 
     protected override void KolonlariKur()
     {
-        Kol("tablo", "Sayaç Anahtarı (TABLENAME)", 40, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
-        Kol("sube", "Şube No", 12, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
-        Kol("sira", "Sıra No", 12, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight);
+        Kol("tablo", "Sayaç Anahtarı (TABLENAME)", 40, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
+        Kol("sube", "Şube No", 12, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("sira", "Sıra No", 12, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleRight);
     }
 
     protected override System.Collections.Generic.IEnumerable<SayacKayit> Getir(GridSorgu sorgu)

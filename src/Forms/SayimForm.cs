@@ -38,7 +38,6 @@ public sealed class SayimForm : Form
         Font = new Font("Segoe UI", 16f, FontStyle.Bold),
         Width = 300,
         BorderStyle = BorderStyle.FixedSingle,
-        PlaceholderText = "Barkod okutun…"
     };
 
     private readonly Label _urun = new()
@@ -109,6 +108,7 @@ public sealed class SayimForm : Form
 
     public SayimForm()
     {
+        UiTema.Ipucu(_barkod, "Barkod okutun…");
         Text = "CyvoDor — Stok Sayımı";
         WindowState = FormWindowState.Maximized;
         MinimumSize = new Size(1000, 600);

@@ -48,9 +48,9 @@ public sealed class ServisAcikRaporForm : BaseListForm<ServisRaporForm>
     {
         Kol("formno",  "Form No",     6, DataGridViewContentAlignment.MiddleCenter);
         Kol("tarih",   "Kabul",       7, DataGridViewContentAlignment.MiddleCenter);
-        Kol("bekle",   "Bekleyen Gün", 6, DataGridViewContentAlignment.MiddleRight, format: "N0");
+        Kol("bekle",   "Bekleyen Gün", 6, DataGridViewContentAlignment.MiddleRight, fmt: "N0");
         Kol("plan",    "Planlanan",   7, DataGridViewContentAlignment.MiddleCenter);
-        Kol("gecik",   "Gecikme Gün", 6, DataGridViewContentAlignment.MiddleRight, format: "N0");
+        Kol("gecik",   "Gecikme Gün", 6, DataGridViewContentAlignment.MiddleRight, fmt: "N0");
         Kol("durum",   "Durum",       10);
         Kol("kodu",    "Cari Kodu",   7, DataGridViewContentAlignment.MiddleLeft, null, null, true);
         Kol("unvan",   "Müşteri",     16);
@@ -60,7 +60,7 @@ public sealed class ServisAcikRaporForm : BaseListForm<ServisRaporForm>
         Kol("seri",    "Seri No",     8, DataGridViewContentAlignment.MiddleLeft, null, null, true);
         Kol("ariza",   "Arıza",       16);
         Kol("gorevli", "Görevli",     9);
-        Kol("tutar",   "Tutar",       7, DataGridViewContentAlignment.MiddleRight, format: "N2");
+        Kol("tutar",   "Tutar",       7, DataGridViewContentAlignment.MiddleRight, fmt: "N2");
     }
 
     protected override IEnumerable<ServisRaporForm> Getir(GridSorgu sorgu)

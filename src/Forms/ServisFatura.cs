@@ -60,7 +60,7 @@ internal static class ServisFatura
         };
         string uyari = $"Servis Formu No {f.FormNo}'dan aktarıldı — {stoklu.Count} satır."
             + (stoksuz > 0 ? $" ({stoksuz} stoksuz işçilik satırı aktarılamadı — gerekirse elle ekleyin.)" : "");
-        using var frm = new FaturaKartForm(satis: true, hazir: new HazirFaturaKaynak(baslik, kalemler, uyari));
+        using var frm = new FaturaKartForm(satis: true, hazirKaynak: new HazirFaturaKaynak(baslik, kalemler, uyari));
         // Cancelling, or closing the dialog without a saved invoice id, leaves the form unlinked.
         if (frm.ShowDialog(sahip) != DialogResult.OK || frm.SonFatId <= 0) return false;
         // The link is written to storage before the in-memory form is updated, so the shown state

@@ -157,7 +157,7 @@ public sealed class ServisForm : Form
             catch (Exception oce) { Mesaj.Goster(this, "Eşleştirme aracı başlatılamadı:\n" + oce.Message, "CyvoDor", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         };
         akis.Controls.Add(btnCihaz);
-        Ekle("📋", "Sürüm Notları", $"v{AppBuildInfo.CurrentVersion} — yenilikler", Color.FromArgb(13, 148, 136),
+        Ekle("📋", "Sürüm Notları", $"v{Common.Surum.No} — yenilikler", Color.FromArgb(13, 148, 136),
              () => new SurumNotlariForm());
         // Sürüm yayınlama (yalnız FirmaId=1) / firma istemcisi güncelleme
         bool novaMiS = ElmeMex.Masaustu.Auth.Oturum.Kullanici?.FirmaId == 1;
@@ -190,6 +190,10 @@ public sealed class ServisForm : Form
             };
             akis.Controls.Add(btnGun);
         }
+        // Bayi yönetimi yalnız bayi yetkili (ana ya da alt bayi) firmalara
+        if (BayiServis.Durum.BayiYetkili)
+            SekmeEkle("🏢", "Bayi Yönetimi", "Firmalar, lisanslar, ödemeler", Color.FromArgb(79, 70, 229),
+                      "bayiyonetimi", () => new BayiFirmaListForm());
         MenuTile btnGeri = new("↩", "Geri Dön", "", Color.FromArgb(100, 116, 139));
         btnGeri.Click += (_, _) => Close();
         akis.Controls.Add(btnGeri);

@@ -257,8 +257,8 @@ public sealed class ServisFormKartForm : BaseKartForm
             AutoSize = true, ForeColor = UiTema.MetinSoluk, Font = new Font("Segoe UI", 9f),
             Margin = new Padding(4, 6, 0, 0) }, 0, 2);
         var kisi = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = UiTema.Panel };
-        _teslimEden.PlaceholderText = "teslim eden";
-        _teslimAlan.PlaceholderText = "teslim alan";
+        UiTema.Ipucu(_teslimEden, "teslim eden");
+        UiTema.Ipucu(_teslimAlan, "teslim alan");
         kisi.Controls.Add(_teslimEden);
         kisi.Controls.Add(_teslimAlan);
         tablo.Controls.Add(kisi, 0, 3);

@@ -42,10 +42,10 @@ public sealed class ServisFormListForm : BaseListForm<ServisFormKayit>
     protected override bool CogaltVar => true;
     protected override string LogKaynak => "SERVISFORM";
     protected override int LogKayitId(ServisFormKayit f) => f.Id;
-    protected override (string Tablo, string KimlikKolon)? GeriAlHedef => ("SERVISFORM", "SERVISFORMID");
+    protected override (string, string)? GeriAlHedef => ("SERVISFORM", "SERVISFORMID");
 
     /// <summary>Seçili kayıtlar için ek işler: durum değiştir, fatura kes, onayla / kaldır.</summary>
-    protected override IEnumerable<(string Ad, Action<PosButton> Tikla)>? EkButonlar => new (string, Action<PosButton>)[]
+    protected override IEnumerable<(string, Action<PosButton>)>? EkButonlar => new (string, Action<PosButton>)[]
     {
         ("Durum Değiştir", b => DurumMenusu(b)),
         ("Fatura Kes", _ => FaturaKes()),
@@ -131,20 +131,20 @@ public sealed class ServisFormListForm : BaseListForm<ServisFormKayit>
 
     protected override void KolonlariKur()
     {
-        Kol("tarih", "Tarih", FillWeight: 8, Align: DataGridViewContentAlignment.MiddleCenter);
-        Kol("no", "Form No", FillWeight: 6, Align: DataGridViewContentAlignment.MiddleCenter);
-        Kol("durum", "Servis Durumu", FillWeight: 11);
-        Kol("onay", "Onay", FillWeight: 6, Align: DataGridViewContentAlignment.MiddleCenter);
-        Kol("unvan", "Müşteri", FillWeight: 18);
-        Kol("tel", "Cep Tel", FillWeight: 9);
-        Kol("cihaz", "Marka / Model", FillWeight: 14);
-        Kol("seri", "Seri No / Plaka", FillWeight: 10);
-        Kol("ariza", "Müşteri Talebi", FillWeight: 18);
-        Kol("gorevli", "Teknisyen", FillWeight: 9);
-        Kol("plan", "Planlama", FillWeight: 8, Align: DataGridViewContentAlignment.MiddleCenter);
-        Kol("net", "Net Toplam", FillWeight: 9, Align: DataGridViewContentAlignment.MiddleRight, bicim: "N2");
-        Kol("fatura", "Fatura", FillWeight: 8);
-        Kol("ekleyen", "Ekleyen", FillWeight: 8);
+        Kol("tarih", "Tarih", agirlik: 8, hiz: DataGridViewContentAlignment.MiddleCenter);
+        Kol("no", "Form No", agirlik: 6, hiz: DataGridViewContentAlignment.MiddleCenter);
+        Kol("durum", "Servis Durumu", agirlik: 11);
+        Kol("onay", "Onay", agirlik: 6, hiz: DataGridViewContentAlignment.MiddleCenter);
+        Kol("unvan", "Müşteri", agirlik: 18);
+        Kol("tel", "Cep Tel", agirlik: 9);
+        Kol("cihaz", "Marka / Model", agirlik: 14);
+        Kol("seri", "Seri No / Plaka", agirlik: 10);
+        Kol("ariza", "Müşteri Talebi", agirlik: 18);
+        Kol("gorevli", "Teknisyen", agirlik: 9);
+        Kol("plan", "Planlama", agirlik: 8, hiz: DataGridViewContentAlignment.MiddleCenter);
+        Kol("net", "Net Toplam", agirlik: 9, hiz: DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+        Kol("fatura", "Fatura", agirlik: 8);
+        Kol("ekleyen", "Ekleyen", agirlik: 8);
     }
 
     protected override IEnumerable<ServisFormKayit> Getir(GridSorgu sorgu)

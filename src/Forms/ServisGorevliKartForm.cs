@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
 using ElmeMex.Masaustu.Common;
-using ElmeMex.Masaustu.Forms.ServisTarih;
 using ElmeMex.Masaustu.TeknikServis;
 
 namespace ElmeMex.Masaustu.Forms;

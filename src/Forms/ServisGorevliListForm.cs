@@ -1,6 +1,5 @@
 using System.Windows.Forms;
 using ElmeMex.Masaustu.Common;
-using ElmeMex.Masaustu.Forms.ServisTarih;
 using ElmeMex.Masaustu.TeknikServis;
 
 namespace ElmeMex.Masaustu.Forms;
@@ -14,7 +13,7 @@ public sealed class ServisGorevliListForm : BaseListForm<ServisGorevli>
     protected override bool SilVar => true;
     protected override string? LogKaynak => "SERVISGOREVLI";
     protected override int LogKayitId(ServisGorevli g) => g.Id;
-    protected override (string tablo, string kolon)? GeriAlHedef => ("SERVISGOREVLI", "SERVISGOREVLIID");
+    protected override (string, string)? GeriAlHedef => ("SERVISGOREVLI", "SERVISGOREVLIID");
 
     protected override void KolonlariKur()
     {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using ElmeMex.Masaustu.TeknikServis;
+using ElmeMex.Masaustu.Common;
 
 namespace ElmeMex.Masaustu.Forms;
 

@@ -190,7 +190,7 @@ public sealed class SiparisKartForm : BaseKartForm
         // the grid's key handling right after EndEdit. Changing CurrentCell during that handling
         // can conflict with the edit that is still closing. The row index is captured beforehand
         // and checked again, since the row may have been removed by the time the delegate runs.
-        BeginInvoke(delegate
+        BeginInvoke((Action)delegate
         {
             if (ri < 0 || ri >= _grid.Rows.Count) return;
             if (idx >= 0 && idx < sira.Length - 1)
@@ -215,7 +215,7 @@ public sealed class SiparisKartForm : BaseKartForm
         if (ri < 0 || ri >= _grid.Rows.Count || _grid.Rows[ri].IsNewRow) return false;
         if (ri + 1 >= _grid.Rows.Count) return false;
         _grid.EndEdit();   // CommitEdit -> hesaplar; sonra bir alttaki satırın barkodu
-        BeginInvoke(delegate
+        BeginInvoke((Action)delegate
         {
             if (ri + 1 < _grid.Rows.Count)
                 _grid.CurrentCell = _grid.Rows[ri + 1].Cells["barkod"];
@@ -301,7 +301,7 @@ public sealed class SiparisKartForm : BaseKartForm
         // Fiyat doluysa imleç miktara, değilse fiyata gider.
         var hedef = k.BFiyat > 0 ? "miktar" : "fiyat";
         var ri = row.Index;
-        BeginInvoke(delegate
+        BeginInvoke((Action)delegate
         {
             if (ri >= 0 && ri < _grid.Rows.Count) _grid.CurrentCell = _grid.Rows[ri].Cells[hedef];
         });

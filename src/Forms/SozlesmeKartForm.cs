@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using ElmeMex.Masaustu.Forms;
 using ElmeMex.Masaustu.Satis;
 using ElmeMex.Masaustu.TeknikServis;
-using ElmeMex.Masaustu.Veritabani;
 
 namespace ElmeMex.Masaustu.Forms;
 
@@ -103,7 +102,7 @@ public sealed class SozlesmeKartForm : BaseKartForm
             int s = sira;
             kt.Cursor = Cursors.Hand;
             kt.TabStop = true;
-            kt.PlaceholderText = "tıklayıp seçin";
+            UiTema.Ipucu(kt, "tıklayıp seçin");
             kt.Click += (_, _) => KarsiSec(s);
             kt.KeyDown += (_, e) =>
             {
@@ -150,14 +149,14 @@ public sealed class SozlesmeKartForm : BaseKartForm
         _grid.DefaultCellStyle.BackColor = Color.White;
         _grid.DefaultCellStyle.SelectionBackColor = Color.FromArgb(37, 99, 235);
         _grid.DefaultCellStyle.SelectionForeColor = Color.White;
-        UretimUi.Kol(_grid, "tarih", "Fatura Tarihi", 10, false);
-        UretimUi.Kol(_grid, "donem", "Dönem", 7, true);
+        UretimUi.Kol(_grid, "tarih", "Fatura Tarihi", 10, false, DataGridViewContentAlignment.MiddleLeft);
+        UretimUi.Kol(_grid, "donem", "Dönem", 7, true, DataGridViewContentAlignment.MiddleLeft);
         UretimUi.Kol(_grid, "yaz", "Yazılım", 9, false, DataGridViewContentAlignment.MiddleRight);
         UretimUi.Kol(_grid, "don", "Donanım", 9, false, DataGridViewContentAlignment.MiddleRight);
         UretimUi.Kol(_grid, "dig", "Diğer", 9, false, DataGridViewContentAlignment.MiddleRight);
         UretimUi.Kol(_grid, "toplam", "Toplam", 9, true, DataGridViewContentAlignment.MiddleRight, "N2");
         UretimUi.Kol(_grid, "acik", "Fatura Açıklaması", 24, false, DataGridViewContentAlignment.MiddleLeft);
-        UretimUi.Kol(_grid, "fatura", "Fatura", 9, true);
+        UretimUi.Kol(_grid, "fatura", "Fatura", 9, true, DataGridViewContentAlignment.MiddleLeft);
         _grid.Dock = DockStyle.Fill;
         _grid.CellBeginEdit += (_, e) =>
         {

@@ -1,4 +1,5 @@
 using ElmeMex.Masaustu.TeknikServis;
+using Align = System.Windows.Forms.DataGridViewContentAlignment;
 
 namespace ElmeMex.Masaustu.Forms;
 
@@ -16,7 +17,7 @@ public sealed class SozlesmeListForm : BaseListForm<Sozlesme>
     /// <summary>
     /// Undo of a deletion targets this table and key column.
     /// </summary>
-    protected override (string tablo, string id)? GeriAlHedef => ("SOZLESME", "SOZLESMEID");
+    protected override (string, string)? GeriAlHedef => ("SOZLESME", "SOZLESMEID");
 
     protected override void KolonlariKur()
     {

@@ -42,9 +42,9 @@ namespace ElmeMex.Masaustu.Forms {
         protected override Control Govde() {
             Panel koku = new() { Dock = DockStyle.Fill, BackColor = UiTema.Panel };
             GroupBox musteri = EmlakUi.Grup("Müşteri Bilgileri", 12, 8, 736, 216);
-            EmlakUi.Alan(musteri, "Satış Tarihi", 12, _tarih, 120);
-            EmlakUi.Alan(musteri, "Satış Saati", 300, _saat, 400);
-            EmlakUi.Alan(musteri, "Kişi Sayısı", 560, _kisi, 660);
+            EmlakUi.Alan(musteri, "Satış Tarihi", 12, _tarih, 120, 26);
+            EmlakUi.Alan(musteri, "Satış Saati", 300, _saat, 400, 26);
+            EmlakUi.Alan(musteri, "Kişi Sayısı", 560, _kisi, 660, 26);
             EmlakUi.Alan(musteri, "Misafir Oda No", 12, _oda, 120, 60);
             EmlakUi.Alan(musteri, "Ad Soyad", 300, _misafir, 400, 60);
             EmlakUi.Alan(musteri, "Telefon", 12, _tel, 120, 94);

@@ -33,17 +33,17 @@ namespace ElmeMex.Masaustu.Forms
 
         protected override void KolonlariKur()
         {
-            Kol("tarih", "Tarih", 8, DataGridViewContentAlignment.MiddleCenter, izgaraSec: false);
-            Kol("fis", "Fiş No", 6, DataGridViewContentAlignment.MiddleRight, format: "0");
+            Kol("tarih", "Tarih", 8, DataGridViewContentAlignment.MiddleCenter, varsayilanGizli: false);
+            Kol("fis", "Fiş No", 6, DataGridViewContentAlignment.MiddleRight, fmt: "0");
             Kol("oda", "Oda", 5, DataGridViewContentAlignment.MiddleLeft); Kol("misafir", "Misafir", 13, DataGridViewContentAlignment.MiddleLeft);
-            Kol("mekan", "Mekan", 9, DataGridViewContentAlignment.MiddleLeft, izgaraSec: true);
+            Kol("mekan", "Mekan", 9, DataGridViewContentAlignment.MiddleLeft, varsayilanGizli: true);
             Kol("paket", "Paket", 10, DataGridViewContentAlignment.MiddleLeft); Kol("hizmet", "Hizmet", 14, DataGridViewContentAlignment.MiddleLeft);
             Kol("gorevli", "Görevli", 11, DataGridViewContentAlignment.MiddleLeft); Kol("satisci", "Satışçı", 11, DataGridViewContentAlignment.MiddleLeft);
-            Kol("sure", "Süre", 5, DataGridViewContentAlignment.MiddleRight, format: "0"); Kol("fiyat", "Birim Fiyat", 8, DataGridViewContentAlignment.MiddleRight, format: "N2");
-            Kol("ind", "İnd %", 5, DataGridViewContentAlignment.MiddleRight, format: "N2"); Kol("net", "Net", 8, DataGridViewContentAlignment.MiddleRight, format: "N2");
-            Kol("dvz", "Dvz", 4, DataGridViewContentAlignment.MiddleCenter); Kol("kur", "Kur", 6, DataGridViewContentAlignment.MiddleRight, format: "N4", izgaraSec: true);
-            Kol("nettl", "Net TL", 9, DataGridViewContentAlignment.MiddleRight, format: "N2"); Kol("gprim", "Görevli Prim TL", 8, DataGridViewContentAlignment.MiddleRight, format: "N2");
-            Kol("sprim", "Satışçı Prim TL", 8, DataGridViewContentAlignment.MiddleRight, format: "N2"); Kol("durum", "Durum", 6, DataGridViewContentAlignment.MiddleCenter);
+            Kol("sure", "Süre", 5, DataGridViewContentAlignment.MiddleRight, fmt: "0"); Kol("fiyat", "Birim Fiyat", 8, DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+            Kol("ind", "İnd %", 5, DataGridViewContentAlignment.MiddleRight, fmt: "N2"); Kol("net", "Net", 8, DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+            Kol("dvz", "Dvz", 4, DataGridViewContentAlignment.MiddleCenter); Kol("kur", "Kur", 6, DataGridViewContentAlignment.MiddleRight, fmt: "N4", varsayilanGizli: true);
+            Kol("nettl", "Net TL", 9, DataGridViewContentAlignment.MiddleRight, fmt: "N2"); Kol("gprim", "Görevli Prim TL", 8, DataGridViewContentAlignment.MiddleRight, fmt: "N2");
+            Kol("sprim", "Satışçı Prim TL", 8, DataGridViewContentAlignment.MiddleRight, fmt: "N2"); Kol("durum", "Durum", 6, DataGridViewContentAlignment.MiddleCenter);
         }
 
         /// <summary>

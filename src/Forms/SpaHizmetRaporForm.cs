@@ -24,10 +24,10 @@ namespace ElmeMex.Masaustu.Forms
         }
         protected override void KolonlariKur()
         {
-            Kol("rol", "Rol", 8, DataGridViewContentAlignment.MiddleCenter, izgaraSec: false);
+            Kol("rol", "Rol", 8, DataGridViewContentAlignment.MiddleCenter, varsayilanGizli: false);
             Kol("pers", "Personel", 18, DataGridViewContentAlignment.MiddleLeft); Kol("hizmet", "Hizmet", 22, DataGridViewContentAlignment.MiddleLeft);
-            Kol("adet", "İşlem", 6, DataGridViewContentAlignment.MiddleRight, format: "0"); Kol("sure", "Süre (dk)", 7, DataGridViewContentAlignment.MiddleRight, format: "0");
-            Kol("net", "Tutar", 9, DataGridViewContentAlignment.MiddleRight, format: "N2"); Kol("dvz", "Dvz", 5, DataGridViewContentAlignment.MiddleCenter); Kol("nettl", "Tutar TL", 10, DataGridViewContentAlignment.MiddleRight, format: "N2"); Kol("prim", "Prim TL", 9, DataGridViewContentAlignment.MiddleRight, format: "N2");
+            Kol("adet", "İşlem", 6, DataGridViewContentAlignment.MiddleRight, fmt: "0"); Kol("sure", "Süre (dk)", 7, DataGridViewContentAlignment.MiddleRight, fmt: "0");
+            Kol("net", "Tutar", 9, DataGridViewContentAlignment.MiddleRight, fmt: "N2"); Kol("dvz", "Dvz", 5, DataGridViewContentAlignment.MiddleCenter); Kol("nettl", "Tutar TL", 10, DataGridViewContentAlignment.MiddleRight, fmt: "N2"); Kol("prim", "Prim TL", 9, DataGridViewContentAlignment.MiddleRight, fmt: "N2");
         }
         protected override IEnumerable<SpaHizmetRaporSatir> Getir(GridSorgu sorgu)
         {

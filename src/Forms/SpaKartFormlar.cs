@@ -18,9 +18,9 @@ public sealed class SpaIslemForm : BaseKartForm
     private readonly DateTimePicker _st = EmlakUi.TarihKutu();
     private readonly DateTimePicker _bas = ZamanKutu();
     private readonly DateTimePicker _bit = ZamanKutu();
-    private readonly TextBox _hizmet = UretimUi.Kutu(390, salt: true);
+    private readonly TextBox _hizmet = UretimUi.Kutu(390, saltOkunur: true);
     private readonly TextBox _ack = UretimUi.Kutu(470);
-    private readonly TextBox _fiyat = UretimUi.Kutu(110), _kur = UretimUi.Kutu(90), _ind = UretimUi.Kutu(60), _net = UretimUi.Kutu(100, salt: true);
+    private readonly TextBox _fiyat = UretimUi.Kutu(110), _kur = UretimUi.Kutu(90), _ind = UretimUi.Kutu(60), _net = UretimUi.Kutu(100, saltOkunur: true);
     private readonly PosButton _hizmetSec = new() { Text = "…", Size = new Size(70, 26), TabStop = false };
     private readonly ComboBox _gorevli = UretimUi.Combo(470), _mekan = UretimUi.Combo(220), _dvz = SpaUi.DovizCombo(80);
     private readonly PosButton _belge = new() { Text = "Belgeler / Resim (Drive)", Renk = Color.FromArgb(8, 145, 178), RenkAlt = Color.FromArgb(14, 116, 144), Size = new Size(220, 34) };
@@ -67,7 +67,7 @@ public sealed class SpaIslemForm : BaseKartForm
         };
         // Changing the currency overwrites the rate box with the rate looked up from the passed
         // rate table, replacing any rate typed by hand.
-        _dvz.TextChanged += (_, _) => { _kur.Text = SpaServis.Kur(_kurlar, _dvz.Text).ToString("0.####", TR); NetYaz(); };
+        _dvz.TextChanged += (_, _) => { _kur.Text = SpaServis.Kur(_kurlar, _dvz.Text).ToString("0.####", Tr); NetYaz(); };
         _fiyat.TextChanged += (_, _) => NetYaz();
         _ind.TextChanged += (_, _) => NetYaz();
         // Documents are attached under the "AJANDA" key using the treatment id.
@@ -81,7 +81,7 @@ public sealed class SpaIslemForm : BaseKartForm
         var i = EmlakUi.Sayi(_ind);
         // Net price is price times (100 − discount) / 100. For example, 250 at 20% gives 200.00.
         // It is not converted by the exchange rate.
-        _net.Text = (f * (100 - i) / 100).ToString("N2", TR);
+        _net.Text = (f * (100 - i) / 100).ToString("N2", Tr);
     }
 
     protected override void Yukle()
@@ -111,7 +111,7 @@ public sealed class SpaIslemForm : BaseKartForm
         _dvz.Text = _x.Doviz;
         // Assigning the currency text above fires the handler that fills the rate from the table,
         // so this line runs after it and restores the rate stored on the record.
-        _kur.Text = _x.Kur.ToString("0.####", TR);
+        _kur.Text = _x.Kur.ToString("0.####", Tr);
         NetYaz();
         if (_x.FisKapandi) DurumYaz("Kapalı satış — işlem düzeltilemez (yalnız görüntüleme ve belgeler).");
     }
@@ -159,7 +159,7 @@ public sealed class SpaIndirimForm : BaseKartForm
     {
         var panel = new Panel { Dock = DockStyle.Fill, BackColor = UiTema.Panel };
         var grup = EmlakUi.Grup("İndirim", 12, 8, 436, 180);
-        grup.Controls.Add(new Label { Text = $"Toplam: {_f.Tutar.ToString("N2", TR)} {_f.Doviz}     Net: {_f.NetTutar.ToString("N2", TR)} {_f.Doviz}", AutoSize = true, Location = new Point(14, 26), ForeColor = UiTema.Metin, Font = new Font("Segoe UI", 10f, FontStyle.Bold) });
+        grup.Controls.Add(new Label { Text = $"Toplam: {_f.Tutar.ToString("N2", Tr)} {_f.Doviz}     Net: {_f.NetTutar.ToString("N2", Tr)} {_f.Doviz}", AutoSize = true, Location = new Point(14, 26), ForeColor = UiTema.Metin, Font = new Font("Segoe UI", 10f, FontStyle.Bold) });
         _oran.Location = new Point(14, 60);
         _tutar.Location = new Point(160, 60);
         _son.Location = new Point(300, 60);

@@ -129,9 +129,9 @@ public sealed class SpaOdemeForm : Form
         var sol = new Panel { Dock = DockStyle.Fill, BackColor = UiTema.Arkaplan, Padding = new Padding(10, 0, 0, 0) };
         EmlakUi.GridHazirla(_grid, duzenlenebilir: false);
         UretimUi.Kol(_grid, "zaman", "Tarih / Saat", 16, true, DataGridViewContentAlignment.MiddleCenter);
-        UretimUi.Kol(_grid, "not", "Ödeme Not", 12, true);
-        UretimUi.Kol(_grid, "tur", "Ödeme Türü", 14, true);
-        UretimUi.Kol(_grid, "kasiyer", "Kasiyer", 12, true);
+        UretimUi.Kol(_grid, "not", "Ödeme Not", 12, true, DataGridViewContentAlignment.MiddleLeft);
+        UretimUi.Kol(_grid, "tur", "Ödeme Türü", 14, true, DataGridViewContentAlignment.MiddleLeft);
+        UretimUi.Kol(_grid, "kasiyer", "Kasiyer", 12, true, DataGridViewContentAlignment.MiddleLeft);
         UretimUi.Kol(_grid, "tutar", "Tutar", 11, true, DataGridViewContentAlignment.MiddleRight, "N2");
         UretimUi.Kol(_grid, "kur", "Kur", 9, true, DataGridViewContentAlignment.MiddleRight, "N4");
         UretimUi.Kol(_grid, "dvz", "Döviz", 7, true, DataGridViewContentAlignment.MiddleCenter);

@@ -26,7 +26,7 @@ namespace ElmeMex.Masaustu.Forms
 
         private SpaStokSecDialog()
         {
-            _ara = new TextBox { Dock = DockStyle.Top, Font = new Font("Segoe UI", 11) }; _ara.PlaceholderText = "Hizmet / stok adı veya kodu… (Enter)";
+            _ara = new TextBox { Dock = DockStyle.Top, Font = new Font("Segoe UI", 11) }; UiTema.Ipucu(_ara, "Hizmet / stok adı veya kodu… (Enter)");
             // Filled is added before the top-docked search box so the search box docks first and
             // the grid takes the space below it.
             _grid = new DataGridView { Dock = DockStyle.Fill };   // üstte arama kutusu — grid en üste yapışmasın

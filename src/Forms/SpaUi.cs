@@ -63,7 +63,7 @@ public sealed class SpaMekanListForm : BaseListForm<SpaMekan>
     protected override bool BelgeVar => false;
     protected override string LogKaynak => "SPAMEKAN";
     protected override int LogKayitId(SpaMekan x) => x.Id;
-    protected override (string tablo, string pk)? GeriAlHedef => ("SPAMEKAN", "SPAMEKANID");
+    protected override (string, string)? GeriAlHedef => ("SPAMEKAN", "SPAMEKANID");
 
     protected override void KolonlariKur()
     {
@@ -178,7 +178,7 @@ public sealed class SpaGorevliListForm : BaseListForm<SpaGorevli>
     protected override bool BelgeVar => false;
     protected override string LogKaynak => "SPAGOREVLI";
     protected override int LogKayitId(SpaGorevli x) => x.Id;
-    protected override (string tablo, string pk)? GeriAlHedef => ("SPAGOREVLI", "SPAGOREVLIID");
+    protected override (string, string)? GeriAlHedef => ("SPAGOREVLI", "SPAGOREVLIID");
 
     protected override void KolonlariKur()
     {

@@ -35,8 +35,8 @@ namespace ElmeMex.Masaustu.Forms
 
         // ---------------- Kontroller ----------------
 
-        private readonly TextBox _cariKodu = UretimUi.Kutu(110, sadeceOkunur: true);
-        private readonly TextBox _cariAdi = UretimUi.Kutu(330, sadeceOkunur: true);
+        private readonly TextBox _cariKodu = UretimUi.Kutu(110, saltOkunur: true);
+        private readonly TextBox _cariAdi = UretimUi.Kutu(330, saltOkunur: true);
         private readonly PosButton _cariSec = new() { Text = "Seç…", Size = new Size(64, 26), Font = new Font("Segoe UI", 9F) };
         private readonly ComboBox _altCari = UretimUi.Combo(330);
 
@@ -158,9 +158,9 @@ namespace ElmeMex.Masaustu.Forms
             UretimUi.GridStil(_grid, true);
             _grid.MultiSelect = true; // toplu iskonto seçimli satırlara uygulanır
 
-            UretimUi.Kol(_grid, "barkod", "Barkod / Kod", 11, sadeceOku: false);
-            UretimUi.Kol(_grid, "ad", "Stok Adı", 22, sadeceOku: true);
-            UretimUi.Kol(_grid, "birim", "Birim", 6, sadeceOku: false, dir: DataGridViewContentAlignment.MiddleCenter);
+            UretimUi.Kol(_grid, "barkod", "Barkod / Kod", 11, salt: false, hiz: DataGridViewContentAlignment.MiddleLeft);
+            UretimUi.Kol(_grid, "ad", "Stok Adı", 22, salt: true, hiz: DataGridViewContentAlignment.MiddleLeft);
+            UretimUi.Kol(_grid, "birim", "Birim", 6, salt: false, hiz: DataGridViewContentAlignment.MiddleCenter);
             _grid.Columns.Add(new DataGridViewComboBoxColumn
             {
                 Name = "marka",
@@ -170,7 +170,7 @@ namespace ElmeMex.Masaustu.Forms
                 FlatStyle = FlatStyle.Flat,
                 SortMode = DataGridViewColumnSortMode.NotSortable,
             });
-            UretimUi.Kol(_grid, "fiyat", "Fiyat", 8, sadeceOku: false, dir: DataGridViewContentAlignment.MiddleRight);
+            UretimUi.Kol(_grid, "fiyat", "Fiyat", 8, salt: false, hiz: DataGridViewContentAlignment.MiddleRight);
             _grid.Columns.Add(new DataGridViewComboBoxColumn
             {
                 Name = "kdvd",
@@ -181,7 +181,7 @@ namespace ElmeMex.Masaustu.Forms
                 FlatStyle = FlatStyle.Flat,
                 SortMode = DataGridViewColumnSortMode.NotSortable,
             });
-            UretimUi.Kol(_grid, "kdv", "KDV %", 5, sadeceOku: false, dir: DataGridViewContentAlignment.MiddleRight);
+            UretimUi.Kol(_grid, "kdv", "KDV %", 5, salt: false, hiz: DataGridViewContentAlignment.MiddleRight);
             _grid.Columns.Add(new DataGridViewComboBoxColumn
             {
                 Name = "doviz",
@@ -192,12 +192,12 @@ namespace ElmeMex.Masaustu.Forms
                 FlatStyle = FlatStyle.Flat,
                 SortMode = DataGridViewColumnSortMode.NotSortable,
             });
-            UretimUi.Kol(_grid, "grup", "Stok Grubu", 9, sadeceOku: true);
-            UretimUi.Kol(_grid, "isk1", "1.İsk %", 5, sadeceOku: false, dir: DataGridViewContentAlignment.MiddleRight);
-            UretimUi.Kol(_grid, "isk2", "2.İsk %", 5, sadeceOku: false, dir: DataGridViewContentAlignment.MiddleRight);
-            UretimUi.Kol(_grid, "isk3", "3.İsk %", 5, sadeceOku: false, dir: DataGridViewContentAlignment.MiddleRight);
-            UretimUi.Kol(_grid, "aciklama", "Açıklama", 10, sadeceOku: false);
-            UretimUi.Kol(_grid, "mnot", "Marka Açıklama", 9, sadeceOku: false);
+            UretimUi.Kol(_grid, "grup", "Stok Grubu", 9, salt: true, hiz: DataGridViewContentAlignment.MiddleLeft);
+            UretimUi.Kol(_grid, "isk1", "1.İsk %", 5, salt: false, hiz: DataGridViewContentAlignment.MiddleRight);
+            UretimUi.Kol(_grid, "isk2", "2.İsk %", 5, salt: false, hiz: DataGridViewContentAlignment.MiddleRight);
+            UretimUi.Kol(_grid, "isk3", "3.İsk %", 5, salt: false, hiz: DataGridViewContentAlignment.MiddleRight);
+            UretimUi.Kol(_grid, "aciklama", "Açıklama", 10, salt: false, hiz: DataGridViewContentAlignment.MiddleLeft);
+            UretimUi.Kol(_grid, "mnot", "Marka Açıklama", 9, salt: false, hiz: DataGridViewContentAlignment.MiddleLeft);
 
             _grid.CellEndEdit += (_, e) =>
             {

@@ -17,7 +17,7 @@ public sealed class StokAnlasmaListForm : BaseListForm<StokAnlasma>
     protected override bool CogaltVar => true;
     protected override string LogKaynak => "STOK_ANLASMA";
     protected override int LogKayitId(StokAnlasma a) => a.Id;
-    protected override (string Tablo, string Pk)? GeriAlHedef => ("STOK_ANLASMA", "ANLASMAID");
+    protected override (string, string)? GeriAlHedef => ("STOK_ANLASMA", "ANLASMAID");
 
     protected override void KolonlariKur()
     {

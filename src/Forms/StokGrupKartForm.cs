@@ -152,8 +152,8 @@ public sealed class StokGrupKartForm : BaseKartForm
         public readonly TextBox Kutu = new()
         {
             Size = new Size(360, 26), BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 10F),
-            PlaceholderText = "Kod ya da ad yazıp Enter… (boş kalabilir)",
         };
+        public HesapAlan() => UiTema.Ipucu(Kutu, "Kod ya da ad yazıp Enter… (boş kalabilir)");
         public int? HesapId;
         public string Cozulmus = "";
     }

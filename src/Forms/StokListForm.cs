@@ -32,9 +32,9 @@ public sealed class StokListForm : BaseListForm<StokListeSatir>
     protected override string DetayBaslik => "Hareketler";
     protected override string? LogKaynak => "STOK";
     protected override int LogKayitId(StokListeSatir s) => s.StokId;
-    protected override (string Tablo, string AnahtarKolon)? GeriAlHedef => ("STOK", "STOKID");
+    protected override (string, string)? GeriAlHedef => ("STOK", "STOKID");
 
-    protected override IEnumerable<(string Metin, Action<PosButton> Tikla)> EkButonlar =>
+    protected override IEnumerable<(string, Action<PosButton>)> EkButonlar =>
         new[] { ("Bakiye Göster", (Action<PosButton>)BakiyeToggle) };
 
     protected override Control UstFiltreBar()
@@ -117,14 +117,22 @@ public sealed class StokListForm : BaseListForm<StokListeSatir>
         Kol("doviz", "Döviz", 6, System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter, null, "LTRIM(RTRIM(ISNULL(s.SDOVIZ1,'TL')))");
         // Price levels 2 and 3 and their currencies are hidden by default but stay available as
         // columns.
-        Kol("fiyat2", "S.Fiyat 2", 10, System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, "N2", "ISNULL(s.SFIYAT2,0)", gizliVarsayilan: true);
-        Kol("doviz2", "Döviz 2", 6, System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter, null, "LTRIM(RTRIM(ISNULL(s.SDOVIZ2,'TL')))", gizliVarsayilan: true);
-        Kol("fiyat3", "S.Fiyat 3", 10, System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, "N2", "ISNULL(s.SFIYAT3,0)", gizliVarsayilan: true);
-        Kol("doviz3", "Döviz 3", 6, System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter, null, "LTRIM(RTRIM(ISNULL(s.SDOVIZ3,'TL')))", gizliVarsayilan: true);
+        Kol("fiyat2", "S.Fiyat 2", 10, System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, "N2", "ISNULL(s.SFIYAT2,0)", varsayilanGizli: true);
+        Kol("doviz2", "Döviz 2", 6, System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter, null, "LTRIM(RTRIM(ISNULL(s.SDOVIZ2,'TL')))", varsayilanGizli: true);
+        Kol("fiyat3", "S.Fiyat 3", 10, System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, "N2", "ISNULL(s.SFIYAT3,0)", varsayilanGizli: true);
+        Kol("doviz3", "Döviz 3", 6, System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter, null, "LTRIM(RTRIM(ISNULL(s.SDOVIZ3,'TL')))", varsayilanGizli: true);
         Kol("skdv", "Satış KDV", 8, System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, "0.#", "ISNULL(s.SATISKDV,0)");
         Kol("giren", "Giren", 8, System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, "N2");
         Kol("cikan", "Çıkan", 8, System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, "N2");
         Kol("kalan", "Kalan", 9, System.Windows.Forms.DataGridViewContentAlignment.MiddleRight, "N2");
+    }
+
+    protected override IEnumerable<StokListeSatir> Getir(GridSorgu sorgu)
+    {
+        var liste = StokFiyatServis.Liste(sorgu);
+        // Balances are filled only while "Bakiye Göster" is on, for the warehouse in the strip.
+        if (_bakiyeAcik) DepoFisServis.BakiyeDoldur(liste, _bakiyeDepoId);
+        return liste;
     }
 
     protected override object[] SatirDegerleri(StokListeSatir s) => new object[]

@@ -26,7 +26,7 @@ public sealed class StokListeRaporForm : BaseListForm<StokListeSatir>
     /// </summary>
     protected override int IzgaraLimit => int.MaxValue;
 
-    protected override IEnumerable<(string Metin, Action<PosButton> Tikla)> EkButonlar =>
+    protected override IEnumerable<(string, Action<PosButton>)> EkButonlar =>
         new[] { ("Bakiye Göster", (Action<PosButton>)BakiyeToggle) };
 
     protected override void KolonlariKur()

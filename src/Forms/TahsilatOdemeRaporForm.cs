@@ -7,7 +7,6 @@ using System.Linq;
 using ElmeMex.Masaustu.Common;
 using ElmeMex.Masaustu.Data;
 using ElmeMex.Masaustu.Satis;
-using ElmeMex.Masaustu.UI;
 
 namespace ElmeMex.Masaustu.Forms;
 

@@ -143,7 +143,7 @@ public sealed class TeklifListForm : BaseListForm<TeklifBaslik>
             Mesaj.Goster(this, "Teklif satırı yok, faturaya aktarılamaz.", "CyvoDor", icon: MessageBoxIcon.Warning);
             return;
         }
-        using var f = new FaturaKartForm(true, preKaynak: new TeklifFaturaKaynak(t, satirlar));
+        using var f = new FaturaKartForm(true, teklifKaynak: new TeklifFaturaKaynak(t, satirlar));
         // The quote is marked as invoiced only when the invoice dialog returns OK and reports a
         // positive invoice id; cancelling or a zero id leaves the quote unchanged and still
         // convertible.

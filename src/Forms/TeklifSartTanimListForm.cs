@@ -17,8 +17,8 @@ public sealed class TeklifSartTanimListForm : BaseListForm<TeklifSartTanim>
 
     protected override void KolonlariKur()
     {
-        Kol("sira", "Sıra", 6, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
-        Kol("metin", "Şart Metni", 44, ic: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
+        Kol("sira", "Sıra", 6, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleCenter);
+        Kol("metin", "Şart Metni", 44, hiz: System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft);
     }
 
     protected override System.Collections.Generic.IEnumerable<TeklifSartTanim> Getir(GridSorgu sorgu)

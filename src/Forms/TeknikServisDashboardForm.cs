@@ -1,6 +1,4 @@
-using ElmeMex.Masaustu.Api;
 using ElmeMex.Masaustu.Common;
-using ElmeMex.Masaustu.Models;
 using ElmeMex.Masaustu.TeknikServis;
 using static ElmeMex.Masaustu.Forms.ServisRaporUi;
 
@@ -218,7 +216,7 @@ public sealed class TeknikServisDashboardForm : Form
             else seri.AddRange(byDay.OrderBy(x => x.Key).Select(x => (x.Key, x.Value)));
             _gunluk.Ayarla(seri);
             _gorevliBar.Ayarla(ServisRaporServis.GorevliOzeti(aralik).Take(8).Select((g, i) => (g.Adi, (decimal)g.Adet, PaletRenk(i))).ToList(), "adet", "N0");
-            _markaBar.Ayarla(ServisRaporServis.MarkaOzeti(aralik).Take(8).Select((m, i) => (m.Adi, (decimal)m.Adet, PaletRenk(i + 3))).ToList(), "adet", "N0");
+            _markaBar.Ayarla(ServisRaporServis.MarkaOzeti(aralik, false).Take(8).Select((m, i) => (m.Adi, (decimal)m.Adet, PaletRenk(i + 3))).ToList(), "adet", "N0");
             _cariTablo.Rows.Clear();
             foreach (ServisOzetSatir c in ServisRaporServis.CariOzeti(aralik).Take(50)) _cariTablo.Rows.Add(c.Adi, c.Adet, c.Acik, c.Tutar);
             _parcaTablo.Rows.Clear();

@@ -17,7 +17,7 @@ public sealed class TurAcenteFiyatKartForm : BaseKartForm
     /// id 0 passed to FiyatKaydet.
     /// </summary>
     protected override string EkranBaslik => _f is null ? "Yeni Fiyat Tarifesi" : "Fiyat Tarifesi Düzelt";
-    private readonly ComboBox _program = TanimUi.Combo(width: 320);
+    private readonly ComboBox _program = TanimUi.Combo(w: 320);
     private readonly DateTimePicker _baslangic = new()
     {
         Format = DateTimePickerFormat.Short,
@@ -30,11 +30,11 @@ public sealed class TurAcenteFiyatKartForm : BaseKartForm
         Width = 220,
         Font = new Font("Segoe UI", 10F)
     };
-    private readonly TextBox _kisiFiyat = TanimUi.Kutu(width: 140);
-    private readonly TextBox _dblFiyat = TanimUi.Kutu(width: 220);
-    private readonly TextBox _cckFiyat = TanimUi.Kutu(width: 140);
-    private readonly TextBox _ekFiyat = TanimUi.Kutu(width: 220);
-    private readonly ComboBox _doviz = TanimUi.Combo(width: 140);
+    private readonly TextBox _kisiFiyat = TanimUi.Kutu(w: 140);
+    private readonly TextBox _dblFiyat = TanimUi.Kutu(w: 220);
+    private readonly TextBox _cckFiyat = TanimUi.Kutu(w: 140);
+    private readonly TextBox _ekFiyat = TanimUi.Kutu(w: 220);
+    private readonly ComboBox _doviz = TanimUi.Combo(w: 140);
 
     public TurAcenteFiyatKartForm(int acentaId, TurAcenteFiyat? f)
     {

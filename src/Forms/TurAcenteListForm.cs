@@ -24,7 +24,7 @@ public sealed class TurAcenteListForm : BaseListForm<TurAcente>
     /// <summary>
     /// Undo restores rows in the same table the log source names, keyed by ACENTALARID.
     /// </summary>
-    protected override (string Tablo, string KimlikKolon)? GeriAlHedef =>
+    protected override (string, string)? GeriAlHedef =>
         ("T_ACENTALAR", "ACENTALARID");
 
     protected override void KolonlariKur()

@@ -26,7 +26,7 @@ public sealed class TurAracListForm : BaseListForm<TurArac>
     /// </summary>
     protected override int LogKayitId(TurArac a) => a.Id;
 
-    protected override (string Tablo, string KolonPK)? GeriAlHedef => ("T_ARAC", "ARACID");
+    protected override (string, string)? GeriAlHedef => ("T_ARAC", "ARACID");
 
     protected override void KolonlariKur()
     {

@@ -17,7 +17,7 @@ public sealed class TurBeldeListForm : BaseListForm<TurBelde>
      /// </summary>
      protected override string LogKaynak => "T_BELDE";
      protected override int LogKayitId(TurBelde b) => b.Id;
-     protected override (string Tablo, string AnahtarKolon)? GeriAlHedef => ("T_BELDE", "BELDEID");
+     protected override (string, string)? GeriAlHedef => ("T_BELDE", "BELDEID");
 
      protected override void KolonlariKur()
      {

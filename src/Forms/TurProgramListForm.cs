@@ -17,7 +17,7 @@ public sealed class TurProgramListForm : BaseListForm<TurProgram>
     /// <summary>
     /// Undo targets the T_PROGRAMLAR table, matching rows by the PROGRAMID column.
     /// </summary>
-    protected override (string Kaynak, string KayitCol)? GeriAlHedef => ("T_PROGRAMLAR", "PROGRAMID");
+    protected override (string, string)? GeriAlHedef => ("T_PROGRAMLAR", "PROGRAMID");
 
     protected override void KolonlariKur()
     {

@@ -1,5 +1,4 @@
 using ElmeMex.Masaustu.Common;
-using ElmeMex.Masaustu.DataAccess;
 using ElmeMex.Masaustu.Tur;
 
 namespace ElmeMex.Masaustu.Forms;
@@ -17,7 +16,7 @@ public sealed class TurRehberListForm : BaseListForm<TurRehber>
     protected override bool SilVar => true;
     protected override string? LogKaynak => "T_REHBER";
     protected override int LogKayitId(TurRehber r) => r.Id;
-    protected override (string Tablo, string Pk)? GeriAlHedef => ("T_REHBER", "REHBERID");
+    protected override (string, string)? GeriAlHedef => ("T_REHBER", "REHBERID");
 
     protected override void KolonlariKur()
     {

@@ -33,7 +33,7 @@ public sealed class TurRezervasyonListForm : BaseListForm<TurRezervasyon>
 
     protected override string LogKaynak => "T_TURREZ";
     protected override int LogKayitId(TurRezervasyon r) => r.Id;
-    protected override (string Tablo, string Pk)? GeriAlHedef => ("T_TURREZ", "REZERVASYONID");
+    protected override (string, string)? GeriAlHedef => ("T_TURREZ", "REZERVASYONID");
 
     /// <summary>
     /// The date range only applies when the user presses Getir; picking a date alone does not

@@ -27,7 +27,7 @@ public sealed class TurBolgeListForm : BaseListForm<TurBolge>
     /// <summary>
     /// Target table and key column for undo; they must match the table named in LogKaynak.
     /// </summary>
-    protected override (string Tablo, string PkKolon)? GeriAlHedef => ("T_BOLGE", "BOLGEID");
+    protected override (string, string)? GeriAlHedef => ("T_BOLGE", "BOLGEID");
 
     protected override void KolonlariKur()
     {
@@ -155,7 +155,7 @@ public sealed class TurOtelListForm : BaseListForm<TurOtel>
 
     protected override string LogKaynak => "T_OTELLER";
     protected override int LogKayitId(TurOtel o) => o.Id;
-    protected override (string Tablo, string PkKolon)? GeriAlHedef => ("T_OTELLER", "OTELLERID");
+    protected override (string, string)? GeriAlHedef => ("T_OTELLER", "OTELLERID");
 
     protected override void KolonlariKur()
     {

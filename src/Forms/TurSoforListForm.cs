@@ -18,7 +18,7 @@ public sealed class TurSoforListForm : BaseListForm<TurSofor>
 
     protected override string LogKaynak => "T_SOFOR";
     protected override int LogKayitId(TurSofor s) => s.Id;
-    protected override (string Tablo, string Pk)? GeriAlHedef => ("T_SOFOR", "SOFORID");
+    protected override (string, string)? GeriAlHedef => ("T_SOFOR", "SOFORID");
 
     protected override void KolonlariKur()
     {

@@ -339,6 +339,22 @@ namespace ElmeMex.Masaustu.Forms
             return f;
         }
 
+        // ----------- Boş metin kutusunda soluk ipucu -----------
+        //
+        // .NET Framework'ün TextBox'ında PlaceholderText yok: kutu boş ve odak dışındayken içinde soluk ipucu gösterilir.
+        public static void Ipucu(TextBox t, string metin)
+        {
+            var l = new Label { Text = metin, AutoSize = true, ForeColor = MetinSoluk, BackColor = t.BackColor, Location = new Point(2, 1), Cursor = Cursors.IBeam, UseMnemonic = false, Font = t.Font };
+            l.Click += (_, _) => t.Focus();
+            void Guncelle() => l.Visible = t.TextLength == 0 && !t.Focused;
+            t.TextChanged += (_, _) => Guncelle();
+            t.GotFocus += (_, _) => Guncelle();
+            t.LostFocus += (_, _) => Guncelle();
+            t.FontChanged += (_, _) => l.Font = t.Font;
+            t.Controls.Add(l);
+            Guncelle();
+        }
+
         // ----------- Kontrol yaşam-döngüsü yardımcıları -----------
         //
         // Koleksiyondaki tüm kontrolleri çıkarıp dispose eder.

@@ -71,7 +71,7 @@ public sealed class UretimReceteKartForm : BaseKartForm
         UretimUi.Yerlestir(ust, _mamulAdi, 296, Y(0));
         _mamulSec.Location = new Point(632, Y(0) - 1);
         ust.Controls.Add(_mamulSec);
-        _mamulAra.PlaceholderText = "barkod / ad";
+        UiTema.Ipucu(_mamulAra, "barkod / ad");
         _mamulAra.Leave += (_, _) => MamulCoz(_mamulAra.Text);
         // When the text is unchanged since the last resolve, this forces a new lookup that the
         // Leave handler would skip.
@@ -127,8 +127,8 @@ public sealed class UretimReceteKartForm : BaseKartForm
     private void GridKur()
     {
         UretimUi.GridStil(_grid, true);
-        UretimUi.Kol(_grid, "barkod", "Hammadde Barkod/Kod", 13, false);
-        UretimUi.Kol(_grid, "ad", "Hammadde Adı", 24, true);
+        UretimUi.Kol(_grid, "barkod", "Hammadde Barkod/Kod", 13, false, DataGridViewContentAlignment.MiddleLeft);
+        UretimUi.Kol(_grid, "ad", "Hammadde Adı", 24, true, DataGridViewContentAlignment.MiddleLeft);
         UretimUi.Kol(_grid, "birim", "Birim", 6, false, DataGridViewContentAlignment.MiddleCenter);
         UretimUi.Kol(_grid, "miktar", "Miktar", 8, false, DataGridViewContentAlignment.MiddleRight);
         UretimUi.Kol(_grid, "firey", "Fire %", 6, false, DataGridViewContentAlignment.MiddleRight);

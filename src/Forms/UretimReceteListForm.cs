@@ -19,7 +19,7 @@ public sealed class UretimReceteListForm : BaseListForm<UretimRecete>
     /// <summary>
     /// Names the table and key column used to undo changes on this screen.
     /// </summary>
-    protected override (string Tablo, string Pk)? GeriAlHedef => ("URETIMRECETE", "URETIMRECETEID");
+    protected override (string, string)? GeriAlHedef => ("URETIMRECETE", "URETIMRECETEID");
 
     protected override IEnumerable<(string, Action<PosButton>)> EkButonlar
     {
@@ -83,7 +83,7 @@ public sealed class UretimReceteListForm : BaseListForm<UretimRecete>
 
     protected override void YeniEkle()
     {
-        using var f = new UretimReceteKartForm();
+        using var f = new UretimReceteKartForm(null);
         if (f.ShowDialog(this) == DialogResult.OK) { Yenile(); }
     }
 
@@ -96,7 +96,7 @@ public sealed class UretimReceteListForm : BaseListForm<UretimRecete>
     protected override void Cogalt(UretimRecete r)
     {
         // Aynı reçetenin şablonundan yeni kayıt — tüm reçeteleri baştan girmek gerekmiyor.
-        using var f = new UretimReceteKartForm(sablon: r);
+        using var f = new UretimReceteKartForm(null, kopyaKaynak: r);
         if (f.ShowDialog(this) == DialogResult.OK) { Yenile(); }
     }
 

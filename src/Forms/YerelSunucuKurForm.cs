@@ -70,7 +70,7 @@ internal sealed class YerelSunucuKurForm : Form
         Satir("SQL Express installer", _installer, _gozat);
         _indir.Location = new Point(_gozat.Right + 8, _gozat.Top);
         Controls.Add(_indir);
-        _instance.PlaceholderText = "boş = varsayılan (önerilen)";
+        UiTema.Ipucu(_instance, "boş = varsayılan (önerilen)");
         Satir("Yeni Instance Adı", _instance);
         Satir("sa Şifresi", _saSifre);
         Satir("Sunucu Adresi (kasalar)", _sunucu);

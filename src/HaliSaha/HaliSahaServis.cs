@@ -115,7 +115,7 @@ namespace ElmeMex.Masaustu.HaliSaha
                 .FirstOrDefault(g => string.Equals(g.Adi, "Halı Saha", StringComparison.OrdinalIgnoreCase));
             // Reuses an active group named "Halı Saha", compared case-insensitively, before
             // creating a new one.
-            int grupId = grupTanim?.Id ?? TanimServis.GrupKaydet(0, "", "Halı Saha");
+            int grupId = grupTanim?.Id ?? TanimServis.GrupKaydet(0, "", "Halı Saha", "");
             return StokKartServis.Ekle(new YeniStok
             {
                 GrupId = grupId, StokGrupId = grupId, Kodu = "SAHA_KIRA", Adi = "Saha Kirası",
@@ -370,11 +370,11 @@ namespace ElmeMex.Masaustu.HaliSaha
             {
                 RezervasyonSayisi = rezler.Count(r => r.Durum != RezervasyonDurum.Arizali),
                 TamamlananSayisi = rezler.Count(r => r.Durum == RezervasyonDurum.Kapandi),
-                AcikSayisi = rezler.Count(r => r.Durum == RezervasyonDurum.Acik || r.Durum == RezervasyonDurum.Oynaniyor),
+                AcikSayisi = rezler.Count(r => r.Durum == RezervasyonDurum.Rezerve || r.Durum == RezervasyonDurum.Oynaniyor),
                 BlokajSayisi = rezler.Count(r => r.Durum == RezervasyonDurum.Arizali),
                 SahaGeliri = sahalar.Sum(s => s.SahaGeliri),
                 EkstraGeliri = sahalar.Sum(s => s.EkstraGeliri),
-                AcikTutar = rezler.Where(r => r.Durum == RezervasyonDurum.Acik || r.Durum == RezervasyonDurum.Oynaniyor)
+                AcikTutar = rezler.Where(r => r.Durum == RezervasyonDurum.Rezerve || r.Durum == RezervasyonDurum.Oynaniyor)
                                   .Sum(r => r.Borc),
                 DolulukYuzde = kapasite > 0 ? Math.Round((decimal)doluDakika * 100m / kapasite, 1) : 0m,
                 Sahalar = sahalar,

@@ -1,7 +1,3 @@
-using ElmeMex.Masaustu.Core;
-using ElmeMex.Masaustu.Db;
-using ElmeMex.Masaustu.Form;
-
 namespace ElmeMex.Masaustu.IK;
 
 /// <summary>

@@ -98,7 +98,7 @@ public static class IkBordroMotor
         var temel = Temel(g, ucretGirilen);
         decimal gunluk = Gunluk(g, ucretGirilen), saatlik = gunluk / GunlukSaat(g.P);
 
-        var ucretleri = g.UcretGunleri.Where(x => x.G.Ucretli && x.Gun > 0).ToList();
+        var ucretleri = g.UcretGunleri.Where(x => x.T.Ucretli && x.Gun > 0).ToList();
         decimal ucretliGun = ucretleri.Sum(x => x.Gun);
         if (ucretleri.Count > 0 && ucretliGun > 0 && temel.Tutar > 0)
         {
@@ -114,16 +114,16 @@ public static class IkBordroMotor
                 kalan -= tut;
                 kalemler.Add(new IkBordroKalem
                 {
-                    Tip = IkKalemTip.Kazanc, KaynakId = m.Id, Kodu = m.Kodu, Adi = m.Adi,
+                    Tip = IkKalemTip.Gun, KaynakId = m.Id, Kodu = m.Kodu, Adi = m.Adi,
                     Miktar = gun, BirimFiyat = gun > 0 ? R(tut / gun) : 0, Tutar = tut,
                     SgkTabi = m.SgkTabi, GvTabi = m.GvTabi, DvTabi = m.DvTabi, Sira = sira++, UcretParcasi = true,
                 });
             }
             // Ücretsiz günler: brüte tutar eklenmez.
-            foreach (var (m, gun) in g.UcretGunleri.Where(x => !x.G.Ucretli && x.Gun > 0))
+            foreach (var (m, gun) in g.UcretGunleri.Where(x => !x.T.Ucretli && x.Gun > 0))
                 kalemler.Add(new IkBordroKalem
                 {
-                    Tip = IkKalemTip.Kazanc, KaynakId = m.Id, Kodu = m.Kodu, Adi = m.Adi,
+                    Tip = IkKalemTip.Gun, KaynakId = m.Id, Kodu = m.Kodu, Adi = m.Adi,
                     Miktar = gun, Tutar = 0, Sira = sira++, UcretParcasi = true,
                     SgkTabi = false, GvTabi = false, DvTabi = false,
                 });
@@ -133,7 +133,7 @@ public static class IkBordroMotor
 
         int s1 = 10;
         foreach (var (m, gun, kat) in g.GunKalemleri.Where(x => x.Gun != 0))
-            kalemler.Add(new IkBordroKalem { Tip = IkKalemTip.Kazanc, KaynakId = m.Id, Kodu = m.Kodu, Adi = m.Adi, Miktar = gun, BirimFiyat = R(gunluk * kat), Tutar = R(gun * gunluk * kat), SgkTabi = m.SgkTabi, GvTabi = m.GvTabi, DvTabi = m.DvTabi, Sira = s1++ });
+            kalemler.Add(new IkBordroKalem { Tip = IkKalemTip.Gun, KaynakId = m.Id, Kodu = m.Kodu, Adi = m.Adi, Miktar = gun, BirimFiyat = R(gunluk * kat), Tutar = R(gun * gunluk * kat), SgkTabi = m.SgkTabi, GvTabi = m.GvTabi, DvTabi = m.DvTabi, Sira = s1++ });
         int s2 = 20;
         foreach (var (m, saat, kat) in g.SaatKalemleri.Where(x => x.Saat != 0))
             kalemler.Add(new IkBordroKalem { Tip = IkKalemTip.Mesai, KaynakId = m.Id, Kodu = m.Kodu, Adi = m.Adi, Miktar = saat, BirimFiyat = R(saatlik * kat), Tutar = R(saat * saatlik * kat), SgkTabi = m.SgkTabi, GvTabi = m.GvTabi, DvTabi = m.DvTabi, Sira = s2++ });
@@ -188,7 +188,7 @@ public static class IkBordroMotor
         var sonuc = new IkBordroSonuc();
         // Zero-amount items are dropped, except earning items, which are kept so unpaid day lines
         // still show.
-        sonuc.Kalemler.AddRange(kalemler.Where(k => k.Tutar != 0 || k.Tip == IkKalemTip.Kazanc).OrderBy(k => k.Sira));
+        sonuc.Kalemler.AddRange(kalemler.Where(k => k.Tutar != 0 || k.Tip == IkKalemTip.Gun).OrderBy(k => k.Sira));
 
         decimal toplamKesinti = 0;
         foreach (var k in ekler) { sonuc.Kalemler.Add(k); toplamKesinti += k.Tutar; }
@@ -204,7 +204,7 @@ public static class IkBordroMotor
         decimal avans = 0;
         foreach (var (id, ad, tut) in g.Avanslar.Where(a => a.Tutar > 0))
         {
-            sonuc.Kalemler.Add(new IkBordroKalem { Tip = IkKalemTip.AvansMahsup, KaynakId = id, Kodu = "AVANS", Adi = ad, Miktar = 1, BirimFiyat = tut, Tutar = tut, SgkTabi = false, GvTabi = false, DvTabi = false, Sira = 85 });
+            sonuc.Kalemler.Add(new IkBordroKalem { Tip = IkKalemTip.Avans, KaynakId = id, Kodu = "AVANS", Adi = ad, Miktar = 1, BirimFiyat = tut, Tutar = tut, SgkTabi = false, GvTabi = false, DvTabi = false, Sira = 85 });
             avans += tut;
         }
 
@@ -223,7 +223,7 @@ public static class IkBordroMotor
             if (dosya.KalanBorc is { } kb) tut = System.Math.Min(tut, kb);
             tut = System.Math.Max(0, System.Math.Min(tut, icraTavan - icra));
             if (tut <= 0) continue;
-            sonuc.Kalemler.Add(new IkBordroKalem { Tip = IkKalemTip.IcraNafaka, KaynakId = dosya.Id, Kodu = "NAFAKA", Adi = dosya.Ad, Miktar = 1, BirimFiyat = tut, Tutar = tut, SgkTabi = false, GvTabi = false, DvTabi = false, Sira = 90 });
+            sonuc.Kalemler.Add(new IkBordroKalem { Tip = IkKalemTip.Icra, KaynakId = dosya.Id, Kodu = "NAFAKA", Adi = dosya.Ad, Miktar = 1, BirimFiyat = tut, Tutar = tut, SgkTabi = false, GvTabi = false, DvTabi = false, Sira = 90 });
             icra += tut;
         }
         // A null remaining debt counts as open, since the default 1 is positive.
@@ -235,7 +235,7 @@ public static class IkBordroMotor
             tut = System.Math.Max(0, System.Math.Min(tut, icraTavan - icra));
             if (tut > 0)
             {
-                sonuc.Kalemler.Add(new IkBordroKalem { Tip = IkKalemTip.IcraNafaka, KaynakId = normal.Id, Kodu = "ICRA", Adi = normal.Ad, Miktar = 1, BirimFiyat = tut, Tutar = tut, SgkTabi = false, GvTabi = false, DvTabi = false, Sira = 91 });
+                sonuc.Kalemler.Add(new IkBordroKalem { Tip = IkKalemTip.Icra, KaynakId = normal.Id, Kodu = "ICRA", Adi = normal.Ad, Miktar = 1, BirimFiyat = tut, Tutar = tut, SgkTabi = false, GvTabi = false, DvTabi = false, Sira = 91 });
                 icra += tut;
             }
         }
@@ -256,7 +256,7 @@ public static class IkBordroMotor
         sonuc["TEMELUCRET"] = temel.Tutar;
         // Overtime total: hour items plus day-based earnings that are neither the base item nor a
         // split of it.
-        sonuc["MESAITUTAR"] = sonuc.Kalemler.Where(k => k.Tip == IkKalemTip.Mesai || (k.Tip == IkKalemTip.Kazanc && k != temel && !k.UcretParcasi)).Sum(k => k.Tutar);
+        sonuc["MESAITUTAR"] = sonuc.Kalemler.Where(k => k.Tip == IkKalemTip.Mesai || (k.Tip == IkKalemTip.Gun && k != temel && !k.UcretParcasi)).Sum(k => k.Tutar);
         sonuc["EKODEMETUTAR"] = ekOdeme;
         sonuc["TOPLAMBRUT"] = pek.Brut;
         sonuc["SGKMATRAH"] = pek.Pek;
@@ -307,7 +307,7 @@ public static class IkBordroMotor
         // A monthly wage with 30 or more paid days is paid in full. Otherwise it is prorated as
         // wage/30 × days, so 15 days of 30000 gives 15000.
         decimal tut = g.UcretTipi == IkUcretTipi.Aylik && g.UcretGun >= 30 ? ucret : gunluk * g.UcretGun;
-        return new IkBordroKalem { Tip = IkKalemTip.Kazanc, Kodu = "UCRET", Adi = g.UcretTipi == IkUcretTipi.Gunluk ? "Günlük Ücret" : g.UcretTipi == IkUcretTipi.Saatlik ? "Saatlik Ücret" : "Aylık Ücret", Miktar = g.UcretGun, BirimFiyat = R(gunluk), Tutar = R(tut), Sira = 1 };
+        return new IkBordroKalem { Tip = IkKalemTip.Gun, Kodu = "UCRET", Adi = g.UcretTipi == IkUcretTipi.Gunluk ? "Günlük Ücret" : g.UcretTipi == IkUcretTipi.Saatlik ? "Saatlik Ücret" : "Aylık Ücret", Miktar = g.UcretGun, BirimFiyat = R(gunluk), Tutar = R(tut), Sira = 1 };
     }
 
     sealed class Ara

@@ -273,7 +273,7 @@ public static class IkBordroServis
         {
             // A person counts as covered only when at least one day entry exists for them; the
             // rest fall back to calendar days.
-            var dolu = b.Puantaj.Personel.Count(p => b.Puantaj.Gun.Keys.Any(k => k.Per == p.Id));
+            var dolu = b.Puantaj.Personel.Count(p => b.Puantaj.Gun.Keys.Any(k => k.Item1 == p.Id));
             if (dolu < b.Puantaj.Personel.Count)
                 uyarilar.Add($"{b.Puantaj.Personel.Count - dolu} personelin puantaj günü yok — o kişiler 30 gün / varsayılan kabul edildi (Puantaj ekranında Hesapla + Kaydet).");
             if (!b.Puantaj.Kilitli)
@@ -304,7 +304,7 @@ public static class IkBordroServis
         // current payroll's own items are left out of the amount already deducted, so
         // recalculating does not count this month's deduction twice.
         b.Icralar = Icralar(0, false, b.BordroId).Where(i => i.Durum == 0 && (i.TebligTarihi == null || i.TebligTarihi <= b.AySon)).ToList();
-        b.PuantajliPer = new HashSet<int>(b.Puantaj.Gun.Keys.Select(k => k.Per));
+        b.PuantajliPer = new HashSet<int>(b.Puantaj.Gun.Keys.Select(k => k.Item1));
         // Manual corrections exist only for an existing payroll; a new payroll starts without
         // them.
         if (b.BordroId > 0) b.Elle = ElleOku(b.BordroId).GroupBy(e => e.PersonelId).ToDictionary(g => g.Key, g => g.ToList());

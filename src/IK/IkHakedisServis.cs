@@ -218,7 +218,7 @@ public static class IkHakedisServis
 
         v.Odemeler = Odemeler(yil, ay);
 
-        var gunluPersonel = v.Gun.Where(g => projeId == 0 || g.Value.ProjeId == projeId).Select(g => g.Key.P).ToHashSet();
+        var gunluPersonel = v.Gun.Where(g => projeId == 0 || g.Value.ProjeId == projeId).Select(g => g.Key.Item1).ToHashSet();
         // A worker is shown for a chosen site if their default site is that site, or if they have
         // at least one day cell tagged with it; with projeId 0 every active worker is shown.
         v.Personel = personel.Where(p => projeId != 0 ? (!v.PersonelProje.TryGetValue(p.Id, out var j) || j != projeId) ? gunluPersonel.Contains(p.Id) : true : true)

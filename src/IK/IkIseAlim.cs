@@ -187,7 +187,7 @@ public static class IkAdayServis
         // The employee is saved first and the applicant is updated second, with no shared
         // transaction. If the UPDATE fails, the employee record stays and the applicant is left
         // unmarked.
-        int pid = IkServis.PersonelKaydet(p);
+        int pid = IkServis.PersonelKaydet(p, null);
         SpHelper.SorguCalistir("UPDATE IK_ADAY SET DURUM=4, PERSONELID=@P, EDIT_DATE=GETDATE(), EDIT_USERID=@U WHERE IK_ADAYID=@ID AND FIRMAID=@F",
             ("@P", pid), ("@U", UserId), ("@ID", x.Id), ("@F", FirmaId));
         LogServis.Yaz(BelgeTablo, "Sicile Aktar", $"Aday {x.AdSoyad} → sicil {pid}", x.Id);

@@ -276,7 +276,7 @@ public static class IkPuantajServis
     {
         var v = new IkPuantajVeri { Yil = yil, Ay = ay, IsyeriId = isyeriId };
         // isyeriId 0 means all workplaces.
-        v.Personel = IkVardiyaServis.PlanPersoneli(v.AyBas, v.AySon).Where(p => isyeriId == 0 || p.IsyeriId == isyeriId).ToList();
+        v.Personel = IkVardiyaServis.PlanPersoneli(v.AyBas, v.AySon, isyeriId, 0).Where(p => isyeriId == 0 || p.IsyeriId == isyeriId).ToList();
         v.Baslik = Baslik(yil, ay, isyeriId);
         // With no saved header the timesheet is empty and has only its staff list.
         if (v.Baslik == null) return v;

@@ -1,5 +1,3 @@
-using ElmeMex.Masaustu.Calisma;
-
 namespace ElmeMex.Masaustu.IK;
 
 /// <summary>
@@ -74,6 +72,9 @@ public static class IkSabit
         // The tuple default has a null name, which separates an unknown code from a known one.
         return b.Ad == null ? kod : kod + " - " + b.Ad;
     }
+
+    /// <summary>İşe giriş / işten çıkış hareket tipleri (IK_PERSONEL_HAREKET.TIP).</summary>
+    public const int HareketGiris = 1, HareketCikis = 2;
 
     /// <summary>Personel hareket tipinin adı.</summary>
     public static string HareketTipAdi(int tip) => tip switch

@@ -4,12 +4,6 @@ using System.Text.Json.Serialization;
 namespace ElmeMex.Masaustu.Rapor;
 
 /// <summary>
-/// Numeric values are serialized into templates, so reordering the members changes the meaning of
-/// saved files.
-/// </summary>
-public enum ElemanTuru { Metin, Alan, Cizgi, Barkod, Kutu, Resim }
-
-/// <summary>
 /// Bir rapor/etiket şablonunun TEK elemanı — hem TASARIMCI hem GERÇEK YAZDIRMA bu sınıfı okuyup çizer (WYSIWYG).
 /// Birim: mm, sol-üst orijin, Çizici: RaporMotor.
 /// </summary>

@@ -111,6 +111,6 @@ public static class SablonDepo
             ("@ID", id), ("@F", o.FirmaId), ("@K", veriKaynak), ("@T", TurKod(tur)));
     }
 
-    /// <summary>Şablon türünü tablodaki metin koduna eşler: Form → "ETIKET", diğerleri → "LISTE".</summary>
-    private static string TurKod(SablonTuru t) => t == SablonTuru.Form ? "ETIKET" : "LISTE";
+    /// <summary>Şablon türünü tablodaki metin koduna eşler: Etiket → "ETIKET", diğerleri → "LISTE".</summary>
+    private static string TurKod(SablonTuru t) => t == SablonTuru.Etiket ? "ETIKET" : "LISTE";
 }

@@ -1,4 +1,5 @@
 using ElmeMex.Masaustu.Auth;
+using ElmeMex.Masaustu.Common;
 using ElmeMex.Masaustu.Data;
 using ElmeMex.Masaustu.Satis;
 using System.Data;
@@ -149,7 +150,7 @@ public static class RentCarKiralamaServis
         k.GunSayisi = Math.Max(1, Math.Ceiling((decimal)(k.BitTarihi - k.BasTarihi).TotalHours / 24));
         // The rent amount is recomputed only while the booking is a reservation or currently
         // rented. In other states the stored KiraTutari is saved as given.
-        if (k.Durum is RentCarKiralamaDurum.Rezervasyon or RentCarKiralamaDurum.Kirada)
+        if (k.Durum is RentCarKiralamaDurum.Rezerve or RentCarKiralamaDurum.Aktif)
             k.KiraTutari = k.GunSayisi * k.GunlukUcret;
 
         int id;
@@ -239,8 +240,8 @@ public static class RentCarKiralamaServis
         if (v != null)
             return Convert.ToInt32(v);
 
-        var grp = TanimServis.Gruplar().FirstOrDefault(g => string.Equals(g.Adi, "Rent a Car", StringComparison.OrdinalIgnoreCase));
-        var grupId = grp?.Id ?? TanimServis.GrupKaydet(0, "", "Rent a Car");
+        var grp = TanimServis.Gruplar(KayitDurum.Aktif).FirstOrDefault(g => string.Equals(g.Adi, "Rent a Car", StringComparison.OrdinalIgnoreCase));
+        var grupId = grp?.Id ?? TanimServis.GrupKaydet(0, "", "Rent a Car", "");
         return StokKartServis.Ekle(new YeniStok
         {
             GrupId = grupId,
@@ -262,7 +263,7 @@ public static class RentCarKiralamaServis
     {
         // This guard uses only the status of the object passed in; it does not re-read the
         // database.
-        if (k.Durum is RentCarKiralamaDurum.TeslimEdildi or RentCarKiralamaDurum.Iptal)
+        if (k.Durum is RentCarKiralamaDurum.Tamamlandi or RentCarKiralamaDurum.Iptal)
             throw new Exception("Bu kiralama zaten kapanmış ya da iptal edilmiş.");
 
         // The day count is recomputed from the actual return time, not the planned end, and uses

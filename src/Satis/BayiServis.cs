@@ -255,6 +255,11 @@ public static class BayiServis
     /// </summary>
     private static DateTime? Tarih(DataRow r, string kolon) =>
         r.Table.Columns.Contains(kolon) && r[kolon] != DBNull.Value ? Convert.ToDateTime(r[kolon]) : null;
+
+    // DrUzanti'nın uzantı yöntemleri 'using static' ile düz çağrı olarak gelmez; düz çağrılar buraya.
+    private static string Str(DataRow r, string kolon) => r.Str(kolon);
+    private static int Tam(DataRow r, string kolon) => r.Tam(kolon);
+    private static decimal Ondalik(DataRow r, string kolon) => r.Ondalik(kolon);
 }
 
 /// <summary>Belge eki kaydı.</summary>

@@ -225,4 +225,9 @@ public static class CekKarneServis
     public static void SeriSerbestBirak(int detayId) =>
         SpHelper.SorguCalistir("UPDATE CEKKARNEDETAY SET CEKID=NULL, CEKDURUMID=NULL WHERE CEKKARNEDETAYID=@ID",
             ("@ID", detayId));
+
+    // DrUzanti'nın uzantı yöntemleri 'using static' ile düz çağrı olarak gelmez; düz çağrılar buraya.
+    private static string Str(DataRow r, string kolon) => r.Str(kolon);
+    private static int Tam(DataRow r, string kolon) => r.Tam(kolon);
+    private static decimal Ondalik(DataRow r, string kolon) => r.Ondalik(kolon);
 }

@@ -183,8 +183,6 @@ public static class CekSenetServis
             int sonCekDurumId = onceki.SonCekDurumId;
             if (girisDegisti)
             {
-                var tur = MuhasebeFisTuruKatalogu.Bul(c.CekDurumId)
-                          ?? throw new Exception("Geçersiz çek durumu.");
                 // The old entry voucher is soft-deleted with SIL=-2 before its replacement is
                 // written, so the cheque never has two live entry vouchers. A cheque with no
                 // IlkFisId simply gets a new voucher and has nothing to delete.
@@ -317,4 +315,9 @@ public static class CekSenetServis
         if (c.CekNoId is > 0) CekKarneServis.SeriSerbestBirak(c.CekNoId.Value);
         LogServis.Sil("CEKLER", c.CekId, $"Çek/Senet Silindi \\ {c.CekTurAdi} \\ {c.CekNo} \\ {c.TlTutar:N2} TL");
     }
+
+    // DrUzanti'nın uzantı yöntemleri 'using static' ile düz çağrı olarak gelmez; düz çağrılar buraya.
+    private static string Str(DataRow r, string kolon) => r.Str(kolon);
+    private static int Tam(DataRow r, string kolon) => r.Tam(kolon);
+    private static decimal Ondalik(DataRow r, string kolon) => r.Ondalik(kolon);
 }

@@ -43,7 +43,7 @@ public static class FirmaModulServis
         var aktifHedef = HedefDize(firmaId);
         var aktif = SpHelper.SorguTablo(aktifHedef,
             "SELECT EKRANID FROM FIRMAMODUL WITH (NOLOCK) WHERE FIRMAID=@F AND ISNULL(AKTIF,0)=1", ("@F", firmaId))
-            .AsEnumerable().Select(r => Convert.ToInt32(r["EKRANID"])).ToHashSet();
+            .Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["EKRANID"])).ToHashSet();
         return aktif;
     }
 

@@ -144,7 +144,7 @@ namespace ElmeMex.Masaustu.Satis
         {
             // Account validation runs before anything is written. If it fails, no voucher is
             // inserted.
-            CariServis.UcHesapZorunlu(hesapId, fisHesapId);
+            CariServis.UcHesapZorunlu(new int?[] { hesapId, fisHesapId });
 
             var F = ElmeMex.Masaustu.Auth.Oturum.Kullanici;
             var t = SpHelper.SpTablo("MOBIL_FIS_EKLE",
@@ -294,7 +294,7 @@ namespace ElmeMex.Masaustu.Satis
             int fisDurumId, int masMerId, int projeId, int islemGrubu1Id,
             int fisTurId, string fisTuru, decimal? miktar = null, string birim = null, decimal? birimFiyat = null)
         {
-            CariServis.UcHesapZorunlu(eski.HesapId, fisHesapId);
+            CariServis.UcHesapZorunlu(new int?[] { eski.HesapId, fisHesapId });
 
             var F = ElmeMex.Masaustu.Auth.Oturum.Kullanici;
             // AlacakMi decides which side gets the amount. Fiş types 1, 3 and 6 fill

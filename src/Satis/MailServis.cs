@@ -115,7 +115,7 @@ namespace ElmeMex.Masaustu.Satis
             // that parse alone are kept. Duplicates are not removed, and the bare address is
             // stored without the display name.
             foreach (var parca in (metin ?? "").Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
-                if (MailAddress.TryCreate(parca.Trim(), out var m)) liste.Add(m.Address);
+                try { liste.Add(new MailAddress(parca.Trim()).Address); } catch (FormatException) { }
             return liste;
         }
 
@@ -129,7 +129,8 @@ namespace ElmeMex.Masaustu.Satis
             using var aes = Aes.Create();
             aes.Key = Anahtar;
             aes.GenerateIV();
-            var cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(duz), aes.IV, PaddingMode.PKCS7);
+            var veri = Encoding.UTF8.GetBytes(duz);
+            var cipher = aes.CreateEncryptor().TransformFinalBlock(veri, 0, veri.Length);
             return Onek + Convert.ToBase64String(aes.IV.Concat(cipher).ToArray());
         }
 
@@ -144,7 +145,9 @@ namespace ElmeMex.Masaustu.Satis
                 aes.Key = Anahtar;
                 // The first 16 bytes are the IV and the rest is ciphertext. Bad Base64, short
                 // input or a padding error all end in "".
-                return Encoding.UTF8.GetString(aes.DecryptCbc(ham[16..], ham[..16], PaddingMode.PKCS7));
+                aes.IV = ham.Take(16).ToArray();
+                var sifreli = ham.Skip(16).ToArray();
+                return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(sifreli, 0, sifreli.Length));
             }
             catch { return ""; }
         }

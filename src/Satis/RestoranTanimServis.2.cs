@@ -38,7 +38,7 @@ namespace ElmeMex.Masaustu.Satis
                LEFT JOIN DEPO DD WITH (NOLOCK) ON DD.DEPOID = TRY_CAST(D.DEPOD AS INT) AND DD.FIRMAID = D.FIRMAID
                WHERE D.FIRMAID=@F AND { TanimServis.SilKosul(durum, "D") }
                ORDER BY D.KODU",
-                new("@F", FirmaId)).Rows)
+                ("@F", FirmaId)).Rows)
             {
                 l.Add(new DepartmanTanim
                 {
@@ -66,7 +66,7 @@ namespace ElmeMex.Masaustu.Satis
             if (Convert.ToInt32(SpHelper.Skaler(
                 @"SELECT COUNT(*) FROM DEPART WITH (NOLOCK)
               WHERE FIRMAID=@F AND DEPARTMANID<>@ID AND ISNULL(SIL,0)=0 AND UPPER(ADI)=UPPER(@ADI)",
-                new("@F", FirmaId), new("@ID", id), new("@ADI", adi))) > 0)
+                ("@F", FirmaId), ("@ID", id), ("@ADI", adi))) > 0)
                 throw new Exception($"“{adi}” adında bir departman/salon zaten var.");
 
             // 0 (seçim yok) → DBNull.
@@ -80,8 +80,8 @@ namespace ElmeMex.Masaustu.Satis
                     @"INSERT INTO DEPART (FIRMAID, SUBEID, KODU, ADI, TUR, DEPOY, DEPOI, DEPOD, SIL, ADD_DATE, ADD_USERID)
                   VALUES (@F, 0, @KODU, @ADI, 'B', @DY, @DI, @DD, 0, GETDATE(), @U);
                   SELECT CAST(SCOPE_IDENTITY() AS INT)",
-                    new("@F", FirmaId), new("@KODU", kodu), new("@ADI", adi),
-                    new("@DY", depoY), new("@DI", depoI), new("@DD", depoD), new("@U", UserId)));
+                    ("@F", FirmaId), ("@KODU", kodu), ("@ADI", adi),
+                    ("@DY", depoY), ("@DI", depoI), ("@DD", depoD), ("@U", UserId)));
                 LogServis.Ekle("DEPART", id, $"Departman/Salon Eklendi \\ {kodu} {adi}");
             }
             else
@@ -91,8 +91,8 @@ namespace ElmeMex.Masaustu.Satis
                     @"UPDATE DEPART SET KODU=@KODU, ADI=@ADI, DEPOY=@DY, DEPOI=@DI, DEPOD=@DD,
                          EDIT_DATE=GETDATE(), EDIT_USERID=@U
                   WHERE DEPARTMANID=@ID AND FIRMAID=@F",
-                    new("@KODU", kodu), new("@ADI", adi), new("@DY", depoY), new("@DI", depoI), new("@DD", depoD),
-                    new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                    ("@KODU", kodu), ("@ADI", adi), ("@DY", depoY), ("@DI", depoI), ("@DD", depoD),
+                    ("@U", UserId), ("@ID", id), ("@F", FirmaId));
                 log.DuzeltLogla();
             }
             return id;
@@ -103,7 +103,7 @@ namespace ElmeMex.Masaustu.Satis
         {
             // SIL=-2 marks the row passive; active filters in this class require ISNULL(SIL,0)=0.
             SpHelper.SorguCalistir("UPDATE DEPART SET SIL=-2, DEL_DATE=GETDATE(), DEL_USERID=@U WHERE DEPARTMANID=@ID AND FIRMAID=@F",
-                new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                ("@U", UserId), ("@ID", id), ("@F", FirmaId));
             LogServis.Sil("DEPART", id, $"Departman/Salon Silindi \\ {adi}");
         }
 
@@ -111,7 +111,7 @@ namespace ElmeMex.Masaustu.Satis
         public static int DepartmanKullanan(int departmanId) => Convert.ToInt32(SpHelper.Skaler(
             @"SELECT COUNT(*) FROM MASALAR WITH (NOLOCK)
               WHERE FIRMAID=@F AND ISNULL(SIL,0)=0 AND DEPID=@D",
-            new("@F", FirmaId), new("@D", departmanId)));
+            ("@F", FirmaId), ("@D", departmanId)));
 
         /// <summary>Combo listesi: aktif departmanlar.</summary>
         public static List<DepartmanTanim> DepartmanlarSecim() => Departmanlar(Common.KayitDurum.Aktif);
@@ -150,7 +150,7 @@ namespace ElmeMex.Masaustu.Satis
                WHERE M.FIRMAID=@F AND { TanimServis.SilKosul(durum, "M") }{sanalSelect}
                ) X
                ORDER BY X.DEPKODU, X.SANAL, X.MASANO",
-                new("@F", FirmaId)).Rows)
+                ("@F", FirmaId)).Rows)
             {
                 l.Add(new MasaTanim
                 {
@@ -168,8 +168,8 @@ namespace ElmeMex.Masaustu.Satis
         {
             SpHelper.SorguCalistir(
                 @"UPDATE MASALAR SET XPOS=@X, YPOS=@Y, SEKIL=@S, GENISLIK=@G, YUKSEKLIK=@H WHERE MASAID=@M AND FIRMAID=@F",
-                new("@X", xpos), new("@Y", ypos), new("@S", sekil), new("@G", genislik), new("@H", yukseklik),
-                new("@M", masaId), new("@F", FirmaId));
+                ("@X", xpos), ("@Y", ypos), ("@S", sekil), ("@G", genislik), ("@H", yukseklik),
+                ("@M", masaId), ("@F", FirmaId));
             LogServis.Ekle("MASALAR", masaId, "Masa Planı Konumu Güncellendi");
         }
 
@@ -185,7 +185,7 @@ namespace ElmeMex.Masaustu.Satis
             if (Convert.ToInt32(SpHelper.Skaler(
                 @"SELECT COUNT(*) FROM MASALAR WITH (NOLOCK)
               WHERE FIRMAID=@F AND MASAID<>@ID AND ISNULL(SIL,0)=0 AND DEPID=@D AND UPPER(MASANO)=UPPER(@NO)",
-                new("@F", FirmaId), new("@ID", id), new("@D", departmanId), new("@NO", masaNo))) > 0)
+                ("@F", FirmaId), ("@ID", id), ("@D", departmanId), ("@NO", masaNo))) > 0)
                 throw new Exception($"Bu salonda “{masaNo}” masası zaten var.");
 
             if (id <= 0)
@@ -195,8 +195,8 @@ namespace ElmeMex.Masaustu.Satis
                                        SIL, ADD_DATE, ADD_USERID)
                   VALUES (@F, 0, @NO, @D, @KISI, 0, @GRUP, @ACIK, 0, GETDATE(), @U);
                   SELECT CAST(SCOPE_IDENTITY() AS INT)",
-                    new("@F", FirmaId), new("@NO", masaNo), new("@D", departmanId),
-                    new("@KISI", kisiSayisi), new("@GRUP", masaGrup), new("@ACIK", aciklama), new("@U", UserId)));
+                    ("@F", FirmaId), ("@NO", masaNo), ("@D", departmanId),
+                    ("@KISI", kisiSayisi), ("@GRUP", masaGrup), ("@ACIK", aciklama), ("@U", UserId)));
                 LogServis.Ekle("MASALAR", id, $"Masa Eklendi \\ {masaNo}");
             }
             else
@@ -206,8 +206,8 @@ namespace ElmeMex.Masaustu.Satis
                     @"UPDATE MASALAR SET MASANO=@NO, DEPID=@D, KISIS=@KISI, MASAGRUP=@GRUP, ACIKLAMA=@ACIK,
                          EDIT_DATE=GETDATE(), EDIT_USERID=@U
                   WHERE MASAID=@ID AND FIRMAID=@F",
-                    new("@NO", masaNo), new("@D", departmanId), new("@KISI", kisiSayisi),
-                    new("@GRUP", masaGrup), new("@ACIK", aciklama), new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                    ("@NO", masaNo), ("@D", departmanId), ("@KISI", kisiSayisi),
+                    ("@GRUP", masaGrup), ("@ACIK", aciklama), ("@U", UserId), ("@ID", id), ("@F", FirmaId));
                 log.DuzeltLogla();
             }
             return id;
@@ -216,7 +216,7 @@ namespace ElmeMex.Masaustu.Satis
         public static void MasaSil(int id, string masaNo)
         {
             SpHelper.SorguCalistir("UPDATE MASALAR SET SIL=-2, DEL_DATE=GETDATE(), DEL_USERID=@U WHERE MASAID=@ID AND FIRMAID=@F",
-                new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                ("@U", UserId), ("@ID", id), ("@F", FirmaId));
             LogServis.Sil("MASALAR", id, $"Masa Silindi \\ {masaNo}");
         }
 
@@ -228,7 +228,7 @@ namespace ElmeMex.Masaustu.Satis
             if (aciklama == null)
             {
                 SpHelper.SorguCalistir("UPDATE MASALAR SET STATU=@S WHERE MASAID=@M AND FIRMAID=@F",
-                    new("@S", statu), new("@M", masaId), new("@F", FirmaId));
+                    ("@S", statu), ("@M", masaId), ("@F", FirmaId));
             }
             else
             {
@@ -236,7 +236,7 @@ namespace ElmeMex.Masaustu.Satis
                 // The description is trimmed and cut to 100 characters before saving.
                 if (aciklama.Length > 100) aciklama = aciklama.Substring(0, 100);
                 SpHelper.SorguCalistir("UPDATE MASALAR SET STATU=@S, ACIKLAMA=@A WHERE MASAID=@M AND FIRMAID=@F",
-                    new("@S", statu), new("@A", aciklama), new("@M", masaId), new("@F", FirmaId));
+                    ("@S", statu), ("@A", aciklama), ("@M", masaId), ("@F", FirmaId));
             }
             LogServis.Ekle("MASALAR", masaId, $"Masa Durumu Değişti \\ STATU={statu}");
         }
@@ -246,14 +246,14 @@ namespace ElmeMex.Masaustu.Satis
         {
             var dt = SpHelper.SorguTablo(
                 "SELECT ISNULL(MASANO,'') MASANO, ISNULL(DEPID,0) DEPID FROM MASALAR WHERE MASAID=@M AND FIRMAID=@F",
-                new("@M", masaId), new("@F", FirmaId));
+                ("@M", masaId), ("@F", FirmaId));
             // An unknown or other-firm table id gives 0 instead of an error.
             if (dt.Rows.Count == 0) return 0;
             // Open means the closing time KSAATI is still NULL.
             return Convert.ToInt32(SpHelper.Skaler(
                 @"SELECT COUNT(*) FROM ADISYON WITH (NOLOCK)
               WHERE FIRMAID=@F AND MASANO=@MASANO AND DEPID=@DEP AND KSAATI IS NULL AND ISNULL(SIL,0)=0",
-                new("@F", FirmaId), new("@MASANO", dt.Rows[0].Str("MASANO")), new("@DEP", dt.Rows[0].Tam("DEPID"))));
+                ("@F", FirmaId), ("@MASANO", dt.Rows[0].Str("MASANO")), ("@DEP", dt.Rows[0].Tam("DEPID"))));
         }
 
         // ============================================================
@@ -283,7 +283,7 @@ namespace ElmeMex.Masaustu.Satis
                FROM GARSON WITH (NOLOCK)
                WHERE FIRMAID=@F AND { TanimServis.SilKosul(durum) }
                ORDER BY GADI",
-                new("@F", FirmaId)).Rows)
+                ("@F", FirmaId)).Rows)
             {
                 // An empty DEPKODU is shown as valid for all departments.
                 string depKoduList = r.Str("DEPKODU");
@@ -319,7 +319,7 @@ namespace ElmeMex.Masaustu.Satis
             if (Convert.ToInt32(SpHelper.Skaler(
                 @"SELECT COUNT(*) FROM GARSON WITH (NOLOCK)
               WHERE FIRMAID=@F AND GARSONID<>@ID AND ISNULL(SIL,0)=0 AND UPPER(GKODU)=UPPER(@KODU)",
-                new("@F", FirmaId), new("@ID", g.Id), new("@KODU", g.Kodu))) > 0)
+                ("@F", FirmaId), ("@ID", g.Id), ("@KODU", g.Kodu))) > 0)
                 throw new Exception($"“{g.Kodu}” kodlu bir garson/kasiyer zaten var.");
 
             if (g.Id <= 0)
@@ -382,7 +382,7 @@ namespace ElmeMex.Masaustu.Satis
         public static void GarsonSil(int id, string adi)
         {
             SpHelper.SorguCalistir("UPDATE GARSON SET SIL=-2, DEL_DATE=GETDATE(), DEL_USERID=@U WHERE GARSONID=@ID AND FIRMAID=@F",
-                new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                ("@U", UserId), ("@ID", id), ("@F", FirmaId));
             LogServis.Sil("GARSON", id, $"Garson/Kasiyer Silindi \\ {adi}");
         }
 
@@ -398,7 +398,7 @@ namespace ElmeMex.Masaustu.Satis
                FROM POSYAZICITIP WITH (NOLOCK)
                WHERE FIRMAID=@F AND { TanimServis.SilKosul(durum) }
                ORDER BY HEDEFYERI",
-                new("@F", FirmaId)).Rows)
+                ("@F", FirmaId)).Rows)
             {
                 l.Add(new PosYaziciTanim
                 {
@@ -417,7 +417,7 @@ namespace ElmeMex.Masaustu.Satis
             if (Convert.ToInt32(SpHelper.Skaler(
                 @"SELECT COUNT(*) FROM POSYAZICITIP WITH (NOLOCK)
               WHERE FIRMAID=@F AND POSYAZICITIPID<>@ID AND ISNULL(SIL,0)=0 AND UPPER(HEDEFYERI)=UPPER(@H)",
-                new("@F", FirmaId), new("@ID", id), new("@H", hedefYeri))) > 0)
+                ("@F", FirmaId), ("@ID", id), ("@H", hedefYeri))) > 0)
                 throw new Exception($"“{hedefYeri}” adında bir yazıcı noktası zaten var.");
 
             if (id <= 0)
@@ -426,7 +426,7 @@ namespace ElmeMex.Masaustu.Satis
                     @"INSERT INTO POSYAZICITIP (FIRMAID, SUBEID, HEDEFYERI, YAZICIADI, SIL, ADD_DATE, ADD_USERID)
                   VALUES (@F, 0, @H, @Y, 0, GETDATE(), @U);
                   SELECT CAST(SCOPE_IDENTITY() AS INT)",
-                    new("@F", FirmaId), new("@H", hedefYeri), new("@Y", yaziciAdi), new("@U", UserId)));
+                    ("@F", FirmaId), ("@H", hedefYeri), ("@Y", yaziciAdi), ("@U", UserId)));
                 LogServis.Ekle("POSYAZICITIP", id, $"Yazıcı Noktası Eklendi \\ {hedefYeri}");
             }
             else
@@ -435,7 +435,7 @@ namespace ElmeMex.Masaustu.Satis
                 SpHelper.SorguCalistir(
                     @"UPDATE POSYAZICITIP SET HEDEFYERI=@H, YAZICIADI=@Y, EDIT_DATE=GETDATE(), EDIT_USERID=@U
                   WHERE POSYAZICITIPID=@ID AND FIRMAID=@F",
-                    new("@H", hedefYeri), new("@Y", yaziciAdi), new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                    ("@H", hedefYeri), ("@Y", yaziciAdi), ("@U", UserId), ("@ID", id), ("@F", FirmaId));
                 log.DuzeltLogla();
             }
             return id;
@@ -444,7 +444,7 @@ namespace ElmeMex.Masaustu.Satis
         public static void YaziciNoktasiSil(int id, string hedefYeri)
         {
             SpHelper.SorguCalistir("UPDATE POSYAZICITIP SET SIL=-2, DEL_DATE=GETDATE(), DEL_USERID=@U WHERE POSYAZICITIPID=@ID AND FIRMAID=@F",
-                new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                ("@U", UserId), ("@ID", id), ("@F", FirmaId));
             LogServis.Sil("POSYAZICITIP", id, $"Yazıcı Noktası Silindi \\ {hedefYeri}");
         }
 
@@ -452,7 +452,7 @@ namespace ElmeMex.Masaustu.Satis
         public static int YaziciNoktasiKullanan(int yaziciTipiId) => Convert.ToInt32(SpHelper.Skaler(
             @"SELECT COUNT(*) FROM DEPYAZICI WITH (NOLOCK)
               WHERE FIRMAID=@F AND ISNULL(SIL,0)=0 AND YAZICITIPID=@Y",
-            new("@F", FirmaId), new("@Y", yaziciTipiId)));
+            ("@F", FirmaId), ("@Y", yaziciTipiId)));
 
         // ============================================================
         // DEPARTMAN YAZICI BAĞLANTISI (DEPYAZICI)
@@ -470,7 +470,7 @@ namespace ElmeMex.Masaustu.Satis
                LEFT JOIN POSYAZICITIP P WITH (NOLOCK) ON DY.YAZICITIPID = P.POSYAZICITIPID AND P.FIRMAID = DY.FIRMAID
                WHERE DY.FIRMAID=@F AND { TanimServis.SilKosul(durum, "DY") }
                ORDER BY D.ADI, P.HEDEFYERI",
-                new("@F", FirmaId)).Rows)
+                ("@F", FirmaId)).Rows)
             {
                 l.Add(new DepYaziciTanim
                 {
@@ -491,7 +491,7 @@ namespace ElmeMex.Masaustu.Satis
             if (Convert.ToInt32(SpHelper.Skaler(
                 @"SELECT COUNT(*) FROM DEPYAZICI WITH (NOLOCK)
               WHERE FIRMAID=@F AND DEPYAZICIID<>@ID AND ISNULL(SIL,0)=0 AND DEPID=@D AND YAZICITIPID=@Y",
-                new("@F", FirmaId), new("@ID", id), new("@D", depId), new("@Y", yaziciTipiId))) > 0)
+                ("@F", FirmaId), ("@ID", id), ("@D", depId), ("@Y", yaziciTipiId))) > 0)
                 throw new Exception("Bu departman için bu yazıcı noktası zaten tanımlı.");
 
             if (id <= 0)
@@ -500,7 +500,7 @@ namespace ElmeMex.Masaustu.Satis
                     @"INSERT INTO DEPYAZICI (FIRMAID, SUBEID, DEPID, YAZICITIPID, TURU, YAZICIADI, SIL, ADD_DATE, ADD_USERID)
                   VALUES (@F, 0, @D, @Y, @T, @YA, 0, GETDATE(), @U);
                   SELECT CAST(SCOPE_IDENTITY() AS INT)",
-                    new("@F", FirmaId), new("@D", depId), new("@Y", yaziciTipiId), new("@T", turu), new("@YA", yaziciAdi), new("@U", UserId)));
+                    ("@F", FirmaId), ("@D", depId), ("@Y", yaziciTipiId), ("@T", turu), ("@YA", yaziciAdi), ("@U", UserId)));
                 LogServis.Ekle("DEPYAZICI", id, "Departman Yazıcısı Eklendi");
             }
             else
@@ -510,7 +510,7 @@ namespace ElmeMex.Masaustu.Satis
                     @"UPDATE DEPYAZICI SET DEPID=@D, YAZICITIPID=@Y, TURU=@T, YAZICIADI=@YA,
                          EDIT_DATE=GETDATE(), EDIT_USERID=@U
                   WHERE DEPYAZICIID=@ID AND FIRMAID=@F",
-                    new("@D", depId), new("@Y", yaziciTipiId), new("@T", turu), new("@YA", yaziciAdi), new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                    ("@D", depId), ("@Y", yaziciTipiId), ("@T", turu), ("@YA", yaziciAdi), ("@U", UserId), ("@ID", id), ("@F", FirmaId));
                 log.DuzeltLogla();
             }
             return id;
@@ -519,7 +519,7 @@ namespace ElmeMex.Masaustu.Satis
         public static void DepartmanYazicisiSil(int id)
         {
             SpHelper.SorguCalistir("UPDATE DEPYAZICI SET SIL=-2, DEL_DATE=GETDATE(), DEL_USERID=@U WHERE DEPYAZICIID=@ID AND FIRMAID=@F",
-                new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                ("@U", UserId), ("@ID", id), ("@F", FirmaId));
             LogServis.Sil("DEPYAZICI", id, "Departman Yazıcısı Silindi");
         }
 
@@ -537,7 +537,7 @@ namespace ElmeMex.Masaustu.Satis
                FROM EKOZELLIK WITH (NOLOCK)
                WHERE FIRMAID=@F AND { TanimServis.SilKosul(durum) }
                ORDER BY GRUP, OZELLIK",
-                new("@F", FirmaId)).Rows)
+                ("@F", FirmaId)).Rows)
             {
                 l.Add(new EkOzellikTanim
                 {
@@ -564,7 +564,7 @@ namespace ElmeMex.Masaustu.Satis
               WHERE E.FIRMAID=@F AND ISNULL(E.SIL,0)=0
                 AND (ISNULL(E.TUMURUNLER,0)=1 OR U.URUNEKOZELLIKID IS NOT NULL)
               ORDER BY E.GRUP, E.OZELLIK",
-                new("@F", FirmaId), new("@S", stokId)).Rows)
+                ("@F", FirmaId), ("@S", stokId)).Rows)
             {
                 l.Add(new EkOzellikTanim
                 {
@@ -582,7 +582,7 @@ namespace ElmeMex.Masaustu.Satis
             if (stokId <= 0) return sonuc;
             foreach (DataRow r in SpHelper.SorguTablo(
                 "SELECT EKOZELLIKID, FIYAT FROM URUNEKOZELLIK WITH (NOLOCK) WHERE STOKID=@S AND EKOZELLIKID IS NOT NULL",
-                new("@S", stokId)).Rows)
+                ("@S", stokId)).Rows)
             {
                 // Null means linked without its own price.
                 sonuc[r.Tam("EKOZELLIKID")] = r["FIYAT"] == DBNull.Value ? (decimal?)null : Convert.ToDecimal(r["FIYAT"]);
@@ -629,7 +629,7 @@ namespace ElmeMex.Masaustu.Satis
                 @"SELECT COUNT(*) FROM EKOZELLIK WITH (NOLOCK)
               WHERE FIRMAID=@F AND EKOZELLIKID<>@ID AND ISNULL(SIL,0)=0
                 AND UPPER(ISNULL(GRUP,''))=UPPER(@GRUP) AND UPPER(OZELLIK)=UPPER(@OZELLIK)",
-                new("@F", FirmaId), new("@ID", e.Id), new("@GRUP", e.Grup), new("@OZELLIK", e.Ozellik))) > 0)
+                ("@F", FirmaId), ("@ID", e.Id), ("@GRUP", e.Grup), ("@OZELLIK", e.Ozellik))) > 0)
                 throw new Exception($"“{e.Grup} / {e.Ozellik}” zaten tanımlı.");
 
             if (e.Id <= 0)
@@ -639,8 +639,8 @@ namespace ElmeMex.Masaustu.Satis
                                          SIL, ADD_DATE, ADD_USERID)
                   VALUES (@F, 0, @GRUP, @OZELLIK, @FIYAT, @IKRAM, @MANUEL, @SURE, @TUM, 0, GETDATE(), @U);
                   SELECT CAST(SCOPE_IDENTITY() AS INT)",
-                    new("@F", FirmaId), new("@GRUP", e.Grup), new("@OZELLIK", e.Ozellik), new("@FIYAT", e.Fiyat),
-                    new("@IKRAM", e.Ikram), new("@MANUEL", e.Manuel), new("@SURE", e.Sure), new("@TUM", e.TumUrunler), new("@U", UserId));
+                    ("@F", FirmaId), ("@GRUP", e.Grup), ("@OZELLIK", e.Ozellik), ("@FIYAT", e.Fiyat),
+                    ("@IKRAM", e.Ikram), ("@MANUEL", e.Manuel), ("@SURE", e.Sure), ("@TUM", e.TumUrunler), ("@U", UserId));
                 e.Id = Convert.ToInt32(newIdEk);
                 LogServis.Ekle("EKOZELLIK", e.Id, $"Ürün İlavesi Eklendi \\ {e.Grup} {e.Ozellik}");
             }
@@ -651,8 +651,8 @@ namespace ElmeMex.Masaustu.Satis
                     @"UPDATE EKOZELLIK SET GRUP=@GRUP, OZELLIK=@OZELLIK, FIYAT=@FIYAT, IKRAM=@IKRAM, MANUEL=@MANUEL,
                          SURE=@SURE, TUMURUNLER=@TUM, EDIT_DATE=GETDATE(), EDIT_USERID=@U
                   WHERE EKOZELLIKID=@ID AND FIRMAID=@F",
-                    new("@GRUP", e.Grup), new("@OZELLIK", e.Ozellik), new("@FIYAT", e.Fiyat), new("@IKRAM", e.Ikram),
-                    new("@MANUEL", e.Manuel), new("@SURE", e.Sure), new("@TUM", e.TumUrunler), new("@U", UserId), new("@ID", e.Id), new("@F", FirmaId));
+                    ("@GRUP", e.Grup), ("@OZELLIK", e.Ozellik), ("@FIYAT", e.Fiyat), ("@IKRAM", e.Ikram),
+                    ("@MANUEL", e.Manuel), ("@SURE", e.Sure), ("@TUM", e.TumUrunler), ("@U", UserId), ("@ID", e.Id), ("@F", FirmaId));
                 log.DuzeltLogla();
             }
             return e.Id;
@@ -661,7 +661,7 @@ namespace ElmeMex.Masaustu.Satis
         public static void EkOzellikSil(int id, string ozellik)
         {
             SpHelper.SorguCalistir("UPDATE EKOZELLIK SET SIL=-2, DEL_DATE=GETDATE(), DEL_USERID=@U WHERE EKOZELLIKID=@ID AND FIRMAID=@F",
-                new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                ("@U", UserId), ("@ID", id), ("@F", FirmaId));
             LogServis.Sil("EKOZELLIK", id, $"Ürün İlavesi Silindi \\ {ozellik}");
         }
 
@@ -680,7 +680,7 @@ namespace ElmeMex.Masaustu.Satis
                FROM POSINDIRIM P WITH (NOLOCK)
                WHERE P.FIRMAID=@F AND { TanimServis.SilKosul(durum, "P") }
                ORDER BY P.INDIRIMADI",
-                    new("@F", FirmaId)).Rows)
+                    ("@F", FirmaId)).Rows)
             {
                 l.Add(new IndirimTanim
                 {
@@ -702,7 +702,7 @@ namespace ElmeMex.Masaustu.Satis
                      ISNULL(INDORAN,0) INDORAN, ISNULL(INDTUTAR,0) INDTUTAR, ISNULL(INDSIRA,0) INDSIRA,
                      ISNULL(MANUEL,0) MANUEL, ISNULL(AKTIF,0) AKTIF
               FROM POSINDIRIM WITH (NOLOCK) WHERE POSINDIRIMID=@ID AND FIRMAID=@F",
-                new("@ID", id), new("@F", FirmaId));
+                ("@ID", id), ("@F", FirmaId));
             if (dt.Rows.Count == 0) return null;
             var r = dt.Rows[0];
             var t = new IndirimTanim
@@ -721,7 +721,7 @@ namespace ElmeMex.Masaustu.Satis
               LEFT JOIN STOK S WITH (NOLOCK) ON DET.STOKID = S.STOKID AND S.FIRMAID=@F
               WHERE DET.POSINDIRIMID=@ID
               ORDER BY S.ADI",
-                    new("@ID", id), new("@F", FirmaId)).Rows)
+                    ("@ID", id), ("@F", FirmaId)).Rows)
             {
                 t.Satirlar.Add(new IndirimSatiri
                 {
@@ -741,7 +741,7 @@ namespace ElmeMex.Masaustu.Satis
             if (Convert.ToInt32(SpHelper.Skaler(
                 @"SELECT COUNT(*) FROM POSINDIRIM WITH (NOLOCK)
               WHERE FIRMAID=@F AND POSINDIRIMID<>@ID AND ISNULL(SIL,0)=0 AND UPPER(INDIRIMADI)=UPPER(@ADI)",
-                new("@F", FirmaId), new("@ID", t.Id), new("@ADI", t.Adi))) > 0)
+                ("@F", FirmaId), ("@ID", t.Id), ("@ADI", t.Adi))) > 0)
                 throw new Exception($"“{t.Adi}” adında bir indirim zaten var.");
 
             if (t.Id <= 0)
@@ -751,9 +751,9 @@ namespace ElmeMex.Masaustu.Satis
                                           INDSIRA, MANUEL, AKTIF, SIL, ADD_DATE, ADD_USERID)
                   VALUES (@F, 0, @ADI, @BAS, @BIT, @ORAN, @TUTAR, @SIRA, @MANUEL, @AKTIF, 0, GETDATE(), @U);
                   SELECT CAST(SCOPE_IDENTITY() AS INT)",
-                    new("@F", FirmaId), new("@ADI", t.Adi), new("@BAS", (object?)t.Baslangic ?? DBNull.Value),
-                    new("@BIT", (object?)t.Bitis ?? DBNull.Value), new("@ORAN", t.IndOrani), new("@TUTAR", t.IndTutar),
-                    new("@SIRA", t.Sira), new("@MANUEL", t.Manuel), new("@AKTIF", t.Aktif), new("@U", UserId));
+                    ("@F", FirmaId), ("@ADI", t.Adi), ("@BAS", (object?)t.Baslangic ?? DBNull.Value),
+                    ("@BIT", (object?)t.Bitis ?? DBNull.Value), ("@ORAN", t.IndOrani), ("@TUTAR", t.IndTutar),
+                    ("@SIRA", t.Sira), ("@MANUEL", t.Manuel), ("@AKTIF", t.Aktif), ("@U", UserId));
                 t.Id = Convert.ToInt32(newIndId);
                 LogServis.Ekle("POSINDIRIM", t.Id, $"İndirim Eklendi \\ {t.Adi}");
             }
@@ -764,21 +764,21 @@ namespace ElmeMex.Masaustu.Satis
                     @"UPDATE POSINDIRIM SET INDIRIMADI=@ADI, BASLANGIC=@BAS, BITIS=@BIT, INDORAN=@ORAN, INDTUTAR=@TUTAR,
                          INDSIRA=@SIRA, MANUEL=@MANUEL, AKTIF=@AKTIF, EDIT_DATE=GETDATE(), EDIT_USERID=@U
                   WHERE POSINDIRIMID=@ID AND FIRMAID=@F",
-                    new("@ADI", t.Adi), new("@BAS", (object?)t.Baslangic ?? DBNull.Value), new("@BIT", (object?)t.Bitis ?? DBNull.Value),
-                    new("@ORAN", t.IndOrani), new("@TUTAR", t.IndTutar), new("@SIRA", t.Sira), new("@MANUEL", t.Manuel),
-                    new("@AKTIF", t.Aktif), new("@U", UserId), new("@ID", t.Id), new("@F", FirmaId));
+                    ("@ADI", t.Adi), ("@BAS", (object?)t.Baslangic ?? DBNull.Value), ("@BIT", (object?)t.Bitis ?? DBNull.Value),
+                    ("@ORAN", t.IndOrani), ("@TUTAR", t.IndTutar), ("@SIRA", t.Sira), ("@MANUEL", t.Manuel),
+                    ("@AKTIF", t.Aktif), ("@U", UserId), ("@ID", t.Id), ("@F", FirmaId));
                 log.DuzeltLogla();
             }
 
             // Detail rows are rewritten after the header is saved, so a new discount already has
             // its id. An empty Satirlar list leaves the discount with no rows.
-            SpHelper.SorguCalistir("DELETE FROM POSINDIRIMDETAY WHERE POSINDIRIMID=@ID", new("@ID", t.Id));
+            SpHelper.SorguCalistir("DELETE FROM POSINDIRIMDETAY WHERE POSINDIRIMID=@ID", ("@ID", t.Id));
             foreach (var s in t.Satirlar)
             {
                 SpHelper.SorguCalistir(
                     @"INSERT INTO POSINDIRIMDETAY (POSINDIRIMID, STOKID, INDORAN, INDTUTAR)
                   VALUES (@ID, @STOK, @ORAN, @TUTAR)",
-                    new("@ID", t.Id), new("@STOK", s.StokId), new("@ORAN", s.IndOrani), new("@TUTAR", s.IndTutari));
+                    ("@ID", t.Id), ("@STOK", s.StokId), ("@ORAN", s.IndOrani), ("@TUTAR", s.IndTutari));
             }
             return t.Id;
         }
@@ -786,7 +786,7 @@ namespace ElmeMex.Masaustu.Satis
         public static void IndirimSil(int id, string adi)
         {
             SpHelper.SorguCalistir("UPDATE POSINDIRIM SET SIL=-2, DEL_DATE=GETDATE(), DEL_USERID=@U WHERE POSINDIRIMID=@ID AND FIRMAID=@F",
-                new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                ("@U", UserId), ("@ID", id), ("@F", FirmaId));
             LogServis.Sil("POSINDIRIM", id, $"İndirim Silindi \\ {adi}");
         }
 
@@ -808,7 +808,7 @@ namespace ElmeMex.Masaustu.Satis
                FROM STOK WITH (NOLOCK)
                WHERE FIRMAID=@F AND ISNULL(SIL,0)=0 AND ISNULL(TURU,'')='Mamul' {extraWhere}
                ORDER BY ADI",
-                new("@F", FirmaId), new("@Q", "%" + q + "%")).Rows)
+                ("@F", FirmaId), ("@Q", "%" + q + "%")).Rows)
             {
                 l.Add(new MenuUrunOzet(r.Tam("STOKID"), r.Str("KODU"), r.Str("ADI"), r.Ondalik("SFIYAT1"), r.Str("POSTURU"),
                     r.Str("BARKOD"), r.Ondalik("YARIMFIYAT"), r.Ondalik("DUBLEFIYAT")));
@@ -826,7 +826,7 @@ namespace ElmeMex.Masaustu.Satis
               FROM STOK WITH (NOLOCK)
               WHERE FIRMAID=@F AND ISNULL(SIL,0)=0 AND ISNULL(TURU,'')='Mamul' AND GRUPID=@G
               ORDER BY ISNULL(NULLIF(EKKOD,''),ADI), ADI",
-                new("@F", FirmaId), new("@G", grupId)).Rows)
+                ("@F", FirmaId), ("@G", grupId)).Rows)
             {
                 l.Add(new MenuUrunOzet(r.Tam("STOKID"), r.Str("KODU"), r.Str("ADI"), r.Ondalik("SFIYAT1"), r.Str("POSTURU"),
                     r.Str("BARKOD"), r.Ondalik("YARIMFIYAT"), r.Ondalik("DUBLEFIYAT")));
@@ -843,7 +843,7 @@ namespace ElmeMex.Masaustu.Satis
               FROM STOK WITH (NOLOCK)
               WHERE FIRMAID=@F AND ISNULL(SIL,0)=0 AND ISNULL(TURU,'')='Mamul'
               ORDER BY ADI",
-                new("@F", FirmaId)).Rows)
+                ("@F", FirmaId)).Rows)
             {
                 l.Add(new MenuUrunOzet(r.Tam("STOKID"), r.Str("KODU"), r.Str("ADI"), r.Ondalik("SFIYAT1"), r.Str("POSTURU"),
                     "", 0m, 0m));
@@ -862,7 +862,7 @@ namespace ElmeMex.Masaustu.Satis
               FROM STOK WITH (NOLOCK)
               WHERE FIRMAID=@F AND ISNULL(SIL,0)=0 AND ISNULL(TURU,'')='Mamul'
               ORDER BY GRUPID, ISNULL(NULLIF(EKKOD,''),ADI), ADI",
-                new("@F", FirmaId)).Rows)
+                ("@F", FirmaId)).Rows)
             {
                 var urun = new MenuUrunOzet(r.Tam("STOKID"), r.Str("KODU"), r.Str("ADI"), r.Ondalik("SFIYAT1"), r.Str("POSTURU"),
                     "", 0m, 0m);
@@ -890,7 +890,7 @@ namespace ElmeMex.Masaustu.Satis
                FROM SGRUP WITH (NOLOCK)
                WHERE FIRMAID=@F AND ISNULL(GRUPTURU,'STOK')='URUN' AND { TanimServis.SilKosul(durum) }
                ORDER BY ISNULL(TRY_CAST(OZELKOD1 AS INT), 999999), GRUPADI",
-                new("@F", FirmaId)).Rows)
+                ("@F", FirmaId)).Rows)
             {
                 l.Add(new MenuGrupTanim
                 {
@@ -920,7 +920,7 @@ namespace ElmeMex.Masaustu.Satis
                 @"SELECT COUNT(*) FROM SGRUP WITH (NOLOCK)
               WHERE FIRMAID=@F AND SGRUPID<>@ID AND ISNULL(SIL,0)=0
                 AND ISNULL(GRUPTURU,'STOK')='URUN' AND UPPER(GRUPADI)=UPPER(@ADI)",
-                new("@F", FirmaId), new("@ID", id), new("@ADI", adi))) > 0)
+                ("@F", FirmaId), ("@ID", id), ("@ADI", adi))) > 0)
                 throw new Exception($"“{adi}” adında bir menü grubu zaten var.");
 
             // A blank or non-numeric POS type is stored as NULL.
@@ -935,9 +935,9 @@ namespace ElmeMex.Masaustu.Satis
                   VALUES (@F, @SUBE, @KODU, @ADI, @ANAGRUPADI, @POSTURU, @POSGRUBU, @POSAKTIF, @SIRANO,
                           'URUN', 0, GETDATE(), @U);
                   SELECT CAST(SCOPE_IDENTITY() AS INT)",
-                    new("@F", FirmaId), new("@SUBE", SubeId), new("@KODU", kodu), new("@ADI", adi), new("@ANAGRUPADI", anaGrupAdi),
-                    new("@POSTURU", posTuruValue), new("@POSGRUBU", posGrubu), new("@POSAKTIF", posAktifMi), new("@SIRANO", siraNo),
-                    new("@U", UserId)));
+                    ("@F", FirmaId), ("@SUBE", SubeId), ("@KODU", kodu), ("@ADI", adi), ("@ANAGRUPADI", anaGrupAdi),
+                    ("@POSTURU", posTuruValue), ("@POSGRUBU", posGrubu), ("@POSAKTIF", posAktifMi), ("@SIRANO", siraNo),
+                    ("@U", UserId)));
                 LogServis.Ekle("SGRUP", id, $"Menü Grubu Eklendi \\ {adi}");
             }
             else
@@ -948,9 +948,9 @@ namespace ElmeMex.Masaustu.Satis
                                     SGRUPPOSTURU=@POSTURU, POSGRUBU=@POSGRUBU, POSAKTIFMI=@POSAKTIF,
                                     OZELKOD1=@SIRANO, EDIT_DATE=GETDATE(), EDIT_USERID=@U
                   WHERE SGRUPID=@ID AND FIRMAID=@F AND ISNULL(GRUPTURU,'STOK')='URUN'",
-                    new("@KODU", kodu), new("@ADI", adi), new("@ANAGRUPADI", anaGrupAdi), new("@POSTURU", posTuruValue),
-                    new("@POSGRUBU", posGrubu), new("@POSAKTIF", posAktifMi), new("@SIRANO", siraNo), new("@U", UserId),
-                    new("@ID", id), new("@F", FirmaId));
+                    ("@KODU", kodu), ("@ADI", adi), ("@ANAGRUPADI", anaGrupAdi), ("@POSTURU", posTuruValue),
+                    ("@POSGRUBU", posGrubu), ("@POSAKTIF", posAktifMi), ("@SIRANO", siraNo), ("@U", UserId),
+                    ("@ID", id), ("@F", FirmaId));
                 log.DuzeltLogla();
             }
             return id;
@@ -961,7 +961,7 @@ namespace ElmeMex.Masaustu.Satis
             SpHelper.SorguCalistir(
                 @"UPDATE SGRUP SET SIL=-2, DEL_DATE=GETDATE(), DEL_USERID=@U
               WHERE SGRUPID=@ID AND FIRMAID=@F AND ISNULL(GRUPTURU,'STOK')='URUN'",
-                new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                ("@U", UserId), ("@ID", id), ("@F", FirmaId));
             LogServis.Sil("SGRUP", id, $"Menü Grubu Silindi \\ {adi}");
         }
 
@@ -981,7 +981,7 @@ namespace ElmeMex.Masaustu.Satis
                LEFT JOIN POSYAZICITIP P WITH (NOLOCK) ON S.POSYAZICIID1 = P.POSYAZICITIPID AND P.FIRMAID = S.FIRMAID
                WHERE S.FIRMAID=@F AND ISNULL(S.TURU,'')='Mamul' AND { TanimServis.SilKosul(durum, "S") }
                ORDER BY S.ADI",
-                new("@F", FirmaId)).Rows)
+                ("@F", FirmaId)).Rows)
             {
                 l.Add(new MenuUrunKart
                 {
@@ -1048,7 +1048,7 @@ namespace ElmeMex.Masaustu.Satis
               LEFT JOIN POSYAZICITIP P1 WITH (NOLOCK) ON S.POSYAZICIID1 = P1.POSYAZICITIPID AND P1.FIRMAID = S.FIRMAID
               LEFT JOIN POSYAZICITIP P2 WITH (NOLOCK) ON S.POSYAZICIID2 = P2.POSYAZICITIPID AND P2.FIRMAID = S.FIRMAID
               WHERE S.STOKID=@ID AND S.FIRMAID=@F AND ISNULL(S.TURU,'')='Mamul'",
-                new("@ID", id), new("@F", FirmaId));
+                ("@ID", id), ("@F", FirmaId));
             if (dt.Rows.Count == 0) return null;
             var r = dt.Rows[0];
             return new MenuUrunKart
@@ -1079,7 +1079,7 @@ namespace ElmeMex.Masaustu.Satis
         {
             var l = new List<int>();
             foreach (DataRow r in SpHelper.SorguTablo(
-                "SELECT ALERJENID FROM STOK_ALERJEN WITH (NOLOCK) WHERE STOKID=@S", new("@S", stokId)).Rows)
+                "SELECT ALERJENID FROM STOK_ALERJEN WITH (NOLOCK) WHERE STOKID=@S", ("@S", stokId)).Rows)
                 l.Add(r.Tam("ALERJENID"));
             return l;
         }
@@ -1108,7 +1108,7 @@ namespace ElmeMex.Masaustu.Satis
                 @"SELECT COUNT(*) FROM STOK WITH (NOLOCK)
               WHERE FIRMAID=@F AND STOKID<>@ID AND ISNULL(SIL,0)=0 AND ISNULL(TURU,'')='Mamul'
                 AND UPPER(KODU)=UPPER(@KODU)",
-                new("@F", FirmaId), new("@ID", u.Id), new("@KODU", u.Kodu))) > 0)
+                ("@F", FirmaId), ("@ID", u.Id), ("@KODU", u.Kodu))) > 0)
                 throw new Exception($"“{u.Kodu}” kodlu bir menü ürünü zaten var.");
 
             if (u.Id <= 0)
@@ -1164,10 +1164,10 @@ namespace ElmeMex.Masaustu.Satis
             }
 
             // Alerjen bağları — silip yeniden yaz
-            SpHelper.SorguCalistir("DELETE FROM STOK_ALERJEN WHERE STOKID=@S", new("@S", u.Id));
+            SpHelper.SorguCalistir("DELETE FROM STOK_ALERJEN WHERE STOKID=@S", ("@S", u.Id));
             // Distinct prevents inserting the same allergen twice for a product.
             foreach (int alId in u.AlerjenIdler.Distinct())
-                SpHelper.SorguCalistir("INSERT INTO STOK_ALERJEN (STOKID, ALERJENID) VALUES (@S, @A)", new("@S", u.Id), new("@A", alId));
+                SpHelper.SorguCalistir("INSERT INTO STOK_ALERJEN (STOKID, ALERJENID) VALUES (@S, @A)", ("@S", u.Id), ("@A", alId));
 
             return u.Id;
         }
@@ -1230,7 +1230,7 @@ namespace ElmeMex.Masaustu.Satis
             SpHelper.SorguCalistir(
                 @"UPDATE STOK SET SIL=-2, DEL_DATE=GETDATE(), DEL_USERID=@U
               WHERE STOKID=@ID AND FIRMAID=@F AND ISNULL(TURU,'')='Mamul'",
-                new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                ("@U", UserId), ("@ID", id), ("@F", FirmaId));
             LogServis.Sil("STOK", id, $"Menü Ürünü Silindi \\ {adi}");
         }
 
@@ -1253,7 +1253,7 @@ namespace ElmeMex.Masaustu.Satis
               LEFT JOIN DEPO D WITH (NOLOCK) ON R.SARFDEPOID = D.DEPOID
               WHERE R.URUNID=@URUN
               ORDER BY R.RECETEID",
-                new("@URUN", urunStokId)).Rows)
+                ("@URUN", urunStokId)).Rows)
             {
                 l.Add(new MenuUrunReceteSatir
                 {
@@ -1271,7 +1271,7 @@ namespace ElmeMex.Masaustu.Satis
             if (urunStokId <= 0) return;
             // The old recipe is deleted first, so rows removed in the editor disappear from
             // RECETE.
-            SpHelper.SorguCalistir("DELETE FROM RECETE WHERE URUNID=@URUN", new("@URUN", urunStokId));
+            SpHelper.SorguCalistir("DELETE FROM RECETE WHERE URUNID=@URUN", ("@URUN", urunStokId));
             foreach (var s in satirlar)
             {
                 // Rows without a stock or with a non-positive quantity are dropped without error.
@@ -1279,17 +1279,17 @@ namespace ElmeMex.Masaustu.Satis
                 SpHelper.SorguCalistir(
                     @"INSERT INTO RECETE (URUNID, STOKID, STOKKODU, ORAN, FIRE, BIRIM, SARFDEPOID, BMALIYET, SUBEID)
                   VALUES (@URUN, @STOK, @KODU, @ORAN, @FIRE, @BIRIM, @DEPO, @MALIYET, @SUBE)",
-                    new("@URUN", urunStokId), new("@STOK", s.StokId), new("@KODU", s.Kodu), new("@ORAN", s.Miktar),
-                    new("@FIRE", s.Fire), new("@BIRIM", s.Birim),
-                    new("@DEPO", s.SarfDepoId > 0 ? (object)s.SarfDepoId : DBNull.Value),
-                    new("@MALIYET", s.BirimMaliyet), new("@SUBE", SubeId));
+                    ("@URUN", urunStokId), ("@STOK", s.StokId), ("@KODU", s.Kodu), ("@ORAN", s.Miktar),
+                    ("@FIRE", s.Fire), ("@BIRIM", s.Birim),
+                    ("@DEPO", s.SarfDepoId > 0 ? (object)s.SarfDepoId : DBNull.Value),
+                    ("@MALIYET", s.BirimMaliyet), ("@SUBE", SubeId));
             }
             // Cost is the sum of quantity × unit cost. For example, 0.2 × 50 + 2 × 3 = 16. An
             // empty recipe sets cost to 0.
             SpHelper.SorguCalistir(
                 @"UPDATE STOK SET MALIYET=(SELECT ISNULL(SUM(ISNULL(ORAN,0)*ISNULL(BMALIYET,0)),0) FROM RECETE WHERE URUNID=@URUN)
               WHERE STOKID=@URUN AND FIRMAID=@F",
-                new("@URUN", urunStokId), new("@F", FirmaId));
+                ("@URUN", urunStokId), ("@F", FirmaId));
         }
 
         // ============================================================
@@ -1310,7 +1310,7 @@ namespace ElmeMex.Masaustu.Satis
               WHERE FIRMAID=@F AND ISNULL(SIL,0)=0
                 AND (UNVANI LIKE @ARA OR KODU LIKE @ARA OR GSM LIKE @ARA)
               ORDER BY UNVANI",
-                new("@F", FirmaId), new("@ARA", "%" + q.Trim() + "%")).Rows)
+                ("@F", FirmaId), ("@ARA", "%" + q.Trim() + "%")).Rows)
             {
                 l.Add(new RestoranCari
                 {
@@ -1337,7 +1337,7 @@ namespace ElmeMex.Masaustu.Satis
                LEFT JOIN MUH_HESAP H WITH (NOLOCK) ON H.HESAPID = C.HESAPID AND H.FIRMAID = C.FIRMAID
                WHERE C.FIRMAID=@F AND { TanimServis.SilKosul(durum, "C") }
                ORDER BY C.UNVANI",
-                new("@F", FirmaId)).Rows)
+                ("@F", FirmaId)).Rows)
             {
                 l.Add(new RestoranCari
                 {
@@ -1366,7 +1366,7 @@ namespace ElmeMex.Masaustu.Satis
                      ISNULL(EKTUTAR3,0) EKTUTAR3
               FROM CARIKART WITH (NOLOCK)
               WHERE FIRMAID=@F AND ISNULL(SIL,0)=0 AND KARTNO=@KARTNO",
-                new("@F", FirmaId), new("@KARTNO", kartNo));
+                ("@F", FirmaId), ("@KARTNO", kartNo));
             if (t.Rows.Count == 0) return null;
             var r = t.Rows[0];
             return new RestoranCari
@@ -1407,7 +1407,7 @@ namespace ElmeMex.Masaustu.Satis
                 ISNULL(SUM(CASE WHEN F2.TARIH>=@AY THEN F2.ACIK ELSE 0 END),0) AS AYTOPLAM
               FROM TUKETIMFIS F2 WITH (NOLOCK)
               WHERE F2.FIRMAID=@F AND F2.CARIID=@C AND F2.ISLEM='SATIS' AND ISNULL(F2.SIL,0)=0",
-                new("@F", FirmaId), new("@C", cariId), new("@BUGUN", bugun), new("@HAFTA", haftaBas), new("@AY", ayBas));
+                ("@F", FirmaId), ("@C", cariId), ("@BUGUN", bugun), ("@HAFTA", haftaBas), ("@AY", ayBas));
             // An aggregate query with no GROUP BY always returns one row, so this all-zero result
             // is only a guard.
             if (t.Rows.Count == 0) return (0m, 0m, 0m, 0m);
@@ -1420,7 +1420,7 @@ namespace ElmeMex.Masaustu.Satis
             var v = SpHelper.Skaler(
                 @"SELECT MAX(TRY_CAST(KODU AS BIGINT)) FROM CARIKART WITH (NOLOCK)
               WHERE FIRMAID=@F AND LEN(KODU) BETWEEN 1 AND 18 AND KODU NOT LIKE '%[^0-9]%'",
-                new("@F", FirmaId));
+                ("@F", FirmaId));
             // When no numeric code exists, MAX returns NULL and numbering starts from 1.
             long son = v == null || v == DBNull.Value ? 0 : Convert.ToInt64(v);
             // D5 pads to at least five digits: a largest code of 42 gives "00043". Longer numbers
@@ -1442,7 +1442,7 @@ namespace ElmeMex.Masaustu.Satis
             if (Convert.ToInt32(SpHelper.Skaler(
                 @"SELECT COUNT(*) FROM CARIKART WITH (NOLOCK)
               WHERE FIRMAID=@F AND CARIID<>@ID AND ISNULL(SIL,0)=0 AND UPPER(KODU)=UPPER(@KODU)",
-                new("@F", FirmaId), new("@ID", c.Id), new("@KODU", kod))) > 0)
+                ("@F", FirmaId), ("@ID", c.Id), ("@KODU", kod))) > 0)
                 throw new Exception($"“{kod}” kodlu bir cari kart zaten var.");
 
             // Any card type other than the three known ones is stored as SATIS.
@@ -1458,12 +1458,12 @@ namespace ElmeMex.Masaustu.Satis
                   VALUES (@F, 0, @KODU, @UNVAN, @GSM, @ISTEL, @EMAIL, @ADRES, @VD, @VDNO, @TCNO, @KARTNO,
                           @TUR, @KLIMIT, @INDORAN, @HESAPID, @NOTLAR, @GUNLUK, @HAFTALIK, @AYLIK, 0, GETDATE(), @U);
                   SELECT CAST(SCOPE_IDENTITY() AS INT)",
-                    new("@F", FirmaId), new("@KODU", kod), new("@UNVAN", unvan), new("@GSM", c.Gsm),
-                    new("@ISTEL", c.IsTel), new("@EMAIL", c.Email), new("@ADRES", c.Adres), new("@VD", c.Vd),
-                    new("@VDNO", Common.Vkn.Temizle(c.VdNo)), new("@TCNO", c.TcNo),
-                    new("@KARTNO", c.KartNo), new("@TUR", turu), new("@KLIMIT", c.Klimiti), new("@INDORAN", c.IndOran),
-                    new("@HESAPID", c.HesapId), new("@NOTLAR", c.Notlar),
-                    new("@GUNLUK", c.GunlukLimit), new("@HAFTALIK", c.HaftalikLimit), new("@AYLIK", c.AylikLimit), new("@U", UserId));
+                    ("@F", FirmaId), ("@KODU", kod), ("@UNVAN", unvan), ("@GSM", c.Gsm),
+                    ("@ISTEL", c.IsTel), ("@EMAIL", c.Email), ("@ADRES", c.Adres), ("@VD", c.Vd),
+                    ("@VDNO", Common.Vkn.Temizle(c.VdNo)), ("@TCNO", c.TcNo),
+                    ("@KARTNO", c.KartNo), ("@TUR", turu), ("@KLIMIT", c.Klimiti), ("@INDORAN", c.IndOran),
+                    ("@HESAPID", c.HesapId), ("@NOTLAR", c.Notlar),
+                    ("@GUNLUK", c.GunlukLimit), ("@HAFTALIK", c.HaftalikLimit), ("@AYLIK", c.AylikLimit), ("@U", UserId));
                 c.Id = Convert.ToInt32(newId);
                 LogServis.Ekle("CARIKART", c.Id, $"Cari Kart Eklendi \\ {kod} {unvan}");
             }
@@ -1477,13 +1477,13 @@ namespace ElmeMex.Masaustu.Satis
                          EKTUTAR1=@GUNLUK, EKTUTAR2=@HAFTALIK, EKTUTAR3=@AYLIK,
                          EDIT_DATE=GETDATE(), EDIT_USERID=@U
                   WHERE CARIID=@ID AND FIRMAID=@F",
-                    new("@KODU", kod), new("@UNVAN", unvan), new("@GSM", c.Gsm),
-                    new("@ISTEL", c.IsTel), new("@EMAIL", c.Email), new("@ADRES", c.Adres), new("@VD", c.Vd),
-                    new("@VDNO", Common.Vkn.Temizle(c.VdNo)), new("@TCNO", c.TcNo),
-                    new("@KARTNO", c.KartNo), new("@TUR", turu), new("@KLIMIT", c.Klimiti), new("@INDORAN", c.IndOran),
-                    new("@HESAPID", c.HesapId), new("@NOTLAR", c.Notlar),
-                    new("@GUNLUK", c.GunlukLimit), new("@HAFTALIK", c.HaftalikLimit), new("@AYLIK", c.AylikLimit), new("@U", UserId),
-                    new("@ID", c.Id), new("@F", FirmaId));
+                    ("@KODU", kod), ("@UNVAN", unvan), ("@GSM", c.Gsm),
+                    ("@ISTEL", c.IsTel), ("@EMAIL", c.Email), ("@ADRES", c.Adres), ("@VD", c.Vd),
+                    ("@VDNO", Common.Vkn.Temizle(c.VdNo)), ("@TCNO", c.TcNo),
+                    ("@KARTNO", c.KartNo), ("@TUR", turu), ("@KLIMIT", c.Klimiti), ("@INDORAN", c.IndOran),
+                    ("@HESAPID", c.HesapId), ("@NOTLAR", c.Notlar),
+                    ("@GUNLUK", c.GunlukLimit), ("@HAFTALIK", c.HaftalikLimit), ("@AYLIK", c.AylikLimit), ("@U", UserId),
+                    ("@ID", c.Id), ("@F", FirmaId));
                 log.DuzeltLogla();
             }
             return c.Id;
@@ -1492,7 +1492,7 @@ namespace ElmeMex.Masaustu.Satis
         public static void CariSil(int id, string unvan)
         {
             SpHelper.SorguCalistir("UPDATE CARIKART SET SIL=-2, DEL_DATE=GETDATE(), DEL_USERID=@U WHERE CARIID=@ID AND FIRMAID=@F",
-                new("@U", UserId), new("@ID", id), new("@F", FirmaId));
+                ("@U", UserId), ("@ID", id), ("@F", FirmaId));
             LogServis.Sil("CARIKART", id, $"Cari Kart Silindi \\ {unvan}");
         }
 
@@ -1532,7 +1532,7 @@ namespace ElmeMex.Masaustu.Satis
               WHERE F.FIRMAID=@F AND F.CARIID=@CARIID AND F.ISLEM='SATIS' AND ISNULL(F.SIL,0)=0
                 AND F.TARIH >= @T1 AND F.TARIH < @T2 AND ISNULL(F.ACIK,0)>0
               ORDER BY TARIH",
-                new("@F", FirmaId), new("@CARIID", cariId), new("@T1", t1), new("@T2", t2));
+                ("@F", FirmaId), ("@CARIID", cariId), ("@T1", t1), ("@T2", t2));
             var bakiyeKolon = t.Columns.Add("BAKIYE", typeof(decimal));
             decimal bakiye = 0;
             foreach (DataRow r in t.Rows)
@@ -1590,14 +1590,14 @@ namespace ElmeMex.Masaustu.Satis
             // Only the date part is stored in TARIH. SAAT takes the server clock. ENO, ACIKLAMA
             // and YETKILI are cut to their column lengths.
             object? newId = SpHelper.Skaler(insertSql,
-                new("@F", FirmaId), new("@S", SubeId), new("@TARIH", tarih.Date),
-                new("@DOVIZ", doviz), new("@DTUTAR", dovizTutar), new("@KUR", kur), new("@TLTUTAR", tlTutar),
-                new("@YETKILI", Kirp(garson?.Kodu ?? "", 15)),
-                new("@ENO", Kirp(eno ?? "", 50)), new("@ACIKLAMA", Kirp(aciklama ?? "", 50)),
-                new("@TUR", islemTuru), new("@CARIID", cariId), new("@TIP", islemTip), new("@KASIYERID", garson?.Id ?? -1),
-                new("@KHESAPID", khesapId > 0 ? khesapId : DBNull.Value),
-                new("@MHESAPID", cariHesapId > 0 ? cariHesapId : DBNull.Value),
-                new("@MUHFISID", muhFisId.HasValue && muhFisId.Value > 0 ? (object)muhFisId.Value : DBNull.Value));
+                ("@F", FirmaId), ("@S", SubeId), ("@TARIH", tarih.Date),
+                ("@DOVIZ", doviz), ("@DTUTAR", dovizTutar), ("@KUR", kur), ("@TLTUTAR", tlTutar),
+                ("@YETKILI", Kirp(garson?.Kodu ?? "", 15)),
+                ("@ENO", Kirp(eno ?? "", 50)), ("@ACIKLAMA", Kirp(aciklama ?? "", 50)),
+                ("@TUR", islemTuru), ("@CARIID", cariId), ("@TIP", islemTip), ("@KASIYERID", garson?.Id ?? -1),
+                ("@KHESAPID", khesapId > 0 ? khesapId : DBNull.Value),
+                ("@MHESAPID", cariHesapId > 0 ? cariHesapId : DBNull.Value),
+                ("@MUHFISID", muhFisId.HasValue && muhFisId.Value > 0 ? (object)muhFisId.Value : DBNull.Value));
             int kasaislid = Convert.ToInt32(newId);
             LogServis.Ekle("KASAMUH", kasaislid, $"{islemTuru} \\ {tlTutar:N2} TL");
             return kasaislid;
@@ -1623,7 +1623,7 @@ namespace ElmeMex.Masaustu.Satis
                      ISNULL(MUHFISID,0) MUHFISID
               FROM KASAMUH WITH (NOLOCK)
               WHERE KASAISLID=@ID AND FIRMAID=@F",
-                new("@ID", kasaislid), new("@F", FirmaId));
+                ("@ID", kasaislid), ("@F", FirmaId));
             return t.Rows.Count == 0 ? null : KasamuhOku(t.Rows[0]);
         }
 
@@ -1638,7 +1638,7 @@ namespace ElmeMex.Masaustu.Satis
                      ISNULL(MUHFISID,0) MUHFISID
               FROM KASAMUH WITH (NOLOCK)
               WHERE MUHFISID=@ID AND FIRMAID=@F",
-                new("@ID", muhFisId), new("@F", FirmaId));
+                ("@ID", muhFisId), ("@F", FirmaId));
             return t.Rows.Count == 0 ? null : KasamuhOku(t.Rows[0]);
         }
 
@@ -1667,10 +1667,10 @@ namespace ElmeMex.Masaustu.Satis
                 @"UPDATE KASAMUH SET TARIH=@TARIH, DOVIZKODU=@DOVIZ, DOVIZKURU=@KUR, DOVIZTUTAR=@DTUTAR,
                      TLTUTAR=@TLTUTAR, ENO=@ENO, ACIKLAMA=@ACIKLAMA
               WHERE KASAISLID=@ID AND FIRMAID=@F",
-                new("@TARIH", tarih.Date),
-                new("@DOVIZ", doviz), new("@KUR", kur), new("@DTUTAR", dovizTutar), new("@TLTUTAR", tlTutar),
-                new("@ENO", Kirp(eno ?? "", 50)), new("@ACIKLAMA", Kirp(aciklama ?? "", 50)),
-                new("@ID", kasaislid), new("@F", FirmaId));
+                ("@TARIH", tarih.Date),
+                ("@DOVIZ", doviz), ("@KUR", kur), ("@DTUTAR", dovizTutar), ("@TLTUTAR", tlTutar),
+                ("@ENO", Kirp(eno ?? "", 50)), ("@ACIKLAMA", Kirp(aciklama ?? "", 50)),
+                ("@ID", kasaislid), ("@F", FirmaId));
             log.DuzeltLogla();
 
             // Without a linked voucher, the KASAMUH update alone is the whole operation.
@@ -1700,7 +1700,7 @@ namespace ElmeMex.Masaustu.Satis
         {
             // Unlike the other deletions, this removes the row outright instead of setting SIL.
             SpHelper.SorguCalistir("DELETE FROM KASAMUH WHERE KASAISLID=@ID AND FIRMAID=@F",
-                new("@ID", kasaislid), new("@F", FirmaId));
+                ("@ID", kasaislid), ("@F", FirmaId));
             LogServis.Sil("KASAMUH", kasaislid, "Kayıt Silindi");
         }
 
@@ -1736,7 +1736,7 @@ namespace ElmeMex.Masaustu.Satis
                     AND ISNULL(F.SIL,0)=0 AND ISNULL(F.ACIK,0)>0
               ) X
               GROUP BY CARIID",
-                new("@F", FirmaId));
+                ("@F", FirmaId));
             var sonuc = new Dictionary<int, decimal>();
             foreach (DataRow r in t.Rows)
             {

@@ -24,6 +24,6 @@ public sealed class SayimStok
     public int StokId, GrupId;
     public string Barkod = "", Adi = "", AnaBirim = "ADET";
     public decimal Fiyat;
-    /// <summary>Ürünün birimleri — <c>(Ad, Miktar)</c>.</summary>
-    public List<(string Ad, decimal Miktar)> Birimler = new();
+    /// <summary>Ürünün birimleri — <c>(Birim, Katsayi)</c>.</summary>
+    public List<(string Birim, decimal Katsayi)> Birimler = new();
 }

@@ -17,7 +17,7 @@ public static class TeraziPluServis
     /// Each scale type always writes the same fixed file name, so a new export overwrites the
     /// previous file.
     /// </summary>
-    public static string DosyaAdi(TeraziTuru t) => t == TeraziTuru.Eski ? "CAS.xls" : "CASCL3000.xls";
+    public static string DosyaAdi(TeraziTuru t) => t == TeraziTuru.Cas ? "CAS.xls" : "CASCL3000.xls";
 
     /// <summary>PLUSHEET satırları.</summary>
     public static DataTable Listele(TeraziTuru t)
@@ -25,7 +25,7 @@ public static class TeraziPluServis
         var (onek, onekParam) = OnekKosulu();
         // For this scale type, PLU type is '2' for piece units (ADET or AD) and '1' otherwise. Any
         // non-empty PLU number qualifies.
-        if (t != TeraziTuru.Eski)
+        if (t != TeraziTuru.Cas)
             return SpHelper.SorguTablo(
                 "SELECT '1' AS [1.Department No], PLUNO AS [2.PLU No],\n" +
                 "                     CASE WHEN UPPER(LTRIM(RTRIM(ISNULL(BIRIM,'')))) IN ('ADET','AD') THEN '2' ELSE '1' END AS [4.PLU Type],\n" +

@@ -635,7 +635,7 @@ public static class TsmSenkronServis
         if (kalemler.Count == 0 && kalan > 0.0005m)
         {
             // ödeme dökümü gelmediyse kasadaki kalan NAKİT sayılır
-            kalemler.Add(new SatisOdemeRow(OdemeSekli.Nakit, "Nakit", kalan, 1m, "TL", 0, Kirp("TSM " + fisNo + " detaysız", 30)));
+            kalemler.Add(new SatisOdemeRow((int)OdemeSekli.Nakit, "Nakit", kalan, 1m, "TL", 0, Kirp("TSM " + fisNo + " detaysız", 30)));
             Hatalar[e.FisCounter] = $"{CihazOnek}masa {h.Str("MASANO")}: cihaz ödeme dökümü göndermedi, kalan {kalan:N2} nakit işlendi.";
         }
         else if (Math.Abs(toplam - kalan) > 0.05m)
@@ -693,7 +693,7 @@ public static class TsmSenkronServis
             if (odSek == 0)
                 continue;
             var banka = BankaAdi(od.Details);
-            satirlar.Add(new SatisOdemeRow(odSek, odSekAdi, tutar, 1m, "TL", 0,
+            satirlar.Add(new SatisOdemeRow((int)odSek, odSekAdi, tutar, 1m, "TL", 0,
                 Kirp(("TSM " + fisNo + " " + banka).Trim(), 30)));
         }
         toplam = satirlar.Sum(x => x.Tutar);

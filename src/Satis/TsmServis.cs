@@ -38,7 +38,7 @@ namespace ElmeMex.Masaustu.Satis
         public static string MatchAd    => Ayarlar.Al(KMatchAd) ?? "";
         /// <summary>Ayarlarda virgülle saklanan cSN listesi.</summary>
         public static List<string> CsnListe => (Ayarlar.Al(KCsn) ?? "")
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+            .Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
 
         /// <summary>
         /// This is the raw stored text, whereas CsnListe splits it and drops empty entries.
@@ -71,8 +71,8 @@ namespace ElmeMex.Masaustu.Satis
             Ayarlar.Yaz(KMatchId,    (matchId ?? "").Trim());
             Ayarlar.Yaz(KMatchAd,    (matchAd ?? "").Trim());
             // Normalize the list before saving, e.g. " a, ,b " is stored as "a,b".
-            Ayarlar.Yaz(KCsn,        string.Join(",", (csn ?? "").Split(',',
-                                     StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)));
+            Ayarlar.Yaz(KCsn,        string.Join(",", (csn ?? "").Split(',')
+                                     .Select(x => x.Trim()).Where(x => x.Length > 0)));
             Ayarlar.Yaz(KSenkron,    senkronPc ? "1" : "0");
             // Clamp to the same 5–120 range that AralikSn applies on read, so the stored and
             // effective values match.

@@ -58,3 +58,16 @@ public sealed class TurBelde
     public int Uzaklik;
     public int BeldeSiraNo;
 }
+
+// =====================================================================
+// ACENTE FİYAT — T_ACENTAFIYAT
+// =====================================================================
+public sealed class TurAcenteFiyat
+{
+    public int Id;
+    public int AcentaId;
+    public int ProgramId; public string ProgramAdi = "";
+    public DateTime? Baslangic, Bitis;
+    public decimal KisiFiyat, DblFiyat, CckFiyat, EkFiyat;
+    public string Doviz = "";
+}

@@ -1,0 +1,83 @@
+using ElmeMex.Masaustu.Data;
+
+namespace ElmeMex.Masaustu.Forms;
+
+public sealed partial class AnaForm
+{
+    /// <summary>
+    /// Menü öğeleri: (modül, ad) EkranYetkiHaritasi'ndaki adlarla aynıdır; her biri açtığı ekranı üretir.
+    /// </summary>
+    private static readonly Ekran[] Ekranlar =
+    [
+        // Genel Tanımlar
+        new("Genel Tanımlar", "Kullanıcı Tanımları", a => new KullaniciTanimForm("")),
+        new("Genel Tanımlar", "Parametreler", a => new ParametrelerForm()),
+        // Satış
+        new("Satış", "Kasa Teslim", a => ParamServis.Bool("Günlük Kasa Teslim Aktif") ? new KasaTeslimGunlukForm() : new KasaTeslimForm()),
+        new("Satış", "Bakiye Yükleme Talepleri", a => new KantinBakiyeTalepListForm()),
+        new("Satış", "Terazi PLU Dosyası", a => new TeraziPluForm()),
+        new("Satış", "Barkod Hazırla", a => new BarkodHazirlaForm()),
+        new("Satış", "TUS Yönetim", a => new TusYonetimForm()),
+        new("Satış", "Döviz Kuru", a => new DovizKuruForm()),
+        // Muhasebe, Stok
+        new("Satış", "Stok Fiyat", _ => new StokFiyatlandirmaForm()),
+        new("Muhasebe", "Stok Fiyat", _ => new StokFiyatlandirmaForm()),
+        new("Satış", "Depo Fişleri", _ => new DepoFisListForm()),
+        new("Stok", "Depo Fişleri", _ => new DepoFisListForm()),
+        new("Üretim", "Depo Fişleri", _ => new DepoFisListForm()),
+        new("Satış", "Stok Sayımı", _ => new SayimForm()),
+        new("Stok", "Stok Sayımı", _ => new SayimForm()),
+        new("Üretim", "Envanter Raporu", _ => new EnvanterRaporForm()),
+        new("Muhasebe", "Muhasebe Fişleri", _ => new MuhasebeFisListForm()),
+        new("Muhasebe", "Çek Senet Listesi", _ => new CekSenetListForm()),
+        new("Muhasebe", "Çek Karnesi", _ => new CekKarneListForm()),
+        new("Muhasebe", "Banka Ekstre", _ => new BankaEkstreListForm()),
+        new("Muhasebe", "Muhasebe Dashboard", _ => new MuhasebeDashboardForm()),
+        new("Muhasebe", "Araç Yükleme Listesi", _ => new AracYuklemeRaporForm()),
+        new("Stok", "Cari Stok Anlaşmaları", _ => new StokAnlasmaListForm()),
+        new("Muhasebe", "Mutabakat", _ => new MutabakatListForm()),
+        // Restoran POS
+        new("Restoran POS", "Adisyon POS Satış", _ => new RestoranPosForm()),
+        new("Restoran POS", "Departman / Salon", _ => new DepartmanListForm()),
+        new("Restoran POS", "Masa Tanımları", _ => new MasaListForm()),
+        new("Restoran POS", "Masa Planı", _ => new RestoranMasaPlaniForm()),
+        new("Restoran POS", "Restoran Dashboard", _ => new RestoranDashboardForm()),
+        new("Restoran POS", "Üretim ve Aktarım", _ => new RestoranUretimForm()),
+        new("Restoran POS", "Garson / Kasiyer", _ => new GarsonListForm()),
+        new("Restoran POS", "Üye / Cari Kartlar", _ => new RestoranCariListForm()),
+        new("Restoran POS", "Pos Yazıcı Nokta", _ => new PosYaziciListForm()),
+        new("Restoran POS", "Departman Yazıcı", _ => new DepYaziciListForm()),
+        new("Restoran POS", "Ürün Ek İlaveler", _ => new EkOzellikListForm()),
+        new("Restoran POS", "İndirim Tanımları", _ => new RestoranIndirimListForm()),
+        // İnsan Kaynakları
+        // Tur Bilet, Rent a Car, Halı Saha, Spa, Emlak İnşaat, İnşaat Proje, Teknik Servis, Üretim
+        new("Tur Bilet", "Bölgeler", _ => new TurBolgeListForm()),
+        new("Tur Bilet", "Beldeler", _ => new TurBeldeListForm()),
+        new("Tur Bilet", "Rehberler", _ => new TurRehberListForm()),
+        new("Tur Bilet", "Şoförler", _ => new TurSoforListForm()),
+        new("Tur Bilet", "Araçlar", _ => new TurAracListForm()),
+        new("Tur Bilet", "Oteller", _ => new TurOtelListForm()),
+        new("Tur Bilet", "Tur Programları", _ => new TurProgramListForm()),
+        new("Tur Bilet", "Acenteler", _ => new TurAcenteListForm()),
+        new("Tur Bilet", "Rezervasyonlar", _ => new TurRezervasyonListForm()),
+        new("Rent a Car", "Araçlar", _ => new RentCarAracListForm()),
+        new("Rent a Car", "Müşteriler", _ => new RentCarMusteriListForm()),
+        new("Rent a Car", "Araç Gelir/Gider", _ => new RentCarAracIslemListForm()),
+        new("Rent a Car", "Bölgeler", _ => new TurBolgeListForm()),
+        new("Rent a Car", "Oteller", _ => new TurOtelListForm()),
+        new("Rent a Car", "Şoförler", _ => new TurSoforListForm()),
+        new("İnşaat Proje", "Bölüm Tanımları", _ => new ProjeBolumTanimListForm()),
+        new("İnşaat Proje", "Yapılan İş Tanımları", _ => new ProjeIsTanimListForm()),
+        new("Üretim", "Üretim Reçeteleri", _ => new UretimReceteListForm()),
+        new("Üretim", "Üretim Fişleri", _ => new UretimFisListForm()),
+        new("Üretim", "Üretim Analizi", _ => new UretimAnalizForm()),
+        new("Üretim", "Dönem Sonu Maliyet", _ => new DonemMaliyetRaporForm()),
+        new("Üretim", "Satış Kârlılığı", _ => new SatisKarlilikRaporForm()),
+    ];
+
+    /// <summary>Oturum açılışında arka planda yapılan işler; hataları açılışı bozmaz.</summary>
+    private void BaslangicIsleri()
+    {
+        _ = Task.Run(SurumTakipServis.Bildir);
+    }
+}
