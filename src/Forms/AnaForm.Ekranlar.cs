@@ -13,6 +13,9 @@ public sealed partial class AnaForm
         new("Genel Tanımlar", "Kullanıcı Tanımları", a => new KullaniciTanimForm("")),
         new("Genel Tanımlar", "Parametreler", a => new ParametrelerForm()),
         // Satış
+        new("Satış", "Perakende Satış", a => new SatisForm()),
+        new("Satış", "Fiş Yönetimi", a => new FisYonetimForm()),
+        new("Satış", "Satış Dashboard", a => new DashboardForm()),
         new("Satış", "Kasa Teslim", a => ParamServis.Bool("Günlük Kasa Teslim Aktif") ? new KasaTeslimGunlukForm() : new KasaTeslimForm()),
         new("Satış", "Bakiye Yükleme Talepleri", a => new KantinBakiyeTalepListForm()),
         new("Satış", "Terazi PLU Dosyası", a => new TeraziPluForm()),
@@ -66,6 +69,7 @@ public sealed partial class AnaForm
         new("Rent a Car", "Bölgeler", _ => new TurBolgeListForm()),
         new("Rent a Car", "Oteller", _ => new TurOtelListForm()),
         new("Rent a Car", "Şoförler", _ => new TurSoforListForm()),
+        new("Spa", "Oteller", _ => new TurOtelListForm()),
         new("İnşaat Proje", "Bölüm Tanımları", _ => new ProjeBolumTanimListForm()),
         new("İnşaat Proje", "Yapılan İş Tanımları", _ => new ProjeIsTanimListForm()),
         new("Üretim", "Üretim Reçeteleri", _ => new UretimReceteListForm()),

@@ -3677,6 +3677,25 @@ CREATE TABLE dbo.SPAMEKAN (
     SUBEID               INT NULL
 );
 GO
+-- Spa paket hizmetlerinin içeriği (SpaServis.PaketIcerigi / HizmetKaydet).
+IF OBJECT_ID(N'dbo.STOKPAKET', N'U') IS NULL
+CREATE TABLE dbo.STOKPAKET (
+    STOKPAKETID          INT IDENTITY(1,1) NOT NULL CONSTRAINT PK_STOKPAKET PRIMARY KEY,
+    STOKID               INT NULL,
+    SECSTOKID            INT NULL,
+    MIKTAR               DECIMAL(18,4) NULL,
+    BIRIM                NVARCHAR(10) NULL,
+    SURE                 INT NULL,
+    FIYAT                DECIMAL(18,4) NULL,
+    DOVIZ                NVARCHAR(5) NULL,
+    FIYAT2               DECIMAL(18,4) NULL,
+    DOVIZ2               NVARCHAR(5) NULL,
+    FIYAT3               DECIMAL(18,4) NULL,
+    DOVIZ3               NVARCHAR(5) NULL,
+    FIYAT4               DECIMAL(18,4) NULL,
+    DOVIZ4               NVARCHAR(5) NULL
+);
+GO
 
 -- Emlak İnşaat (src/Emlak, Emlak*/Proje*/SatisTemsilci ekranları): satış sözleşmesi, daireleri, taksitleri, komisyonları, kira kontratı ve taksitleri, satış görüşmeleri, taşınmaz türleri, proje emlak tipleri, bloklar, satış temsilcileri, eski belge tabloları (EmlakServis.EskiBelgeler).
 IF OBJECT_ID(N'dbo.EMLAKSATIS', N'U') IS NULL

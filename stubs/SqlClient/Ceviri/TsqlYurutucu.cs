@@ -354,13 +354,14 @@ internal sealed class TsqlYurutucu
         {
             case null: return null;
             case NullLiteral: return null;
-            case IntegerLiteral i: return int.TryParse(i.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : decimal.Parse(i.Value, CultureInfo.InvariantCulture);
+            case IntegerLiteral i: return int.TryParse(i.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : (object)decimal.Parse(i.Value, CultureInfo.InvariantCulture);
             case StringLiteral s: return s.Value;
             case NumericLiteral d: return decimal.Parse(d.Value, NumberStyles.Float, CultureInfo.InvariantCulture);
             case VariableReference v:
                 return k.Degiskenler.TryGetValue(v.Name, out var dv) ? dv.Deger : throw new SqlException($"Must declare the scalar variable \"{v.Name}\".", 137);
-            case UnaryExpression { UnaryExpressionType: UnaryExpressionType.Negative, Expression: IntegerLiteral il }:
-                return -(int)Deger(il, k)!;
+            case UnaryExpression { UnaryExpressionType: UnaryExpressionType.Negative, Expression: IntegerLiteral or NumericLiteral } u:
+                // A negative literal (a parameter's default = -1): int, or decimal when it does not fit.
+                return Deger(u.Expression, k) is int sayi ? -sayi : (object)-Convert.ToDecimal(Deger(u.Expression, k), CultureInfo.InvariantCulture);
             case ParenthesisExpression p:
                 return Deger(p.Expression, k);
         }
@@ -566,6 +567,21 @@ internal sealed class TsqlYurutucu
             n.Alias is not null ? n.Alias.Value.Equals(ad, StringComparison.OrdinalIgnoreCase)
                                 : n.SchemaObject.BaseIdentifier.Value.Equals(ad, StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>The target of UPDATE/DELETE anywhere in a FROM (inside outer joins and APPLYs too).</summary>
+    private static NamedTableReference? AgactaBul(TableReference t, string ad) => t switch
+    {
+        JoinTableReference j => AgactaBul(j.FirstTableReference, ad) ?? AgactaBul(j.SecondTableReference, ad),
+        JoinParenthesisTableReference p => AgactaBul(p.Join, ad),
+        NamedTableReference n => HedefBul(new[] { n }, ad),
+        _ => null,
+    };
+
+    /// <summary>"FROM-list WHERE tsql_hedef.ctid = T.ctid AND (where)": the target joined to its own row in the FROM.</summary>
+    private static string CtidKosulu(NamedTableReference hedef, FromClause from, WhereClause? where, PgYazici y) =>
+        string.Join(", ", from.TableReferences.Select(t => y.Yaz(t)))
+        + " WHERE tsql_hedef.ctid = " + (hedef.Alias is null ? y.Yaz(hedef.SchemaObject.BaseIdentifier) : y.Yaz(hedef.Alias)) + ".ctid"
+        + (where is null ? "" : " AND (" + y.Yaz(where.SearchCondition) + ")");
+
     private string UpdateYaz(UpdateStatement up, Baglam b)
     {
         var y = Yazici(up, b);
@@ -575,8 +591,15 @@ internal sealed class TsqlYurutucu
         var d = new Duzlesik();
         foreach (var t in spec.FromClause.TableReferences) Duzlestir(t, d);
         var bulunan = HedefBul(d.Tablolar, hedef.SchemaObject.BaseIdentifier.Value);
-        if (bulunan is null) return y.Yaz(up);
         string setler = string.Join(", ", spec.SetClauses.Select(c => y.Yaz(c)));
+        if (bulunan is null)
+        {
+            // The target sits in an outer join or beside an APPLY, which PostgreSQL's UPDATE ... FROM
+            // can't take: the FROM goes as written and the target row is matched by its ctid.
+            var agacta = spec.FromClause.TableReferences.Select(t => AgactaBul(t, hedef.SchemaObject.BaseIdentifier.Value)).FirstOrDefault(t => t is not null);
+            if (agacta is null) return y.Yaz(up);
+            return "UPDATE " + y.Yaz(agacta.SchemaObject) + " AS tsql_hedef SET " + setler + " FROM " + CtidKosulu(agacta, spec.FromClause, spec.WhereClause, y);
+        }
         var digerleri = d.Tablolar.Where(t => t != bulunan).Select(t => y.Yaz(t)).ToList();
         var kosullar = d.Kosullar.Select(c => "(" + y.Yaz(c) + ")").ToList();
         if (spec.WhereClause is not null) kosullar.Add("(" + y.Yaz(spec.WhereClause.SearchCondition) + ")");
@@ -593,6 +616,9 @@ internal sealed class TsqlYurutucu
             return y.Yaz(del);
         var d = new Duzlesik();
         foreach (var t in spec.FromClause.TableReferences) Duzlestir(t, d);
+        if (HedefBul(d.Tablolar, hedef.SchemaObject.BaseIdentifier.Value) is null
+            && spec.FromClause.TableReferences.Select(t => AgactaBul(t, hedef.SchemaObject.BaseIdentifier.Value)).FirstOrDefault(t => t is not null) is { } agacta)
+            return "DELETE FROM " + y.Yaz(agacta.SchemaObject) + " AS tsql_hedef USING " + CtidKosulu(agacta, spec.FromClause, spec.WhereClause, y);
         var bulunan = HedefBul(d.Tablolar, hedef.SchemaObject.BaseIdentifier.Value) ?? hedef;
         var digerleri = d.Tablolar.Where(t => t != bulunan).Select(t => y.Yaz(t)).ToList();
         var kosullar = d.Kosullar.Select(c => "(" + y.Yaz(c) + ")").ToList();

@@ -73,6 +73,9 @@ SELECT CASE tsql_tarih_parca($1)
     ELSE $3 + make_interval(days => trunc($2)::int) END $$;
 CREATE OR REPLACE FUNCTION public.dateadd(text, numeric, date) RETURNS date LANGUAGE sql IMMUTABLE AS
     'SELECT public.dateadd($1, $2, $3::timestamp)::date';
+-- DATEADD(day, 1, '2024-12-31'): a text (or untyped) date; PostgreSQL picks this one for an unknown-typed argument.
+CREATE OR REPLACE FUNCTION public.dateadd(text, numeric, text) RETURNS timestamp LANGUAGE sql STABLE AS
+    'SELECT public.dateadd($1, $2, $3::timestamp)';
 CREATE OR REPLACE FUNCTION public.datediff(text, timestamp, timestamp) RETURNS int LANGUAGE sql IMMUTABLE AS $$
 SELECT CASE tsql_tarih_parca($1)
     WHEN 'year' THEN extract(year FROM $3)::int - extract(year FROM $2)::int
@@ -132,6 +135,10 @@ BEGIN
         CREATE AGGREGATE public.tsql_sum(real) (SFUNC = float4pl, STYPE = real);
     END IF;
 END $$;
+
+-- CHECKSUM(a, b, ...) (the stand-in passes its arguments as text[]); CHECKSUM_AGG is bit_xor.
+CREATE OR REPLACE FUNCTION public.tsql_checksum(text[]) RETURNS int LANGUAGE sql IMMUTABLE AS
+    'SELECT hashtext(array_to_string($1, chr(31), chr(30)))';
 
 -- TRY_CAST / TRY_CONVERT.
 CREATE OR REPLACE FUNCTION public.tsql_try_numeric(text) RETURNS numeric LANGUAGE plpgsql IMMUTABLE AS
@@ -233,4 +240,4 @@ CREATE VIEW sys.all_objects AS
 CREATE VIEW sys.server_principals AS SELECT rolname::text AS name FROM pg_roles;
 CREATE VIEW sys.database_principals AS SELECT rolname::text AS name FROM pg_roles;
 
-CREATE OR REPLACE FUNCTION public.tsql_uyum_surum() RETURNS int LANGUAGE sql IMMUTABLE AS 'SELECT 3';
+CREATE OR REPLACE FUNCTION public.tsql_uyum_surum() RETURNS int LANGUAGE sql IMMUTABLE AS 'SELECT 4';
