@@ -1,4 +1,5 @@
 using ElmeMex.Masaustu.Data;
+using ElmeMex.Masaustu.Satis;
 
 namespace ElmeMex.Masaustu.Forms;
 
@@ -39,6 +40,28 @@ public sealed partial class AnaForm
         new("Muhasebe", "Araç Yükleme Listesi", _ => new AracYuklemeRaporForm()),
         new("Stok", "Cari Stok Anlaşmaları", _ => new StokAnlasmaListForm()),
         new("Muhasebe", "Mutabakat", _ => new MutabakatListForm()),
+        new("Satış", "Hesaplar (Cari)", _ => new CariListForm()),
+        new("Muhasebe", "Hesaplar (Cari)", _ => new CariListForm()),
+        new("Halı Saha", "Hesaplar (Cari)", _ => new CariListForm()),
+        new("Teknik Servis", "Hesaplar (Cari)", _ => new CariListForm()),
+        new("Emlak İnşaat", "Hesaplar (Cari)", _ => new CariListForm()),
+        new("Spa", "Hesaplar (Cari)", _ => new CariListForm()),
+        new("Stok", "Cariler", _ => new CariListForm()),
+        new("Satış", "Stok Kartı", _ => new StokListForm()),
+        new("Muhasebe", "Stok Kartı", _ => new StokListForm()),
+        new("Halı Saha", "Stok Kartı", _ => new StokListForm()),
+        new("Üretim", "Stok Kartı", _ => new StokListForm()),
+        new("Stok", "Stok Kartı", _ => new StokListForm()),
+        new("Stok", "Stok Grupları", _ => new StokGrupListForm()),
+        new("Satış", "Fatura", _ => new FaturaListForm()),
+        new("Muhasebe", "Fatura", _ => new FaturaListForm()),
+        new("Stok", "Fatura", _ => new FaturaListForm()),
+        new("Teknik Servis", "Fatura", _ => new FaturaListForm()),
+        new("Muhasebe", "Teklif", _ => new TeklifListForm()),
+        new("Stok", "Teklif", _ => new TeklifListForm()),
+        new("Muhasebe", "Sipariş", _ => new SiparisListForm()),
+        new("Stok", "Sipariş", _ => new SiparisListForm()),
+        new("Üretim", "Siparişler", _ => new SiparisListForm()),
         // Restoran POS
         new("Restoran POS", "Adisyon POS Satış", _ => new RestoranPosForm()),
         new("Restoran POS", "Departman / Salon", _ => new DepartmanListForm()),
@@ -52,6 +75,8 @@ public sealed partial class AnaForm
         new("Restoran POS", "Departman Yazıcı", _ => new DepYaziciListForm()),
         new("Restoran POS", "Ürün Ek İlaveler", _ => new EkOzellikListForm()),
         new("Restoran POS", "İndirim Tanımları", _ => new RestoranIndirimListForm()),
+        new("Restoran POS", "Menü Grupları", _ => new MenuGrupListForm()),
+        new("Restoran POS", "Yiyecek İçecek Menüsü", _ => new MenuUrunListForm()),
         // İnsan Kaynakları
         // Tur Bilet, Rent a Car, Halı Saha, Spa, Emlak İnşaat, İnşaat Proje, Teknik Servis, Üretim
         new("Tur Bilet", "Bölgeler", _ => new TurBolgeListForm()),
@@ -80,8 +105,16 @@ public sealed partial class AnaForm
     ];
 
     /// <summary>Oturum açılışında arka planda yapılan işler; hataları açılışı bozmaz.</summary>
-    private void BaslangicIsleri()
+    private async void BaslangicIsleri()
     {
         _ = Task.Run(SurumTakipServis.Bildir);
+        _ = Task.Run(KurOtomatik.GunlukDene);
+        _ = Task.Run(StokOnbellekOtomatik.GunlukDene);
+        var surum = await Task.Run(GuncellemeServis.MevcutGuncelleme);
+        if (surum != null && !IsDisposed)
+        {
+            using var d = new Updater.GuncellemeDialog(surum, false);
+            d.ShowDialog(this);
+        }
     }
 }

@@ -49,8 +49,12 @@ public sealed partial class AnaForm : Form
         };
         var cikis = new Button { Dock = DockStyle.Bottom, Height = 36, Text = "Çıkış", FlatStyle = FlatStyle.Flat, ForeColor = Color.White, BackColor = UiTema.MarkaKoyu };
         cikis.Click += (_, _) => Close();
+        // Servis araçları (bakım, aktarım, yedekleme, sürüm) menü haritasında değil: ayrı düğmeyle açılır.
+        var servis = new Button { Dock = DockStyle.Bottom, Height = 36, Text = "Servis", FlatStyle = FlatStyle.Flat, ForeColor = Color.White, BackColor = UiTema.MarkaKoyu };
+        servis.Click += (_, _) => _sekme.Ac("Servis", "Servis", () => new ServisForm(SekmeAc));
         sol.Controls.Add(_menu);
         sol.Controls.Add(ust);
+        sol.Controls.Add(servis);
         sol.Controls.Add(cikis);
 
         Controls.Add(_sekme);

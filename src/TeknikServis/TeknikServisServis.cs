@@ -89,7 +89,7 @@ public static class TeknikServisServis
             "               FROM SERVISDURUM WITH (NOLOCK)\r\n" +
             $"               WHERE FIRMAID=@F AND {TanimServis.SilKosul(durum)}\r\n" +
             "               ORDER BY ISNULL(SIRA,0), SERVISDURUMID",
-            ("@F", FirmaId)).AsEnumerable().Select(r => new ServisDurum
+            ("@F", FirmaId)).Rows.Cast<DataRow>().Select(r => new ServisDurum
             {
                 Id = r.Tam("SERVISDURUMID"), Adi = r.Str("SERVISDURUMU"), RenkKodu = r.Str("RENKKODU"),
                 Sablon = r.Str("SMSMAILSABLON"), SmsGider = r.Bool("SMSGIDER"), MailGider = r.Bool("MAILGIDER"), Sira = r.Tam("SIRA"),
@@ -190,7 +190,7 @@ public static class TeknikServisServis
             "                      ISNULL(MAAS,0) MAAS, ISNULL(PRIMORAN,0) PRIMORAN, ISNULL(ACIKLAMALAR,'') ACIKLAMALAR\r\n" +
             "               FROM SERVISGOREVLI WITH (NOLOCK)\r\n" +
             $"               WHERE FIRMAID=@F AND {TanimServis.SilKosul(durum)}\r\n" +
-            "               ORDER BY ADSOYAD", ("@F", FirmaId)).AsEnumerable().Select(r => new ServisGorevli
+            "               ORDER BY ADSOYAD", ("@F", FirmaId)).Rows.Cast<DataRow>().Select(r => new ServisGorevli
                {
                    Id = r.Tam("SERVISGOREVLIID"), AdSoyad = r.Str("ADSOYAD"), Gorevi = r.Str("GOREVI"), Telefon = r.Str("TELEFON"),
                    Telefon2 = r.Str("TELEFON2"), Adresi = r.Str("ADRESI"), IseGiris = TarihOku(r, "ISEGIRIS"), IstenAyrilis = TarihOku(r, "ISTENAYRILIS"),
@@ -303,7 +303,7 @@ public static class TeknikServisServis
             $"\r\n          WHERE F.FIRMAID=@F AND {silKlozu} AND F.TARIH>=@T1 AND F.TARIH<DATEADD(day,1,@T2)\r\n" +
             "                AND (@D=0 OR F.SERVISDURUMID=@D)\r\n" +
             "          ORDER BY F.TARIH DESC, F.SERVISFORMID DESC",
-            ("@F", FirmaId), ("@T1", t1.Date), ("@T2", t2.Date), ("@D", durumId)).AsEnumerable().Select(FormOku).ToList();
+            ("@F", FirmaId), ("@T1", t1.Date), ("@T2", t2.Date), ("@D", durumId)).Rows.Cast<DataRow>().Select(FormOku).ToList();
     }
 
     /// <summary>Durum sayfa barı rozetleri için — filtrelenmiş tarih aralığındaki her durumun adeti.</summary>
@@ -312,7 +312,7 @@ public static class TeknikServisServis
             "SELECT ISNULL(SERVISDURUMID,0) D, COUNT(*) N FROM SERVISFORM WITH (NOLOCK)\r\n" +
             "              WHERE FIRMAID=@F AND ISNULL(SIL,0)=0 AND TARIH>=@T1 AND TARIH<DATEADD(day,1,@T2)\r\n" +
             "              GROUP BY ISNULL(SERVISDURUMID,0)", ("@F", FirmaId), ("@T1", t1.Date), ("@T2", t2.Date))
-           .AsEnumerable().ToDictionary(r => r.Tam("D"), r => r.Tam("N"));
+           .Rows.Cast<DataRow>().ToDictionary(r => r.Tam("D"), r => r.Tam("N"));
 
     /// <summary>
     /// Returns null when the form is missing or belongs to another firm. Parts are loaded only when
@@ -339,7 +339,7 @@ public static class TeknikServisServis
             "              FROM SERVISPARCA P WITH (NOLOCK)\r\n" +
             "              LEFT JOIN STOK S WITH (NOLOCK) ON S.STOKID=P.STOKID\r\n" +
             "              WHERE P.SERVISFORMID=@ID ORDER BY P.SERVISPARCAID", ("@ID", formId))
-           .AsEnumerable().Select(r => new ServisParca
+           .Rows.Cast<DataRow>().Select(r => new ServisParca
            {
                Id = r.Tam("SERVISPARCAID"), StokId = r.Tam("STOKID"), Barkod = r.Str("BARKOD"), Adi = r.Str("ADI"),
                Aciklama = r.Str("ACIKLAMA"), Birim = r.Str("BIRIM"), Miktar = r.Ondalik("MIKTAR"), BFiyat = r.Ondalik("BFIYAT"),
@@ -545,7 +545,7 @@ public static class TeknikServisServis
     {
         string silKlozu = durum switch { KayitDurum.Aktif => "ISNULL(S.SIL,0)=0", KayitDurum.Pasif => "ISNULL(S.SIL,0)=-1", _ => "ISNULL(S.SIL,0) NOT IN (0,-1)" };
         return SpHelper.SorguTablo(SozlesmeSelect + $" WHERE S.FIRMAID=@F AND {silKlozu} ORDER BY S.SOZLESMETARIHI DESC, S.SOZLESMEID DESC",
-            ("@F", FirmaId)).AsEnumerable().Select(SozlesmeOku).ToList();
+            ("@F", FirmaId)).Rows.Cast<DataRow>().Select(SozlesmeOku).ToList();
     }
 
     public static Sozlesme? SozlesmeGetir(int id)
@@ -559,7 +559,7 @@ public static class TeknikServisServis
             "SELECT SOZLESMEDETAYID, FTARIH, ISNULL(YIL,0) YIL, ISNULL(AY,0) AY, ISNULL(YAZILIMBEDELI,0) YAZILIMBEDELI,\r\n" +
             "                     ISNULL(DONANIMBEDELI,0) DONANIMBEDELI, ISNULL(DIGERBEDELI,0) DIGERBEDELI, ISNULL(FTACIKLAMA,'') FTACIKLAMA,\r\n" +
             "                     ISNULL(FTKESILDI,0) FTKESILDI, ISNULL(FATID,0) FATID\r\n" +
-            "              FROM SOZLESMEDETAY WITH (NOLOCK) WHERE SOZLESMEID=@ID ORDER BY FTARIH, SOZLESMEDETAYID", ("@ID", sozlesmeId)).AsEnumerable().Select(r => new SozlesmeDonem
+            "              FROM SOZLESMEDETAY WITH (NOLOCK) WHERE SOZLESMEID=@ID ORDER BY FTARIH, SOZLESMEDETAYID", ("@ID", sozlesmeId)).Rows.Cast<DataRow>().Select(r => new SozlesmeDonem
             {
                 Id = r.Tam("SOZLESMEDETAYID"), FTarih = TarihOku(r, "FTARIH") ?? DateTime.Today, Yil = r.Tam("YIL"), Ay = r.Tam("AY"),
                 YazilimBedeli = r.Ondalik("YAZILIMBEDELI"), DonanimBedeli = r.Ondalik("DONANIMBEDELI"), DigerBedeli = r.Ondalik("DIGERBEDELI"),
@@ -692,7 +692,7 @@ public static class TeknikServisServis
             "              LEFT JOIN FATURA F WITH (NOLOCK) ON F.FATID=SD.FATID AND ISNULL(F.SIL,0)=0\r\n" +
             "              WHERE ISNULL(S.SIL,0)=0 AND S.FIRMAID=@F AND YEAR(SD.FTARIH)=@Y AND MONTH(SD.FTARIH)=@A\r\n" +
             "              ORDER BY H.ACIKLAMA",
-            ("@F", FirmaId), ("@Y", yil), ("@A", ay)).AsEnumerable().Select(r => new SozlesmeFaturaSatir
+            ("@F", FirmaId), ("@Y", yil), ("@A", ay)).Rows.Cast<DataRow>().Select(r => new SozlesmeFaturaSatir
             {
                 DetayId = r.Tam("SOZLESMEDETAYID"), SozlesmeId = r.Tam("SOZLESMEID"), FTarih = Convert.ToDateTime(r["FTARIH"]),
                 FisTurId = r.Tam("FISTURID"), HesapId = r.Tam("HESAPID"), HesapKodu = r.Str("HKODU"), Unvani = r.Str("UNVANI"),

@@ -236,6 +236,9 @@ internal sealed class TsqlYurutucu
             case UseStatement u:
                 _bag.ChangeDatabase(u.DatabaseName.Value);
                 return Akis.Devam;
+            case BackupDatabaseStatement bd:
+                Yedekle(bd, k);
+                return Akis.Devam;
             case DbccStatement db:
                 Dbcc(db, k);
                 return Akis.Devam;
@@ -268,6 +271,46 @@ internal sealed class TsqlYurutucu
             throw new SqlException($"Database '{ad}' already exists. Choose a different database name.", 1801);
         Calistir("CREATE DATABASE \"" + pgAd.Replace("\"", "\"\"") + "\"", new List<NpgsqlParameter>(), null);
         UyumKurucu.Unut(pgAd);
+    }
+
+    /// <summary>BACKUP DATABASE [db] TO DISK = @YOL: PostgreSQL's pg_dump (custom format) writes the
+    /// database to that file; the options (INIT, COPY_ONLY...) need nothing more, the file is always
+    /// written anew.</summary>
+    private void Yedekle(BackupDatabaseStatement bd, Kapsam k)
+    {
+        string db = bd.DatabaseName.Identifier?.Value ?? Convert.ToString(Deger(bd.DatabaseName.ValueExpression, k), CultureInfo.InvariantCulture) ?? "";
+        var aygit = bd.Devices.FirstOrDefault(d => d.DeviceType == DeviceType.Disk || d.DeviceType == DeviceType.None)
+            ?? throw new SqlException("The SQL Server stand-in backs up only TO DISK.", 3201);
+        string yol = Convert.ToString(Deger(aygit.PhysicalDevice, k), CultureInfo.InvariantCulture) ?? "";
+        string? klasor = Path.GetDirectoryName(Path.GetFullPath(yol));
+        if (yol.Length == 0 || klasor is null || !Directory.Exists(klasor))
+            throw new SqlException($"Cannot open backup device '{yol}'. Operating system error 3(The system cannot find the path specified.).", 3201);
+        string pgBin = Environment.GetEnvironmentVariable("PG_BIN") is { Length: > 0 } b ? b : "/usr/lib/postgresql/15/bin";
+        string dump = File.Exists(Path.Combine(pgBin, "pg_dump")) ? Path.Combine(pgBin, "pg_dump") : "pg_dump";
+        var psi = new System.Diagnostics.ProcessStartInfo(dump,
+            $"--format=custom --no-password --host={Pg.Host} --port={Pg.Port} --username=postgres --file=\"{yol.Replace("\"", "\\\"")}\" "
+            + $"--dbname=\"{SqlConnection.PgVeritabani(db)}\"")
+        {
+            UseShellExecute = false,
+            RedirectStandardError = true,
+            RedirectStandardOutput = true,
+            CreateNoWindow = true,
+        };
+        System.Diagnostics.Process p;
+        try { p = System.Diagnostics.Process.Start(psi)!; }
+        catch (Exception ex) { throw new SqlException("BACKUP DATABASE is terminating abnormally. (pg_dump: " + ex.Message + ")", 3013, 16, ex); }
+        using (p)
+        {
+            var hata = p.StandardError.ReadToEndAsync();
+            p.StandardOutput.ReadToEnd();
+            if (!p.WaitForExit(_zaman > 0 ? _zaman * 1000 : int.MaxValue))
+            {
+                try { p.Kill(); } catch { }
+                throw new SqlException("Execution Timeout Expired. The timeout period elapsed prior to completion of the operation or the server is not responding.", -2, 11);
+            }
+            if (p.ExitCode != 0)
+                throw new SqlException("BACKUP DATABASE is terminating abnormally. (pg_dump: " + hata.Result.Trim() + ")", 3013);
+        }
     }
 
     private void Dbcc(DbccStatement db, Kapsam k)
