@@ -415,10 +415,10 @@ namespace ElmeMex.Masaustu.Satis
                               THEN ISNULL(HI.BORC,0)-ISNULL(HI.ALACAK,0)
                               ELSE ISNULL(HI.DBORC,0)-ISNULL(HI.DALACAK,0) END) AS BAKIYE
               FROM MUH_HESAP H WITH (NOLOCK)
-              JOIN MUH_HESAPISL HI WITH (NOLOCK) ON HI.HESAPID = H.HESAPID
-              JOIN MUH_FIS F WITH (NOLOCK) ON F.FISID = HI.FISID AND ISNULL(F.SIL,0)=0
+              JOIN dbo.FNCQ_QMUHMIZAN_FATURA('2000-01-01', @T2, @FSTR) HI ON HI.HESAPID = H.HESAPID
               WHERE H.FIRMAID=@F AND H.HESAPTIPID IN (100, 102) AND ISNULL(H.SIL,0)=0
-              GROUP BY H.HESAPTIPID, LTRIM(RTRIM(ISNULL(H.DOVIZ,'TL')))", ("@F", F.FirmaId));
+              GROUP BY H.HESAPTIPID, LTRIM(RTRIM(ISNULL(H.DOVIZ,'TL')))", ("@F", F.FirmaId),
+                ("@T2", System.DateTime.Today.ToString("yyyy-MM-dd")), ("@FSTR", F.FirmaId.ToString()));
 
             var list = new List<KasaBankaBakiyeSatir>();
             foreach (DataRow r in t.Rows)

@@ -408,6 +408,7 @@ internal sealed class PgYazici : TSqlFragmentVisitor
             "SUM" => () => "tsql_sum(" + Distinct() + Args() + ")" + Ek(),
             "STRING_AGG" when p.Count == 2 => () => "string_agg(CAST(" + Yaz(p[0]) + " AS text), " + Yaz(p[1])
                 + (node.WithinGroupClause is null ? "" : " " + Yaz(node.WithinGroupClause.OrderByClause)) + ")" + Ek(),
+            "ISNULL" when p.Count == 2 && p[1] is StringLiteral => () => "tsql_isnull_metin(" + Args() + ")",
             "CHECKSUM" when p.Count > 0 => () => "tsql_checksum(ARRAY[" + string.Join(", ", p.Select(x => "CAST(" + Yaz(x) + " AS text)")) + "]::text[])",
             "CHECKSUM_AGG" => () => "bit_xor(" + Distinct() + Args() + ")" + Ek(),
             "CHAR" or "NCHAR" => () => "chr(" + Args() + ")",

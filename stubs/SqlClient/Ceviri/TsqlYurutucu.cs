@@ -1,8 +1,9 @@
 // Stand-in for Microsoft.Data.SqlClient: the work goes to PostgreSQL through Npgsql.
 // This file: runs a T-SQL batch. ScriptDom splits it into statements; the control flow
 // (IF/ELSE, BEGIN/END, WHILE, DECLARE/SET @v, SELECT @v = ..., RETURN, BEGIN TRAN/COMMIT/ROLLBACK,
-// EXEC, RAISERROR, CREATE/DROP PROCEDURE, CREATE DATABASE, USE) runs here, and each plain statement
-// goes to PostgreSQL, written by PgYazici, with the variables it uses as $n parameters.
+// EXEC, RAISERROR, CREATE/DROP PROCEDURE, CREATE DATABASE, USE, BACKUP DATABASE through pg_dump) runs
+// here, and each plain statement goes to PostgreSQL, written by PgYazici, with the variables it uses
+// as $n parameters. UPDATE/DELETE ... FROM are reshaped for PostgreSQL (UpdateYaz, DeleteYaz).
 //
 // Stored procedures: CREATE PROCEDURE keeps the batch's text in public.tsql_prosedur; a call
 // (CommandType.StoredProcedure or EXEC) parses that text and runs its statements here, with the

@@ -7,7 +7,7 @@ namespace Microsoft.Data.SqlClient.Ceviri;
 
 internal static class UyumKurucu
 {
-    private const string Surum = "SELECT 4";
+    private const string Surum = "SELECT 7";
     private static readonly HashSet<string> Kurulu = new();
     private static string? _betik;
 

@@ -23,6 +23,32 @@ CREATE OR REPLACE FUNCTION public.tsql_kucuk(text) RETURNS text LANGUAGE sql IMM
     'SELECT lower($1 COLLATE "und-x-icu")';
 CREATE OR REPLACE FUNCTION public.isnull(anycompatible, anycompatible) RETURNS anycompatible
     LANGUAGE sql IMMUTABLE AS 'SELECT COALESCE($1, $2)';
+-- ISNULL(x, 'text'): SQL Server turns the string into the type of x ('' is 0 for a number, 1900-01-01
+-- for a date), where PostgreSQL would reject ''::int. The stand-in writes it as tsql_isnull_metin.
+-- (Version 5 had these as isnull overloads, which also typed untyped parameters as text.)
+DROP FUNCTION IF EXISTS public.isnull(int, text), public.isnull(smallint, text), public.isnull(bigint, text),
+    public.isnull(numeric, text), public.isnull(timestamp, text), public.isnull(date, text);
+CREATE OR REPLACE FUNCTION public.tsql_isnull_metin(int, text) RETURNS int LANGUAGE sql IMMUTABLE AS
+    $$SELECT COALESCE($1, CASE WHEN trim($2) = '' THEN 0 ELSE trim($2)::int END)$$;
+CREATE OR REPLACE FUNCTION public.tsql_isnull_metin(smallint, text) RETURNS smallint LANGUAGE sql IMMUTABLE AS
+    $$SELECT COALESCE($1, CASE WHEN trim($2) = '' THEN 0 ELSE trim($2)::smallint END)$$;
+CREATE OR REPLACE FUNCTION public.tsql_isnull_metin(bigint, text) RETURNS bigint LANGUAGE sql IMMUTABLE AS
+    $$SELECT COALESCE($1, CASE WHEN trim($2) = '' THEN 0 ELSE trim($2)::bigint END)$$;
+CREATE OR REPLACE FUNCTION public.tsql_isnull_metin(numeric, text) RETURNS numeric LANGUAGE sql IMMUTABLE AS
+    $$SELECT COALESCE($1, CASE WHEN trim($2) = '' THEN 0 ELSE trim($2)::numeric END)$$;
+CREATE OR REPLACE FUNCTION public.tsql_isnull_metin(double precision, text) RETURNS double precision LANGUAGE sql IMMUTABLE AS
+    $$SELECT COALESCE($1, CASE WHEN trim($2) = '' THEN 0 ELSE trim($2)::double precision END)$$;
+CREATE OR REPLACE FUNCTION public.tsql_isnull_metin(boolean, text) RETURNS boolean LANGUAGE sql IMMUTABLE AS
+    $$SELECT COALESCE($1, CASE WHEN trim($2) = '' THEN false ELSE trim($2)::int <> 0 END)$$;
+CREATE OR REPLACE FUNCTION public.tsql_isnull_metin(timestamp, text) RETURNS timestamp LANGUAGE sql STABLE AS
+    $$SELECT COALESCE($1, CASE WHEN trim($2) = '' THEN timestamp '1900-01-01' ELSE $2::timestamp END)$$;
+CREATE OR REPLACE FUNCTION public.tsql_isnull_metin(date, text) RETURNS date LANGUAGE sql STABLE AS
+    $$SELECT COALESCE($1, CASE WHEN trim($2) = '' THEN date '1900-01-01' ELSE $2::date END)$$;
+CREATE OR REPLACE FUNCTION public.tsql_isnull_metin(text, text) RETURNS text LANGUAGE sql IMMUTABLE AS
+    'SELECT COALESCE($1, $2)';
+-- Other types (uuid, time...): the string is read as the first argument's type.
+CREATE OR REPLACE FUNCTION public.tsql_isnull_metin(anycompatible, anycompatible) RETURNS anycompatible
+    LANGUAGE sql IMMUTABLE AS 'SELECT COALESCE($1, $2)';
 CREATE OR REPLACE FUNCTION public.getdate() RETURNS timestamp(3)
     LANGUAGE sql STABLE AS 'SELECT statement_timestamp()::timestamp(3)';
 CREATE OR REPLACE FUNCTION public.getutcdate() RETURNS timestamp(3)
@@ -240,4 +266,4 @@ CREATE VIEW sys.all_objects AS
 CREATE VIEW sys.server_principals AS SELECT rolname::text AS name FROM pg_roles;
 CREATE VIEW sys.database_principals AS SELECT rolname::text AS name FROM pg_roles;
 
-CREATE OR REPLACE FUNCTION public.tsql_uyum_surum() RETURNS int LANGUAGE sql IMMUTABLE AS 'SELECT 4';
+CREATE OR REPLACE FUNCTION public.tsql_uyum_surum() RETURNS int LANGUAGE sql IMMUTABLE AS 'SELECT 7';
