@@ -63,6 +63,7 @@ public sealed partial class AnaForm
         new("Muhasebe", "Sipariş", _ => new SiparisListForm()),
         new("Stok", "Sipariş", _ => new SiparisListForm()),
         new("Üretim", "Siparişler", _ => new SiparisListForm()),
+        new("Halı Saha", "Genel Dashboard", _ => new GenelDashboardForm()),
         // Restoran POS
         new("Restoran POS", "Adisyon POS Satış", _ => new RestoranPosForm()),
         new("Restoran POS", "Departman / Salon", _ => new DepartmanListForm()),

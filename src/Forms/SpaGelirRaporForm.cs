@@ -10,7 +10,7 @@ namespace ElmeMex.Masaustu.Forms
         /// Defaults to the first of the current month through today; for the 17th, AddDays(1 - 17)
         /// goes back 16 days to the 1st.
         /// </summary>
-        private DateTime _t1, _t2;
+        private DateTime _t1 = DateTime.Today.AddDays(1 - DateTime.Today.Day), _t2 = DateTime.Today;
         /// <summary>
         /// Null means both open and closed records; set from the status combo.
         /// </summary>

@@ -5,7 +5,7 @@ namespace ElmeMex.Masaustu.Forms
 {
     public sealed class SpaHizmetRaporForm : BaseListForm<SpaHizmetRaporSatir>
     {
-        private DateTime _t1, _t2;
+        private DateTime _t1 = DateTime.Today.AddDays(1 - DateTime.Today.Day), _t2 = DateTime.Today;
         private bool? _kapandi;
         protected override string EkranBaslik => "Spa Hizmet Raporu";
         protected override string AramaIpucu => "Personel, hizmet ara…";

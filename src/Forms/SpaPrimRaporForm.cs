@@ -5,7 +5,7 @@ namespace ElmeMex.Masaustu.Forms
 {
     public sealed class SpaPrimRaporForm : BaseListForm<SpaPrimRaporSatir>
     {
-        private DateTime _t1, _t2;
+        private DateTime _t1 = DateTime.Today.AddDays(1 - DateTime.Today.Day), _t2 = DateTime.Today;
         private bool? _kapandi;
         protected override string EkranBaslik => "Spa Komisyon (Prim) Raporu";
         protected override string AramaIpucu => "Personel ara…";
