@@ -92,7 +92,7 @@ public static class GuncellemeServis
 
         string staging = Path.Combine(kok, "yeni");
         Encoding? kodlama = null;
-        try { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); kodlama = Encoding.GetEncoding(857); } catch { }
+        try { kodlama = CodePagesEncodingProvider.Instance.GetEncoding(857); } catch { }
         if (kodlama is not null) ZipFile.ExtractToDirectory(zipYol, staging, kodlama);
         else ZipFile.ExtractToDirectory(zipYol, staging);
 
