@@ -15,6 +15,7 @@ public sealed partial class AnaForm
         new("Genel Tanımlar", "Parametreler", a => new ParametrelerForm()),
         new("Genel Tanımlar", "Tanımlar", a => new TanimlarForm()),
         // Satış
+        new("Satış", "Satış Raporları", a => new RaporlarForm(a.SekmeAc)),
         new("Satış", "Perakende Satış", a => new SatisForm()),
         new("Satış", "Fiş Yönetimi", a => new FisYonetimForm()),
         new("Satış", "Satış Dashboard", a => new DashboardForm()),
@@ -25,6 +26,8 @@ public sealed partial class AnaForm
         new("Satış", "TUS Yönetim", a => new TusYonetimForm()),
         new("Satış", "Döviz Kuru", a => new DovizKuruForm()),
         // Muhasebe, Stok
+        new("Muhasebe", "Muhasebe Raporları", a => new RaporlarForm(a.SekmeAc, muhasebe: true)),
+        new("Stok", "Stok Raporları", a => new StokRaporMenuForm(a.SekmeAc)),
         new("Satış", "Stok Fiyat", _ => new StokFiyatlandirmaForm()),
         new("Muhasebe", "Stok Fiyat", _ => new StokFiyatlandirmaForm()),
         new("Satış", "Depo Fişleri", _ => new DepoFisListForm()),
@@ -65,6 +68,7 @@ public sealed partial class AnaForm
         new("Üretim", "Siparişler", _ => new SiparisListForm()),
         new("Halı Saha", "Genel Dashboard", _ => new GenelDashboardForm()),
         // Restoran POS
+        new("Restoran POS", "Restoran Raporları", a => new Restoran.RestoranRaporMenuForm(a.SekmeAc)),
         new("Restoran POS", "Adisyon POS Satış", _ => new RestoranPosForm()),
         new("Restoran POS", "Departman / Salon", _ => new DepartmanListForm()),
         new("Restoran POS", "Masa Tanımları", _ => new MasaListForm()),
@@ -154,6 +158,7 @@ public sealed partial class AnaForm
         new("İnşaat Proje", "Yapılan İş Tanımları", _ => new ProjeIsTanimListForm()),
         new("Teknik Servis", "Servis Formları", _ => new ServisFormListForm()),
         new("Teknik Servis", "Teknik Servis Dashboard", _ => new TeknikServisDashboardForm()),
+        new("Teknik Servis", "Teknik Servis Raporları", a => new TeknikServisRaporMenuForm(a.SekmeAc)),
         new("Teknik Servis", "Servis Durumları", _ => new ServisDurumListForm()),
         new("Teknik Servis", "Servis Görevlileri", _ => new ServisGorevliListForm()),
         new("Teknik Servis", "Hizmet Sözleşmeleri", _ => new SozlesmeListForm()),

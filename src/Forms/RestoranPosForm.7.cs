@@ -330,6 +330,8 @@ public sealed partial class RestoranPosForm : Form
         if (OfflineSenkronServis.Cevrimdisi) { OdemeAlTiklaOffline(); return; }
         // Önce bekleyen yeni satırları DB'ye it (adisyon açılmadıysa otomatik açar — rezervasyondan
         // açılan masa da dahil). Taslak satır varsa ödeme başlamadan önce taslağı flush et.
+        // Satırsız boş masa: adisyon açılmadan reddedilir (yoksa boş adisyon masayı dolu bırakır).
+        if (_aktifAdisyon == null && _taslakSatirlar.Count == 0) { Mesaj.Uyari(this, "Sepette ürün yok.", "CyvoDor"); return; }
         if (_aktifAdisyon == null || _taslakSatirlar.Count > 0)
         {
             if (!TaslakiFlushEt(out var hata)) { Mesaj.Hata(this, hata, "CyvoDor"); return; }

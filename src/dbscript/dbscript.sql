@@ -3541,7 +3541,7 @@ CREATE TABLE dbo.SPAFIS (
     EDIT_DATE            DATETIME NULL,
     EDIT_USERID          INT NULL,
     FIRMAID              INT NULL,
-    INDORAN              DECIMAL(18,4) NULL,
+    INDORAN              DECIMAL(18,6) NULL,
     INDTUTAR             DECIMAL(18,4) NULL,
     KAPANDI              BIT NULL,
     KISI                 INT NULL,
@@ -3602,7 +3602,7 @@ CREATE TABLE dbo.AJANDA (
     EDIT_USERID          INT NULL,
     FINISH               DATETIME NULL,
     FIRMAID              INT NULL,
-    INDORAN              DECIMAL(18,4) NULL,
+    INDORAN              DECIMAL(18,6) NULL,
     ISLEMID              INT NULL,
     KOMDOVIZ             NVARCHAR(500) NULL,
     KOMORAN              DECIMAL(18,4) NULL,
@@ -5502,7 +5502,7 @@ CREATE TABLE dbo.EFATURA_FIRMA (
 GO
 IF OBJECT_ID(N'dbo.EFATURA_LOG', N'U') IS NULL
 CREATE TABLE dbo.EFATURA_LOG (
-    EFATURALOGID           INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    ID                     INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
     EFATNO                 NVARCHAR(50) NULL,
     UUID                   NVARCHAR(50) NULL,
     ISLEM                  NVARCHAR(50) NULL,

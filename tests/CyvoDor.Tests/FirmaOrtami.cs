@@ -53,6 +53,7 @@ public sealed class FirmaOrtami
             Yetki = new Yetki { TamYetki = tamYetki }
         };
         EkranYetkiHaritasi.Temizle();
+        ParamServis.CacheBosalt();   // CONFIG önbelleği, yeni süreçteki gibi bu firmadan okunur
         Oturum.Baslat(k, Dize, 1, false);
         return k;
     }
