@@ -15,6 +15,7 @@ public sealed partial class AnaForm
         new("Genel Tanımlar", "Parametreler", a => new ParametrelerForm()),
         new("Genel Tanımlar", "Tanımlar", a => new TanimlarForm()),
         // Satış
+        new("Satış", "Üye / Cari Kartlar", _ => new RestoranCariListForm()),
         new("Satış", "Satış Raporları", a => new RaporlarForm(a.SekmeAc)),
         new("Satış", "Perakende Satış", a => new SatisForm()),
         new("Satış", "Fiş Yönetimi", a => new FisYonetimForm()),

@@ -13,7 +13,8 @@ namespace ElmeMex.Masaustu.Forms;
 public sealed class DepoFisListForm : BaseListForm<DepoTransferBaslik>
 {
     private string _islem = "TRANSFER";
-    private DateTime _t1, _t2;
+    // Taban form kurulurken süzgeç çubuğunu bu alanlarla kurar: değerler alan ilklendiricisinde verilir.
+    private DateTime _t1 = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), _t2 = DateTime.Today;
     private PosButton _transferBtn = null!, _girisBtn = null!;
     private readonly Panel _kartYer;
     private DepoTransferFisKartForm? _acikKart;
