@@ -265,6 +265,32 @@ internal sealed class PgYazici : TSqlFragmentVisitor
         }
     }
 
+    /// <summary>The string-aggregation idiom (SELECT ', ' + X FROM ... ORDER BY ... FOR XML PATH('')[, TYPE]),
+    /// and its .value('.', 'nvarchar(max)'), as string_agg over the subquery's rows in their order: NULL for no
+    /// rows; without TYPE, &amp; &lt; &gt; come escaped as in XML text.</summary>
+    public override void ExplicitVisit(ScalarSubquery node)
+    {
+        if (XmlBirlestirme(node) is { } x)
+        {
+            int f = x.FirstTokenIndex;
+            while (f > node.FirstTokenIndex && _t[f].TokenType != TSqlTokenType.For) f--;
+            Isaretle(f, x.LastTokenIndex, () => "");
+            bool tip = x.Options.Any(o => o.OptionKind == XmlForClauseOptions.Type);
+            string v = tip ? "CAST(v AS text)" : "replace(replace(replace(CAST(v AS text), '&', '&amp;'), '<', '&lt;'), '>', '&gt;')";
+            Isaretle(node, () => "(SELECT string_agg(" + v + ", '' ORDER BY n) FROM unnest(ARRAY(" + Yaz(node.QueryExpression)
+                + ")) WITH ORDINALITY AS tsql_xml(v, n))");
+        }
+        base.ExplicitVisit(node);
+    }
+
+    /// <summary>The FOR XML PATH('') clause of a subquery of one unnamed expression (the idiom above), or null.</summary>
+    private static XmlForClause? XmlBirlestirme(ScalarSubquery sq) =>
+        sq.QueryExpression is QuerySpecification { ForClause: XmlForClause x } q
+        && x.Options.Any(o => o.OptionKind == XmlForClauseOptions.Path && o.Value is StringLiteral { Value: "" })
+        && x.Options.All(o => o.OptionKind is XmlForClauseOptions.Path or XmlForClauseOptions.Type)
+        && q.SelectElements is [SelectScalarExpression { ColumnName: null, Expression: not ColumnReferenceExpression }]
+            ? x : null;
+
     public override void ExplicitVisit(UnqualifiedJoin node)
     {
         if (node.UnqualifiedJoinType == UnqualifiedJoinType.CrossApply)
@@ -416,6 +442,8 @@ internal sealed class PgYazici : TSqlFragmentVisitor
             "SPACE" => () => "repeat(' ', " + Args() + ")",
             "REPLICATE" => () => "repeat(" + Args() + ")",
             "STUFF" => () => "tsql_stuff(" + Args() + ")",
+            "VALUE" when node.CallTarget is ExpressionCallTarget { Expression: ScalarSubquery sq } && XmlBirlestirme(sq) is not null
+                => () => Yaz(sq),
             "DATALENGTH" => () => "octet_length(" + Args() + ")",
             "LOG" when p.Count == 1 => () => "ln(" + Args() + ")",
             "LOG10" => () => "log(" + Args() + ")",
