@@ -240,7 +240,7 @@ public static class IkIzinServis
         @"SELECT TOP 1 ISNULL(T.ADI,'') + ' ' + CONVERT(NVARCHAR(10), Z.BASLANGIC, 104) + ' - ' + CONVERT(NVARCHAR(10), Z.BITIS, 104)
               FROM IK_IZIN Z WITH (NOLOCK) LEFT JOIN IK_IZINTURU T WITH (NOLOCK) ON T.IK_IZINTURUID=Z.IZINTURUID
               WHERE Z.FIRMAID=@F AND Z.PERSONELID=@P AND ISNULL(Z.SIL,0)=0 AND Z.DURUM IN (1,2,3) AND Z.IK_IZINID<>@ID
-                AND Z.BASLANGIC < @E AND Z.BITIS > @B",
+                AND Z.BASLANGIC <= @E AND Z.BITIS >= @B",  // izin tarihleri iki ucu da kapsar
         ("@F", FirmaId), ("@P", x.PersonelId), ("@ID", x.Id), ("@B", x.Baslangic), ("@E", x.Bitis)) as string;
 
     /// <summary>Yeni talep Bekliyor durumunda kaydedilir; yalnız onay bekleyen talep düzeltilebilir.</summary>
