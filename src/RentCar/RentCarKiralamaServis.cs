@@ -152,6 +152,8 @@ public static class RentCarKiralamaServis
         // rented. In other states the stored KiraTutari is saved as given.
         if (k.Durum is RentCarKiralamaDurum.Rezerve or RentCarKiralamaDurum.Aktif)
             k.KiraTutari = k.GunSayisi * k.GunlukUcret;
+        // Ek hizmetlerin toplamı kiralamayla birlikte saklanır: teslim alma ekranı tahsilatı bundan hesaplar.
+        k.HizmetTutari = hizmetler.Sum(h => h.Tutar);
 
         int id;
         // An id of zero or less means a new record. The new identity is read back with
@@ -160,17 +162,17 @@ public static class RentCarKiralamaServis
         {
             id = Convert.ToInt32(SpHelper.Skaler("""
                 INSERT INTO RENTCAR_KIRALAMA (FIRMAID, SUBEID, ARACID, MUSTERIID, BASTARIHI, BITTARIHI, OTELID, ODANO,
-                        TESLIMYERI, IADEYERI, BOLGEID, SOFORID, GUNLUKUCRET, GUNSAYISI, KIRATUTARI, DVZ, KAPORA, ODENEN,
+                        TESLIMYERI, IADEYERI, BOLGEID, SOFORID, GUNLUKUCRET, GUNSAYISI, KIRATUTARI, HIZMETTUTARI, DVZ, KAPORA, ODENEN,
                         CARIID, KMBASLANGIC, YAKITBASLANGIC, DURUM, ACIKLAMA, SIL, ADD_DATE, ADD_USERID)
                   VALUES (@F, @SUBE, @ARAC, @MUSTERI, @BAS, @BIT, @OTEL, @ODANO, @TESLIM, @IADE, @BOLGE, @SOFOR, @GUNLUK,
-                        @GUNSAYI, @KIRATUTARI, @DVZ, @KAPORA, @ODENEN, @CARI, @KMBAS, @YAKITBAS, @DURUM, @ACK, 0, GETDATE(), @U);
+                        @GUNSAYI, @KIRATUTARI, @HIZMET, @DVZ, @KAPORA, @ODENEN, @CARI, @KMBAS, @YAKITBAS, @DURUM, @ACK, 0, GETDATE(), @U);
                   SELECT CAST(SCOPE_IDENTITY() AS INT)
                 """,
                 ("@F", FirmaId), ("@SUBE", SubeId), ("@ARAC", k.AracId), ("@MUSTERI", k.MusteriId),
                 ("@BAS", k.BasTarihi), ("@BIT", k.BitTarihi), ("@OTEL", k.OtelId > 0 ? k.OtelId : DBNull.Value),
                 ("@ODANO", k.OdaNo.Trim()), ("@TESLIM", k.TeslimYeri.Trim()), ("@IADE", k.IadeYeri.Trim()),
                 ("@BOLGE", k.BolgeId > 0 ? k.BolgeId : DBNull.Value), ("@SOFOR", k.SoforId > 0 ? k.SoforId : DBNull.Value),
-                ("@GUNLUK", k.GunlukUcret), ("@GUNSAYI", k.GunSayisi), ("@KIRATUTARI", k.KiraTutari),
+                ("@GUNLUK", k.GunlukUcret), ("@GUNSAYI", k.GunSayisi), ("@KIRATUTARI", k.KiraTutari), ("@HIZMET", k.HizmetTutari),
                 ("@DVZ", k.Dvz), ("@KAPORA", k.Kapora), ("@ODENEN", k.Odenen), ("@CARI", k.CariId > 0 ? k.CariId : DBNull.Value),
                 ("@KMBAS", (object?)k.KmBaslangic ?? DBNull.Value), ("@YAKITBAS", k.YakitBaslangic.Trim()),
                 ("@DURUM", (int)k.Durum), ("@ACK", k.Aciklama.Trim()), ("@U", UserId)));
@@ -184,7 +186,7 @@ public static class RentCarKiralamaServis
             SpHelper.SorguCalistir("""
                 UPDATE RENTCAR_KIRALAMA SET ARACID=@ARAC, MUSTERIID=@MUSTERI, BASTARIHI=@BAS, BITTARIHI=@BIT,
                          OTELID=@OTEL, ODANO=@ODANO, TESLIMYERI=@TESLIM, IADEYERI=@IADE, BOLGEID=@BOLGE, SOFORID=@SOFOR,
-                         GUNLUKUCRET=@GUNLUK, GUNSAYISI=@GUNSAYI, KIRATUTARI=@KIRATUTARI, DVZ=@DVZ, KAPORA=@KAPORA,
+                         GUNLUKUCRET=@GUNLUK, GUNSAYISI=@GUNSAYI, KIRATUTARI=@KIRATUTARI, HIZMETTUTARI=@HIZMET, DVZ=@DVZ, KAPORA=@KAPORA,
                          ODENEN=@ODENEN, CARIID=@CARI, KMBASLANGIC=@KMBAS, YAKITBASLANGIC=@YAKITBAS, DURUM=@DURUM,
                          ACIKLAMA=@ACK, EDIT_DATE=GETDATE(), EDIT_USERID=@U
                   WHERE KIRALAMAID=@ID AND FIRMAID=@F
@@ -196,7 +198,7 @@ public static class RentCarKiralamaServis
                 ("@GUNLUK", k.GunlukUcret), ("@GUNSAYI", k.GunSayisi), ("@KIRATUTARI", k.KiraTutari),
                 ("@DVZ", k.Dvz), ("@KAPORA", k.Kapora), ("@ODENEN", k.Odenen), ("@CARI", k.CariId > 0 ? k.CariId : DBNull.Value),
                 ("@KMBAS", (object?)k.KmBaslangic ?? DBNull.Value), ("@YAKITBAS", k.YakitBaslangic.Trim()),
-                ("@DURUM", (int)k.Durum), ("@ACK", k.Aciklama.Trim()), ("@U", UserId), ("@ID", k.Id), ("@F", FirmaId));
+                ("@DURUM", (int)k.Durum), ("@ACK", k.Aciklama.Trim()), ("@U", UserId), ("@ID", k.Id), ("@F", FirmaId), ("@HIZMET", k.HizmetTutari));
             id = k.Id;
             log.DuzeltLogla();
         }
