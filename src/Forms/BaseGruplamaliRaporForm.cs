@@ -133,7 +133,7 @@ public abstract class BaseGruplamaliRaporForm<T> : Form where T : class
         solGrup.Controls.Add(new Label { Text = "Ara:", AutoSize = true, ForeColor = UiTema.Metin, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), Location = new Point(4, 9) });
         Arama.SetBounds(40, 4, 286, 26);
         Arama.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.Handled = true; e.SuppressKeyPress = true; Yenile(); } };
-        AramaIpucuKur();
+        UiTema.Ipucu(Arama, AramaIpucu);
         solGrup.Controls.Add(Arama);
 
         var butonlar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, BackColor = UiTema.Panel };
@@ -156,19 +156,6 @@ public abstract class BaseGruplamaliRaporForm<T> : Form where T : class
         cubuk.Controls.Add(butonlar);
         cubuk.Controls.Add(solGrup);
         return cubuk;
-    }
-
-    /// Boş arama kutusunun içinde soluk ipucu yazısı.
-    private void AramaIpucuKur()
-    {
-        var ipucu = new Label { AutoSize = true, ForeColor = UiTema.MetinSoluk, BackColor = Arama.BackColor, Location = new Point(2, 3), Cursor = Cursors.IBeam, UseMnemonic = false };
-        ipucu.Click += (_, _) => Arama.Focus();
-        Arama.Controls.Add(ipucu);
-        void Guncelle() { ipucu.Text = AramaIpucu; ipucu.Visible = Arama.Text.Length == 0 && !Arama.Focused; }
-        Arama.TextChanged += (_, _) => Guncelle();
-        Arama.GotFocus += (_, _) => Guncelle();
-        Arama.LostFocus += (_, _) => Guncelle();
-        Load += (_, _) => Guncelle();
     }
 
     private void IslemSecili(Action<T> islem)
