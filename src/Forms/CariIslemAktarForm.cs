@@ -158,41 +158,7 @@ internal sealed class CariIslemAktarForm : Form
         finally { _spinner.Bitir(); _gozat.Enabled = true; }
     }
 
-    void Oku(string yol)
-    {
-        using var excel = new ExcelEngine();
-        var wb = excel.Excel.Workbooks.Open(yol);
-        try
-        {
-            var ws = wb.Worksheets[0];
-            int sonSatir = ws.UsedRange.LastRow;
-            int sonKolon = Math.Min(ws.UsedRange.LastColumn, 40);
-            if (sonSatir <= 0 || sonKolon <= 0) throw new InvalidOperationException("Sayfa boş görünüyor.");
-            _ham.Clear();
-            for (int r = 1; r <= sonSatir; r++)
-            {
-                var satir = new string[sonKolon];
-                bool dolu = false;
-                for (int c = 1; c <= sonKolon; c++)
-                {
-                    satir[c - 1] = Hucre(ws.Range[r, c]);
-                    dolu |= satir[c - 1].Length > 0;
-                }
-                if (dolu) _ham.Add(satir);
-            }
-            if (_ham.Count == 0) throw new InvalidOperationException("Dosyada dolu satır yok.");
-        }
-        finally { wb.Close(); }
-    }
-
-    static string Hucre(IRange h)
-    {
-        var v = h.Value2;
-        if (v is double d)
-            return d == Math.Floor(d) && Math.Abs(d) < 1e15 ? d.ToString("0", System.Globalization.CultureInfo.InvariantCulture) : d.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        if (v is DateTime dt) return dt.ToString("dd.MM.yyyy");
-        return (v?.ToString() ?? "").Trim();
-    }
+    void Oku(string yol) => ExcelCariAktarForm.SayfaOku(yol, _ham, ExcelCariAktarForm.Hucre);
 
     void EslemeDoldur()
     {

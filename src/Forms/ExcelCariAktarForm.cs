@@ -248,7 +248,10 @@ internal sealed class ExcelCariAktarForm : Form
         finally { _spinner.Bitir(); _gozat.Enabled = true; }
     }
 
-    void Oku(string yol)
+    void Oku(string yol) => SayfaOku(yol, _ham, Hucre);
+
+    /// <summary>Excel dosyasının ilk sayfasını ham metin satırlarına okur; Excel aktarım ekranları ortak kullanır.</summary>
+    internal static void SayfaOku(string yol, List<string[]> _ham, Func<IRange, string> Hucre)
     {
         using var excel = new ExcelEngine();
         var wb = excel.Excel.Workbooks.Open(yol);
@@ -278,7 +281,7 @@ internal sealed class ExcelCariAktarForm : Form
         finally { wb.Close(); }
     }
 
-    static string Hucre(IRange h)
+    internal static string Hucre(IRange h)
     {
         var v = h.Value2;
         if (v is double d)

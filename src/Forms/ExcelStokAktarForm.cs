@@ -155,32 +155,7 @@ internal sealed class ExcelStokAktarForm : Form
         finally { _spinner.Bitir(); _gozat.Enabled = true; }
     }
 
-    void Oku(string yol)
-    {
-        using var excel = new ExcelEngine();
-        var wb = excel.Excel.Workbooks.Open(yol);
-        try
-        {
-            var ws = wb.Worksheets[0];
-            int sonSatir = ws.UsedRange.LastRow;
-            int sonKolon = Math.Min(ws.UsedRange.LastColumn, 40);
-            if (sonSatir <= 0 || sonKolon <= 0) throw new InvalidOperationException("Sayfa boş görünüyor.");
-            _ham.Clear();
-            for (int r = 1; r <= sonSatir; r++)
-            {
-                var satir = new string[sonKolon];
-                bool dolu = false;
-                for (int c = 1; c <= sonKolon; c++)
-                {
-                    satir[c - 1] = Hucre(ws.Range[r, c]);
-                    dolu |= satir[c - 1].Length > 0;
-                }
-                if (dolu) _ham.Add(satir);
-            }
-            if (_ham.Count == 0) throw new InvalidOperationException("Dosyada dolu satır yok.");
-        }
-        finally { wb.Close(); }
-    }
+    void Oku(string yol) => ExcelCariAktarForm.SayfaOku(yol, _ham, Hucre);
 
     static string Hucre(IRange h)
     {
