@@ -7,6 +7,7 @@
 #   - points cups-pdf's Out at $CYVODOR_PDF_DIR (default /tmp/cyvodor-pdf), where the PDFs land;
 #   - creates the queue Microsoft_Print_to_PDF (CUPS queue names cannot hold spaces, so the
 #     code's exact name cannot exist under CUPS; the description carries the full name).
+# Then stubs/Cups/cups-kur.sh lets Mono find the queue under the code's name.
 # Usage: bash stubs/yazici-kur.sh
 set -euo pipefail
 
@@ -43,3 +44,6 @@ lpadmin -p "$KUYRUK" -E -v cups-pdf:/ -P "$PPD" -D "$ACIKLAMA" 2> >(grep -v "dri
 cupsenable "$KUYRUK"; cupsaccept "$KUYRUK"
 
 lpstat -v "$KUYRUK" >/dev/null && echo "yazici-kur: kuyruk $KUYRUK hazır, PDF'ler: $CIKIS"
+
+# Mono lists the queue under the name the code prints to, and writes PDF on PrintToFile (stubs/Cups).
+bash "$(dirname "$0")/Cups/cups-kur.sh"
