@@ -102,12 +102,12 @@ public static class CariServis
             ("@FIRMAID", k.FirmaId), ("@LIMIT", sorgu.Limit)
         };
         // SIL encodes the state: -1 is passive, 0 is active, and any other value (Sil writes -2)
-        // is deleted.
+        // is deleted. The card's "Hesap Aktif" box writes AKTIF, so AKTIF=0 counts as passive too.
         string durumKosul = sorgu.Durum switch
         {
-            KayitDurum.Pasif  => "h.FIRMAID=@FIRMAID AND ISNULL(h.SIL,0)=-1",
+            KayitDurum.Pasif  => "h.FIRMAID=@FIRMAID AND (ISNULL(h.SIL,0)=-1 OR (ISNULL(h.SIL,0)=0 AND ISNULL(h.AKTIF,1)=0))",
             KayitDurum.Silinen => "h.FIRMAID=@FIRMAID AND ISNULL(h.SIL,0) NOT IN (0,-1)",
-            _                  => "h.FIRMAID=@FIRMAID AND ISNULL(h.SIL,0)=0"
+            _                  => "h.FIRMAID=@FIRMAID AND ISNULL(h.SIL,0)=0 AND ISNULL(h.AKTIF,1)<>0"
         };
         string kosul = durumKosul;
         if (hesapTipleri != null && hesapTipleri.Count > 0)

@@ -35,6 +35,17 @@ static class Kayit
         var durum = (Label)typeof(BaseKartForm).GetField("Durum", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f)!;
         return (sonuc, durum.Text);
     }
+
+    /// <summary>Listenin Sil / Geri Al eylemini çalıştırır; açılan onay sorusu (MessageBox) "Yes" ile yanıtlanır.</summary>
+    public static void Onayla<T>(BaseListForm<T> liste, string eylem, T kayit) where T : class
+    {
+        using var t = new System.Windows.Forms.Timer { Interval = 100 };
+        t.Tick += (_, _) => Application.OpenForms.Cast<Form>().Where(f => f != liste)
+            .SelectMany(f => f.Controls.OfType<Button>()).FirstOrDefault(b => b.Text == "Yes")?.PerformClick();
+        t.Start();
+        liste.GetType().GetMethod(eylem, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(liste, new object[] { kayit });
+        t.Stop();
+    }
 }
 
 /// <summary>Cari ve stok kartları, depo fişi, sayım ve Excel'den cari aktarımı.</summary>
@@ -86,6 +97,75 @@ public class CariStokTestleri : IDisposable
         using var bos = new StokKartForm();
         Assert.Equal((false, "Stok adı zorunlu."), Kayit.KartKaydet(bos, ("_barkod", "8690002"), ("_adi", "  ")));
         Assert.Null(SatisServis.BarkodAra("8690002"));
+    }
+
+    [Fact]
+    public void CariVeStokListesiSuzulurPasifVeSilinenAyrilirGeriAlinir()
+    {
+        var ortam = new FirmaOrtami();
+        ortam.OturumAc(ortam.KullaniciEkle("ADMIN", "1", true));
+        int ay = Kayit.Cari("Ay Market"), gunes = Kayit.Cari("Güneş Ltd", 320);
+        List<string> Cariler(KayitDurum d, string ara = "") =>
+            CariServis.Listele(new GridSorgu { Durum = d, Arama = ara }).Select(c => c.Kodu).ToList();
+        Assert.Equal(new[] { "320.0001" }, Cariler(KayitDurum.Aktif, "GÜNEŞ"));
+
+        // Kartta "Hesap Aktif" kapatılan cari Aktif'ten çıkar, Pasif sekmesinde görünür.
+        using (var kart = new CariKartForm(gunes))
+        {
+            kart.Show();
+            Application.DoEvents();
+            ((CheckBox)typeof(CariKartForm).GetField("_aktif", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(kart)!).Checked = false;
+            Assert.True(Kayit.KartKaydet(kart).Kaydedildi);
+        }
+        Assert.Equal(new[] { "120.0001" }, Cariler(KayitDurum.Aktif));
+        Assert.Equal(new[] { "320.0001" }, Cariler(KayitDurum.Pasif));
+
+        using var cariListe = new CariListForm();
+        cariListe.Show();
+        Kayit.Onayla(cariListe, "SilKaydi", CariServis.Getir(ay)!);
+        Assert.Equal(new[] { "X120.0001" }, Cariler(KayitDurum.Silinen));
+        Kayit.Onayla(cariListe, "GeriAlKaydi", CariServis.Getir(ay)!);
+        Assert.Equal(new[] { "120.0001" }, Cariler(KayitDurum.Aktif));
+        Assert.Empty(Cariler(KayitDurum.Silinen));
+
+        int cay = Kayit.Stok(ortam, "Çay 1 kg", "8690001", 65), seker = Kayit.Stok(ortam, "Şeker 5 kg", "8690002", 199.9m);
+        Assert.Equal(new[] { seker }, StokFiyatServis.Liste(new GridSorgu { Arama = "ŞEKER" }).Select(s => s.StokId));
+        using var stokListe = new StokListForm();
+        stokListe.Show();
+        Kayit.Onayla(stokListe, "SilKaydi", StokFiyatServis.Liste(new GridSorgu { Arama = "Çay" }).Single());
+        var silinen = StokFiyatServis.Liste(new GridSorgu { Durum = KayitDurum.Silinen }).Single();
+        Assert.Equal(cay, silinen.StokId);
+        Assert.Equal(new[] { seker }, StokFiyatServis.Liste(new GridSorgu()).Select(s => s.StokId));
+        // Silinen sekmesindeki "Geri Al": BaseListForm.GeriAlKaydi, StokListForm'un GeriAlHedef'i (STOK, STOKID) ile.
+        Kayit.Onayla(stokListe, "GeriAlKaydi", silinen);
+        Assert.Equal(new[] { cay, seker }, StokFiyatServis.Liste(new GridSorgu()).Select(s => s.StokId).OrderBy(i => i));
+    }
+
+    [Fact]
+    public void CariEkstresiHareketleriVeBakiyeyiGosterir()
+    {
+        var ortam = new FirmaOrtami();
+        ortam.OturumAc(ortam.KullaniciEkle("ADMIN", "1", true));
+        Kayit.Cari("Merkez Kasa", 100);
+        var cari = CariServis.Getir(Kayit.Cari("Ay Market"))!;
+
+        // Cari listesinin "İşlem" seçimi: 5 = Borç Dekontu, 1 = Kasaya Tahsilat (kasa hesabı kutuda seçili gelir).
+        using (var bos = new CariIslemForm(cari, 1, false))
+            Assert.Equal((false, "Tutar girin."), Kayit.KartKaydet(bos, ("_tutar", "")));
+        using (var borc = new CariIslemForm(cari, 5, false))
+            Assert.True(Kayit.KartKaydet(borc, ("_tutar", "1500")).Kaydedildi);
+        using (var tahsilat = new CariIslemForm(cari, 1, false))
+            Assert.True(Kayit.KartKaydet(tahsilat, ("_tutar", "400"), ("_belgeNo", "MKB-1")).Kaydedildi);
+
+        // "Ekstre" (CariListForm.Detay): devirli, tüm şubeler.
+        var ekstre = CariServis.Ekstre(cari.HesapId, new DateTime(DateTime.Today.Year, 1, 1), DateTime.Today);
+        Assert.Equal(new[]
+        {
+            ("Devir", 0m, 0m, 0m, ""),
+            ("Borç Dekontu", 1500m, 0m, 1500m, ""),
+            ("Kasaya Tahsilat", 0m, 400m, 1100m, "Merkez Kasa"),
+        }, ekstre.Rows.Cast<DataRow>().Select(r => (r["FISTURADI"].ToString(), Convert.ToDecimal(r["BORC"]),
+            Convert.ToDecimal(r["ALACAK"]), (decimal)r["BAKIYE"], r["KARSIHESAP"].ToString())));
     }
 
     [Fact]
