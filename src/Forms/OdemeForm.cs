@@ -132,6 +132,7 @@ public sealed class OdemeForm : Form
         Controls.Add(UiTema.BaslikBar(this, string.IsNullOrWhiteSpace(baslik) ? "Ödeme" : baslik));
 
         if (varsayilanCari != null) CariAta(varsayilanCari);
+        Yenile();
         TipSec(_tip);
         Shown += (_, _) => { _tutar.Focus(); _tutar.SelectAll(); };
     }

@@ -420,9 +420,8 @@ public sealed partial class SatisForm
                 StokId = stok.StokId, Adi = stok.Adi, Barkod = stok.Barkod,
                 Birim = string.IsNullOrEmpty(stok.Birim) ? "AD" : stok.Birim,
                 Miktar = h, IndirimOrani = 0,
-                // KDV: aramadan seçilen üründe kartın satış KDV'si; barkod taramadan gelen
-                // ürünlerde her zaman 0.
-                Kdv = kaynakArama ? stok.SatisKdv : 0,
+                // KDV: kartın satış KDV'si (barkodla okutulan ya da aramadan seçilen).
+                Kdv = stok.SatisKdv,
                 // ÖZEL FİYAT: fiyat TL'ye sabitlenir; 2./3. fiyatlar sıfırlanır (kur=1), böylece
                 // yeniden hesaplamada birim fiyat yalnız özel fiyat olur.
                 Sdoviz1 = ozelFiyatli ? "TL" : d1, Kur = ozelFiyatli ? 1m : k1,

@@ -94,9 +94,9 @@ public static class RaporServis
     private static string FaturaDepoSart(int depo) =>
         depo <= 0 ? "" : " AND F.DEPOID=@DEPOID";
 
-    /// <summary>Sadece OKÇ (resmi) fişler modunda.</summary>
+    /// <summary>Bekletilen fişler (ACIKLAMA='BEKLEME') satış değildir; sadece OKÇ (resmi) fişler modunda yalnız resmi fişler.</summary>
     private static string ResmiSart(bool sadeceResmi) =>
-        sadeceResmi ? " AND ISNULL(OKCFISNO,'')<>''" : "";
+        " AND ISNULL(TUKETIMFIS.ACIKLAMA,'')<>'BEKLEME'" + (sadeceResmi ? " AND ISNULL(OKCFISNO,'')<>''" : "");
 
     /// <summary>Depo filtresi; depo 0 = tüm depolar.</summary>
     private static string DepoSart(int depo, string alias = "") =>
@@ -186,7 +186,7 @@ public static class RaporServis
               LEFT JOIN MUH_HESAP h WITH (NOLOCK) ON h.HESAPID=f.HESAPID AND h.FIRMAID=f.FIRMAID
               LEFT JOIN NOVAUSER NU WITH (NOLOCK) ON NU.NOVAUSERID=f.USERID
               WHERE f.FIRMAID=@FIRMAID AND ISNULL(f.SIL,0)=0 AND f.ISLEM='SATIS'
-                AND f.TARIH>=@BAS AND f.TARIH<@BIT AND ISNULL(f.ACIK,0)>0" + SubeSart(sube, "f.") +
+                AND f.TARIH>=@BAS AND f.TARIH<@BIT AND ISNULL(f.ACIK,0)>0 AND ISNULL(f.ACIKLAMA,'')<>'BEKLEME'" + SubeSart(sube, "f.") +
                 (sadeceResmi ? " AND ISNULL(f.OKCFISNO,'')<>''" : "") + DepoSart(depo, "f."),
             ("@FIRMAID", k.FirmaId), ("@SUBEID", sube), ("@BAS", bas), ("@BIT", bit), ("@DEPOID", depo));
         var liste = new List<AcikHesapSatir>();
@@ -239,7 +239,7 @@ public static class RaporServis
               INNER JOIN TUKETIMFISISL i WITH (NOLOCK) ON i.DEPOFISID=f.DEPOFISID
               LEFT JOIN STOK s WITH (NOLOCK) ON s.STOKID=i.STOKID
               WHERE f.FIRMAID=@FIRMAID AND ISNULL(f.SIL,0)=0 AND f.ISLEM='SATIS'
-                AND ISNULL(i.SILINDI,0)=0 AND f.TARIH>=@BAS AND f.TARIH<@BIT AND i.FMIKTAR<0" +
+                AND ISNULL(i.SILINDI,0)=0 AND f.TARIH>=@BAS AND f.TARIH<@BIT AND i.FMIKTAR<0 AND ISNULL(f.ACIKLAMA,'')<>'BEKLEME'" +
                 SubeSart(sube, "f.") + (sadeceResmi ? " AND ISNULL(f.OKCFISNO,'')<>''" : "") + DepoSart(depo, "f.") + @"
               GROUP BY ISNULL(s.ADI, ISNULL(NULLIF(i.ACIKLAMA,''), '(Stok kartı yok)'))
               ORDER BY TUTAR DESC",
@@ -472,7 +472,7 @@ public static class RaporServis
         var k = Oturum.Kullanici;
         // This report always takes the session user's branch, without the full-rights exception
         // used by SatisOzet.
-        string topla = "\n            SELECT ISNULL(SGRUP.GRUPADI, '(Grupsuz)') AS GRUPADI,\n                   ISNULL(STOK.ADI, ISNULL(NULLIF(TUKETIMFISISL.ACIKLAMA,''), '(Stok kartı yok)')) AS ADI,\n                   ISNULL(STOK.BIRIM, ISNULL(TUKETIMFISISL.FBIRIM,'')) AS BIRIM,\n                   SUM(FMIKTAR) AS MIKTAR,\n                   SUM((FMIKTAR*FBFIYAT)/100*(100-ISNULL(TUKETIMFISISL.INDORAN,0))) AS NETTOPLAM,\n                   SUM(FMIKTAR*ISNULL(FBMALIYET,0)) AS MALIYET\n            FROM TUKETIMFIS WITH (NOLOCK)\n            INNER JOIN TUKETIMFISISL WITH (NOLOCK) ON TUKETIMFIS.DEPOFISID=TUKETIMFISISL.DEPOFISID\n            LEFT JOIN STOK  WITH (NOLOCK) ON TUKETIMFISISL.STOKID=STOK.STOKID\n            LEFT JOIN SGRUP WITH (NOLOCK) ON STOK.GRUPID=SGRUP.SGRUPID\n            WHERE ISNULL(TUKETIMFIS.SIL,0)=0 AND ISNULL(TUKETIMFISISL.SILINDI,0)=0\n              AND TUKETIMFIS.FIRMAID=@FIRMAID AND TUKETIMFIS.SUBEID=@SUBEID\n              AND TUKETIMFIS.TARIH>=@T1 AND TUKETIMFIS.TARIH<@T2";
+        string topla = "\n            SELECT ISNULL(SGRUP.GRUPADI, '(Grupsuz)') AS GRUPADI,\n                   ISNULL(STOK.ADI, ISNULL(NULLIF(TUKETIMFISISL.ACIKLAMA,''), '(Stok kartı yok)')) AS ADI,\n                   ISNULL(STOK.BIRIM, ISNULL(TUKETIMFISISL.FBIRIM,'')) AS BIRIM,\n                   SUM(FMIKTAR) AS MIKTAR,\n                   SUM((FMIKTAR*FBFIYAT)/100*(100-ISNULL(TUKETIMFISISL.INDORAN,0))) AS NETTOPLAM,\n                   SUM(FMIKTAR*ISNULL(FBMALIYET,0)) AS MALIYET\n            FROM TUKETIMFIS WITH (NOLOCK)\n            INNER JOIN TUKETIMFISISL WITH (NOLOCK) ON TUKETIMFIS.DEPOFISID=TUKETIMFISISL.DEPOFISID\n            LEFT JOIN STOK  WITH (NOLOCK) ON TUKETIMFISISL.STOKID=STOK.STOKID\n            LEFT JOIN SGRUP WITH (NOLOCK) ON STOK.GRUPID=SGRUP.SGRUPID\n            WHERE ISNULL(TUKETIMFIS.SIL,0)=0 AND ISNULL(TUKETIMFISISL.SILINDI,0)=0\n              AND TUKETIMFIS.FIRMAID=@FIRMAID AND TUKETIMFIS.SUBEID=@SUBEID\n              AND TUKETIMFIS.TARIH>=@T1 AND TUKETIMFIS.TARIH<@T2 AND ISNULL(TUKETIMFIS.ACIKLAMA,'')<>'BEKLEME'";
         if (sadeceResmi)
             topla += " AND ISNULL(TUKETIMFIS.OKCFISNO,'')<>''";
         if (depoFiltre > 0)

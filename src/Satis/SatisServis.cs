@@ -330,9 +330,10 @@ public static class SatisServis
                 decimal katsayi = s.Katsayi > 0 ? s.Katsayi : 1m;
                 Komut(con, tr, @"INSERT INTO TUKETIMFISISL (DEPOFISID, FIRMAID, STOKID, ACIKLAMA, BARKOD, BIRIM,
                          MIKTAR, FMIKTAR, BFIYAT, FBFIYAT, INDORAN, KDVORAN, KDV, OTV, OIV, TUTAR, KATSAYI,
-                         SFIYAT1, SDOVIZ, KUR, RENKID, BEDENID, OZELFIYAT, SILINDI)
+                         SFIYAT1, SDOVIZ, KUR, RENKID, BEDENID, OZELFIYAT, SILINDI, FBMALIYET)
                   VALUES (@ID, @F, @STOK, @ADI, @BARKOD, @BIRIM, @MIKTAR, @FMIKTAR, @BFIYAT, @FBFIYAT, @IND, @KDVO,
-                         @KDV, 0, 0, @TUTAR, @KAT, @HAM, @DOVIZ, @KUR, @RENK, @BEDEN, @OZEL, 0)",
+                         @KDV, 0, 0, @TUTAR, @KAT, @HAM, @DOVIZ, @KUR, @RENK, @BEDEN, @OZEL, 0,
+                         (SELECT CASE WHEN ISNULL(MALIYET,0)<>0 THEN MALIYET ELSE ISNULL(SALISFIYAT,0) END FROM STOK WHERE STOKID=@STOK))",
                     ("@ID", fisId), ("@F", k.FirmaId), ("@STOK", s.StokId > 0 ? s.StokId : null), ("@ADI", s.Adi),
                     ("@BARKOD", s.Barkod), ("@BIRIM", s.Birim), ("@MIKTAR", s.Miktar * katsayi), ("@FMIKTAR", s.Miktar),
                     ("@BFIYAT", s.BirimFiyat / katsayi), ("@FBFIYAT", s.BirimFiyat), ("@IND", s.IndirimOrani),
