@@ -57,6 +57,8 @@ public sealed partial class AnaForm : Form
         sol.Controls.Add(servis);
         sol.Controls.Add(cikis);
 
+        // Sabit başlangıç sekmesi (SekmeKabuk kapanan sekmeden sonra ona döner).
+        _sekme.SabitSayfa("Başlangıç", new Label { Text = Text, TextAlign = ContentAlignment.MiddleCenter, ForeColor = UiTema.Metin, Font = new Font("Segoe UI", 16f, FontStyle.Bold) });
         Controls.Add(_sekme);
         Controls.Add(sol);
         MenuKur();
