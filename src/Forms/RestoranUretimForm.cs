@@ -79,7 +79,7 @@ public sealed class RestoranUretimForm : Form
         foreach (var f in liste)
             _grid.Rows.Add(f.DepoFisId, f.Tarih.ToString("dd.MM.yyyy", Tr), f.Islem, f.CDepoAdi, f.GDepoAdi, f.Aciklama,
                 f.TAdet.ToString("0.##", Tr), f.TTutar.ToString("N2", Tr), f.Uretildi ? "Evet" : "");
-        _ozet.Text = $"{liste.Count} fiş   ·   üretilmemiş {liste.Count(f => !f.Uretildi)}";
+        _ozet.Text = $"{liste.Count} fiş   ·   üretilmemiş {liste.Count(f => !f.Uretildi && f.Aciklama == "POS AKTARIM")}";
     }
 
     private bool Aralik()

@@ -118,19 +118,17 @@ public static class RestoranUretimServis
                                     FIRMAID,SUBEID,CSUBEID,SDEPART,SIL)
               VALUES (@GUID,@GUN,@GUN,'SYSTEM',@ISLEM,'POS AKTARIM',@DEPOID,@F,@SB,@SB,@SDEPART,0);
               SET @FISID=(SELECT DEPOFISID FROM DEPOFIS WHERE DEPOFISUUID=@GUID);");
-        // Lines are grouped by stock, unit price and discount rate, so one product sold at two
-        // prices or discounts gives two lines. Net price = BIRIMFIYAT × (100 − INDORAN) / 100; for
-        // example, 50 at 10% discount gives 45.
+        // Lines are grouped by stock and unit price, so one product sold at two prices or
+        // discounts gives two lines. BIRIMFIYAT is already net: the discounts write it (ADISYON.INDORAN only marks them).
         sb.AppendLine($@"INSERT INTO DEPOFISISL (DEPOFISID,STOKID,MIKTAR,FBIRIM,FMIKTAR,BFIYAT,FBFIYAT,YETKILI,ACIKLAMA)
                SELECT @FISID, ADS.STOKID, SUM(ADS.ADET), MAX(S.BIRIM), SUM(ADS.ADET),
-                      ADS.BIRIMFIYAT/100.0*(100-ISNULL(AD.INDORAN,0)),
-                      ADS.BIRIMFIYAT/100.0*(100-ISNULL(AD.INDORAN,0)),
+                      ADS.BIRIMFIYAT, ADS.BIRIMFIYAT,
                       'SYSTEM','Pos Aktarım'
                FROM ADISYON AD WITH (NOLOCK)
                INNER JOIN ADSSATIR ADS WITH (NOLOCK) ON AD.FISCOUNTER=ADS.FISCOUNTER
                INNER JOIN STOK S WITH (NOLOCK) ON ADS.STOKID=S.STOKID AND S.FIRMAID=@F
                WHERE {kosul}
-               GROUP BY ADS.STOKID, ADS.BIRIMFIYAT, AD.INDORAN;");
+               GROUP BY ADS.STOKID, ADS.BIRIMFIYAT;");
         // TADET and TTUTAR are worked out from the written lines: 3 units at 45 plus 2 at 50 gives
         // TADET 5 and TTUTAR 235.
         sb.AppendLine(@"UPDATE DEPOFIS SET TADET=(SELECT SUM(MIKTAR) FROM DEPOFISISL WHERE DEPOFISID=@FISID),

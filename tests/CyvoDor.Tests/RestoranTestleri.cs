@@ -197,4 +197,120 @@ public class RestoranTestleri : IDisposable
         Assert.EndsWith("ödeme kalemi olmadan masa kapatılamaz.", Hata(() => AdisyonServis.OdemeAl(fis, _m1, Array.Empty<SatisOdemeRow>())));
         Assert.Equal(fis, AdisyonServis.AcikAdisyonGetir(_m1)!.FisCounter);
     }
+    [Fact]
+    public void YaziciNoktalariTanimlanirMenuTopluGuncellenir()
+    {
+        Kur();
+        int mutfak = RestoranTanimServis.YaziciNoktasiKaydet(0, "Mutfak", "");
+        int bar = RestoranTanimServis.YaziciNoktasiKaydet(0, "Bar", "");
+        RestoranTanimServis.DepartmanYazicisiKaydet(0, _salon, mutfak, "", 0);             // Departman Yazıcı: sipariş
+        Assert.StartsWith("Bu departman için bu yazıcı noktası zaten tanımlı",
+            Hata(() => RestoranTanimServis.DepartmanYazicisiKaydet(0, _salon, mutfak, "", 1)));
+        // MenuUrunTopluGuncelleDialog "Uygula": görünen tüm ürünlerde 2. sipariş yazıcısı = Bar.
+        var g = new RestoranTanimServis.MenuUrunTopluGuncelleme { SipYazici2Id = bar };
+        Assert.Equal(2, RestoranTanimServis.MenuUrunTopluGuncelle(new[] { _corba.StokId, _kofte.StokId }, g));
+        Assert.Equal(2, Convert.ToInt32(SpHelper.Skaler("SELECT COUNT(*) FROM STOK WHERE POSYAZICIID2=@B", ("@B", bar))));
+        Assert.Equal(new[] { "Bar", "Mutfak" }, RestoranTanimServis.YaziciNoktalari(KayitDurum.Aktif).Select(y => y.HedefYeri).OrderBy(x => x));
+    }
+
+    [Fact]
+    public void PlandaYerlesenMasalarPanodaOradaGorunur()
+    {
+        Kur();
+        // RestoranMasaPlanPanel.Kaydet: sürüklenen iki masanın konumu yazılır.
+        RestoranTanimServis.MasaPlanGuncelle(_m1, 216, 366, 0, 0, 0);
+        RestoranTanimServis.MasaPlanGuncelle(_m2, 660, 464, 0, 0, 0);
+        ParamServis.Kaydet("Restoran POS", "Masa Planı Görünümü", "1");
+
+        using var ana = new AnaForm();
+        Assert.True(ana.Ac("Restoran POS", "Adisyon POS Satış"));
+        var pos = Assert.IsType<RestoranPosForm>(ana.AktifEkran);
+        typeof(Form).GetMethod("OnLoad", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(pos, new object[] { EventArgs.Empty });
+        var plan = (RestoranMasaPlanPanel)typeof(RestoranPosForm).GetField("_masaPlan", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(pos)!;
+        var masalar = (List<MasaTanim>)typeof(RestoranMasaPlanPanel).GetField("_masalar", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(plan)!;
+        Assert.Equal(new[] { ("M1", 216, 366), ("M2", 660, 464) }, masalar.Select(m => (m.MasaNo, m.XPos, m.YPos)));
+    }
+
+    [Fact]
+    public void DashboardVeSatisRaporuSiparisleriToplar()
+    {
+        Kur();
+        AdisyonServis.OdemeAl(Siparis(_m1), _m1, new[] { Odeme(1, "Nakit", 135), Odeme(2, "Kredi Kartı", 200) });
+        Siparis(_m2);                                                            // açık masa: ciroya girmez
+
+        var d = RestoranRaporServis.Ozet(DateTime.Today, DateTime.Today);        // RestoranDashboardForm "Getir"
+        Assert.Equal((1, 335m, 135m, 200m, 335m), (d.Ozet.AdisyonSayisi, d.Ozet.ToplamCiro, d.Ozet.Nakit, d.Ozet.Kart, d.Ozet.AcikMasa));
+        Assert.Equal(("Ali", 335m, 1), (d.Garson.Single().Ad, d.Garson.Single().Satis, d.Garson.Single().AdisyonSayisi));
+        // Grup/Ürün Satış raporu (rapor karosu): açık masa dahil satırlar.
+        var urun = RestoranRaporServis.UrunSatisRapor(DateTime.Today, DateTime.Today);
+        Assert.Equal(new[] { ("Köfte", 2m, 430m), ("Çorba", 4m, 240m) }, urun.OrderByDescending(u => u.SatisTutar).Select(u => (u.UrunAdi, u.SatisAdet, u.SatisTutar)));
+    }
+
+    [Fact]
+    public void TanimliIndirimPosdaListelenirVeUygulanir()
+    {
+        Kur();
+        Assert.Equal("İndirim adı boş olamaz.", Hata(() => RestoranTanimServis.IndirimKaydet(new IndirimTanim { IndOrani = 10, Aktif = true })));
+        RestoranTanimServis.IndirimKaydet(new IndirimTanim { Adi = "Öğle İndirimi", IndOrani = 10, Aktif = true });
+        int fis = Siparis(_m1);
+        // RestoranIndirimDialog "Tanımlı İndirimler" düğmesi, adisyon kapsamında oranı uygular.
+        var tanim = RestoranTanimServis.Indirimler(KayitDurum.Aktif).Single();
+        AdisyonServis.AdisyonIndirimUygula(fis, tanim.IndOrani);
+        Assert.Equal(("Öğle İndirimi", 303m), (tanim.Adi, AdisyonServis.AcikAdisyonGetir(_m1)!.Toplam));  // 108 + 180 + 15
+    }
+
+    [Fact]
+    public void UretimAktarimiNetFiyatlaYazilirReceteStoguDuser()
+    {
+        var o = Kur();
+        RestoranTanimServis.DepartmanKaydet(_salon, "S1", "Bahçe", o.DepoId, o.DepoId, o.DepoId);
+        int kiyma = o.Ekle("INSERT INTO STOK (FIRMAID, SUBEID, KODU, ADI, BIRIM, TURU, SIL) VALUES (@F, @S, 'HM1', 'Kıyma', 'KG', 'Hammadde', 0)",
+            ("@F", o.FirmaId), ("@S", o.SubeId));
+        RestoranTanimServis.ReceteKaydet(_kofte.StokId, new List<MenuUrunReceteSatir> { new() { StokId = kiyma, Birim = "KG", Miktar = 0.15m, BirimMaliyet = 400 } });
+        int fis = Siparis(_m1);
+        AdisyonServis.AdisyonIndirimUygula(fis, 10);
+        AdisyonServis.OdemeAl(fis, _m1, new[] { Odeme(1, "Nakit", 303) });
+
+        // RestoranUretimForm: 1) Aktarım Yap, 2) Üretim Yap.
+        Assert.Equal(1, RestoranUretimServis.AktarimYap(DateTime.Today, DateTime.Today).OlusturulanFis);
+        Assert.Equal(1, RestoranUretimServis.UretimYap(DateTime.Today, DateTime.Today).UretilenFis);
+        var satirlar = SpHelper.SorguTablo(
+            "SELECT D.ISLEM, I.STOKID, I.MIKTAR, I.BFIYAT FROM DEPOFIS D JOIN DEPOFISISL I ON I.DEPOFISID=D.DEPOFISID ORDER BY D.DEPOFISID, I.STOKID").Rows
+            .Cast<System.Data.DataRow>().Select(r => ((string)r["ISLEM"], (int)r["STOKID"], (decimal)r["MIKTAR"], (decimal)r["BFIYAT"]));
+        // İndirim satırın birim fiyatına zaten yazılı: aktarım ikinci kez indirmez (54 / 180).
+        Assert.Equal(new[] { ("SATIS", _corba.StokId, 2m, 54m), ("SATIS", _kofte.StokId, 1m, 180m), ("TUKETIM", kiyma, 0.15m, 400m) }, satirlar);
+        Assert.Equal(0, RestoranUretimServis.Listele(DateTime.Today, DateTime.Today).Count(f => !f.Uretildi && f.Aciklama == "POS AKTARIM"));
+    }
+
+    [Fact]
+    public void RezervasyonKaydedilirListelenir()
+    {
+        Kur();
+        var yarin = DateTime.Today.AddDays(1).AddHours(20);
+        RestoranRezervasyon Rez(string ad) => new()
+        { AdSoyad = ad, Telefon = "0532 123 45 67", Kisi = 2, Baslangic = yarin, Bitis = yarin.AddHours(2), DepId = _salon, MasaIdler = new() { _m1, _m2 } };
+        Assert.Equal("Ad Soyad girin.", Hata(() => RestoranRezervasyonServis.Kaydet(Rez(""))));
+        RestoranRezervasyonServis.Kaydet(Rez("Mehmet Yılmaz"));                 // RestoranRezervasyonKartForm "Kaydet"
+
+        var r = RestoranRezervasyonServis.Listele(DateTime.Today, DateTime.Today.AddDays(7)).Single();   // RestoranRezervasyonForm
+        Assert.Equal(("Mehmet Yılmaz", "05321234567", yarin, "Bahçe", "Bekliyor"), (r.AdSoyad, r.Telefon, r.Baslangic, r.DepAdi, r.DurumAdi));
+        Assert.Equal(new[] { _m1, _m2 }, r.MasaIdler.OrderBy(x => x));
+    }
+
+    [Fact]
+    public void BekletilenSiparisListelenirSonraGonderilir()
+    {
+        Kur();
+        AdisyonServis.AdisyonAc(_m1, 2, "", "");
+        int fis = AdisyonServis.AcikAdisyonGetir(_m1)!.FisCounter;
+        var corba = Taslak(_corba, 1);
+        corba.Beklet = true; corba.Not = AdisyonServis.BekletEtiket;           // POS "Beklet" taslak satırda
+        AdisyonServis.TaslakSatirlariKaydet(fis, new[] { Taslak(_kofte, 1), corba });
+        AdisyonServis.AdisyonYazIsaretle(fis);
+
+        Assert.Equal(("M1", fis), AdisyonServis.BekletilenMasalar().Select(a => (a.MasaNo, a.FisCounter)).Single());   // "Bekletilen"
+        Assert.Equal(1, AdisyonServis.BekleyenleriSerbestBirak(fis));           // "Bekleyenleri Gönder"
+        Assert.Empty(AdisyonServis.BekletilenMasalar());
+        Assert.Equal(new[] { false, true }, AdisyonServis.AdisyonSatirlariGetir(fis).Select(s => s.Gonderildi).OrderBy(x => x));
+    }
 }
