@@ -44,29 +44,11 @@ public sealed class AdetNumpadDialog : Form
     private AdetNumpadDialog(string baslik, string mesaj, decimal vars, int ondalik)
     {
         _ondalik = ondalik;
-        Text = "CyvoDor — " + baslik;
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        ShowInTaskbar = false;
-        KeyPreview = true;
-        BackColor = UiTema.Arkaplan;
-        Font = new Font("Segoe UI", 10f);
-        ClientSize = new Size(380, 560);
+        DialogKalip.FormKur(this, baslik, 380, 560);
+        var baslikPanel = DialogKalip.BaslikSeridi(baslik);
 
-        var baslikPanel = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = UiTema.Marka };
-        baslikPanel.Controls.Add(new Label
-        {
-            Text = baslik, ForeColor = Color.White, AutoSize = true, UseMnemonic = false,
-            Font = new Font("Segoe UI", 12f, FontStyle.Bold), Location = new Point(14, 11)
-        });
-
-        var mesajLbl = new Label
-        {
-            Text = mesaj, Dock = DockStyle.Top, Height = 58, UseMnemonic = false, AutoEllipsis = true,
-            ForeColor = UiTema.Metin, Font = new Font("Segoe UI", 10f, FontStyle.Bold),
-            Padding = new Padding(14, 8, 14, 0)
-        };
+        var mesajLbl = DialogKalip.MesajEtiketi(mesaj, 58, new Padding(14, 8, 14, 0));
+        mesajLbl.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
 
         var ekranPanel = new Panel { Dock = DockStyle.Top, Height = 62, Padding = new Padding(14, 6, 14, 6), BackColor = UiTema.Arkaplan };
         _ekran.Dock = DockStyle.Fill;
@@ -119,10 +101,7 @@ public sealed class AdetNumpadDialog : Form
         tuslar.Controls.Add(tamam, 1, 4);
         tuslar.SetColumnSpan(tamam, 2);
 
-        var alt = new Panel { Dock = DockStyle.Bottom, Height = 50, BackColor = UiTema.Panel, Padding = new Padding(14, 8, 14, 8) };
-        var vazgec = new PosButton { Text = "Vazgeç (Esc)", Renk = UiTema.GriButon, UstMetin = UiTema.Metin, Dock = DockStyle.Right, Width = 130 };
-        vazgec.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
-        alt.Controls.Add(vazgec);
+        var alt = DialogKalip.AltSerit(this, null, 50, 8);
 
         // Docking runs from the last added control: header, message, display and error line stack
         // at the top, the cancel bar at the bottom, and the keypad fills the rest.
@@ -185,10 +164,9 @@ public sealed class AdetNumpadDialog : Form
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {
+        if (DialogKalip.Tus(this, keyData, Onayla)) return true;
         switch (keyData)
         {
-            case Keys.Escape: DialogResult = DialogResult.Cancel; Close(); return true;
-            case Keys.Enter: Onayla(); return true;
             case Keys.Back: Tus("⌫"); return true;
             case Keys.Delete: Tus("C"); return true;
         }

@@ -25,29 +25,11 @@ public sealed class MetinGirDialog : Form
     private MetinGirDialog(string baslik, string mesaj, string vars, int maxUzun, bool zorunlu)
     {
         _zorunlu = zorunlu;
-        Text = "CyvoDor — " + baslik;
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        ShowInTaskbar = false;
-        KeyPreview = true;
-        BackColor = UiTema.Arkaplan;
-        Font = new Font("Segoe UI", 10f);
-        ClientSize = new Size(480, 246);
-
-        var baslikPanel = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = UiTema.Marka };
-        baslikPanel.Controls.Add(new Label
-        {
-            Text = baslik, ForeColor = Color.White, AutoSize = true, UseMnemonic = false,
-            Font = new Font("Segoe UI", 12f, FontStyle.Bold), Location = new Point(14, 11)
-        });
+        DialogKalip.FormKur(this, baslik, 480, 246);
+        var baslikPanel = DialogKalip.BaslikSeridi(baslik);
 
         var govde = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 10, 16, 6), BackColor = UiTema.Arkaplan };
-        var mesajLbl = new Label
-        {
-            Text = mesaj, Dock = DockStyle.Fill, UseMnemonic = false, AutoEllipsis = true,
-            ForeColor = UiTema.Metin, Font = new Font("Segoe UI", 10f)
-        };
+        var mesajLbl = DialogKalip.MesajEtiketi(mesaj);
         _kutu.Dock = DockStyle.Bottom;
         _kutu.Font = new Font("Segoe UI", 13f);
         _kutu.BorderStyle = BorderStyle.FixedSingle;
@@ -69,15 +51,7 @@ public sealed class MetinGirDialog : Form
         govde.Controls.Add(_kutu);
         govde.Controls.Add(_hata);
 
-        var alt = new Panel { Dock = DockStyle.Bottom, Height = 54, BackColor = UiTema.Panel, Padding = new Padding(14, 9, 14, 9) };
-        var tamam = new PosButton { Text = "Tamam", Renk = UiTema.Basari, RenkAlt = UiTema.BasariKoyu, Dock = DockStyle.Right, Width = 120, Font = new Font("Segoe UI", 10f, FontStyle.Bold) };
-        var bosluk = new Panel { Dock = DockStyle.Right, Width = 8, BackColor = UiTema.Panel };
-        var vazgec = new PosButton { Text = "Vazgeç (Esc)", Renk = UiTema.GriButon, UstMetin = UiTema.Metin, Dock = DockStyle.Right, Width = 130 };
-        tamam.Click += (_, _) => Onayla();
-        vazgec.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
-        alt.Controls.Add(vazgec);
-        alt.Controls.Add(bosluk);
-        alt.Controls.Add(tamam);
+        var alt = DialogKalip.AltSerit(this, Onayla);
 
         Controls.Add(govde);
         Controls.Add(alt);
@@ -98,9 +72,5 @@ public sealed class MetinGirDialog : Form
     }
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
-    {
-        if (keyData == Keys.Escape) { DialogResult = DialogResult.Cancel; Close(); return true; }
-        if (keyData == Keys.Enter) { Onayla(); return true; }
-        return base.ProcessCmdKey(ref msg, keyData);
-    }
+        => DialogKalip.Tus(this, keyData, Onayla) || base.ProcessCmdKey(ref msg, keyData);
 }

@@ -45,15 +45,7 @@ public sealed class SablonSecDialog : Form
         _sablonsuzIzin = sablonsuzIzin;
         _yerlesik = varsayilan ?? (tur == SablonTuru.Etiket ? RaporSablon.VarsayilanEtiket : RaporSablon.VarsayilanListe);
 
-        Text = "CyvoDor — Şablon Seç";
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        ShowInTaskbar = false;
-        KeyPreview = true;
-        BackColor = UiTema.Arkaplan;
-        Font = new Font("Segoe UI", 10f);
-        ClientSize = new Size(620, 440);
+        DialogKalip.FormKur(this, "Şablon Seç", 620, 440);
 
         var baslikPanel = new Panel { Dock = DockStyle.Top, Height = 62, BackColor = UiTema.Marka };
         baslikPanel.Controls.Add(new Label
@@ -102,10 +94,7 @@ public sealed class SablonSecDialog : Form
         _kopyala = Dugme("Kopyala / Kaydet", UiTema.GriButon, null, Kopyala);
         _sil = Dugme("Sil", UiTema.Tehlike, UiTema.TehlikeKoyu, Sil);
 
-        var alt = new Panel { Dock = DockStyle.Bottom, Height = 54, BackColor = UiTema.Panel, Padding = new Padding(14, 9, 14, 9) };
-        var vazgec = new PosButton { Text = "Vazgeç (Esc)", Renk = UiTema.GriButon, UstMetin = UiTema.Metin, Dock = DockStyle.Right, Width = 130 };
-        vazgec.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
-        alt.Controls.Add(vazgec);
+        var alt = DialogKalip.AltSerit(this, null);
 
         Controls.Add(orta);
         Controls.Add(sag);
@@ -219,9 +208,5 @@ public sealed class SablonSecDialog : Form
     }
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
-    {
-        if (keyData == Keys.Escape) { DialogResult = DialogResult.Cancel; Close(); return true; }
-        if (keyData == Keys.Enter) { Onayla(); return true; }
-        return base.ProcessCmdKey(ref msg, keyData);
-    }
+        => DialogKalip.Tus(this, keyData, Onayla) || base.ProcessCmdKey(ref msg, keyData);
 }
