@@ -726,12 +726,6 @@ public static class IkBordroServis
                 c.ExecuteNonQuery();
             }
 
-            if (yalnizPersonel == null)
-            {
-                using var c = K("DELETE FROM IK_BORDRO_ELLE WHERE FIRMAID=@F AND BORDROID=@B AND PERSONELID NOT IN (SELECT PERSONELID FROM IK_BORDRO_SATIR WHERE BORDROID=@B)");
-                c.Parameters.AddWithValue("@F", FirmaId); c.Parameters.AddWithValue("@B", bordroId);
-            }
-
             // satırlar
             var sutunlar = new[] { "ADSOYAD","SICILNO","TCKN","DEPARTMAN","MESLEKKODU","KANUNKODU","BORDROTIPI","IBAN","BANKA","EKSIKGUNKODU","UYARI" };
             var metin = sutunlar;
@@ -812,6 +806,13 @@ public static class IkBordroServis
                         c.Parameters["@SI"].Value = k.Sira;
                         c.ExecuteNonQuery();
                     }
+            }
+
+            if (yalnizPersonel == null)
+            {
+                using var c = K("DELETE FROM IK_BORDRO_ELLE WHERE FIRMAID=@F AND BORDROID=@B AND PERSONELID NOT IN (SELECT PERSONELID FROM IK_BORDRO_SATIR WHERE BORDROID=@B)");
+                c.Parameters.AddWithValue("@F", FirmaId); c.Parameters.AddWithValue("@B", bordroId);
+                c.ExecuteNonQuery();
             }
 
             // Nothing is committed unless every header, row and item statement succeeds; an

@@ -78,6 +78,24 @@ public class IkBordroTestleri : IDisposable
     }
 
     [Fact]
+    public void BordrodanCikaninElleDuzeltmesiSilinirKalaninkiKorunur()
+    {
+        Kur();
+        int ali = Personel("Ali", 40000), veli = Personel("Veli", 30000);
+        IkBordroServis.Hesapla(2025, 1, _isyeri);
+        int b = IkBordroServis.Baslik(2025, 1, _isyeri)!.Id;
+        // IkBordroDetayForm: Ali'ye elle ücret (45.000), Veli'ye elle SGK günü.
+        IkBordroServis.ElleKaydet(b, ali, new[] { new IkBordroElle { Tur = IkBordroElle.Ucret, Miktar = 45000 } });
+        IkBordroServis.ElleKaydet(b, veli, new[] { new IkBordroElle { Tur = IkBordroElle.SgkGun, Miktar = 20 } });
+        // Veli aralık sonunda çıkmış sayılır → ocak bordrosunda satırı kalmaz; yeniden hesapta yalnız onun düzeltmesi silinir.
+        IkServis.IstenCikis(IkServis.PersonelGetir(veli)!, new DateTime(2024, 12, 31), "03", "İstifa");
+        IkBordroServis.Hesapla(2025, 1, _isyeri);
+        Assert.Equal(new[] { ali }, IkBordroServis.Satirlar(b).Select(s => s.PersonelId));
+        Assert.Equal(new[] { (ali, IkBordroElle.Ucret, 45000m) }, IkBordroServis.ElleOku(b).Select(e => (e.PersonelId, e.Tur, e.Miktar)));
+        Assert.Equal(45000m, Satir(2025, 1, ali)["BRUTUCRET"]);
+    }
+
+    [Fact]
     public void GelirVergisiDilimleriVeAsgariUcretIstisnasiKumulatifIzlenir()
     {
         Kur();
