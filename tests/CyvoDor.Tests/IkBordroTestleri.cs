@@ -133,6 +133,26 @@ public class IkBordroTestleri : IDisposable
     }
 
     [Fact]
+    public void OnayliBordronunMuhasebeFisiHesaplarAcilincaDengeliKesilir()
+    {
+        var o = Kur();
+        Personel("Ali", 40000);
+        IkBordroServis.Hesapla(2025, 1, _isyeri);
+        var b = IkBordroServis.Baslik(2025, 1, _isyeri)!;
+        Assert.StartsWith("Muhasebe fişi yalnız ONAYLI", Hata(() => IkBordroMuhasebe.FisKes(b, 0, new DateTime(2025, 1, 31), "Ocak", "01/2025")));
+        IkBordroServis.OnayDegistir(b, true);
+        b = IkBordroServis.Baslik(2025, 1, _isyeri)!;
+        Assert.Contains("770", Hata(() => IkBordroMuhasebe.FisKes(b, 0, new DateTime(2025, 1, 31), "Ocak", "01/2025")));
+        foreach (var kod in new[] { "770", "335", "360", "361" })
+            o.Ekle("INSERT INTO MUH_HESAP (FIRMAID, KODU, ACIKLAMA, SIL) VALUES (@F, @K, @K, 0)", ("@F", o.FirmaId), ("@K", kod));
+        var (fisId, _) = IkBordroMuhasebe.FisKes(b, 0, new DateTime(2025, 1, 31), "Ocak", "01/2025");
+        // Gider 40.000 brüt + işveren SGK %22 = 48.800 borç; alacak: ele geçen + GV + DV + SGK primleri, aynı toplam.
+        var t = SpHelper.SorguTablo(o.Dize, "SELECT SUM(BORC) B, SUM(ALACAK) A FROM MUH_HESAPISL WHERE FISID=@F", ("@F", fisId)).Rows[0];
+        Assert.Equal((48800m, 48800m), (Convert.ToDecimal(t["B"]), Convert.ToDecimal(t["A"])));
+        Assert.Equal(fisId, IkBordroMuhasebe.MevcutFis(b)!.Value.FisId);
+    }
+
+    [Fact]
     public void OnaylananAyKapanirYalnizOnayGeriYetkisiAcar()
     {
         var o = Kur();

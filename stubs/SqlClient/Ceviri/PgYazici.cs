@@ -444,6 +444,9 @@ internal sealed class PgYazici : TSqlFragmentVisitor
             "STUFF" => () => "tsql_stuff(" + Args() + ")",
             "VALUE" when node.CallTarget is ExpressionCallTarget { Expression: ScalarSubquery sq } && XmlBirlestirme(sq) is not null
                 => () => Yaz(sq),
+            "VALUE" when p.Count == 2 && node.CallTarget is MultiPartIdentifierCallTarget hedefX && p[0] is StringLiteral yol && p[1] is StringLiteral tur
+                => () => "(SELECT v FROM xmltable('/*' PASSING " + string.Join(".", hedefX.MultiPartIdentifier.Identifiers.Select(i => Yaz(i)))
+                    + " COLUMNS v " + XmlTur(tur.Value) + " PATH " + Metin(yol.Value) + "))",
             "DATALENGTH" => () => "octet_length(" + Args() + ")",
             "LOG" when p.Count == 1 => () => "ln(" + Args() + ")",
             "LOG10" => () => "log(" + Args() + ")",
@@ -476,6 +479,24 @@ internal sealed class PgYazici : TSqlFragmentVisitor
         }
         base.ExplicitVisit(node);
     }
+
+    /// <summary>@X.nodes('/r/s') T(x): one row an element, each a document of its own, whose root x.value reads its path from.</summary>
+    public override void ExplicitVisit(VariableMethodCallTableReference node)
+    {
+        if (node.MethodName.Value.Equals("nodes", StringComparison.OrdinalIgnoreCase) && node.Parameters.Count == 1)
+            Isaretle(node, () => "unnest(xpath(" + Yaz(node.Parameters[0]) + ", CAST(" + Yaz(node.Variable) + " AS xml))) AS "
+                + Yaz(node.Alias) + (node.Columns.Count > 0 ? " (" + string.Join(", ", node.Columns.Select(c => Yaz(c))) + ")" : ""));
+        base.ExplicitVisit(node);
+    }
+
+    /// <summary>x.value's type name ('int', 'decimal(18,4)', 'nvarchar(200)') in PostgreSQL.</summary>
+    private static string XmlTur(string tur)
+    {
+        var dt = new TSql160Parser(true).ParseScalarDataType(new StringReader(tur), out var hatalar);
+        return hatalar.Count == 0 ? TurEslem.Bul(dt).PgAd : "text";
+    }
+
+    private static string Metin(string s) => "'" + s.Replace("'", "''") + "'";
 
     private FunctionStatementBody? Kullanici(string ad) => _fonksiyon?.Invoke(ad);
 
