@@ -17,47 +17,53 @@ public sealed class CariIslemSecDialog : Form
         return dlg.ShowDialog(sahip) == DialogResult.OK ? dlg._secim : 0;
     }
 
-    private CariIslemSecDialog(string baslik)
-    {
-        Text = "CyvoDor — Cari İşlem";
-        StartPosition = FormStartPosition.CenterParent;
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MinimizeBox = MaximizeBox = false;
-        ShowInTaskbar = false;
-        ClientSize = new Size(520, 360);
-        BackColor = UiTema.Arkaplan;
-        Font = new Font("Segoe UI", 10.5f);
-        KeyPreview = true;
+    private CariIslemSecDialog(string baslik) =>
+        Kur(this, baslik, Turler.Select((tur, i) =>
+            ($"{i + 1}. {MuhasebeFisTuruKatalogu.Bul(tur)!.Adi}", FisServis.AlacakMi(tur), (Action)(() => Secildi(tur)))).ToList());
 
-        var izgara = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = Turler.Length / 2, Padding = new Padding(12) };
+    /// <summary>
+    /// İşlem türü penceresini kurar: iki sütunlu tür düğmeleri ("(alacak)"/"(borç)" ekli), altta Vazgeç,
+    /// üstte <paramref name="baslik"/>. Düğmeye basılınca öğenin <c>Secildi</c> eylemi çalışır.
+    /// </summary>
+    internal static void Kur(Form f, string baslik, IReadOnlyList<(string Metin, bool Alacak, Action Secildi)> dugmeler)
+    {
+        f.Text = "CyvoDor — Cari İşlem";
+        f.StartPosition = FormStartPosition.CenterParent;
+        f.FormBorderStyle = FormBorderStyle.FixedDialog;
+        f.MinimizeBox = f.MaximizeBox = false;
+        f.ShowInTaskbar = false;
+        f.ClientSize = new Size(520, 360);
+        f.BackColor = UiTema.Arkaplan;
+        f.Font = new Font("Segoe UI", 10.5f);
+        f.KeyPreview = true;
+
+        var izgara = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = (dugmeler.Count + 1) / 2, Padding = new Padding(12) };
         izgara.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
         izgara.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
         for (int i = 0; i < izgara.RowCount; i++) izgara.RowStyles.Add(new RowStyle(SizeType.Percent, 100f / izgara.RowCount));
-        for (int i = 0; i < Turler.Length; i++)
+        for (int i = 0; i < dugmeler.Count; i++)
         {
-            int tur = Turler[i];
-            var t = MuhasebeFisTuruKatalogu.Bul(tur)!;
+            var (metin, alacak, secildi) = dugmeler[i];
             // Alacak-side types (collections, credit notes) are green; debit-side ones amber.
-            bool alacak = FisServis.AlacakMi(tur);
             var b = new PosButton
             {
-                Text = $"{i + 1}. {t.Adi}" + (alacak ? "\n(alacak)" : "\n(borç)"), Dock = DockStyle.Fill, Margin = new Padding(6), Yaricap = 10,
+                Text = metin + (alacak ? "\n(alacak)" : "\n(borç)"), Dock = DockStyle.Fill, Margin = new Padding(6), Yaricap = 10,
                 Renk = alacak ? UiTema.Basari : Color.FromArgb(217, 119, 6),
                 RenkAlt = alacak ? UiTema.BasariKoyu : Color.FromArgb(146, 64, 14),
                 Font = new Font("Segoe UI", 10.5f, FontStyle.Bold),
             };
-            b.Click += (_, _) => Secildi(tur);
+            b.Click += (_, _) => secildi();
             izgara.Controls.Add(b, i % 2, i / 2);
         }
 
         var alt = new Panel { Dock = DockStyle.Bottom, Height = 50, BackColor = UiTema.Panel, Padding = new Padding(14, 8, 14, 8) };
         var vazgec = new PosButton { Text = "Vazgeç (Esc)", Renk = UiTema.GriButon, UstMetin = UiTema.Metin, Dock = DockStyle.Right, Width = 130 };
-        vazgec.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
+        vazgec.Click += (_, _) => { f.DialogResult = DialogResult.Cancel; f.Close(); };
         alt.Controls.Add(vazgec);
 
-        Controls.Add(izgara);
-        Controls.Add(alt);
-        Controls.Add(UiTema.BaslikBar(this, baslik, 46));
+        f.Controls.Add(izgara);
+        f.Controls.Add(alt);
+        f.Controls.Add(UiTema.BaslikBar(f, baslik, 46));
     }
 
     private void Secildi(int tur)

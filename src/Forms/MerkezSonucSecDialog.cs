@@ -31,11 +31,6 @@ public sealed class MerkezSonucSecDialog : Form
 
         UiTema.IzgaraStil(_grid);
         _grid.Dock = DockStyle.Fill;
-        _grid.ReadOnly = true;
-        _grid.AllowUserToAddRows = false;
-        _grid.RowHeadersVisible = false;
-        _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         foreach (var (b, w) in new[] { ("Ürün Adı", 50), ("Barkod", 22), ("Birim", 10), ("Fiyat", 18) })
             _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = b, FillWeight = w, SortMode = DataGridViewColumnSortMode.NotSortable });
         foreach (var s in liste) _grid.Rows.Add(s.Adi, s.Barkod, s.Birim, s.FiyatGoster);
@@ -54,14 +49,7 @@ public sealed class MerkezSonucSecDialog : Form
         Controls.Add(UiTema.BaslikBar(this, "Merkez Veritabanı — Ürün Seç"));
     }
 
-    private void Tamam()
-    {
-        int i = _grid.CurrentRow?.Index ?? -1;
-        if (i < 0 || i >= _liste.Count) return;
-        _secili = _liste[i];
-        DialogResult = DialogResult.OK;
-        Close();
-    }
+    private void Tamam() => OdemeForm.CariSecDialog.SatirSec(this, _grid, _liste, s => _secili = s);
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
     {

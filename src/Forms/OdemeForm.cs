@@ -102,11 +102,6 @@ public sealed class OdemeForm : Form
 
         UiTema.IzgaraStil(_grid);
         _grid.Dock = DockStyle.Fill;
-        _grid.ReadOnly = true;
-        _grid.AllowUserToAddRows = false;
-        _grid.RowHeadersVisible = false;
-        _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         foreach (var (b, w) in new[] { ("Ödeme", 30), ("Döviz", 14), ("Tutar", 20), ("Kur", 16), ("TL", 20) })
             _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = b, FillWeight = w, SortMode = DataGridViewColumnSortMode.NotSortable });
         _grid.KeyDown += (_, e) => { if (e.KeyCode == Keys.Delete) { SatirSil(); e.Handled = true; } };
@@ -314,23 +309,11 @@ public sealed class OdemeForm : Form
 
             var ust = new Panel { Dock = DockStyle.Top, Height = 40, Padding = new Padding(8, 6, 8, 2) };
             ust.Controls.Add(_ara);
-            _ara.TextChanged += (_, _) => { _bekle.Stop(); _bekle.Start(); };
-            _bekle.Tick += (_, _) => { _bekle.Stop(); Ara(); };
-            _ara.KeyDown += (_, e) =>
-            {
-                if (e.KeyCode == Keys.Enter) { _bekle.Stop(); Ara(); e.Handled = e.SuppressKeyPress = true; }
-                else if (e.KeyCode == Keys.Down && _grid.Rows.Count > 0) { _grid.Focus(); _grid.CurrentCell = _grid.Rows[0].Cells[0]; }
-            };
-            Disposed += (_, _) => _bekle.Dispose();
+            AramaBagla(this, _ara, _bekle, _grid, arama, Ara);
             _ipucu.Text = "  Cari adı / kodu / GSM yazın (en az 2 karakter)…";
 
             UiTema.IzgaraStil(_grid);
             _grid.Dock = DockStyle.Fill;
-            _grid.ReadOnly = true;
-            _grid.AllowUserToAddRows = false;
-            _grid.RowHeadersVisible = false;
-            _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-            _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             foreach (var (b, w) in new[] { ("Cari", 50), ("Kod", 25), ("GSM", 25) })
                 _grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = b, FillWeight = w, SortMode = DataGridViewColumnSortMode.NotSortable });
             _grid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Sec(); };
@@ -349,10 +332,26 @@ public sealed class OdemeForm : Form
             Controls.Add(ust);
             Controls.Add(alt);
             Controls.Add(UiTema.BaslikBar(this, "Cari Seç"));
-            Shown += (_, _) =>
+        }
+
+        /// <summary>
+        /// Canlı arama kutusu: yazmaya ara verilince (<paramref name="bekle"/>) ya da Enter'da arar, ↓ ızgaraya iner;
+        /// açılışta <paramref name="ilkArama"/> doluysa onunla hemen arar. Zamanlayıcı formla birlikte atılır.
+        /// </summary>
+        internal static void AramaBagla(Form form, TextBox ara, System.Windows.Forms.Timer bekle, DataGridView grid, string? ilkArama, Action araIslem)
+        {
+            ara.TextChanged += (_, _) => { bekle.Stop(); bekle.Start(); };
+            bekle.Tick += (_, _) => { bekle.Stop(); araIslem(); };
+            ara.KeyDown += (_, e) =>
             {
-                if (!string.IsNullOrWhiteSpace(arama)) { _ara.Text = arama; _bekle.Stop(); Ara(); }
-                _ara.Focus();
+                if (e.KeyCode == Keys.Enter) { bekle.Stop(); araIslem(); e.Handled = e.SuppressKeyPress = true; }
+                else if (e.KeyCode == Keys.Down && grid.Rows.Count > 0) { grid.Focus(); grid.CurrentCell = grid.Rows[0].Cells[0]; }
+            };
+            form.Disposed += (_, _) => bekle.Dispose();
+            form.Shown += (_, _) =>
+            {
+                if (!string.IsNullOrWhiteSpace(ilkArama)) { ara.Text = ilkArama; bekle.Stop(); araIslem(); }
+                ara.Focus();
             };
         }
 
@@ -369,13 +368,16 @@ public sealed class OdemeForm : Form
             catch (Exception ex) { Mesaj.Hata(this, "Arama hatası: " + ex.Message, "CyvoDor"); }
         }
 
-        private void Sec()
+        private void Sec() => SatirSec(this, _grid, _sonuc, c => Secili = c);
+
+        /// <summary>Izgaranın geçerli satırına denk gelen kaydı <paramref name="ata"/> ile verir ve formu Tamam ile kapatır; satır yoksa bir şey yapmaz.</summary>
+        internal static void SatirSec<T>(Form form, DataGridView grid, IReadOnlyList<T> liste, Action<T> ata)
         {
-            int i = _grid.CurrentRow?.Index ?? -1;
-            if (i < 0 || i >= _sonuc.Count) return;
-            Secili = _sonuc[i];
-            DialogResult = DialogResult.OK;
-            Close();
+            int i = grid.CurrentRow?.Index ?? -1;
+            if (i < 0 || i >= liste.Count) return;
+            ata(liste[i]);
+            form.DialogResult = DialogResult.OK;
+            form.Close();
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)

@@ -30,22 +30,10 @@ public sealed class StokFiyatForm : Form
 
         var ust = new Panel { Dock = DockStyle.Top, Height = 44, Padding = new Padding(8, 6, 8, 4) };
         ust.Controls.Add(_ara);
-        _ara.TextChanged += (_, _) => { _bekle.Stop(); _bekle.Start(); };
-        _bekle.Tick += (_, _) => { _bekle.Stop(); Ara(); };
-        _ara.KeyDown += (_, e) =>
-        {
-            if (e.KeyCode == Keys.Enter) { _bekle.Stop(); Ara(); e.Handled = e.SuppressKeyPress = true; }
-            else if (e.KeyCode == Keys.Down && _grid.Rows.Count > 0) { _grid.Focus(); _grid.CurrentCell = _grid.Rows[0].Cells[0]; }
-        };
-        Disposed += (_, _) => _bekle.Dispose();
+        OdemeForm.CariSecDialog.AramaBagla(this, _ara, _bekle, _grid, ara, Ara);
 
         UiTema.IzgaraStil(_grid);
         _grid.Dock = DockStyle.Fill;
-        _grid.ReadOnly = true;
-        _grid.AllowUserToAddRows = false;
-        _grid.RowHeadersVisible = false;
-        _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         foreach (var (b, w, sag) in new[] { ("Stok Adı", 34, false), ("Barkod", 18, false), ("Birim", 8, false), ("Fiyat 1", 12, true),
                      ("Fiyat 2", 12, true), ("Fiyat 3", 12, true), ("KDV %", 7, true) })
             _grid.Columns.Add(new DataGridViewTextBoxColumn
@@ -58,11 +46,6 @@ public sealed class StokFiyatForm : Form
         Controls.Add(_durum);
         Controls.Add(ust);
         Controls.Add(UiTema.BaslikBar(this, "Fiyat Gör"));
-        Shown += (_, _) =>
-        {
-            if (!string.IsNullOrWhiteSpace(ara)) { _ara.Text = ara; _bekle.Stop(); Ara(); }
-            _ara.Focus();
-        };
     }
 
     private static string Fiyat(decimal f, string doviz) =>
