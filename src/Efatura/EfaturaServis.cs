@@ -723,7 +723,9 @@ public static class EfaturaServis
                 // A missing unit code is treated as C62, which maps to ADET.
                 var birimKod = miktarEl?.Attributes().FirstOrDefault(a => a.Name.LocalName == "unitCode")?.Value ?? "C62";
                 var birimFiyat = AltOndalik(AltOge(sat, "Price"), "PriceAmount");
-                var kdvOran = decimal.TryParse(AltMetin(AltOge(AltOge(AltOge(sat, "TaxTotal"), "TaxSubtotal"), "TaxCategory"), "Percent"), System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out var kr) ? kr : 0m;
+                // UBL-TR carries the rate in TaxSubtotal (as UblFaturaOlustur writes it); TaxCategory's is the fallback.
+                var vergiAlt = AltOge(AltOge(sat, "TaxTotal"), "TaxSubtotal");
+                var kdvOran = decimal.TryParse(AltMetin(vergiAlt, "Percent") is { Length: > 0 } yuzde ? yuzde : AltMetin(AltOge(vergiAlt, "TaxCategory"), "Percent"), System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out var kr) ? kr : 0m;
                 var itemName = AltMetin(AltOge(sat, "Item"), "Name");
                 var birimAdi = birimMap.GetValueOrDefault(birimKod, "ADET");
 

@@ -214,13 +214,14 @@ public sealed class MutabakatOlusturForm : BaseKartForm
     }
 
     /// <summary>
-    /// Every row gets its Tag in Hesapla, and AllowUserToAddRows is off, so no ticked row has a
-    /// null Tag.
+    /// A row gets its Tag in Hesapla only after Rows.Add has filled it, and the summary may run
+    /// from CellValueChanged during that Add (Mono raises it there), so rows without a Tag yet are
+    /// skipped.
     /// </summary>
     private IEnumerable<MutabakatDetay> Isaretliler() =>
         _grid.Rows.Cast<DataGridViewRow>()
             .Where(r => r.Cells["sec"].Value is true)
-            .Select(r => (MutabakatDetay)r.Tag!);
+            .Select(r => r.Tag).OfType<MutabakatDetay>();
 
     private void SecimYap(bool sec)
     {

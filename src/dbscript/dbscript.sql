@@ -4613,6 +4613,12 @@ CREATE TABLE dbo.MUH_HESAPISL (
     CEKID                  INT NULL,
     BANKAEKSTREID          INT NULL,
     BANKAEKSTREDETAYID     INT NULL,
+    OZELKOD1               NVARCHAR(50) NULL,    -- BankaEkstreServis.FisleriOlustur
+    OZELKOD2               NVARCHAR(50) NULL,
+    BELGETURU              INT NULL,
+    BELGETARIH             DATETIME NULL,
+    ODEMEYONTEMI           NVARCHAR(20) NULL,
+    BELGEACIKLAMA          NVARCHAR(250) NULL,
     SILINDI                INT NULL DEFAULT 0
 );
 GO

@@ -128,6 +128,12 @@ public class EfaturaTestleri : IDisposable
         Assert.Equal(("TOP2025000000044", saticiVkn, "Toptancı Ltd", 220m, false), (g.EFatNo, g.SaticiVkn, g.SaticiAdi, g.Toplam, g.IceriAlindi));
         var bilgi = EfaturaServis.GelenFaturaOku(uuid);
         Assert.Equal(("Toptancı Ltd", saticiVkn, "Nilüfer"), (bilgi.SaticiUnvan, bilgi.SaticiVkn, bilgi.SaticiVd));
+
+        // İçeri alma: alış faturası olur, satırın KDV oranı UBL'den gelir.
+        int fatId = EfaturaServis.GelenIceriAl(uuid, Kayit.Cari("Toptancı Ltd", 320), 51, "Alış Faturası");
+        var satir = Assert.Single(FaturaServis.Satirlar(fatId));
+        Assert.Equal((1, 220m, "Un", 10m, 10m), (FaturaServis.Getir(fatId)!.Tur, FaturaServis.Getir(fatId)!.GToplam, satir.Aciklama, satir.Adet, satir.KdvOran));
+        Assert.True(EfaturaServis.GelenListele(o.SubeId, DateTime.Today.AddDays(-1), DateTime.Today).Single(x => x.Uuid == uuid).IceriAlindi);
     }
 
     [Fact]

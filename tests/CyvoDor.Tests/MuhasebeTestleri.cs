@@ -1,3 +1,4 @@
+using ElmeMex.Masaustu.Common;
 using ElmeMex.Masaustu.Data;
 using ElmeMex.Masaustu.Satis;
 
@@ -87,4 +88,93 @@ public class MuhasebeTestleri : IDisposable
             Assert.ThrowsAny<Exception>(() => MuhasebeFisServis.Kaydet(new MuhasebeFisBaslik { FisTurId = 1, Satirlar = { new() { HesapId = cari, Alacak = 5 } } })).Message);
         Assert.Equal(1, Convert.ToInt32(SpHelper.Skaler(ortam.Dize, "SELECT COUNT(*) FROM MUH_FIS")));
     }
+
+    [Fact]
+    public void BankaEkstresiSatirlariBankaFisineIslenir()
+    {
+        var ortam = new FirmaOrtami();
+        ortam.OturumAc(ortam.KullaniciEkle("ADMIN", "1", true));
+        int banka = Kayit.Cari("Ziraat TL", 102), musteri = Kayit.Cari("Ay Market"), tedarikci = Kayit.Cari("Toptan Ltd", 320);
+
+        // BankaEkstreKartForm'un Excel'den yapıştırıp karşı hesabı çözdükten sonra kaydettiği ekstre.
+        var e = new BankaEkstre { HesapId = banka, TarihBas = DateTime.Today, TarihSon = DateTime.Today, Doviz = "TL" };
+        e.Detaylar.Add(new BankaEkstreDetay { Tarih = DateTime.Today, Aciklama = "Ay Market havale", BelgeNo = "DK-1", Tutar = 1200, Kur = 1, SDoviz = "TL", KarsiHesapId = musteri });
+        e.Detaylar.Add(new BankaEkstreDetay { Tarih = DateTime.Today, Aciklama = "Toptan ödeme", BelgeNo = "DK-2", Tutar = -800.5m, Kur = 1, SDoviz = "TL", KarsiHesapId = tedarikci });
+        BankaEkstreServis.Kaydet(e);
+        BankaEkstreServis.FisleriOlustur(BankaEkstreServis.Getir(e.Id)!, false);
+
+        Assert.All(BankaEkstreServis.Getir(e.Id)!.Detaylar, d => Assert.True(d.FisId > 0));
+        Assert.Equal((-1200m, 800.5m, 399.5m),
+            (CariServis.AdVeBakiye(musteri).Bakiye, CariServis.AdVeBakiye(tedarikci).Bakiye, CariServis.AdVeBakiye(banka).Bakiye));
+    }
+
+    [Fact]
+    public void MutabakatMailiSmtpSunucusunaGiderCevabiKaydedilir()
+    {
+        // stubs/Smtp: aldığı iletileri klasöre yazan SMTP stand-in'i.
+        const int port = 18525;
+        string veri = Path.Combine(Path.GetTempPath(), "cyvodor-smtp-test");
+        var dizin = new DirectoryInfo(Path.GetDirectoryName(BuDosya())!);
+        while (!File.Exists(Path.Combine(dizin.FullName, "stubs", "Smtp", "baslat.sh"))) dizin = dizin.Parent!;
+        using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("bash",
+                   $"\"{Path.Combine(dizin.FullName, "stubs", "Smtp", "baslat.sh")}\" {port} \"{veri}\"") { UseShellExecute = false })!)
+        { p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
+
+        var ortam = new FirmaOrtami();
+        ortam.OturumAc(ortam.KullaniciEkle("ADMIN", "1", true));
+        int ay = Kayit.Cari("Ay Market");
+        SpHelper.SorguCalistir(ortam.Dize, "UPDATE MUH_HESAP SET EMAIL=@E WHERE HESAPID=@H", ("@E", "ay@market.test"), ("@H", ay));
+        FisServis.FisEkle(ay, 0, 5, "Borç Dekontu", DateTime.Today, "B1", "Açılış", "TL", 1, 1500, 1500);
+
+        // MutabakatOlusturForm: hesapla ve kaydet; MutabakatGonderForm: mail (PDF eki yazıcı ister, burada yok) ve işaret.
+        var kr = new MutabakatKriter(DateTime.Today.AddMonths(-1), DateTime.Today, new[] { 120, 320 }, false, 0, null, null, true);
+        int id = MutabakatServis.Kaydet(kr, "Alıcı + Satıcı", "", MutabakatServis.Hesapla(kr));
+        var b = MutabakatServis.Listele(KayitDurum.Aktif).Single(x => x.Id == id);
+        var d = Assert.Single(MutabakatServis.Detaylar(id));
+        Assert.Equal((1500m, "ay@market.test"), (d.Bakiye, d.Email));
+        MailServis.AyarKaydet(new SmtpAyar { Sunucu = "127.0.0.1", Port = port, Ssl = false, GonderenAdres = "muhasebe@firma.test" });
+        var firma = MutabakatServis.Firma();
+        var once = Directory.GetFiles(veri, "*.eml").ToHashSet();
+        MailServis.Gonder(MailServis.AyarOku(), d.Email, MutabakatMail.Konu(b, d, firma), MutabakatMail.Html(b, d, firma));
+        MutabakatServis.GonderildiIsaretle(d, d.Email);
+        string eml = File.ReadAllText(Assert.Single(Directory.GetFiles(veri, "*.eml"), f => !once.Contains(f)));
+        Assert.Contains("To: ay@market.test", eml);
+
+        MutabakatServis.ElleCevap(d, 2, "Ayşe Yılmaz", "Bizde 1.400", 1400);   // MutabakatCevapDialog
+        d = MutabakatServis.Detaylar(id).Single();
+        Assert.Equal((1, 2, 1400m), (d.GonderimDurum, d.CevapDurum, d.CevapKarsiBakiye));
+        Assert.Equal((1, 1), (MutabakatServis.Listele(KayitDurum.Aktif).Single(x => x.Id == id).Gonderilen, MutabakatServis.Listele(KayitDurum.Aktif).Single(x => x.Id == id).MutabikDegil));
+    }
+
+    [Fact]
+    public void CekGirilirTahsilEdilirCiroEdilirIkinciTahsilReddedilir()
+    {
+        var ortam = new FirmaOrtami();
+        ortam.OturumAc(ortam.KullaniciEkle("ADMIN", "1", true));
+        int ay = Kayit.Cari("Ay Market"), toptan = Kayit.Cari("Toptan Ltd", 320), banka = Kayit.Cari("Ziraat", 102), portfoy = Kayit.Cari("Portföy Çekleri", 101);
+        // CekSenetKartForm'un kaydettiği alınan çek (durum 21).
+        CekKayit Cek(string no, decimal tutar) => new()
+        {
+            CekTurId = 1, CekDurumId = 21, HesapId = ay, CekHesapId = portfoy, CekNo = no, Vade = DateTime.Today.AddDays(10),
+            TeslimTarihi = DateTime.Today, Doviz = "TL", Tutar = tutar, TlTutar = tutar,
+        };
+        int c1 = CekSenetServis.Kaydet(Cek("CK-1", 5000)), c2 = CekSenetServis.Kaydet(Cek("CK-2", 3000));
+
+        // CekIslemForm: bankaya tahsil (35); ikinci kez reddedilir.
+        CekSenetServis.TahsilatOdeme(c1, 35, banka, "102.0001", "Ziraat", DateTime.Today, "");
+        Assert.Equal("Bu çek/senet zaten tahsil/ödeme edilmiş.",
+            Assert.ThrowsAny<Exception>(() => CekSenetServis.TahsilatOdeme(c1, 35, banka, "102.0001", "Ziraat", DateTime.Today, "")).Message);
+
+        // Ciro: kartta çıkış durumu "Verilen Çek" (31), cari tedarikçi; artık yalnız ödeme işlemi yapılabilir.
+        var k2 = CekSenetServis.Getir(c2)!;
+        k2.CekDurumId = 31; k2.HesapId = toptan;
+        CekSenetServis.Kaydet(k2);
+        Assert.Equal((31, toptan), (CekSenetServis.Getir(c2)!.SonCekDurumId, CekSenetServis.Getir(c2)!.SonHesapId));
+        Assert.Equal("Bu çek için yalnız Ödeme işlemi yapılabilir.",
+            Assert.ThrowsAny<Exception>(() => CekSenetServis.TahsilatOdeme(c2, 35, banka, "102.0001", "Ziraat", DateTime.Today, "")).Message);
+        Assert.Equal((-5000m, 3000m, 5000m, -3000m), (CariServis.AdVeBakiye(ay).Bakiye, CariServis.AdVeBakiye(toptan).Bakiye,
+            CariServis.AdVeBakiye(banka).Bakiye, CariServis.AdVeBakiye(portfoy).Bakiye));
+    }
+
+    static string BuDosya([System.Runtime.CompilerServices.CallerFilePath] string yol = "") => yol;
 }
