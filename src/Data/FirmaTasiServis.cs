@@ -227,6 +227,9 @@ namespace ElmeMex.Masaustu.Data
             {
                 try
                 {
+                    // A table on neither side has nothing to move (AktarTablo skips it too).
+                    if (YerelKurulumServis.Kolonlar(kaynak, t.Tablo).Count == 0 && YerelKurulumServis.Kolonlar(hedef, t.Tablo).Count == 0)
+                    { liste.Add(new OnizlemeSatiri(t.Tablo, 0, 0, null)); continue; }
                     long kaynakSayi = Say(kaynak, t, firmaId);
                     long hedefSayi = Say(hedef, t, firmaId);
                     liste.Add(new OnizlemeSatiri(t.Tablo, kaynakSayi, hedefSayi, null));

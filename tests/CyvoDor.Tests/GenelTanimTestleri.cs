@@ -181,4 +181,14 @@ public class GenelTanimTestleri : IDisposable
         Assert.Equal(new[] { "fatura.pdf", "not.txt" },
             DriveIstemci.Listele("CyvoDor/Belgeler/" + o.FirmaKodu + "/RENKLER").Select(d => d.Ad).OrderBy(a => a));
     }
+
+    [Fact]
+    public void YetkiMatrisiKatalogdakiModulVeEkranlariListeler()
+    {
+        Ortam(277, 6);
+        // YetkiMatrisiForm'un sol listesi (firmada açık modüller) ve bir modülün ekran satırları: şema betiğinin EKRANLAR kataloğu.
+        Assert.Equal(new[] { "Satış", "Stok" }, KullaniciServis.Moduller().Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToString(r["EKRANADI"])));
+        Assert.Contains(("Döviz Kuru", 412), KullaniciServis.ModulEkranlari(277).Rows.Cast<System.Data.DataRow>()
+            .Select(r => (Convert.ToString(r["EKRANADI"]), Convert.ToInt32(r["EKRANID"]))));
+    }
 }

@@ -95,4 +95,59 @@ public class ServisAraclariTestleri : IDisposable
             Assert.Throws<InvalidOperationException>(() => Indir("/bos.zip", "")).Message);
         sunucu.Stop();
     }
+
+    [Fact]
+    public void FirmaMerkezdenYereleVeGeriTasinirSayilarTutar()
+    {
+        // Bayinin bulut firması merkezde; yerel veritabanı programın kurulum koduyla kurulur, firma satırı aynı numarayla açılır.
+        string merkez = DbBaglanti.MerkezDizesi(), kod = "TASI" + Guid.NewGuid().ToString("N").Substring(0, 6).ToUpperInvariant();
+        int firma = Convert.ToInt32(SpHelper.Skaler(merkez,
+            "INSERT INTO FIRMALAR (FIRMAKODU, UNVANI, AKTIF, DBTURU) VALUES (@K, 'Taşınan', 1, 1); SELECT CAST(SCOPE_IDENTITY() AS INT)", ("@K", kod)));
+        SpHelper.SorguCalistir(merkez, "INSERT INTO STOK (FIRMAID, KODU, ADI, SFIYAT1) VALUES (@F, 'S1', 'Çay', 10)", ("@F", firma));
+        SpHelper.SorguCalistir(merkez, "INSERT INTO MUH_HESAP (FIRMAID, KODU, UNVANI) VALUES (@F, '120.01', 'Ahmet')", ("@F", firma));
+        string db = "CYVOTEST_" + kod;
+        YerelKurulumServis.VeritabaniKur(DbBaglanti.MerkezDizesi("master"), db, "sa", "");
+        string yerel = DbBaglanti.MerkezDizesi(db);
+        YerelKurulumServis.SemaKur(yerel);
+        SpHelper.SorguCalistir(yerel, "SET IDENTITY_INSERT FIRMALAR ON; INSERT INTO FIRMALAR (FIRMAID, FIRMAKODU, UNVANI, AKTIF, DBTURU) VALUES (@F, @K, 'Taşınan', 1, 0); SET IDENTITY_INSERT FIRMALAR OFF;",
+            ("@F", firma), ("@K", kod));
+        (int, int) Say(string tablo) => (Convert.ToInt32(SpHelper.Skaler(merkez, $"SELECT COUNT(*) FROM {tablo} WHERE FIRMAID=@F", ("@F", firma))),
+            Convert.ToInt32(SpHelper.Skaler(yerel, $"SELECT COUNT(*) FROM {tablo} WHERE FIRMAID=@F", ("@F", firma))));
+
+        // FirmaTasiForm: önizleme hatasızsa Aktar açılır (iki tarafta da olmayan tablo atlanır); kod uymazsa hiçbir şey yazılmaz.
+        Assert.All(FirmaTasiServis.Onizle(merkez, yerel, firma), s => Assert.Null(s.Hata));
+        Assert.StartsWith("GÜVENLİK DURDURMASI", Assert.Throws<InvalidOperationException>(() => FirmaTasiServis.Aktar(merkez, yerel, firma, "BASKA", false, _ => { })).Message);
+        FirmaTasiServis.Aktar(merkez, yerel, firma, kod, false, _ => { });                 // merkez → yerel
+        Assert.Equal(((1, 1), (1, 1)), (Say("STOK"), Say("MUH_HESAP")));
+        SpHelper.SorguCalistir(yerel, "INSERT INTO STOK (FIRMAID, KODU, ADI, SFIYAT1) VALUES (@F, 'S2', 'Şeker', 20)", ("@F", firma));
+        FirmaTasiServis.Aktar(yerel, merkez, firma, kod, true, _ => { });                  // yerel → merkez (ID'ler kaydırılır)
+        Assert.Equal(((2, 2), (1, 1)), (Say("STOK"), Say("MUH_HESAP")));
+        Assert.Equal(new[] { "Çay", "Şeker" }, SpHelper.SorguTablo(merkez, "SELECT ADI FROM STOK WHERE FIRMAID=@F ORDER BY KODU", ("@F", firma))
+            .Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToString(r["ADI"])));
+    }
+
+    [Fact]
+    public void DbBakimSemaBetiginiCalistirirVeKaydeder()
+    {
+        var o = new FirmaOrtami();
+        o.OturumAc(o.KullaniciEkle("ADMIN", "1", true));
+        Assert.Equal(new[] { "dbscript.sql" }, DbBakimServis.Scriptler().Select(s => s.Ad));
+        Assert.Equal((1, 0), DbBakimServis.TumunuCalistir(o.Dize));                            // DbBakimForm → Tümünü Çalıştır
+        Assert.StartsWith("v2.86 — ", DbBakimServis.SonBakim());
+    }
+
+    [Fact]
+    public void YedekYalnizYerelFirmadaAlinirDriveaYuklenir()
+    {
+        var o = new FirmaOrtami();
+        var k = o.OturumAc(o.KullaniciEkle("ADMIN", "1", true));
+        Assert.False(Yedekleme.YedeklemeServis.KullanilabilirMi);                               // bulut firması: merkez yedekleniyor
+        Assert.False(Task.Run(Yedekleme.YedeklemeServis.SimdiYedekleAsync).GetAwaiter().GetResult().Item1);
+        Oturum.Baslat(k, o.Dize, 0, true);                                                     // yerel veritabanlı firma
+        Task.Run(() => Yedekleme.YedeklemeServis.DriveyeBaglanAsync()).GetAwaiter().GetResult();
+        var (ok, cikti) = Task.Run(Yedekleme.YedeklemeServis.SimdiYedekleAsync).GetAwaiter().GetResult();   // "Şimdi Yedekle"
+        Assert.True(ok, cikti);
+        Assert.Contains("Drive'a yüklendi: " + Yedekleme.YedeklemeServis.VarsayilanKlasor() + "/", cikti);
+        Assert.True(Yedekleme.YedeklemeServis.SonDurum()!.Basarili);
+    }
 }
