@@ -2,7 +2,6 @@ using System.Data;
 using System.Diagnostics;
 using System.Globalization;
 using Syncfusion.WinForms.DataGrid;
-using Syncfusion.XlsIO;
 using ElmeMex.Masaustu.Common;
 using ElmeMex.Masaustu.Rapor;
 
@@ -22,7 +21,7 @@ public abstract class BaseGruplamaliRaporForm<T> : Form where T : class
     protected readonly TextBox Arama = new() { BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 10.5f), Width = 286 };
     protected readonly Label Ozet = new();
 
-    private readonly List<KolonBilgi> _kolonlar = new();
+    private readonly List<BaseListForm<T>.KolonBilgi> _kolonlar = new();
     private readonly List<T> _kayitlar = new();
     private readonly BindingSource _bs = new();
     private DataTable _tablo = new();
@@ -30,11 +29,8 @@ public abstract class BaseGruplamaliRaporForm<T> : Form where T : class
     private readonly List<(KayitDurum d, PosButton b, Color renk)> _durumSekme = new();
     private Label _baslikLbl = null!;
     private Panel _aracCubugu = null!;
-    /// Satırın asıl nesnesini tutan gizli kolon.
-    private const string ObjKolon = "__obj";
-    /// Metin kolonlarının sıralama anahtarı kolonuna eklenen son ek.
-    private const string SiralamaEk = "__srt";
-    private static readonly string[] TarihBicimleri = { "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy HH:mm", "dd.MM.yyyy" };
+    /// Satırın asıl nesnesini tutan gizli kolon; metin kolonlarının sıralama anahtarı kolonuna eklenen son ek.
+    private const string ObjKolon = BaseListForm<T>.ObjKolon, SiralamaEk = BaseListForm<T>.SiralamaAnahtariEk;
 
     protected abstract string EkranBaslik { get; }
     protected abstract void KolonlariKur();
@@ -90,7 +86,7 @@ public abstract class BaseGruplamaliRaporForm<T> : Form where T : class
     /// Alt sınıflar <see cref="KolonlariKur"/> içinde çağırır. <paramref name="fmt"/> verilen kolon sayısaldır
     /// (sağa yaslı, grup toplamı alınır).
     protected void Kol(string ad, string baslik, int agirlik, DataGridViewContentAlignment hiz = DataGridViewContentAlignment.MiddleLeft, string? fmt = null) =>
-        _kolonlar.Add(new KolonBilgi(ad, baslik, agirlik, hiz, fmt));
+        _kolonlar.Add(new BaseListForm<T>.KolonBilgi(ad, baslik, agirlik, hiz, fmt, fmt is not null));
 
     protected override void OnLoad(EventArgs e)
     {
@@ -237,16 +233,7 @@ public abstract class BaseGruplamaliRaporForm<T> : Form where T : class
         return panel;
     }
 
-    private void DurumSekmeStil()
-    {
-        foreach (var (d, b, renk) in _durumSekme)
-        {
-            bool aktif = d == _durum;
-            b.Renk = aktif ? renk : UiTema.Karistir(renk, Color.White, 0.84f);
-            b.RenkAlt = aktif ? UiTema.Koyult(renk, 22) : null;
-            b.UstMetin = aktif ? Color.White : UiTema.Koyult(renk, 40);
-        }
-    }
+    private void DurumSekmeStil() => BaseListForm<T>.DurumSekmeStil(_durumSekme, _durum);
 
     // ---- Izgara kurulumu ------------------------------------------------------------
 
@@ -339,25 +326,8 @@ public abstract class BaseGruplamaliRaporForm<T> : Form where T : class
 
     private void TabloDoldur(List<T> liste)
     {
-        _kayitlar.Clear();
-        _kayitlar.AddRange(liste);
-        _tablo.BeginLoadData();
-        _tablo.Rows.Clear();
-        foreach (var kayit in _kayitlar)
-        {
-            var deger = SatirDegerleri(kayit);
-            var row = _tablo.NewRow();
-            // Values match the Kol calls by position.
-            for (int i = 0; i < _kolonlar.Count && i < deger.Length; i++)
-            {
-                var k = _kolonlar[i];
-                row[k.Ad] = deger[i] ?? (object)DBNull.Value;
-                if (!k.Sayisal) row[k.Ad + SiralamaEk] = SiralamaAnahtari(deger[i]);
-            }
-            row[ObjKolon] = kayit;
-            _tablo.Rows.Add(row);
-        }
-        _tablo.EndLoadData();
+        // Values match the Kol calls by position; text columns get the report's own sort key.
+        BaseListForm<T>.TabloDoldur(liste, _kayitlar, _tablo, _kolonlar, SatirDegerleri, SiralamaAnahtari);
         ((GrupIzgara)Izgara).Yenilendi();
         Ozet.Text = OzetMetni(_kayitlar) ?? "";
     }
@@ -368,7 +338,7 @@ public abstract class BaseGruplamaliRaporForm<T> : Form where T : class
         if (deger is null || deger is DBNull) return "";
         if (deger is DateTime dt) return dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         string metin = Convert.ToString(deger, Tr) ?? "";
-        if (DateTime.TryParseExact(metin, TarihBicimleri, Tr, DateTimeStyles.None, out var tarih))
+        if (DateTime.TryParseExact(metin, BaseListForm<T>.TarihBicimleri, Tr, DateTimeStyles.None, out var tarih))
             return tarih.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         return metin;
     }
@@ -516,31 +486,8 @@ public abstract class BaseGruplamaliRaporForm<T> : Form where T : class
         try
         {
             var kolonlar = _kolonlar.Where(k => Izgara.Columns[k.Ad].Visible).ToList();
-            using var engine = new ExcelEngine();
-            engine.Excel.DefaultVersion = ExcelVersion.Xlsx;
-            IWorkbook wb = engine.Excel.Workbooks.Create(1);
-            IWorksheet ws = wb.Worksheets[0];
-            ws.Name = EkranBaslik.Length > 31 ? EkranBaslik[..31] : EkranBaslik;
-            for (int i = 0; i < kolonlar.Count; i++)
-            {
-                ws.Range[1, i + 1].Text = kolonlar[i].Baslik;
-                ws.Range[1, i + 1].CellStyle.Font.Bold = true;
-            }
-            int satir = 1;
             // Rows in their on-screen order (grouping and sort included).
-            foreach (DataRowView drv in _bs)
-            {
-                satir++;
-                for (int i = 0; i < kolonlar.Count; i++)
-                {
-                    var k = kolonlar[i];
-                    var v = drv[k.Ad];
-                    if (k.Sayisal && v is decimal d) ws.Range[satir, i + 1].Number = (double)d;
-                    else ws.Range[satir, i + 1].Text = v?.ToString() ?? "";
-                }
-            }
-            ws.UsedRange.AutofitColumns();
-            wb.SaveAs(sfd.FileName);
+            BaseListForm<T>.ExcelYaz(sfd.FileName, EkranBaslik, kolonlar, _bs);
             if (Mesaj.Onay(this, "Aktarıldı. Dosya açılsın mı?"))
                 Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
         }
@@ -555,11 +502,5 @@ public abstract class BaseGruplamaliRaporForm<T> : Form where T : class
         if (e.KeyCode == Keys.F5) { e.Handled = true; Yenile(); return; }
         if (e.KeyCode == Keys.F && e.Control) { e.Handled = true; Arama.Focus(); Arama.SelectAll(); return; }
         base.OnKeyDown(e);
-    }
-
-    /// Kolon tanımı: `Fmt` verilen kolon sayısaldır.
-    private sealed record KolonBilgi(string Ad, string Baslik, int Agirlik, DataGridViewContentAlignment Hiz, string? Fmt)
-    {
-        public bool Sayisal => Fmt is not null;
     }
 }

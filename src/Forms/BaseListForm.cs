@@ -25,13 +25,13 @@ public abstract class BaseListForm<T> : Form where T : class
     private IzgaraFiltrePaneli? _filtrePaneli;
     private Panel? _izgaraDisPanel;
     /// Satırın asıl nesnesini tutan gizli kolon.
-    private const string ObjKolon = "__obj";
+    internal const string ObjKolon = "__obj";
     /// Metin kolonlarının sıralama anahtarı kolonuna eklenen son ek.
-    private const string SiralamaAnahtariEk = "__srt";
+    internal const string SiralamaAnahtariEk = "__srt";
 
     protected static readonly System.Globalization.CultureInfo Tr = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
     /// Sıralama anahtarı üretilirken tanınan tarih biçimleri.
-    private static readonly string[] TarihBicimleri = { "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy HH:mm", "dd.MM.yyyy" };
+    internal static readonly string[] TarihBicimleri = { "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy HH:mm", "dd.MM.yyyy" };
     private int _sqlSorguNo;        // son başlatılan sunucu sorgusunun sayacı
     private string _sonFiltreImza = "";   // son uygulanan filtre (anahtar+değer)
     private string _sonSiralamaImza = "";  // son uygulanan sıralama imzası
@@ -398,7 +398,10 @@ public abstract class BaseListForm<T> : Form where T : class
         _silBtn.RenkAlt = silinen ? UiTema.BasariKoyu : UiTema.TehlikeKoyu;
     }
 
-    private void DurumSekmeStil()
+    private void DurumSekmeStil() => DurumSekmeStil(_durumSekme, _durum);
+
+    /// Durum sekmelerini boyar: seçili sekme dolu renkte, diğerleri soluk (gruplu rapor tabanı da kullanır).
+    internal static void DurumSekmeStil(List<(KayitDurum d, PosButton b, Color renk)> _durumSekme, KayitDurum _durum)
     {
         foreach (var (d, b, renk) in _durumSekme)
         {
@@ -591,8 +594,8 @@ public abstract class BaseListForm<T> : Form where T : class
         return (sql, parametreler, siral, imza);
     }
 
-    /// Tabloyu doldurur; metin kolonlarına sıralama anahtarı da yazılır.
-    private void TabloDoldur(List<T> liste)
+    /// Tabloyu doldurur; metin kolonlarına sıralama anahtarı da yazılır (gruplu rapor tabanı da kullanır).
+    internal static void TabloDoldur(List<T> liste, List<T> _kayitlar, DataTable _tablo, List<KolonBilgi> _kolonlar, Func<T, object?[]> SatirDegerleri, Func<object?, object> SiralamaAnahtariUret)
     {
         // _kayitlar is replaced as a whole, and the DataTable is rebuilt from it with
         // BeginLoadData and EndLoadData around the bulk insert.
@@ -618,6 +621,11 @@ public abstract class BaseListForm<T> : Form where T : class
             _tablo.Rows.Add(row);
         }
         _tablo.EndLoadData();
+    }
+
+    private void TabloDoldur(List<T> liste)
+    {
+        TabloDoldur(liste, _kayitlar, _tablo, _kolonlar, SatirDegerleri, SiralamaAnahtariUret);
         // Reaching IzgaraLimit means the list may be cut short. The hint differs depending on
         // whether column filters search the server or only the loaded rows.
         Ozet.Text = OzetMetni(_kayitlar) + (_kayitlar.Count >= IzgaraLimit
@@ -976,40 +984,46 @@ public abstract class BaseListForm<T> : Form where T : class
         {
             // Yalnız görünür kolonlar aktarılır.
             var kolonlar = _kolonlar.Where(kb => Izgara.Columns[kb.Ad].Visible).ToList();
-            using var engine = new ExcelEngine();
-            engine.Excel.DefaultVersion = ExcelVersion.Xlsx;
-            IWorkbook wb = engine.Excel.Workbooks.Create(1);
-            IWorksheet ws = wb.Worksheets[0];
-            // Excel limits sheet names to 31 characters, so longer titles are cut.
-            ws.Name = EkranBaslik.Length > 31 ? EkranBaslik[..31] : EkranBaslik; // sayfa adı 31 karakter sınırı
-            for (int i = 0; i < kolonlar.Count; i++)
-            {
-                ws.Range[1, i + 1].Text = kolonlar[i].Baslik;
-                ws.Range[1, i + 1].CellStyle.Font.Bold = true;
-            }
-            int satir = 1;
-            // Only the rows currently in the binding source are exported, in their current order.
-            foreach (DataRowView drv in _bs) // filtrelenmiş görünüm
-            {
-                satir++;
-                for (int i = 0; i < kolonlar.Count; i++)
-                {
-                    var k = kolonlar[i];
-                    var v = drv[k.Ad];
-                    // Numeric values are written as numbers, converted from decimal to double, so
-                    // Excel can calculate with them. Everything else is written as text.
-                    if (k.Sayisal && v is decimal d)
-                        ws.Range[satir, i + 1].Number = (double)d;
-                    else
-                        ws.Range[satir, i + 1].Text = v?.ToString() ?? "";
-                }
-            }
-            ws.UsedRange.AutofitColumns();
-            wb.SaveAs(sfd.FileName);
+            ExcelYaz(sfd.FileName, EkranBaslik, kolonlar, _bs);
             if (Mesaj.Goster(this, $"Aktarıldı. Dosya açılsın mı?", botonlar: MessageBoxButtons.YesNo, icon: MessageBoxIcon.Information) == DialogResult.Yes)
                 Process.Start(new ProcessStartInfo(sfd.FileName) { UseShellExecute = true });
         }
         catch (Exception ex) { Mesaj.Goster(this, $"Aktarılamadı:\n{ex.Message}", icon: MessageBoxIcon.Error); }
+    }
+
+    /// Kolon başlıklı .xlsx yazar; satırlar bağlama kaynağındaki sırayla (gruplu rapor tabanı da kullanır).
+    internal static void ExcelYaz(string yol, string EkranBaslik, List<KolonBilgi> kolonlar, BindingSource _bs)
+    {
+        using var engine = new ExcelEngine();
+        engine.Excel.DefaultVersion = ExcelVersion.Xlsx;
+        IWorkbook wb = engine.Excel.Workbooks.Create(1);
+        IWorksheet ws = wb.Worksheets[0];
+        // Excel limits sheet names to 31 characters, so longer titles are cut.
+        ws.Name = EkranBaslik.Length > 31 ? EkranBaslik[..31] : EkranBaslik; // sayfa adı 31 karakter sınırı
+        for (int i = 0; i < kolonlar.Count; i++)
+        {
+            ws.Range[1, i + 1].Text = kolonlar[i].Baslik;
+            ws.Range[1, i + 1].CellStyle.Font.Bold = true;
+        }
+        int satir = 1;
+        // Only the rows currently in the binding source are exported, in their current order.
+        foreach (DataRowView drv in _bs) // filtrelenmiş görünüm
+        {
+            satir++;
+            for (int i = 0; i < kolonlar.Count; i++)
+            {
+                var k = kolonlar[i];
+                var v = drv[k.Ad];
+                // Numeric values are written as numbers, converted from decimal to double, so
+                // Excel can calculate with them. Everything else is written as text.
+                if (k.Sayisal && v is decimal d)
+                    ws.Range[satir, i + 1].Number = (double)d;
+                else
+                    ws.Range[satir, i + 1].Text = v?.ToString() ?? "";
+            }
+        }
+        ws.UsedRange.AutofitColumns();
+        wb.SaveAs(yol);
     }
 
     /// <summary>
@@ -1034,5 +1048,5 @@ public abstract class BaseListForm<T> : Form where T : class
 
     /// Kolon tanımı. `Ad` = DataTable kolon adı, `SqlAlan` = sunucu filtresinde kullanılan alan
     /// (null ise kolon yalnız ızgara içinde filtrelenir).
-    private sealed record KolonBilgi(string Ad, string Baslik, int Agirlik, DataGridViewContentAlignment Hiz, string? Fmt, bool Sayisal, string? SqlAlan = null, bool VarsayilanGizli = false);
+    internal sealed record KolonBilgi(string Ad, string Baslik, int Agirlik, DataGridViewContentAlignment Hiz, string? Fmt, bool Sayisal, string? SqlAlan = null, bool VarsayilanGizli = false);
 }

@@ -165,21 +165,7 @@ internal sealed class CariIslemAktarForm : Form
         _yukleniyor = true;
         try
         {
-            int kolonN = _ham[0].Length;
-            var etiket = new string[kolonN];
-            for (int c = 0; c < kolonN; c++)
-            {
-                string harf = c < 26 ? ((char)('A' + c)).ToString() : (c + 1).ToString();
-                string icerik = _baslik.Checked && _ham[0][c].Length > 0 ? _ham[0][c] : "";
-                etiket[c] = icerik.Length > 0 ? harf + ": " + icerik : "Kolon " + harf;
-            }
-            foreach (var cb in Combolar)
-            {
-                cb.Items.Clear();
-                cb.Items.Add("— aktarılmaz —");
-                foreach (var e in etiket) cb.Items.Add(e);
-                cb.SelectedIndex = 0;
-            }
+            int kolonN = ExcelCariAktarForm.KolonlariDoldur(_ham, _baslik.Checked, Combolar);
             if (_baslik.Checked)
             {
                 var kullanilan = new HashSet<int>();
@@ -194,19 +180,7 @@ internal sealed class CariIslemAktarForm : Form
         finally { _yukleniyor = false; }
     }
 
-    static string Normalize(string s) => s.Trim().ToUpper(Tr)
-        .Replace('İ', 'I').Replace('Ş', 'S').Replace('Ğ', 'G').Replace('Ü', 'U').Replace('Ö', 'O').Replace('Ç', 'C')
-        .Replace(" ", "");
-
-    void Otomatik(ComboBox c, int kolonN, HashSet<int> kullanilan, string[] anahtarlar)
-    {
-        for (int k = 0; k < kolonN; k++)
-        {
-            if (kullanilan.Contains(k)) continue;
-            var b = Normalize(_ham[0][k]);
-            if (anahtarlar.Any(a => b.Contains(a))) { c.SelectedIndex = k + 1; kullanilan.Add(k); return; }
-        }
-    }
+    void Otomatik(ComboBox c, int kolonN, HashSet<int> kullanilan, string[] anahtarlar) => ExcelCariAktarForm.Otomatik(_ham, c, kolonN, kullanilan, anahtarlar);
 
     int Kolon(ComboBox c) => c.SelectedIndex - 1;
 
@@ -265,15 +239,7 @@ internal sealed class CariIslemAktarForm : Form
         return DateTime.TryParse(s, Tr, System.Globalization.DateTimeStyles.None, out var t) ? t.Date : null;
     }
 
-    static decimal? Ondalik(string s)
-    {
-        s = s.Trim().Replace(" ", "").Replace("₺", "");
-        if (s.Length == 0) return null;
-        decimal v;
-        if (!s.Contains(','))
-            return decimal.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : null;
-        return decimal.TryParse(s, System.Globalization.NumberStyles.Any, Tr, out v) ? v : null;
-    }
+    static decimal? Ondalik(string s) => ExcelCariAktarForm.Ondalik(s);
 
     void GridDoldur()
     {

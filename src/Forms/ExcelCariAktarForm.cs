@@ -295,6 +295,31 @@ internal sealed class ExcelCariAktarForm : Form
 
     // ---------------- Kolon eşleme ----------------
 
+    /// <summary>Eşleme kutularını ilk satırın kolonlarıyla doldurur, kolon sayısını döner; Excel aktarım ekranları ortak kullanır.</summary>
+    internal static int KolonlariDoldur(List<string[]> _ham, bool baslik, ComboBox[] Combolar)
+    {
+        // All raw rows have the same length, so the first row gives the column count.
+        int kolonN = _ham[0].Length;
+        var etiket = new string[kolonN];
+        for (int c = 0; c < kolonN; c++)
+        {
+            // Columns past Z are labelled by their 1-based number instead of letters. Column
+            // 27 shows as "27".
+            string harf = c < 26 ? ((char)('A' + c)).ToString() : (c + 1).ToString();
+            // A header cell is shown only when the first row is treated as a header.
+            string icerik = baslik && _ham[0][c].Length > 0 ? _ham[0][c] : "";
+            etiket[c] = icerik.Length > 0 ? harf + ": " + icerik : "Kolon " + harf;
+        }
+        foreach (var cb in Combolar)
+        {
+            cb.Items.Clear();
+            cb.Items.Add("— aktarılmaz —");
+            foreach (var e in etiket) cb.Items.Add(e);
+            cb.SelectedIndex = 0;
+        }
+        return kolonN;
+    }
+
     void EslemeDoldur()
     {
         // Filling the combos fires SelectedIndexChanged. The flag suppresses a preview per combo,
@@ -302,25 +327,7 @@ internal sealed class ExcelCariAktarForm : Form
         _yukleniyor = true;
         try
         {
-            // All raw rows have the same length, so the first row gives the column count.
-            int kolonN = _ham[0].Length;
-            var etiket = new string[kolonN];
-            for (int c = 0; c < kolonN; c++)
-            {
-                // Columns past Z are labelled by their 1-based number instead of letters. Column
-                // 27 shows as "27".
-                string harf = c < 26 ? ((char)('A' + c)).ToString() : (c + 1).ToString();
-                // A header cell is shown only when the first row is treated as a header.
-                string icerik = _baslik.Checked && _ham[0][c].Length > 0 ? _ham[0][c] : "";
-                etiket[c] = icerik.Length > 0 ? harf + ": " + icerik : "Kolon " + harf;
-            }
-            foreach (var cb in Combolar)
-            {
-                cb.Items.Clear();
-                cb.Items.Add("— aktarılmaz —");
-                foreach (var e in etiket) cb.Items.Add(e);
-                cb.SelectedIndex = 0;
-            }
+            int kolonN = KolonlariDoldur(_ham, _baslik.Checked, Combolar);
             if (_baslik.Checked)
             {
                 var kullanilan = new HashSet<int>();
@@ -348,8 +355,10 @@ internal sealed class ExcelCariAktarForm : Form
         .Replace('İ', 'I').Replace('Ş', 'S').Replace('Ğ', 'G').Replace('Ü', 'U').Replace('Ö', 'O').Replace('Ç', 'C')
         .Replace(" ", "");
 
+    void Otomatik(ComboBox c, int kolonN, HashSet<int> kullanilan, string[] anahtarlar) => Otomatik(_ham, c, kolonN, kullanilan, anahtarlar);
+
     /// <summary>Başlığı anahtarlardan birini içeren ilk boş kolonu seçer; o kolon başkasında kullanılmaz.</summary>
-    void Otomatik(ComboBox c, int kolonN, HashSet<int> kullanilan, string[] anahtarlar)
+    internal static void Otomatik(List<string[]> _ham, ComboBox c, int kolonN, HashSet<int> kullanilan, string[] anahtarlar)
     {
         for (int k = 0; k < kolonN; k++)
         {
@@ -452,7 +461,7 @@ internal sealed class ExcelCariAktarForm : Form
         return d;
     }
 
-    static decimal? Ondalik(string s)
+    internal static decimal? Ondalik(string s)
     {
         // The currency sign and spaces are stripped first, so "₺ 1 500" parses as 1500.
         s = s.Trim().Replace(" ", "").Replace("₺", "");
