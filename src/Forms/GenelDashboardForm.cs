@@ -425,7 +425,9 @@ public sealed class GenelDashboardForm : Form
             {
                 DashboardVerisi d = RaporServis.SatisOzet(bas, bit, false, 0, false);
                 RaporOzet o = d.Ozet;
-                marketNet = o.Net;
+                // The pitch till closes its bookings through the same sales receipts, so the pitch income is
+                // taken out of the market share; otherwise the grand total counts it twice.
+                marketNet = Math.Max(0m, o.Net - sahaTutar);
                 _kMNet.Ayarla(N2(o.Net) + " ₺", "Brüt " + N2(o.Brut) + " ₺");
                 _kMFis.Ayarla($"{o.FisAdedi:N0}");
                 _kMOrt.Ayarla(N2(o.Ortalama) + " ₺");

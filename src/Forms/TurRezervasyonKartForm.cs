@@ -324,6 +324,9 @@ public sealed class TurRezervasyonKartForm : BaseKartForm
             AcikHesapGuncelle();
             KalanTutarGuncelle();
         }
+        // Wired after loading so a stored rate stays; a later currency change (by hand, programme or
+        // "Fiyat Hesapla") looks the rate up again for the tour date.
+        _dovizKodu.SelectedIndexChanged += (_, _) => { _dovizKuru.Text = ""; TlTutarGuncelle(); };
     }
 
     private void OtelDegisti()

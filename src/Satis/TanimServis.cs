@@ -872,6 +872,12 @@ public static class TanimServis
                 ("@U", UserId), ("@ID", g.Id), ("@F", FirmaId));
             log.DuzeltLogla();
         }
+        // AnaGrubu names the parent group by code or name (a flat's project): its id goes to ANAGRUPID,
+        // which the real-estate flat pickers and the status report read.
+        SpHelper.SorguCalistir(@"UPDATE MUH_GRUP SET ANAGRUPID=(SELECT MIN(P.GRUPID) FROM MUH_GRUP P
+                  WHERE P.FIRMAID=MUH_GRUP.FIRMAID AND ISNULL(P.SIL,0)=0 AND P.GRUPID<>MUH_GRUP.GRUPID AND ISNULL(MUH_GRUP.ANAGRUBU,'')<>''
+                    AND (UPPER(P.GRUPKODU)=UPPER(MUH_GRUP.ANAGRUBU) OR UPPER(P.GRUPADI)=UPPER(MUH_GRUP.ANAGRUBU)))
+              WHERE GRUPID=@ID AND FIRMAID=@F", ("@ID", g.Id), ("@F", FirmaId));
         return g.Id;
     }
 

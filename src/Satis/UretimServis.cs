@@ -798,8 +798,8 @@ public static class UretimServis
             // A row without a date is counted on the first day of the range.
             DateTime gun = r["GUN"] is DateTime g ? g.Date : t1.Date;
             gunluk.TryGetValue(gun, out var onceki);
-            // Daily sales value uses today's net sales price, not the price on the production day.
-            gunluk[gun] = (onceki.Item1 + maliyet, onceki.Item2 + miktar * mamul.SatisFiyat);
+            // Per day: quantity produced and its cost, as UretimAnalizi.Gunluk declares them.
+            gunluk[gun] = (onceki.Item1 + miktar, onceki.Item2 + maliyet);
         }
 
         foreach (var (stokId, mamul) in mamuller)

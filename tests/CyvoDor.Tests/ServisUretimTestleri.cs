@@ -46,6 +46,13 @@ public class ServisUretimTestleri : IDisposable
         kayitli.TespitEdilenAriza = "Panel arızalı"; kayitli.YapilanIslemler = "Ekran değişti";
         kayitli.DurumId = teslim; kayitli.BitisTarih = Bugun; kayitli.TeslimAlan = "Ali";
         TeknikServisServis.FormKaydet(kayitli);
+        // "Fatura Kes" (ServisFatura): kaydedilen satış faturası forma bağlanır.
+        int fatId = FaturaServis.Ekle(new FaturaBaslik { Tur = -1, FisTurId = 52, FisTurAdi = "Satış Faturası", HesapId = cari, Unvani = "Ay Market",
+            Tarih = Bugun, Vade = Bugun, Doviz = "TL", Kur = 1, Kdv = 350, GToplam = 2100, SubeId = o.SubeId, DepoId = o.DepoId },
+            new[] { new FaturaKalem { StokId = ekran, Adi = "Ekran", Adet = 1, BFiyat = 1750, KdvOran = 20, Birim = "Adet" } });
+        TeknikServisServis.FormFaturaBagla(id, fatId);
+        Assert.Equal(fatId, TeknikServisServis.FormGetir(id)!.FatId);
+        kayitli = TeknikServisServis.FormGetir(id)!;
         TeknikServisServis.OnayDegistir(new[] { id }, true);
         Assert.Equal("Onaylı servis formu değiştirilemez — önce onayı kaldırın.", Hata(() => TeknikServisServis.FormKaydet(kayitli)));
         var son = TeknikServisServis.Formlar(Bugun, Bugun, 0, KayitDurum.Aktif).Single();
@@ -119,6 +126,7 @@ public class ServisUretimTestleri : IDisposable
         // Üretim Analizi: 20 kek, maliyet 146 ve tüketilen iki hammadde.
         var analiz = UretimServis.Analiz(Bugun, Bugun, 0);
         Assert.Equal(("Kek", 20m, 146m, 1), (analiz.Mamuller.Single().Adi, analiz.Mamuller.Single().Miktar, analiz.Maliyet, analiz.FisSayisi));
+        Assert.Equal((Bugun, 20m, 146m), analiz.Gunluk.Single());   // günlük grafik: üretilen miktar ve maliyet
         Assert.Equal(new[] { ("Un", 4m), ("Şeker", 2.2m) }.OrderBy(h => h.Item1), analiz.Hammaddeler.Select(h => (h.Adi, h.Miktar)).OrderBy(h => h.Item1));
 
         // Fiş silinince üretim ve tüketim birlikte geri alınır.

@@ -65,10 +65,13 @@ public class SpaEmlakTestleri : IDisposable
     {
         var o = new FirmaOrtami(266);
         o.OturumAc(o.KullaniciEkle("EMLAK1", "1", true));
-        // Genel Tanımlar → Muhasebe Grupları: bir proje (tip 7) ve iki daire (tip 8).
-        int proje = TanimServis.MuhGrupKaydet(new MuhGrupTanim { Adi = "Deniz Konutları", TipId = 7, Aktif = true });
-        int d1 = TanimServis.MuhGrupKaydet(new MuhGrupTanim { Kodu = "A-1", Adi = "A Blok 1", TipId = 8, Aktif = true });
-        int d2 = TanimServis.MuhGrupKaydet(new MuhGrupTanim { Kodu = "A-2", Adi = "A Blok 2", TipId = 8, Aktif = true });
+        // Genel Tanımlar → Muhasebe Grupları: bir proje (tip 7) ve iki daire (tip 8); "AnaGrubu" projeyi adıyla ya da koduyla bağlar.
+        int proje = TanimServis.MuhGrupKaydet(new MuhGrupTanim { Kodu = "DK", Adi = "Deniz Konutları", TipId = 7, Aktif = true });
+        int d1 = TanimServis.MuhGrupKaydet(new MuhGrupTanim { Kodu = "A-1", Adi = "A Blok 1", TipId = 8, AnaGrubu = "Deniz Konutları", Aktif = true });
+        int d2 = TanimServis.MuhGrupKaydet(new MuhGrupTanim { Kodu = "A-2", Adi = "A Blok 2", TipId = 8, AnaGrubu = "dk", Aktif = true });
+        TanimServis.MuhGrupKaydet(new MuhGrupTanim { Kodu = "X-1", Adi = "Bağsız Daire", TipId = 8, Aktif = true });
+        // EmlakDaireKartForm: proje seçilince yalnız o projenin daireleri listelenir.
+        Assert.Equal(new[] { "A Blok 1", "A Blok 2" }, EmlakServis.Daireler(proje).Select(d => d.Adi));
         int alici = Kayit.Cari("Hans Müller"), satici = Kayit.Cari("Deniz Yapı");
 
         // EmlakSatisKartForm: bir daire (EmlakDaireKartForm), 4 taksit, ilki 10.000 ("Taksit Oluştur").
@@ -84,7 +87,7 @@ public class SpaEmlakTestleri : IDisposable
         Assert.Equal(new[] { (Bugun.AddMonths(1), 10000m), (Bugun.AddMonths(2), 30000m), (Bugun.AddMonths(3), 30000m), (Bugun.AddMonths(4), 30000m) },
             kayitli.Taksitler.Select(t => (t.Tarih, t.Tutar)));
         Assert.Equal(("A-1", Bugun.AddMonths(4), (int?)d1), (kayitli.Daireler, kayitli.SonTaksitVade!.Value, (int?)kayitli.DaireSatirlari.Single().DaireId));
-        Assert.Equal(new[] { ("A Blok 1", "SATILDI"), ("A Blok 2", "") }, EmlakServis.Daireler().Select(d => (d.Adi, d.Durum)));
+        Assert.Equal(new[] { ("A Blok 1", "SATILDI"), ("A Blok 2", "") }, EmlakServis.Daireler(proje).Select(d => (d.Adi, d.Durum)));
 
         // EmlakKiraKartForm: ikinci daire 12 ay kiraya; kiracısız kontrat reddedilir.
         var kira = new EmlakKira { ProjeId = proje, DaireId = d2, KiraciAdSoyad = "Ayşe Demir", KiraBaslangic = Bugun, SureAy = 12, AylikKira = 15000, KiraDoviz = "TL", OdemeSekli = "BANKA" };
@@ -96,6 +99,7 @@ public class SpaEmlakTestleri : IDisposable
         // Durum analizi (PRL_EMLAKDURUM_RAPOR): satış TL'ye çevrilir; projenin daire sayıları.
         var durum = EmlakServis.DurumRaporu(Bugun, Bugun, "TL", false).Single();
         Assert.Equal(("Deniz Konutları", 3500000m, 3500000m), (durum.Proje, durum.NetFiyat, durum.AliciBorc));
+        Assert.Equal((2, 1, 1), (durum.ToplamDaire, durum.Satilan, durum.Kalan));
     }
 
     [Fact]

@@ -60,6 +60,27 @@ public class TurRentCarTestleri : IDisposable
     }
 
     [Fact]
+    public void RezervasyonKartindaDovizDegisinceKurTurTarihindenAlinir()
+    {
+        var o = new FirmaOrtami(347);
+        o.OturumAc(o.KullaniciEkle("TUR2", "1", true));
+        SatisServis.KurKaydet(Bugun, new() { ["EUR"] = (35m, 36m) });
+        TurOtelServis.OtelKaydet(0, "O1", "Sea Otel", "", "", "", "", "", "", "", "", 12, 0, 0, 0, "TL", 1, null, null, null);
+        TurProgramServis.ProgramKaydet(0, "P1", "Tekne Turu", 30, 40, 15, 20, "EUR", null, "SABAH", Kayit.Cari("Tur Gelirleri", 600));
+        TurAcenteServis.AcenteKaydet(0, 0, "", "A1", "Sun Tur", "", "", "", "", "", "", "", "", 0, Kayit.Cari("Sun Tur"),
+            "", "", "", "", "EUR", "NAKİT", false, true, false, false, "", "", "", true);
+
+        // Yeni kart TL ve kur 1 ile açılır; "Fiyat Hesapla" programın dövizine (EUR) geçince kur yeniden okunur.
+        using var f = new Forms.TurRezervasyonKartForm(null);
+        f.Show();
+        T Alan<T>(string ad) => (T)typeof(Forms.TurRezervasyonKartForm).GetField(ad, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(f)!;
+        Alan<NumericUpDown>("_kisi").Value = 2;
+        Alan<Button>("_fiyatHesaplaBtn").PerformClick();
+        Assert.Equal(("60", "EUR", "35", "2100"),
+            (Alan<TextBox>("_toplamUcret").Text, Alan<ComboBox>("_dovizKodu").Text, Alan<TextBox>("_dovizKuru").Text, Alan<TextBox>("_tlTutar").Text));
+    }
+
+    [Fact]
     public void KiralamaRezervasyondanTeslimeVeIadeyeGiderRaporTutar()
     {
         var o = new FirmaOrtami(15);
