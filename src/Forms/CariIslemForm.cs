@@ -1,5 +1,5 @@
-using System.Globalization;
 using ElmeMex.Masaustu.Satis;
+using static ElmeMex.Masaustu.Forms.RestoranCariIslemForm;
 
 namespace ElmeMex.Masaustu.Forms;
 
@@ -108,9 +108,9 @@ public sealed class CariIslemForm : BaseKartForm
     {
         try { _kurlar = SatisServis.KurGetir(); } catch { }
         _doviz.Items.AddRange(["TL", "USD", "EUR", "GBP"]);
-        _doviz.SelectedIndexChanged += (_, _) => DovizDegisti();
-        _kur.TextChanged += (_, _) => TlHesapla();
-        _tutar.TextChanged += (_, _) => TlHesapla();
+        _doviz.SelectedIndexChanged += (_, _) => DovizDegisti(_doviz, _kur, _tutar, _tl, _kurlar);
+        _kur.TextChanged += (_, _) => TlHesapla(_doviz, _kur, _tutar, _tl);
+        _tutar.TextChanged += (_, _) => TlHesapla(_doviz, _kur, _tutar, _tl);
 
         bool liste = HesapTipi > 0;
         _khesapCombo.Visible = liste;
@@ -163,28 +163,6 @@ public sealed class CariIslemForm : BaseKartForm
         }
         catch { _bakiye.Text = "—"; }
     }
-
-    private void DovizDegisti()
-    {
-        string doviz = _doviz.SelectedItem as string ?? "TL";
-        bool tlMi = doviz == "TL";
-        _kur.Text = tlMi ? "1" : _kurlar.TryGetValue(doviz, out decimal k) && k > 0 ? k.ToString("0.####", Tr) : "";
-        _kur.ReadOnly = tlMi;
-        _tl.ReadOnly = tlMi;
-        TlHesapla();
-    }
-
-    private void TlHesapla()
-    {
-        if (_tl.Focused) return;
-        decimal tutar = Say(_tutar), kur = Say(_kur);
-        decimal tl = (_doviz.SelectedItem as string ?? "TL") == "TL"
-            ? tutar : Math.Round(tutar * (kur <= 0 ? 1m : kur), 2, MidpointRounding.AwayFromZero);
-        _tl.Text = tl == 0 ? "" : tl.ToString("0.##", Tr);
-    }
-
-    private static decimal Say(TextBox t) =>
-        decimal.TryParse(t.Text.Replace('.', ',').Trim(), NumberStyles.Any, Tr, out decimal d) ? d : 0m;
 
     protected override bool Kaydet()
     {

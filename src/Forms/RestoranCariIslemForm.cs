@@ -149,9 +149,9 @@ public sealed class RestoranCariIslemForm : BaseKartForm
         // Handlers are attached before the selection is set, so choosing the currency fills the
         // rate and TL fields.
         _doviz.Items.AddRange(["TL", "USD", "EUR", "GBP"]);
-        _doviz.SelectedIndexChanged += (_, _) => DovizDegisti();
-        _kur.TextChanged += (_, _) => TlHesapla();
-        _tutar.TextChanged += (_, _) => TlHesapla();
+        _doviz.SelectedIndexChanged += (_, _) => DovizDegisti(_doviz, _kur, _tutar, _tl, _kurlar);
+        _kur.TextChanged += (_, _) => TlHesapla(_doviz, _kur, _tutar, _tl);
+        _tutar.TextChanged += (_, _) => TlHesapla(_doviz, _kur, _tutar, _tl);
 
         if (_duzelt != null)
         {
@@ -204,7 +204,8 @@ public sealed class RestoranCariIslemForm : BaseKartForm
         }
     }
 
-    private void DovizDegisti()
+    // Also used by CariIslemForm, whose currency, rate, amount and TL boxes behave the same.
+    internal static void DovizDegisti(ComboBox _doviz, TextBox _kur, TextBox _tutar, TextBox _tl, Dictionary<string, decimal> _kurlar)
     {
         string doviz = _doviz.SelectedItem as string ?? "TL";
         bool tlMi = doviz == "TL";
@@ -213,10 +214,10 @@ public sealed class RestoranCariIslemForm : BaseKartForm
         _kur.Text = tlMi ? "1" : _kurlar.TryGetValue(doviz, out decimal k) && k > 0 ? k.ToString("0.####", Tr) : "";
         _kur.ReadOnly = tlMi;
         _tl.ReadOnly = tlMi;
-        TlHesapla();
+        TlHesapla(_doviz, _kur, _tutar, _tl);
     }
 
-    private void TlHesapla()
+    internal static void TlHesapla(ComboBox _doviz, TextBox _kur, TextBox _tutar, TextBox _tl)
     {
         // While the user types in the TL field it is not overwritten, so a manually entered TL
         // value survives rate or amount edits until focus leaves it.
@@ -236,7 +237,7 @@ public sealed class RestoranCariIslemForm : BaseKartForm
         _tl.Text = tl == 0 ? "" : tl.ToString("0.##", Tr);
     }
 
-    private static decimal Say(TextBox t) =>
+    internal static decimal Say(TextBox t) =>
         decimal.TryParse(t.Text.Replace('.', ',').Trim(), NumberStyles.Any, Tr, out decimal d) ? d : 0m;
 
     protected override bool Kaydet()

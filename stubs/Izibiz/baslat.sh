@@ -14,23 +14,4 @@ BURASI=$(cd "$(dirname "$0")" && pwd)
 PORT=${1:-${IZIBIZ_PORT:-8095}}
 VERI=${2:-${IZIBIZ_VERI:-/tmp/cyvodor-izibiz}}
 
-cevapliyor() { python3 -c "import socket,sys; s=socket.socket(); s.settimeout(1); sys.exit(s.connect_ex(('127.0.0.1', $PORT)))"; }
-
-if cevapliyor; then
-    echo "izibiz: 127.0.0.1:$PORT üzerinde zaten çalışıyor"
-    exit 0
-fi
-
-mkdir -p "$VERI"
-nohup python3 "$BURASI/izibiz.py" "$PORT" "$VERI" >>"$VERI/izibiz.log" 2>&1 &
-echo $! >"$VERI/izibiz.pid"
-
-for _ in $(seq 1 50); do
-    if cevapliyor; then
-        echo "izibiz: 127.0.0.1:$PORT (pid $(cat "$VERI/izibiz.pid"), klasör $VERI)"
-        exit 0
-    fi
-    sleep 0.1
-done
-echo "izibiz: başlamadı, bkz. $VERI/izibiz.log" >&2
-exit 1
+exec bash "$BURASI/../py-baslat.sh" izibiz "$BURASI/izibiz.py" "$PORT" "$VERI"

@@ -12,23 +12,4 @@ BURASI=$(cd "$(dirname "$0")" && pwd)
 PORT=${1:-${SMTP_PORT:-2525}}
 VERI=${2:-${SMTP_VERI:-/tmp/cyvodor-smtp}}
 
-cevapliyor() { python3 -c "import socket,sys; s=socket.socket(); s.settimeout(1); sys.exit(s.connect_ex(('127.0.0.1', $PORT)))"; }
-
-if cevapliyor; then
-    echo "smtp: 127.0.0.1:$PORT üzerinde zaten çalışıyor"
-    exit 0
-fi
-
-mkdir -p "$VERI"
-nohup python3 "$BURASI/smtp.py" "$PORT" "$VERI" >>"$VERI/smtp.log" 2>&1 &
-echo $! >"$VERI/smtp.pid"
-
-for _ in $(seq 1 50); do
-    if cevapliyor; then
-        echo "smtp: 127.0.0.1:$PORT (pid $(cat "$VERI/smtp.pid"), klasör $VERI)"
-        exit 0
-    fi
-    sleep 0.1
-done
-echo "smtp: başlamadı, bkz. $VERI/smtp.log" >&2
-exit 1
+exec bash "$BURASI/../py-baslat.sh" smtp "$BURASI/smtp.py" "$PORT" "$VERI"
