@@ -1,9 +1,10 @@
 /*
- * Workaround for a libgdiplus fault, not part of the product. Under Mono, libgdiplus (6.1, Pango text)
- * lays text out in cairo units (device pixels; points on a PostScript printer page) whatever
- * Graphics.PageUnit says: with PageUnit = Millimeter, DrawString at a point lands at that many pixels,
- * DrawString into a rectangle clips it all away, MeasureString answers in pixels. Lines, rectangles
- * and fills do honour the page unit. On Windows GDI+ does all this itself; nothing here is used there.
+ * Workaround for two libgdiplus faults, not part of the product. Under Mono, libgdiplus (6.1, Pango text)
+ * honours Graphics.PageUnit for the points of lines, rectangles and fills, but not for text nor for the
+ * width of pens: both stay in cairo units (device pixels; points on a PostScript printer page). With
+ * PageUnit = Millimeter, DrawString at a point lands at that many pixels, DrawString into a rectangle
+ * clips it all away, MeasureString answers in pixels, and a 20 mm pen draws a line 20 pixels wide.
+ * On Windows GDI+ does all this itself; nothing here is used there.
  *
  * Mono loads this library in place of libgdiplus (the gdiplus dllmaps of gdiplus.config, see
  * Gdiplus.targets); it needs the real libgdiplus.so.0, so every other Gdip* call goes on to it.
@@ -12,6 +13,9 @@
  * already holds its translation in cairo units), the font is sized as GDI+ sizes it on that page, and
  * the page unit is put back; measurements come back in page units.
  * GdipAddPathString: see there.
+ * GdipDrawLine(I), GdipDrawLines, GdipDrawRectangle(I), GdipDrawEllipseI, GdipDrawPolygon, GdipDrawPath,
+ * GdipDrawArc, GdipDrawPie: the pen's width is converted from page units to cairo units for the call and
+ * put back after it (see kalem).
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -39,6 +43,9 @@ GpStatus GdipTransformPath (void *path, void *matrix);
 GpStatus GdipDeletePath (void *path);
 GpStatus GdipCreateMatrix2 (float m11, float m12, float m21, float m22, float dx, float dy, void **matrix);
 GpStatus GdipDeleteMatrix (void *matrix);
+GpStatus GdipGetGenericFontFamilySansSerif (void **family);
+GpStatus GdipGetPenWidth (void *pen, float *width);
+GpStatus GdipSetPenWidth (void *pen, float width);
 
 /* What the call must be given instead: the page unit to put back, the cairo units per page unit
    (sx, sy) and the font to lay out with (*font itself, or a resized copy that son() deletes). */
@@ -53,11 +60,24 @@ yukseklik (void *g, const void *font, int birim)
 	return h;
 }
 
+/* libgdiplus tells a PostScript (printer) page from a bitmap or screen only through its unit
+   conversions, which GdipGetFontHeight shows: 1/100 inch per Display unit, 72 cairo units per inch.
+   The page unit is left at birim. */
+static int
+postscript (void *g, const void *font, int birim)
+{
+	float hi = yukseklik (g, font, UnitInch);
+	int ps = hi > 0 && fabsf (yukseklik (g, font, UnitDisplay) / hi - 100) < 0.01f
+		&& fabsf (yukseklik (g, font, UnitCairoPoint) / hi - 72) < 0.01f;
+	GdipSetPageUnit (g, birim);
+	return ps;
+}
+
 /* 0 when nothing needs mending (page unit already the cairo unit). */
 static int
 bas (void *g, const void *font, Durum *d)
 {
-	float dx = 96, dy = 96, hi, cpx, cpy, inc, boy = 0;
+	float dx = 96, dy = 96, cpx, cpy, inc, boy = 0;
 	int ps, fb = UnitPoint, stil = 0;
 	void *aile = 0;
 
@@ -67,12 +87,7 @@ bas (void *g, const void *font, Durum *d)
 		return 0;
 	GdipGetDpiX (g, &dx);
 	GdipGetDpiY (g, &dy);
-	/* libgdiplus tells a PostScript (printer) page from a bitmap or screen only through its unit
-	   conversions, which GdipGetFontHeight shows: 1/100 inch per Display unit, 72 cairo units per inch. */
-	hi = yukseklik (g, font, UnitInch);
-	ps = hi > 0 && fabsf (yukseklik (g, font, UnitDisplay) / hi - 100) < 0.01f
-		&& fabsf (yukseklik (g, font, UnitCairoPoint) / hi - 72) < 0.01f;
-	GdipSetPageUnit (g, d->birim);
+	ps = postscript (g, font, d->birim);
 	cpx = ps ? 72 : dx;
 	cpy = ps ? 72 : dy;
 	switch (d->birim) {
@@ -178,3 +193,72 @@ GdipAddPathString (void *path, const unsigned short *s, int n, const void *aile,
 	GdipDeletePath (gecici);
 	return st;
 }
+
+/* Pens: libgdiplus converts a figure's points from the page unit to cairo units but strokes it with the
+   pen's width as it is, in cairo units: on a Millimeter page a 20 mm pen came out 20 pixels wide (20 points
+   on a printer page). GDI+ takes the width in page units, as the points. For the call the width is
+   multiplied by the cairo units per page unit, as libgdiplus converts the points (inches per page unit,
+   where Pixel and World are one dot of the page's dpi, and Display is one too, or 1/100 inch on a printer
+   page; times cairo units per inch: the dpi, or 72 on a printer page). The world transform needs nothing:
+   cairo applies it to width and points alike. A width <= 0 (a one-pixel line) stays.
+   0 when nothing was changed, else 1 with the width to put back in *eski. */
+static int
+kalem (void *g, void *pen, float *eski)
+{
+	static void *yoklama; /* any font, for postscript() */
+	void *aile;
+	float inc, dpi, dx = 96, dy = 96;
+	int birim, ps;
+	if (!g || !pen || GdipGetPageUnit (g, &birim) != 0 || GdipGetPenWidth (pen, eski) != 0 || !(*eski > 0))
+		return 0;
+	if (!yoklama && GdipGetGenericFontFamilySansSerif (&aile) == 0)
+		GdipCreateFont (aile, 10, 0, UnitPoint, &yoklama);
+	ps = yoklama && postscript (g, yoklama, birim);
+	GdipGetDpiX (g, &dx);
+	GdipGetDpiY (g, &dy);
+	dpi = (dx + dy) / 2;
+	switch (birim) {
+	case UnitDisplay: inc = ps ? 1 / 100.0f : 1 / dpi; break;
+	case UnitPoint: inc = 1 / 72.0f; break;
+	case UnitInch: inc = 1; break;
+	case UnitDocument: inc = 1 / 300.0f; break;
+	case UnitMillimeter: inc = 1 / 25.4f; break;
+	default: inc = 1 / dpi; break;
+	}
+	inc *= ps ? 72 : dpi;
+	return fabsf (inc - 1) > 1e-4f && GdipSetPenWidth (pen, *eski * inc) == 0;
+}
+
+/* libgdiplus calls its own entry points through the loader (GdipDrawLineI goes on to GdipDrawLine, that to
+   GdipDrawLines), and those calls come here too: only the outermost one on a thread resizes the pen. */
+static __thread int icinde;
+
+#define KALEMLE(ad, imza, arg) \
+GpStatus ad imza \
+{ \
+	static GpStatus (*asil) imza; \
+	float eski; \
+	GpStatus st; \
+	int degisti; \
+	if (!asil) \
+		asil = gercek (#ad); \
+	degisti = !icinde && kalem (g, pen, &eski); \
+	icinde++; \
+	st = asil arg; \
+	icinde--; \
+	if (degisti) \
+		GdipSetPenWidth (pen, eski); \
+	return st; \
+}
+
+/* The pen calls of Mono's System.Drawing that the program's Draw* calls come to. */
+KALEMLE (GdipDrawLine, (void *g, void *pen, float x1, float y1, float x2, float y2), (g, pen, x1, y1, x2, y2))
+KALEMLE (GdipDrawLineI, (void *g, void *pen, int x1, int y1, int x2, int y2), (g, pen, x1, y1, x2, y2))
+KALEMLE (GdipDrawLines, (void *g, void *pen, const void *p, int n), (g, pen, p, n))
+KALEMLE (GdipDrawRectangle, (void *g, void *pen, float x, float y, float w, float h), (g, pen, x, y, w, h))
+KALEMLE (GdipDrawRectangleI, (void *g, void *pen, int x, int y, int w, int h), (g, pen, x, y, w, h))
+KALEMLE (GdipDrawEllipseI, (void *g, void *pen, int x, int y, int w, int h), (g, pen, x, y, w, h))
+KALEMLE (GdipDrawPolygon, (void *g, void *pen, const void *p, int n), (g, pen, p, n))
+KALEMLE (GdipDrawPath, (void *g, void *pen, void *path), (g, pen, path))
+KALEMLE (GdipDrawArc, (void *g, void *pen, float x, float y, float w, float h, float a, float b), (g, pen, x, y, w, h, a, b))
+KALEMLE (GdipDrawPie, (void *g, void *pen, float x, float y, float w, float h, float a, float b), (g, pen, x, y, w, h, a, b))
