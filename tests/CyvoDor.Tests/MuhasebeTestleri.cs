@@ -1,5 +1,8 @@
 using ElmeMex.Masaustu.Common;
+using System.Reflection;
 using ElmeMex.Masaustu.Data;
+using ElmeMex.Masaustu.Forms;
+using ElmeMex.Masaustu.Rapor;
 using ElmeMex.Masaustu.Satis;
 
 namespace ElmeMex.Masaustu.Tests;
@@ -56,6 +59,9 @@ public class MuhasebeTestleri : IDisposable
         Assert.Equal(2, FaturaServis.Satirlar(fatId).Count);
         Assert.Equal((7m, 8m), (DepoFisServis.Bakiye(cay), DepoFisServis.Bakiye(seker)));
         Assert.Equal(480m, CariServis.AdVeBakiye(cari).Bakiye);
+
+        // Satış Kârlılığı: satır ve fatura iskontolarının çarpım zinciri, KDV hariç satış 400.
+        Assert.Equal(400m, Math.Round(MaliyetServis.Karlilik(DateTime.Today, DateTime.Today, false, true, false).Sum(k => k.Satis), 2));
 
         FaturaServis.Sil(fatId, "F0001");   // silinen fatura bakiyelerden düşer
         Assert.Equal((10m, 0m), (DepoFisServis.Bakiye(cay), CariServis.AdVeBakiye(cari).Bakiye));
@@ -174,6 +180,116 @@ public class MuhasebeTestleri : IDisposable
             Assert.ThrowsAny<Exception>(() => CekSenetServis.TahsilatOdeme(c2, 35, banka, "102.0001", "Ziraat", DateTime.Today, "")).Message);
         Assert.Equal((-5000m, 3000m, 5000m, -3000m), (CariServis.AdVeBakiye(ay).Bakiye, CariServis.AdVeBakiye(toptan).Bakiye,
             CariServis.AdVeBakiye(banka).Bakiye, CariServis.AdVeBakiye(portfoy).Bakiye));
+    }
+
+    [Fact]
+    public void SiparisOnaylanirFaturayaAktarilirRezervdenDuser()
+    {
+        var ortam = new FirmaOrtami();
+        ortam.OturumAc(ortam.KullaniciEkle("ADMIN", "1", true));
+        int ay = Kayit.Cari("Ay Market");
+        int cay = Kayit.Stok(ortam, "Çay", "8690030", 100), seker = Kayit.Stok(ortam, "Şeker", "8690031", 50);
+        Kayit.Gir(ortam, ortam.DepoId, (cay, 10), (seker, 10));
+
+        // SiparisKartForm.Kaydet'in gönderdiği satış siparişi; SiparisListForm "Onayla".
+        int id = SiparisServis.Ekle(new SiparisBaslik { Eno = "SP-001", Satis = true, HesapId = ay, SubeId = ortam.SubeId, DepoId = ortam.DepoId },
+            new List<SiparisKalem>
+            {
+                new() { StokId = cay, Barkod = "8690030", Adi = "Çay", Miktar = 3, BFiyat = 100 },
+                new() { StokId = seker, Barkod = "8690031", Adi = "Şeker", Miktar = 2, BFiyat = 50 },
+            });
+        SiparisServis.Onayla(id);
+        SiparisBaslik Siparis() => SiparisServis.Listele(true, DateTime.Today, DateTime.Today).Single(x => x.SiparisId == id);
+        Assert.Equal((SiparisDurum.Onayli, 3m), (Siparis().Durum, SiparisServis.Rezerveler(new[] { cay }, 0)[cay][ortam.DepoId].rezerveMiktari));
+
+        // "Faturaya Aktar": fatura kartı siparişten dolar, kaydedilir, sipariş işaretlenir.
+        using var kart = new FaturaKartForm(true, siparisKaynak: new SiparisFaturaKaynak(Siparis(), SiparisServis.Satirlar(id)));
+        Assert.True(Kayit.KartKaydet(kart, ("_fatno", "SF-SP1")).Kaydedildi);
+        SiparisServis.FaturayaAktarildiIsaretle(id, kart.SonFatId);
+
+        Assert.Equal((480m, 480m), (FaturaServis.Getir(kart.SonFatId)!.GToplam, CariServis.AdVeBakiye(ay).Bakiye));
+        Assert.Equal((7m, 8m), (DepoFisServis.Bakiye(cay), DepoFisServis.Bakiye(seker)));
+        Assert.Equal((SiparisDurum.FaturaKesildi, kart.SonFatId), (Siparis().Durum, Siparis().FatId));
+        Assert.Empty(SiparisServis.Rezerveler(new[] { cay, seker }, 0));   // faturası kesilen sipariş rezerv tutmaz
+    }
+
+    [Fact]
+    public void TeklifSartlariylaYazdirilirFaturayaAktarilir()
+    {
+        var ortam = new FirmaOrtami();
+        ortam.OturumAc(ortam.KullaniciEkle("ADMIN", "1", true));
+        int ay = Kayit.Cari("Ay Market");
+        int cay = Kayit.Stok(ortam, "Çay", "8690030", 100), seker = Kayit.Stok(ortam, "Şeker", "8690031", 50);
+        Kayit.Gir(ortam, ortam.DepoId, (cay, 10), (seker, 10));
+        int sart = TeklifServis.SartTanimKaydet(0, "Teklif 15 gün geçerlidir.", 1);
+
+        using (var bos = new TeklifKartForm(null))
+            Assert.Equal((false, "Teklif no girin."), Kayit.KartKaydet(bos, ("_no", "")));
+
+        // TeklifKartForm.Kaydet'in gönderdiği teklif: iki satır, hazır şart ve elle yazılan şart.
+        int id = TeklifServis.Ekle(new TeklifBaslik { TeklifNo = "TK-001", Tarih = DateTime.Today, HesapId = ay, Doviz = "TL", Kur = 1 },
+            new List<TeklifKalem>
+            {
+                new() { StokId = cay, Barkod = "8690030", Adi = "Çay", Miktar = 4, Birim = "ADET", BFiyat = 100, KdvOran = 20 },
+                new() { StokId = seker, Barkod = "8690031", Adi = "Şeker", Miktar = 6, Birim = "ADET", BFiyat = 50, KdvOran = 20 },
+            },
+            new List<TeklifSart> { new() { TanimId = sart, Metin = "Teklif 15 gün geçerlidir.", Sira = 1 }, new() { Metin = "Teslimat 3 iş günü.", Sira = 2 } });
+        var t = TeklifServis.Listele(DateTime.Today, DateTime.Today).Single(x => x.TeklifId == id);
+        Assert.Equal(840m, t.TTutar);
+
+        // TeklifListForm "Yazdır": belgenin şartlar metni ve toplamı.
+        var belge = (RaporVeriKaynak)typeof(TeklifListForm).GetMethod("BelgeKaynagiOlustur", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { t })!;
+        Assert.Equal(("1. Teklif 15 gün geçerlidir.\n2. Teslimat 3 iş günü.", 840m), ((string)belge.BaslikSatir!["SARTLARMETNI"], (decimal)belge.BaslikSatir["GTOPLAM"]));
+
+        // "Faturaya Aktar": fatura kartı tekliften dolar, kaydedilir, teklif işaretlenir.
+        using var kart = new FaturaKartForm(true, teklifKaynak: new TeklifFaturaKaynak(t, TeklifServis.Satirlar(id)));
+        Assert.True(Kayit.KartKaydet(kart, ("_fatno", "SF-TK1")).Kaydedildi);
+        TeklifServis.FaturayaAktarildiIsaretle(id, kart.SonFatId);
+
+        Assert.Equal((ay, 840m), (FaturaServis.Getir(kart.SonFatId)!.HesapId, FaturaServis.Getir(kart.SonFatId)!.GToplam));
+        Assert.Equal((6m, 4m, 840m), (DepoFisServis.Bakiye(cay), DepoFisServis.Bakiye(seker), CariServis.AdVeBakiye(ay).Bakiye));
+        Assert.Equal((true, kart.SonFatId), (TeklifServis.Listele(DateTime.Today, DateTime.Today).Single(x => x.TeklifId == id).FtKesildi, TeklifServis.Listele(DateTime.Today, DateTime.Today).Single(x => x.TeklifId == id).FatId));
+    }
+
+    [Fact]
+    public void MuhasebeDashboardVeRaporlarVeriyleTutar()
+    {
+        var ortam = new FirmaOrtami();
+        ortam.OturumAc(ortam.KullaniciEkle("ADMIN", "1", true));
+        int ay = Kayit.Cari("Ay Market"), toptan = Kayit.Cari("Toptan Ltd", 320), banka = Kayit.Cari("Ziraat", 102);
+        int cay = Kayit.Stok(ortam, "Çay", "8690030", 100);
+        Kayit.Gir(ortam, ortam.DepoId, (cay, 20));
+        void Fatura(int fisTur, int hesap, decimal adet, decimal fiyat)
+        {
+            var k = new List<FaturaKalem> { new() { StokId = cay, Barkod = "8690030", Kodu = "8690030", Adi = "Çay", Adet = adet, BFiyat = fiyat, KdvOran = 20 } };
+            FaturaServis.Ekle(new FaturaBaslik
+            {
+                Tur = FaturaServis.SatisTuru(fisTur) ? -1 : 1, FisTurId = fisTur, HesapId = hesap, FatNo = "F" + fisTur, SubeId = ortam.SubeId,
+                DepoId = ortam.DepoId, Tarih = DateTime.Today.AddDays(-40), Kdv = k.Sum(x => x.KdvTutar), GToplam = k.Sum(x => x.Net + x.KdvTutar),
+            }, k);
+        }
+        Fatura(52, ay, 4, 100);      // 480, 40 gün önce
+        Fatura(51, toptan, 7, 60);   // 504
+        FisServis.FisEkle(ay, banka, 3, "Bankaya Tahsilat", DateTime.Today, "T1", "Havale", "TL", 1, 200, 200);
+
+        using var pano = new MuhasebeDashboardForm();
+        pano.Show();
+        Application.DoEvents();
+        string Kpi(string alan)
+        {
+            object kart = typeof(MuhasebeDashboardForm).GetField(alan, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(pano)!;
+            return (string)kart.GetType().GetField("_deger", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(kart)!;
+        }
+        Assert.Equal(new[] { "280,00 ₺", "504,00 ₺", "-224,00 ₺", "280,00 ₺", "504,00 ₺", "200,00 ₺", "0,00 ₺" },
+            new[] { "_kAlacak", "_kBorc", "_kNet", "_kAlacakGecmis", "_kBorcGecmis", "_kBanka", "_kKasa" }.Select(Kpi));
+
+        // Yaşlandırma: vade = fatura tarihi + hesabın vade günü (0) → 40 gün gecikmiş; tahsilat en eski borcu kapatır.
+        var yas = CariYaslandirmaServis.Listele(DateTime.Today).ToDictionary(x => x.HesapId, x => (x.Gun31_60, x.Toplam));
+        Assert.Equal(((280m, 280m), (504m, 504m)), (yas[ay], yas[toptan]));
+        // Mizan (Hesap Bakiye Raporu).
+        var mizan = CariServis.MizanListele(DateTime.Today.AddDays(-60), DateTime.Today).ToDictionary(x => x.HesapId, x => (x.DonemBorc, x.DonemAlacak, x.KalanBakiye));
+        Assert.Equal(((480m, 200m, 280m), (0m, 504m, -504m), (200m, 0m, 200m)), (mizan[ay], mizan[toptan], mizan[banka]));
     }
 
     static string BuDosya([System.Runtime.CompilerServices.CallerFilePath] string yol = "") => yol;

@@ -1090,8 +1090,31 @@ internal sealed class TsqlYurutucu
     private static object? Oku(NpgsqlDataReader r, int i)
     {
         if (r.IsDBNull(i)) return null;
-        object v = r.GetValue(i);
+        object v;
+        try { v = r.GetValue(i); }
+        // PostgreSQL keeps every digit of a chain of numeric products and quotients; SQL Server caps them at 38
+        // and rounds the scale. A value too wide for decimal is read from its binary form, to decimal's 28 digits.
+        catch (OverflowException) when (r.GetDataTypeName(i) == "numeric") { v = GenisNumeric(r, i); }
         return v switch { uint u => (int)u, char c => c.ToString(), _ => v };
+    }
+
+    /// <summary>A numeric's binary form: digit count, weight, sign, scale, then base-10000 digits, the first at 10000^weight.</summary>
+    private static decimal GenisNumeric(NpgsqlDataReader r, int i)
+    {
+        var m = new MemoryStream();
+        using (var s = r.GetStream(i)) s.CopyTo(m);
+        byte[] b = m.ToArray();
+        int Al(int k) => (b[k] << 8) | b[k + 1];
+        int agirlik = (short)Al(2);
+        decimal v = 0m;
+        for (int k = 0; k < Al(0); k++)
+        {
+            decimal d = Al(8 + 2 * k);
+            for (int j = agirlik - k; j > 0; j--) d *= 10000m;
+            for (int j = agirlik - k; j < 0; j++) d /= 10000m;
+            v += d;
+        }
+        return Al(4) == 0x4000 ? -v : v;
     }
 
     private SonucKumesi KumeOku(NpgsqlDataReader r, Baglam b)
