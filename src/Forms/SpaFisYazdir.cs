@@ -68,8 +68,9 @@ internal static class SpaFisYazdir
         }
 
         // Every header column gets a field whose caption equals its column name, so templates can
-        // place header values by name; the row fields follow with readable captions.
-        var alanlar = new List<RaporAlan>(ad.Select(a => new RaporAlan { Ad = a, Baslik = a }));
+        // place header values by name; the row fields follow with readable captions. A name that is
+        // also a row column (DOVIZ) keeps only its row field, so the table heading reads "Dvz".
+        var alanlar = new List<RaporAlan>(ad.Where(a => !tablo.Columns.Contains(a)).Select(a => new RaporAlan { Ad = a, Baslik = a }));
         alanlar.AddRange(new[]
         {
             new RaporAlan { Ad = "SAATARALIK", Baslik = "Saat" },

@@ -103,6 +103,30 @@ public class SpaEmlakTestleri : IDisposable
     }
 
     [Fact]
+    public void TasinmazTuruVeProjeEmlakTipiKartlardanKaydedilir()
+    {
+        var o = new FirmaOrtami(266);
+        o.OturumAc(o.KullaniciEkle("EMLAK2", "1", true));
+        TanimServis.MuhGrupKaydet(new MuhGrupTanim { Kodu = "DK", Adi = "Deniz Konutları", TipId = 7, Aktif = true });
+
+        // Taşınmaz Türleri → Ekle (EmlakTipKartForm): tür boşsa kaydedilmez.
+        Assert.Equal((false, "Taşınmaz türü girin."), Kayit.KartKaydet(new Forms.EmlakTipKartForm(null)));
+        Assert.True(Kayit.KartKaydet(new Forms.EmlakTipKartForm(null), ("_tur", "2+1 Daire"), ("_aidat", "750"), ("_dvz", "TL")).Kaydedildi);
+
+        // Proje Emlak Tipleri → Ekle (ProjeEmlakTipKartForm): proje seçilmeden kaydedilmez; tip seçilince aidat tipten gelir.
+        var kart = new Forms.ProjeEmlakTipKartForm(null);
+        Assert.Equal((false, "Proje seçin."), Kayit.KartKaydet(kart));
+        foreach (var ad in new[] { "_proje", "_tip" })
+        {
+            var cb = (ComboBox)typeof(Forms.ProjeEmlakTipKartForm).GetField(ad, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(kart)!;
+            cb.SelectedIndex = cb.Items.Count - 1;
+        }
+        Assert.True(Kayit.KartKaydet(kart).Kaydedildi);
+        Assert.Equal(("Deniz Konutları", "2+1 Daire", 750m, "TL"),
+            EmlakServis.ProjeTipleri(KayitDurum.Aktif).Select(t => (t.ProjeAdi, t.EmlakTuru, t.Aidat, t.Dvz)).Single());
+    }
+
+    [Fact]
     public void InsaatSozlesmesiBolumVeIsKalemleriyleGerceklesmeyiHesaplar()
     {
         var o = new FirmaOrtami(384);
