@@ -73,24 +73,21 @@ postscript (void *g, const void *font, int birim)
 	return ps;
 }
 
-/* 0 when nothing needs mending (page unit already the cairo unit). */
-static int
-bas (void *g, const void *font, Durum *d)
+/* Cairo units per page unit, as libgdiplus converts a figure's points: inches per page unit (Pixel and
+   World one dot of the page's dpi; Display one dot too, or 1/100 inch on a printer page) times cairo units
+   per inch (the dpi, or 72 on a printer page). font: any font, for postscript(); *cpy: cairo units per
+   inch vertically. */
+static void
+olcek (void *g, const void *font, int birim, float *sx, float *sy, float *cpy)
 {
-	float dx = 96, dy = 96, cpx, cpy, inc, boy = 0;
-	int ps, fb = UnitPoint, stil = 0;
-	void *aile = 0;
-
-	d->kopya = 0;
-	d->font = (void *) font;
-	if (!g || !font || GdipGetPageUnit (g, &d->birim) != 0 || d->birim == UnitCairoPoint)
-		return 0;
+	float dx = 96, dy = 96, inc, cpx;
+	int ps;
 	GdipGetDpiX (g, &dx);
 	GdipGetDpiY (g, &dy);
-	ps = postscript (g, font, d->birim);
+	ps = postscript (g, font, birim);
 	cpx = ps ? 72 : dx;
-	cpy = ps ? 72 : dy;
-	switch (d->birim) {
+	*cpy = ps ? 72 : dy;
+	switch (birim) {
 	case UnitDisplay: inc = ps ? 1 / 100.0f : 0; break;
 	case UnitPoint: inc = 1 / 72.0f; break;
 	case UnitInch: inc = 1; break;
@@ -98,8 +95,23 @@ bas (void *g, const void *font, Durum *d)
 	case UnitMillimeter: inc = 1 / 25.4f; break;
 	default: inc = 0; break; /* World, Pixel: one device pixel */
 	}
-	d->sx = inc ? inc * cpx : cpx / dx;
-	d->sy = inc ? inc * cpy : cpy / dy;
+	*sx = inc ? inc * cpx : cpx / dx;
+	*sy = inc ? inc * *cpy : *cpy / dy;
+}
+
+/* 0 when nothing needs mending (page unit already the cairo unit). */
+static int
+bas (void *g, const void *font, Durum *d)
+{
+	float cpy, boy = 0;
+	int fb = UnitPoint, stil = 0;
+	void *aile = 0;
+
+	d->kopya = 0;
+	d->font = (void *) font;
+	if (!g || !font || GdipGetPageUnit (g, &d->birim) != 0 || d->birim == UnitCairoPoint)
+		return 0;
+	olcek (g, font, d->birim, &d->sx, &d->sy, &cpy);
 	if (fabsf (d->sx - 1) < 1e-4f && fabsf (d->sy - 1) < 1e-4f)
 		return 0;
 
@@ -196,37 +208,25 @@ GdipAddPathString (void *path, const unsigned short *s, int n, const void *aile,
 
 /* Pens: libgdiplus converts a figure's points from the page unit to cairo units but strokes it with the
    pen's width as it is, in cairo units: on a Millimeter page a 20 mm pen came out 20 pixels wide (20 points
-   on a printer page). GDI+ takes the width in page units, as the points. For the call the width is
-   multiplied by the cairo units per page unit, as libgdiplus converts the points (inches per page unit,
-   where Pixel and World are one dot of the page's dpi, and Display is one too, or 1/100 inch on a printer
-   page; times cairo units per inch: the dpi, or 72 on a printer page). The world transform needs nothing:
-   cairo applies it to width and points alike. A width <= 0 (a one-pixel line) stays.
+   on a printer page). GDI+ takes the width in page units, as the points: for the call the width is
+   multiplied by the same cairo units per page unit (olcek). The world transform needs nothing: cairo
+   applies it to width and points alike. A width <= 0 (a one-pixel line) stays.
    0 when nothing was changed, else 1 with the width to put back in *eski. */
 static int
 kalem (void *g, void *pen, float *eski)
 {
 	static void *yoklama; /* any font, for postscript() */
 	void *aile;
-	float inc, dpi, dx = 96, dy = 96;
-	int birim, ps;
-	if (!g || !pen || GdipGetPageUnit (g, &birim) != 0 || GdipGetPenWidth (pen, eski) != 0 || !(*eski > 0))
+	float sx, sy, cpy, k;
+	int birim;
+	if (!g || !pen || GdipGetPageUnit (g, &birim) != 0 || birim == UnitCairoPoint
+		|| GdipGetPenWidth (pen, eski) != 0 || !(*eski > 0))
 		return 0;
 	if (!yoklama && GdipGetGenericFontFamilySansSerif (&aile) == 0)
 		GdipCreateFont (aile, 10, 0, UnitPoint, &yoklama);
-	ps = yoklama && postscript (g, yoklama, birim);
-	GdipGetDpiX (g, &dx);
-	GdipGetDpiY (g, &dy);
-	dpi = (dx + dy) / 2;
-	switch (birim) {
-	case UnitDisplay: inc = ps ? 1 / 100.0f : 1 / dpi; break;
-	case UnitPoint: inc = 1 / 72.0f; break;
-	case UnitInch: inc = 1; break;
-	case UnitDocument: inc = 1 / 300.0f; break;
-	case UnitMillimeter: inc = 1 / 25.4f; break;
-	default: inc = 1 / dpi; break;
-	}
-	inc *= ps ? 72 : dpi;
-	return fabsf (inc - 1) > 1e-4f && GdipSetPenWidth (pen, *eski * inc) == 0;
+	olcek (g, yoklama, birim, &sx, &sy, &cpy);
+	k = (sx + sy) / 2;
+	return fabsf (k - 1) > 1e-4f && GdipSetPenWidth (pen, *eski * k) == 0;
 }
 
 /* libgdiplus calls its own entry points through the loader (GdipDrawLineI goes on to GdipDrawLine, that to
