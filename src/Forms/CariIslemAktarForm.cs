@@ -101,8 +101,6 @@ internal sealed class CariIslemAktarForm : Form
         CancelButton = kapat;
 
         _grid.Dock = DockStyle.Fill;
-        _grid.AllowUserToAddRows = false; _grid.AllowUserToDeleteRows = false;
-        _grid.RowHeadersVisible = false; _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         UiTema.IzgaraStil(_grid);
         _grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "Aktar", FillWeight = 7 });
         foreach (var (b, w) in new[] { ("Kod", 9), ("Cari", 18), ("Tarih", 9), ("Borç", 9), ("Alacak", 9), ("Açıklama", 18), ("Belge No", 9), ("Durum", 15) })

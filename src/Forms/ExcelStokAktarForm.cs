@@ -95,8 +95,6 @@ internal sealed class ExcelStokAktarForm : Form
         CancelButton = kapat;
 
         _grid.Dock = DockStyle.Fill;
-        _grid.AllowUserToAddRows = false; _grid.AllowUserToDeleteRows = false;
-        _grid.RowHeadersVisible = false; _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         UiTema.IzgaraStil(_grid);
         _grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = "Aktar", FillWeight = 7 });
         foreach (var (b, w) in new[] { ("Barkod", 13), ("Stok Adı", 24), ("Kod", 10), ("Birim", 7), ("Satış", 9), ("Alış", 9), ("KDV", 6), ("Durum", 15) })

@@ -279,11 +279,6 @@ internal sealed class YetkiMatrisiForm : Form
         _moduller.SelectedIndexChanged += (_, _) => EkranlariDoldur();
 
         _grid.Dock = DockStyle.Fill;
-        _grid.AllowUserToAddRows = false;
-        _grid.AllowUserToDeleteRows = false;
-        _grid.RowHeadersVisible = false;
-        _grid.SelectionMode = DataGridViewSelectionMode.CellSelect;
-        _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
         UiTema.IzgaraStil(_grid);
         _grid.ReadOnly = false;
         _grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "EKRAN", HeaderText = "Ekran", FillWeight = 34f, ReadOnly = true });
