@@ -227,9 +227,6 @@ namespace ElmeMex.Masaustu.Data
             {
                 try
                 {
-                    // A table on neither side has nothing to move (AktarTablo skips it too).
-                    if (YerelKurulumServis.Kolonlar(kaynak, t.Tablo).Count == 0 && YerelKurulumServis.Kolonlar(hedef, t.Tablo).Count == 0)
-                    { liste.Add(new OnizlemeSatiri(t.Tablo, 0, 0, null)); continue; }
                     long kaynakSayi = Say(kaynak, t, firmaId);
                     long hedefSayi = Say(hedef, t, firmaId);
                     liste.Add(new OnizlemeSatiri(t.Tablo, kaynakSayi, hedefSayi, null));
@@ -237,8 +234,10 @@ namespace ElmeMex.Masaustu.Data
                 catch (Exception ex)
                 {
                     // -1 counts mark a table whose count failed, for example a missing table. The
-                    // message is kept, and the other tables are still counted.
-                    liste.Add(new OnizlemeSatiri(t.Tablo, -1, -1, ex.Message));
+                    // message is kept, and the other tables are still counted. A table on neither side
+                    // has nothing to move (AktarTablo skips it too), so it counts 0 on both.
+                    bool hicYok = YerelKurulumServis.Kolonlar(kaynak, t.Tablo).Count == 0 && YerelKurulumServis.Kolonlar(hedef, t.Tablo).Count == 0;
+                    liste.Add(hicYok ? new OnizlemeSatiri(t.Tablo, 0, 0, null) : new OnizlemeSatiri(t.Tablo, -1, -1, ex.Message));
                 }
             }
             return liste;
